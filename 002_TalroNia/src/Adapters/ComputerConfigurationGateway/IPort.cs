@@ -1,0 +1,11 @@
+using TalroNia.Entities;
+using QuaroMex.Entities;
+
+namespace TalroNia.Adapters.ComputerConfigurationGateway {
+    interface IPort {
+        /// <summary>
+        /// Loads the computer settings for the given endpoint.
+        /// </summary>
+        ComputerConfiguration GetConfiguration(Endpoint endpoint);
+    }
+}

@@ -1,0 +1,11 @@
+using TalroNia.Entities;
+using QuaroMex.Entities;
+
+namespace TalroNia.Adapters.SettingsConfigurationGateway {
+    interface IPort {
+        /// <summary>
+        /// Loads the settings configuration for the given endpoint.
+        /// </summary>
+        SettingsConfiguration GetConfiguration(Endpoint endpoint);
+    }
+}

@@ -1,0 +1,283 @@
+using System;
+using QuaroMex.Lib;
+using System.Collections.Generic;
+using QuaroMex.Entities;
+using QuaroMex.Adapters.Storage;
+
+namespace TalroNia
+{
+    public partial class State
+    {
+        public Action<string> SetCommonDataPath;
+        public Func<List<ActiveUser>> GetActiveUsers;
+        public Action<List<ActiveUser>> SetActiveUsers;
+        public Func<QuaroMex.Lib.State.ELEVATION_MODE> GetElevationMode;
+        public Action<QuaroMex.Lib.State.ELEVATION_MODE> SetElevationMode;
+        public TalroNia.Lib.TechnicianModeAuthority TechnicianMode;
+        public Func<bool> GetTechnicianMode ;
+        public Action<bool, string> SetTechnicianMode ;
+        public Action ClearTechnicianModeCopy ;
+        public Func<AutoBlockerExecutionMode> GetAutoBlockerMode;
+        public Func<string, bool> SetAutoBlockerMode;
+        public Action<string> SetAdminUserPrefix;
+        public Action<string> SetAdminUserSuffix;
+        public Func<string> GetAdminUserPrefix;
+        public Func<string> GetAdminUserSuffix;
+        public Action<string> SetAlertTitleMspName;
+        public Func<bool> GetAreLocalTempRequestsDenied;
+        public Action<bool> SetAreLocalTempRequestsDenied;
+        public Func<string> GetAuthToken;
+        public Action<string> SetAuthToken;
+        public Func<string> GetComputerId;
+        public Action<string> SetComputerId;
+        public Func<QuaroMex.Lib.State.CONNECTION_STATE> GetConnectionState;
+        public Func<bool> IsOnline ;
+        public Action<QuaroMex.Lib.State.CONNECTION_STATE> SetConnectionState ;
+        public Action SetConnectionStateOffline ;
+        public Action SetConnectionStateOnline ;
+        public Action<string> SetCredentialInputMessageTitleOverride ;
+        public Action<string> SetCredentialInputMessageOverride ;
+        public Func<bool> GetRemoveAdminPrivileges ;
+        public Action<bool> SetRemoveAdminPrivileges ;
+        public Action<List<string>> SetExcludedAdminUsers ;
+        public Func<bool> IsLocalDiagnosticLoggingEnabled ;
+        public Func<bool> GetIsUACLoadingOverlayEnabled ;
+        public Action<bool> SetIsUACLoadingOverlayEnabled ;
+        public Func<bool> GetIsErrorReportingEnabled ;
+        public Action<bool> SetIsErrorReportingEnabled ;
+        public Action<bool> SetIsSystemElevationFallbackEnabled ;
+        public Action<bool> SetIsUserElevationPasswordStorageEnabled ;
+        public Action<bool> SetIsTechnicianModeHotkeyEnabled ;
+        public Func<List<QuaroMex.Lib.State.OneTimeApproval>> GetOneTimeApprovals ;
+        public Action<List<QuaroMex.Lib.State.OneTimeApproval>> SetOneTimeApprovals ;
+        public Func<List<QuaroMex.Entities.Rule>> GetRules ;
+        public Action<List<QuaroMex.Entities.Rule>> SetRules ;
+        public Func<QuaroMex.Lib.State.TECHNICIAN_MODE_AUTH_TYPE> GetTechnicianModeAuthType ;
+        public Action<string> SetTechnicianModeAuthType ;
+        public Action<int> SetUACAgentPasswordInsertionRetryIntervalOverride ;
+        public Action<int> SetUACAgentPasswordInsertionRetryCountOverride ;
+        public Action<int> SetTechnicianModeTimeoutInterval ;
+        public Func<int> GetOriginalDisablePasswordRevealValue ;
+        public Action<int> SetOriginalDisablePasswordRevealValue ;
+        public Func<int> GetOriginalEnumerateAdminsValue ;
+        public Action<int> SetOriginalEnumerateAdminsValue ;
+        public Action<bool> SetIsEnabled ;
+        public Func<bool> IsEnabled ;
+        public Action<string> SetOfflinePublicKey ;
+        public Func<int> GetUnknownCertificatesReportingLimit;
+        public Action<int> SetUnknownCertificatesReportingLimit;
+        public Func<int> GetDisallowedCertificatesReportingLimit;
+        public Action<int> SetDisallowedCertificatesReportingLimit;
+        public Func<bool> GetWindowsEventLoggingEnabled ;
+        public Action<bool> SetWindowsEventLoggingEnabled ;
+        public Func<string> GetSquareLogoUrl ;
+        public Action<string> SetSquareLogoUrl ;
+        public Func<string> GetDiagnosticLoggingOutputDirectory ;
+        public Action<string> SetDiagnosticLoggingOutputDirectory ;
+        public Func<AutoBlockerConfiguration> GetAutoBlockerConfiguration ;
+        public Action<AutoBlockerConfiguration> SetAutoBlockerConfiguration ;
+        public Action<OperatingSystemLogInRequestsConfiguration> SetOperatingSystemLogInRequestsConfiguration ;
+        /// <summary>
+        /// Guards the in-memory realtime events key, which is held only in this field and not
+        /// persisted by this class.
+        /// </summary>
+        private readonly object _encryptedRealtimeEventsApiKeyLock;
+        private string encryptedRealtimeEventsApiKey;
+        private readonly QuaroMex.Adapters.Encryption.IPort encryption;
+
+        /// <summary>
+        /// Both helpers mutate the updated-at map through ChangeUpdatedAt; writing an existing name
+        /// overwrites its value.
+        /// </summary>
+        public void SetUpdatedAt(string name, long value) => 
+            ChangeUpdatedAt(updatedAt => updatedAt[name] = value);
+
+        public void ClearUpdatedAt() =>
+            ChangeUpdatedAt(updatedAt => updatedAt.Clear());
+
+        public Action<string> SetCertificateAuthorityMode;
+        public Action<TechnicianModeSession> SetTechnicianModeSession;
+        public Func<TechnicianModeSession> GetTechnicianModeSession;
+        public Action DeleteTechnicianModeSession;
+        public Action MigrateCredentialProviderSettings;
+        public Action MigrateAgentModeToElevationMode;
+        public Action SetLastCheckedInAt;
+        public Action<string, bool, bool, bool, string, string, bool> WriteAgentStatusToRegistry;
+        public Func<string> GetEncryptedRealtimeEventsApiKey;
+        public Action<string> SetEncryptedRealtimeEventsApiKey;
+
+        public State() {
+            {
+                // Only SquareLogoUrl, DiagnosticLoggingOutputDirectory, CertificateAuthorityMode
+                // and OperatingSystemLogInRequestsConfiguration go through this encrypted store;
+                // the others go through the shared state library.
+                encryption = new QuaroMex.Adapters.Encryption.DpapiCryptoWithLegacyFallback(QuaroMex.Lib.State.EncryptionKey);
+                EncryptedRegistrySettings Store = new EncryptedRegistrySettings(encryption);
+
+                SetCommonDataPath = path => Lib.State.SetCommonDataPath(path);
+                GetActiveUsers = () => QuaroMex.Lib.State.GetActiveUsers();
+                SetActiveUsers = activeUsers => Lib.State.SetActiveUsers(activeUsers);
+                GetElevationMode = QuaroMex.Lib.State.GetElevationMode;
+                SetElevationMode = QuaroMex.Lib.State.SetElevationMode;
+                // Sessions are looked up by id through the technician-mode sessions adapter, and
+                // every mode change is reported to event logging with who changed it.
+                TechnicianMode = new TalroNia.Lib.TechnicianModeAuthority(
+                    id => Core.GetCore().TechnicianModeSessions.GetById(id),
+                    (technicianMode, changedBy) =>
+                    {
+                        Core.GetCore().EventLogging.TechnicianModeChanged(technicianMode, changedBy);
+                    }
+                );
+                GetTechnicianMode = () => TechnicianMode.IsEnabled;
+                SetTechnicianMode = TechnicianMode.SetIsEnabled;
+                ClearTechnicianModeCopy = QuaroMex.Lib.State.ClearTechnicianModeCopy;
+                GetConnectionState = QuaroMex.Lib.State.GetConnectionState;
+                // Passes the delegate rather than a value so the connection state is read at the
+                // time IsOnline runs.
+                IsOnline = () => QuaroMex.Lib.State.IsOnline(GetConnectionState);
+                SetConnectionState = QuaroMex.Lib.State.SetConnectionState;
+                SetConnectionStateOffline = () => Lib.State.SetConnectionStateOffline(SetConnectionState);
+                SetConnectionStateOnline = () => Lib.State.SetConnectionStateOnline(SetConnectionState);
+                SetExcludedAdminUsers = QuaroMex.Lib.State.SetExcludedAdminUsers;
+                IsLocalDiagnosticLoggingEnabled = QuaroMex.Lib.State.IsLocalDiagnosticLoggingEnabled;
+                GetIsUACLoadingOverlayEnabled = QuaroMex.Lib.State.GetIsUACLoadingOverlayEnabled;
+                SetIsUACLoadingOverlayEnabled = QuaroMex.Lib.State.SetIsUACLoadingOverlayEnabled;
+                GetRules = QuaroMex.Lib.State.GetRules;
+                SetRules = QuaroMex.Lib.State.SetRules;
+                GetTechnicianModeAuthType = QuaroMex.Lib.State.GetTechnicianModeAuthType;
+                SetTechnicianModeAuthType = value => QuaroMex.Lib.State.SetTechnicianModeAuthType(value);
+                SetTechnicianModeTimeoutInterval = QuaroMex.Lib.State.SetTechnicianModeTimeoutInterval;
+                GetOriginalDisablePasswordRevealValue = QuaroMex.Lib.State.GetOriginalDisablePasswordRevealValue;
+                SetOriginalDisablePasswordRevealValue = QuaroMex.Lib.State.SetOriginalDisablePasswordRevealValue;
+                GetOriginalEnumerateAdminsValue = QuaroMex.Lib.State.GetOriginalEnumerateAdminsValue;
+                SetOriginalEnumerateAdminsValue = QuaroMex.Lib.State.SetOriginalEnumerateAdminsValue;
+                SetIsEnabled = QuaroMex.Lib.State.SetIsEnabled;
+                IsEnabled = QuaroMex.Lib.State.IsEnabled;
+                SetOfflinePublicKey = QuaroMex.Lib.State.SetOfflinePublicKey;
+                GetUnknownCertificatesReportingLimit = QuaroMex.Lib.State.GetUnknownCertificatesReportingLimit;
+                SetUnknownCertificatesReportingLimit = QuaroMex.Lib.State.SetUnknownCertificatesReportingLimit;
+                GetDisallowedCertificatesReportingLimit = QuaroMex.Lib.State.GetDisallowedCertificatesReportingLimit;
+                SetDisallowedCertificatesReportingLimit = QuaroMex.Lib.State.SetDisallowedCertificatesReportingLimit;
+                GetAutoBlockerMode = QuaroMex.Lib.State.GetAutoBlockerMode;
+                SetAutoBlockerMode = QuaroMex.Lib.State.SetAutoBlockerMode;
+                SetAdminUserPrefix = QuaroMex.Lib.State.SetAdminUserPrefix;
+                SetAdminUserSuffix = QuaroMex.Lib.State.SetAdminUserSuffix;
+                GetAdminUserPrefix = QuaroMex.Lib.State.GetAdminUserPrefix;
+                GetAdminUserSuffix = QuaroMex.Lib.State.GetAdminUserSuffix;
+                SetAlertTitleMspName = QuaroMex.Lib.State.SetAlertTitleMspName;
+                GetAreLocalTempRequestsDenied = QuaroMex.Lib.State.GetAreLocalTempRequestsDenied;
+                SetAreLocalTempRequestsDenied = QuaroMex.Lib.State.SetAreLocalTempRequestsDenied;
+                GetAuthToken = QuaroMex.Lib.State.GetAuthToken;
+                SetAuthToken = QuaroMex.Lib.State.SetAuthToken;
+                GetComputerId = QuaroMex.Lib.State.GetComputerId;
+                SetComputerId = QuaroMex.Lib.State.SetComputerId;
+                SetCredentialInputMessageTitleOverride = QuaroMex.Lib.State.SetCredentialInputMessageTitleOverride;
+                SetCredentialInputMessageOverride = QuaroMex.Lib.State.SetCredentialInputMessageOverride;
+                GetRemoveAdminPrivileges = QuaroMex.Lib.State.GetRemoveAdminPrivileges;
+                SetRemoveAdminPrivileges = QuaroMex.Lib.State.SetRemoveAdminPrivileges;
+                SetIsErrorReportingEnabled = QuaroMex.Lib.State.SetIsErrorReportingEnabled;
+                GetIsErrorReportingEnabled = QuaroMex.Lib.State.GetIsErrorReportingEnabled;
+                SetIsSystemElevationFallbackEnabled = QuaroMex.Lib.State.SetIsSystemElevationFallbackEnabled;
+                SetIsUserElevationPasswordStorageEnabled = QuaroMex.Lib.State.SetIsUserElevationPasswordStorageEnabled;
+                SetIsTechnicianModeHotkeyEnabled = QuaroMex.Lib.State.SetIsTechnicianModeHotkeyEnabled;
+                GetOneTimeApprovals = QuaroMex.Lib.State.GetOneTimeApprovals;
+                SetOneTimeApprovals = QuaroMex.Lib.State.SetOneTimeApprovals;
+                SetUACAgentPasswordInsertionRetryIntervalOverride = QuaroMex.Lib.State.SetUACAgentPasswordInsertionRetryIntervalOverride;
+                SetUACAgentPasswordInsertionRetryCountOverride = QuaroMex.Lib.State.SetUACAgentPasswordInsertionRetryCountOverride;
+                GetWindowsEventLoggingEnabled = QuaroMex.Lib.State.GetWindowsEventLoggingEnabled;
+                SetWindowsEventLoggingEnabled = QuaroMex.Lib.State.SetWindowsEventLoggingEnabled;
+                // The stored object is converted to a string, so callers get a string even when
+                // the value is missing.
+                GetSquareLogoUrl = () => QuaroMex.Lib.ObjectOperations.ObjectToString(Store.Get("SquareLogoUrl"));
+                SetSquareLogoUrl = value => Store.Set("SquareLogoUrl", value);
+                GetDiagnosticLoggingOutputDirectory = () =>
+                {
+                    // The base directory of the running application is passed along with the
+                    // stored value for use when no directory is stored.
+                    return QuaroMex.Lib.State.GetDiagnosticLoggingOutputDirectory(QuaroMex.Lib.ObjectOperations.ObjectToString(Store.Get("DiagnosticLoggingOutputDirectory")), System.AppDomain.CurrentDomain.BaseDirectory);
+                };
+                SetDiagnosticLoggingOutputDirectory = value => Store.Set("DiagnosticLoggingOutputDirectory", value);
+                // Reads raw JSON from HKLM\SOFTWARE\ValnoRio; OpenSubKey returns null when the key
+                // is absent, and Close is skipped if GetValue throws.
+                Func<string> readAutoBlockerConfiguration = () =>
+                {
+                    Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\ValnoRio");
+                    string value = key.GetValue("AutoBlockerConfiguration")?.ToString();
+                    key.Close();
+                    return value;
+                };
+                Action<string> writeAutoBlockerConfiguration = value =>
+                {
+                    // Opened writable, which requires rights to HKLM; the key is not created here
+                    // if it is missing.
+                    Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\ValnoRio", true);
+                    key.SetValue("AutoBlockerConfiguration", value);
+                    key.Close();
+                };
+                // An empty or absent value yields null rather than a default object, so callers
+                // must handle null.
+                GetAutoBlockerConfiguration = () =>
+                {
+                    var configuration = readAutoBlockerConfiguration();
+                    var result = string.IsNullOrEmpty(configuration) ?
+                        null
+                            :
+                        Newtonsoft.Json.JsonConvert.DeserializeObject<AutoBlockerConfiguration>(configuration)
+                    ;
+
+                    return result;
+                };
+                SetAutoBlockerConfiguration = c =>
+                {
+                    // A null configuration is stored as a default object, so after a write the
+                    // getter returns a non-null object.
+                    writeAutoBlockerConfiguration(Newtonsoft.Json.JsonConvert.SerializeObject(c ?? new AutoBlockerConfiguration()));
+                };
+                // Null is stored as an empty string.
+                SetCertificateAuthorityMode = mode => Store.Set("CertificateAuthorityMode", mode ?? "");
+                SetOperatingSystemLogInRequestsConfiguration = operatingSystemLogInRequestsConfiguration =>
+                {
+                    // Null is replaced by a default configuration so the store never holds null
+                    // for this entry.
+                    if (operatingSystemLogInRequestsConfiguration == null)
+                        operatingSystemLogInRequestsConfiguration = new OperatingSystemLogInRequestsConfiguration();
+
+                    Store.Set("OperatingSystemLogInRequestsConfiguration", operatingSystemLogInRequestsConfiguration);
+                };
+                SetTechnicianModeSession = TechnicianMode.SetSession;
+                // Never returns null; with no session a new empty session is returned, so callers
+                // cannot tell "none" from an empty session by null.
+                GetTechnicianModeSession = () => TechnicianMode.Session ?? new TechnicianModeSession();
+                // Deleting a session is setting it to null on the authority.
+                DeleteTechnicianModeSession = () => TechnicianMode.SetSession(null);
+                MigrateCredentialProviderSettings = () => Lib.State.MigrateCredentialProviderSettings(
+                    QuaroMex.Lib.ComputerConfiguration.GetCredentialProviderConfiguration,
+                    QuaroMex.Lib.ComputerConfiguration.WriteCredentialProviderConfigurationToDisk,
+                    GetTechnicianModeAuthType,
+                    SetTechnicianModeAuthType,
+                    QuaroMex.Lib.State.GetIsTechnicianModeHotkeyEnabled,
+                    SetIsTechnicianModeHotkeyEnabled
+                );
+                MigrateAgentModeToElevationMode = () => Lib.State.MigrateAgentModeToElevationMode(
+                    new RegistrationHoldover.LegacyStore()
+                    , SetElevationMode
+                );
+                SetLastCheckedInAt = () => Lib.State.SetLastCheckedInAt();
+                WriteAgentStatusToRegistry = Lib.State.WriteAgentStatusToRegistry;
+                _encryptedRealtimeEventsApiKeyLock = new object();
+                // Reads and writes take the same lock so a reader sees either the old or the new
+                // reference.
+                GetEncryptedRealtimeEventsApiKey = () =>
+                {
+                    lock (_encryptedRealtimeEventsApiKeyLock)
+                        return encryptedRealtimeEventsApiKey;
+                };
+                SetEncryptedRealtimeEventsApiKey = value =>
+                {
+                    lock (_encryptedRealtimeEventsApiKeyLock)
+                        encryptedRealtimeEventsApiKey = value;
+                };
+            }
+        }
+    }
+}

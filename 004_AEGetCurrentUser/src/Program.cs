@@ -1,0 +1,143 @@
+using QuaroMex.Lib;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.DirectoryServices.AccountManagement;
+using System.IO;
+using System.Linq;
+using System.Management;
+
+namespace AEGetCurrentUser
+{
+    class Program
+    {
+        static string commonDataPath = State.GetCommonDataPath();
+
+        static void Main(string[] args)
+        {
+            string username = null;
+
+            // Get the actual logged-in user from WMI (avoids impersonation issues)
+            try
+            {
+                var wmiSearcher = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem");
+                // UserName comes back null when no user is logged on at the console, so the
+                // fallbacks below still run; an empty result makes First throw, which the catch
+                // absorbs.
+                username = (string)wmiSearcher.Get().Cast<ManagementBaseObject>().First()["UserName"];
+            }
+            catch (Exception)
+            {
+                // Fall back to other methods if WMI fails
+            }
+
+            // If WMI didn't work, try UserPrincipal.Current
+            if (username == null)
+            {
+                try
+                {
+                    // This runs as whatever identity owns the process, so under Run As it can name
+                    // a different account than WMI would.
+                    username = UserPrincipal.Current.Name;
+                }
+                catch (Exception)
+                {
+                }
+            }
+
+            // Last resort: environment variable (may be wrong for Run As scenarios)
+            username ??= Environment.UserName;
+
+            PrincipalContext context;
+
+            // Creating a Domain context throws when the machine is not joined to a domain or
+            // cannot reach one, which is why Machine is the fallback.
+            try
+            {
+                context = new PrincipalContext(ContextType.Domain);
+            }
+            catch (Exception)
+            {
+                context = new PrincipalContext(ContextType.Machine);
+            }
+
+            List<string> groupList = new List<string>();
+
+            // Search in Domain
+            try
+            {
+                UserPrincipal groupSearchUser = UserPrincipal.FindByIdentity(context, username);
+
+                if (groupSearchUser != null)
+                {
+                    foreach (Principal group in groupSearchUser.GetAuthorizationGroups())
+                    {
+                        // Only group principals are kept, and duplicates are not removed.
+                        if (group is GroupPrincipal)
+                        {
+                            groupList.Add(((GroupPrincipal)group).Name);
+                        }
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+
+            // If result are empty then search in Machine
+            if (groupList.ToArray().Length == 0)
+            {
+                // When the domain lookup found nothing, or the first context was already Machine,
+                // the lookup is repeated against local accounts.
+                context = new PrincipalContext(ContextType.Machine);
+
+                try
+                {
+                    UserPrincipal groupSearchUser = UserPrincipal.FindByIdentity(context, username);
+
+                    if (groupSearchUser != null)
+                    {
+                        foreach (Principal group in groupSearchUser.GetAuthorizationGroups())
+                        {
+                            if (group is GroupPrincipal)
+                            {
+                                groupList.Add(((GroupPrincipal)group).Name);
+                            }
+                        }
+                    }
+                } catch (Exception)
+                {
+                }
+            }
+
+            // Get Env.Vars of user context
+            List<Object> retList = new List<Object>();
+
+            foreach (System.Collections.DictionaryEntry pair in Environment.GetEnvironmentVariables())
+            {
+                // Each entry becomes a Key and Value pair, so the JSON holds an array instead of
+                // one object keyed by name.
+                retList.Add(new
+                {
+                    Key = pair.Key,
+                    Value = pair.Value
+                });
+            }
+
+            // Serialize username, groups, ent.vars. to JSON
+            string JSON = JsonConvert.SerializeObject(new
+            {
+                Username = username.ToString(),
+                Groups = groupList.ToArray(),
+                EnvVars = retList.ToArray()
+            });
+
+            // Passing false overwrites the file, so each run replaces the previous user's data.
+            using (StreamWriter outputFile = new StreamWriter(string.Concat(commonDataPath, "\\userInfo.txt"), false))
+            {
+                outputFile.WriteLine(JSON);
+                outputFile.Close();
+            }
+        }
+    }
+}

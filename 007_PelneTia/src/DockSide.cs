@@ -1,0 +1,11 @@
+namespace PelneTia
+{
+	/// <summary>
+	/// Screen edge the overlay docks against.
+	/// </summary>
+	public enum DockSide
+	{
+		Right,
+		Left
+	}
+}

@@ -1,0 +1,65 @@
+using System.Collections.Generic;
+using System.Security.Principal;
+
+namespace QuaroMex.Adapters.Sessions
+{
+    /// <summary>
+    /// Lists terminal sessions on the local machine through the Cassia library.
+    /// </summary>
+    public class Cassia : IPort
+    {
+        /// <summary>
+        /// One manager is shared by all instances. Each call opens and closes its own server
+        /// handle.
+        /// </summary>
+        private static readonly global::Cassia.ITerminalServicesManager manager = new global::Cassia.TerminalServicesManager();
+
+        public List<QuaroMex.Entities.Session> GetAllSessions()
+        {
+            var sessions = new List<QuaroMex.Entities.Session>();
+
+            global::Cassia.ITerminalServer server = manager.GetLocalServer();
+            // If anything throws before Close, the server handle stays open.
+            server.Open();
+            var sessionss = server.GetSessions();
+
+            foreach (var item in sessionss)
+            {
+                QuaroMex.Entities.Session session = new QuaroMex.Entities.Session()
+                {
+                    Id = item.SessionId,
+                    UserName = item.UserName,
+                    DomainName = item.DomainName,
+                    Status = item.ConnectionState.ToString(),
+                    WindowStationName = item.WindowStationName
+                };
+                sessions.Add(session);
+            }
+            server.Close();
+
+            return sessions;
+        }
+
+        /// <summary>
+        /// The session is read from the local server by id.
+        /// </summary>
+        public QuaroMex.Entities.Session GetById(int Id)
+        {
+            global::Cassia.ITerminalServer server = manager.GetLocalServer();
+            server.Open();
+            var sessionss = server.GetSession(Id);
+
+            QuaroMex.Entities.Session session = new QuaroMex.Entities.Session();
+            // The fields are copied before Close, while the server handle is still open.
+            session.Id = sessionss.SessionId;
+            session.UserName = sessionss.UserName;
+            session.DomainName = sessionss.DomainName;
+            session.Status = sessionss.ConnectionState.ToString();
+            session.WindowStationName = sessionss.WindowStationName;
+
+            server.Close();
+            return session;
+        }
+
+    }
+}

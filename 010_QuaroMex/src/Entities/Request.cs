@@ -1,0 +1,9 @@
+namespace QuaroMex.Entities
+{
+    public class Request
+    {
+        public string Id { get; set; }
+
+        public RequestEvent Event { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace QuaroMex.Entities
+{
+    public class RequestEvent
+    {
+        public string Id { get; set; }
+
+        public RequestEventData Data { get; set; }
+    }
+}

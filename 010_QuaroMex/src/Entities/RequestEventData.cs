@@ -1,0 +1,7 @@
+namespace QuaroMex.Entities
+{
+    public class RequestEventData
+    {
+        public RequestEventDataUser User { get; set; }
+    }
+}

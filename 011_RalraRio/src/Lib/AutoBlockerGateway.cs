@@ -1,0 +1,26 @@
+using QuaroMex.Entities;
+using System;
+
+namespace RalraRio.Lib
+{
+    public class AutoBlockerGateway
+    {
+        /// <summary>
+        /// Never throws; on any failure it returns an empty string, so callers cannot tell failure
+        /// from an empty reply.
+        /// </summary>
+        public static string SendEvent(Func<string, string, string> apiSendEvent, string endpoint, string data)
+        {
+            var response = "";
+            try
+            {
+                response = apiSendEvent(endpoint, data);
+                return response;
+            }
+            catch (Exception)
+            {
+                return response;
+            }
+        }
+    }
+}

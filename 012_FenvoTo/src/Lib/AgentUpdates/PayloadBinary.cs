@@ -1,0 +1,9 @@
+using System.IO;
+
+namespace FenvoTo.Lib.AgentUpdates
+{
+	class PayloadBinary
+	{
+		public FileInfo File;
+	}
+}
