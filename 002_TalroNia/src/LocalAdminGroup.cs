@@ -1,5 +1,4 @@
 using System.ServiceProcess;
-using Cassia;
 
 namespace TalroNia {
   public class LocalAdminGroup {

@@ -95,6 +95,12 @@ namespace TalroNia
         public void ClearUpdatedAt() =>
             ChangeUpdatedAt(updatedAt => updatedAt.Clear());
 
+        private void ChangeUpdatedAt(Action<Dictionary<string, long>> change)
+        {
+            using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\ValnoRio", true))
+                key.SetValue("Settings", Lib.State.ChangeUpdatedAt(encryption.DecryptString, encryption.EncryptString, key.GetValue("Settings")?.ToString(), change));
+        }
+
         public Action<string> SetCertificateAuthorityMode;
         public Action<TechnicianModeSession> SetTechnicianModeSession;
         public Func<TechnicianModeSession> GetTechnicianModeSession;
@@ -112,13 +118,13 @@ namespace TalroNia
                 // and OperatingSystemLogInRequestsConfiguration go through this encrypted store;
                 // the others go through the shared state library.
                 encryption = new QuaroMex.Adapters.Encryption.DpapiCryptoWithLegacyFallback(QuaroMex.Lib.State.EncryptionKey);
-                EncryptedRegistrySettings Store = new EncryptedRegistrySettings(encryption);
+                EncryptedRegistrySettings Store = new EncryptedRegistrySettings(Microsoft.Win32.Registry.LocalMachine, "SOFTWARE\\ValnoRio", "Settings", encryption.DecryptString, encryption.EncryptString, ObjectOperations.ObjectGetValue, ObjectOperations.ObjectSetValue, ObjectOperations.ObjectToString);
 
                 SetCommonDataPath = path => Lib.State.SetCommonDataPath(path);
                 GetActiveUsers = () => QuaroMex.Lib.State.GetActiveUsers();
                 SetActiveUsers = activeUsers => Lib.State.SetActiveUsers(activeUsers);
-                GetElevationMode = QuaroMex.Lib.State.GetElevationMode;
-                SetElevationMode = QuaroMex.Lib.State.SetElevationMode;
+                GetElevationMode = () => QuaroMex.Lib.State.GetElevationMode(encryption.DecryptString);
+                SetElevationMode = value => QuaroMex.Lib.State.SetElevationMode(encryption.DecryptString, encryption.EncryptString, value);
                 // Sessions are looked up by id through the technician-mode sessions adapter, and
                 // every mode change is reported to event logging with who changed it.
                 TechnicianMode = new TalroNia.Lib.TechnicianModeAuthority(
@@ -126,66 +132,73 @@ namespace TalroNia
                     (technicianMode, changedBy) =>
                     {
                         Core.GetCore().EventLogging.TechnicianModeChanged(technicianMode, changedBy);
+                    },
+                    // The registry keeps a copy of the mode and the session for the other programs.
+                    technicianMode => QuaroMex.Lib.State.SetTechnicianMode(encryption.DecryptString, encryption.EncryptString, technicianMode),
+                    session =>
+                    {
+                        if (session == null) QuaroMex.Lib.State.DeleteTechnicianModeSession();
+                        else QuaroMex.Lib.State.SetTechnicianModeSession(encryption.EncryptString, session);
                     }
                 );
                 GetTechnicianMode = () => TechnicianMode.IsEnabled;
-                SetTechnicianMode = TechnicianMode.SetIsEnabled;
-                ClearTechnicianModeCopy = QuaroMex.Lib.State.ClearTechnicianModeCopy;
-                GetConnectionState = QuaroMex.Lib.State.GetConnectionState;
+                SetTechnicianMode = TechnicianMode.SetEnabled;
+                ClearTechnicianModeCopy = () => QuaroMex.Lib.State.ClearTechnicianMode(encryption.DecryptString, encryption.EncryptString);
+                GetConnectionState = () => QuaroMex.Lib.State.GetConnectionState(encryption.DecryptString);
                 // Passes the delegate rather than a value so the connection state is read at the
                 // time IsOnline runs.
                 IsOnline = () => QuaroMex.Lib.State.IsOnline(GetConnectionState);
-                SetConnectionState = QuaroMex.Lib.State.SetConnectionState;
+                SetConnectionState = value => Lib.State.SetConnectionState(encryption.DecryptString, encryption.EncryptString, value);
                 SetConnectionStateOffline = () => Lib.State.SetConnectionStateOffline(SetConnectionState);
                 SetConnectionStateOnline = () => Lib.State.SetConnectionStateOnline(SetConnectionState);
-                SetExcludedAdminUsers = QuaroMex.Lib.State.SetExcludedAdminUsers;
+                SetExcludedAdminUsers = value => Lib.State.SetExcludedAdminUsers(encryption.DecryptString, encryption.EncryptString, value);
                 IsLocalDiagnosticLoggingEnabled = QuaroMex.Lib.State.IsLocalDiagnosticLoggingEnabled;
-                GetIsUACLoadingOverlayEnabled = QuaroMex.Lib.State.GetIsUACLoadingOverlayEnabled;
-                SetIsUACLoadingOverlayEnabled = QuaroMex.Lib.State.SetIsUACLoadingOverlayEnabled;
-                GetRules = QuaroMex.Lib.State.GetRules;
-                SetRules = QuaroMex.Lib.State.SetRules;
-                GetTechnicianModeAuthType = QuaroMex.Lib.State.GetTechnicianModeAuthType;
-                SetTechnicianModeAuthType = value => QuaroMex.Lib.State.SetTechnicianModeAuthType(value);
-                SetTechnicianModeTimeoutInterval = QuaroMex.Lib.State.SetTechnicianModeTimeoutInterval;
-                GetOriginalDisablePasswordRevealValue = QuaroMex.Lib.State.GetOriginalDisablePasswordRevealValue;
-                SetOriginalDisablePasswordRevealValue = QuaroMex.Lib.State.SetOriginalDisablePasswordRevealValue;
-                GetOriginalEnumerateAdminsValue = QuaroMex.Lib.State.GetOriginalEnumerateAdminsValue;
-                SetOriginalEnumerateAdminsValue = QuaroMex.Lib.State.SetOriginalEnumerateAdminsValue;
-                SetIsEnabled = QuaroMex.Lib.State.SetIsEnabled;
-                IsEnabled = QuaroMex.Lib.State.IsEnabled;
-                SetOfflinePublicKey = QuaroMex.Lib.State.SetOfflinePublicKey;
-                GetUnknownCertificatesReportingLimit = QuaroMex.Lib.State.GetUnknownCertificatesReportingLimit;
-                SetUnknownCertificatesReportingLimit = QuaroMex.Lib.State.SetUnknownCertificatesReportingLimit;
-                GetDisallowedCertificatesReportingLimit = QuaroMex.Lib.State.GetDisallowedCertificatesReportingLimit;
-                SetDisallowedCertificatesReportingLimit = QuaroMex.Lib.State.SetDisallowedCertificatesReportingLimit;
-                GetAutoBlockerMode = QuaroMex.Lib.State.GetAutoBlockerMode;
-                SetAutoBlockerMode = QuaroMex.Lib.State.SetAutoBlockerMode;
-                SetAdminUserPrefix = QuaroMex.Lib.State.SetAdminUserPrefix;
-                SetAdminUserSuffix = QuaroMex.Lib.State.SetAdminUserSuffix;
-                GetAdminUserPrefix = QuaroMex.Lib.State.GetAdminUserPrefix;
-                GetAdminUserSuffix = QuaroMex.Lib.State.GetAdminUserSuffix;
-                SetAlertTitleMspName = QuaroMex.Lib.State.SetAlertTitleMspName;
-                GetAreLocalTempRequestsDenied = QuaroMex.Lib.State.GetAreLocalTempRequestsDenied;
-                SetAreLocalTempRequestsDenied = QuaroMex.Lib.State.SetAreLocalTempRequestsDenied;
-                GetAuthToken = QuaroMex.Lib.State.GetAuthToken;
-                SetAuthToken = QuaroMex.Lib.State.SetAuthToken;
-                GetComputerId = QuaroMex.Lib.State.GetComputerId;
-                SetComputerId = QuaroMex.Lib.State.SetComputerId;
-                SetCredentialInputMessageTitleOverride = QuaroMex.Lib.State.SetCredentialInputMessageTitleOverride;
-                SetCredentialInputMessageOverride = QuaroMex.Lib.State.SetCredentialInputMessageOverride;
-                GetRemoveAdminPrivileges = QuaroMex.Lib.State.GetRemoveAdminPrivileges;
-                SetRemoveAdminPrivileges = QuaroMex.Lib.State.SetRemoveAdminPrivileges;
-                SetIsErrorReportingEnabled = QuaroMex.Lib.State.SetIsErrorReportingEnabled;
-                GetIsErrorReportingEnabled = QuaroMex.Lib.State.GetIsErrorReportingEnabled;
-                SetIsSystemElevationFallbackEnabled = QuaroMex.Lib.State.SetIsSystemElevationFallbackEnabled;
-                SetIsUserElevationPasswordStorageEnabled = QuaroMex.Lib.State.SetIsUserElevationPasswordStorageEnabled;
-                SetIsTechnicianModeHotkeyEnabled = QuaroMex.Lib.State.SetIsTechnicianModeHotkeyEnabled;
-                GetOneTimeApprovals = QuaroMex.Lib.State.GetOneTimeApprovals;
-                SetOneTimeApprovals = QuaroMex.Lib.State.SetOneTimeApprovals;
-                SetUACAgentPasswordInsertionRetryIntervalOverride = QuaroMex.Lib.State.SetUACAgentPasswordInsertionRetryIntervalOverride;
-                SetUACAgentPasswordInsertionRetryCountOverride = QuaroMex.Lib.State.SetUACAgentPasswordInsertionRetryCountOverride;
-                GetWindowsEventLoggingEnabled = QuaroMex.Lib.State.GetWindowsEventLoggingEnabled;
-                SetWindowsEventLoggingEnabled = QuaroMex.Lib.State.SetWindowsEventLoggingEnabled;
+                GetIsUACLoadingOverlayEnabled = () => QuaroMex.Lib.State.GetIsUACLoadingOverlayEnabled(encryption.DecryptString);
+                SetIsUACLoadingOverlayEnabled = value => Lib.State.SetIsUACLoadingOverlayEnabled(encryption.DecryptString, encryption.EncryptString, value);
+                GetRules = () => QuaroMex.Lib.State.GetRules(encryption.DecryptString);
+                SetRules = value => QuaroMex.Lib.State.SetRules(encryption.DecryptString, encryption.EncryptString, value);
+                GetTechnicianModeAuthType = () => QuaroMex.Lib.State.GetTechnicianModeAuthType(encryption.DecryptString);
+                SetTechnicianModeAuthType = value => Lib.State.SetTechnicianModeAuthType(encryption.DecryptString, encryption.EncryptString, value);
+                SetTechnicianModeTimeoutInterval = value => Lib.State.SetTechnicianModeTimeoutInterval(encryption.DecryptString, encryption.EncryptString, value);
+                GetOriginalDisablePasswordRevealValue = () => Lib.State.GetOriginalDisablePasswordRevealValue(encryption.DecryptString);
+                SetOriginalDisablePasswordRevealValue = value => Lib.State.SetOriginalDisablePasswordRevealValue(encryption.DecryptString, encryption.EncryptString, value);
+                GetOriginalEnumerateAdminsValue = () => Lib.State.GetOriginalEnumerateAdminsValue(encryption.DecryptString);
+                SetOriginalEnumerateAdminsValue = value => Lib.State.SetOriginalEnumerateAdminsValue(encryption.DecryptString, encryption.EncryptString, value);
+                SetIsEnabled = value => Lib.State.SetIsEnabled(encryption.DecryptString, encryption.EncryptString, value);
+                IsEnabled = () => QuaroMex.Lib.State.IsEnabled(encryption.DecryptString);
+                SetOfflinePublicKey = value => QuaroMex.Lib.State.SetOfflinePublicKey(encryption.DecryptString, encryption.EncryptString, value);
+                GetUnknownCertificatesReportingLimit = () => Lib.State.GetUnknownCertificatesReportingLimit(encryption.DecryptString);
+                SetUnknownCertificatesReportingLimit = value => Lib.State.SetUnknownCertificatesReportingLimit(encryption.DecryptString, encryption.EncryptString, value);
+                GetDisallowedCertificatesReportingLimit = () => Lib.State.GetDisallowedCertificatesReportingLimit(encryption.DecryptString);
+                SetDisallowedCertificatesReportingLimit = value => Lib.State.SetDisallowedCertificatesReportingLimit(encryption.DecryptString, encryption.EncryptString, value);
+                GetAutoBlockerMode = () => QuaroMex.Lib.State.GetAutoBlockerMode(encryption.DecryptString);
+                SetAutoBlockerMode = value => QuaroMex.Lib.State.SetAutoBlockerMode(encryption.DecryptString, encryption.EncryptString, value);
+                SetAdminUserPrefix = value => Lib.State.SetAdminUserPrefix(encryption.DecryptString, encryption.EncryptString, value);
+                SetAdminUserSuffix = value => Lib.State.SetAdminUserSuffix(encryption.DecryptString, encryption.EncryptString, value);
+                GetAdminUserPrefix = () => QuaroMex.Lib.State.GetAdminUserPrefix(encryption.DecryptString);
+                GetAdminUserSuffix = () => QuaroMex.Lib.State.GetAdminUserSuffix(encryption.DecryptString);
+                SetAlertTitleMspName = value => Lib.State.SetAlertTitleMspName(encryption.DecryptString, encryption.EncryptString, value);
+                GetAreLocalTempRequestsDenied = () => QuaroMex.Lib.State.GetAreLocalTempRequestsDenied(encryption.DecryptString);
+                SetAreLocalTempRequestsDenied = value => QuaroMex.Lib.State.SetAreLocalTempRequestsDenied(encryption.DecryptString, encryption.EncryptString, value);
+                GetAuthToken = () => QuaroMex.Lib.State.GetAuthToken(encryption.DecryptString);
+                SetAuthToken = value => Lib.State.SetAuthToken(encryption.DecryptString, encryption.EncryptString, value);
+                GetComputerId = () => QuaroMex.Lib.State.GetComputerId(encryption.DecryptString);
+                SetComputerId = value => QuaroMex.Lib.State.SetComputerId(encryption.DecryptString, encryption.EncryptString, value);
+                SetCredentialInputMessageTitleOverride = value => Lib.State.SetCredentialInputMessageTitleOverride(encryption.DecryptString, encryption.EncryptString, value);
+                SetCredentialInputMessageOverride = value => Lib.State.SetCredentialInputMessageOverride(encryption.DecryptString, encryption.EncryptString, value);
+                GetRemoveAdminPrivileges = () => QuaroMex.Lib.State.GetRemoveAdminPrivileges(encryption.DecryptString);
+                SetRemoveAdminPrivileges = value => Lib.State.SetRemoveAdminPrivileges(encryption.DecryptString, encryption.EncryptString, value);
+                SetIsErrorReportingEnabled = value => QuaroMex.Lib.State.SetIsErrorReportingEnabled(encryption.DecryptString, encryption.EncryptString, value);
+                GetIsErrorReportingEnabled = () => QuaroMex.Lib.State.GetIsErrorReportingEnabled(encryption.DecryptString);
+                SetIsSystemElevationFallbackEnabled = value => Lib.State.SetIsSystemElevationFallbackEnabled(encryption.DecryptString, encryption.EncryptString, value);
+                SetIsUserElevationPasswordStorageEnabled = value => Lib.State.SetIsUserElevationPasswordStorageEnabled(encryption.DecryptString, encryption.EncryptString, value);
+                SetIsTechnicianModeHotkeyEnabled = value => QuaroMex.Lib.State.SetIsTechnicianModeHotkeyEnabled(encryption.DecryptString, encryption.EncryptString, value);
+                GetOneTimeApprovals = () => QuaroMex.Lib.State.GetOneTimeApprovals(encryption.DecryptString);
+                SetOneTimeApprovals = value => QuaroMex.Lib.State.SetOneTimeApprovals(encryption.DecryptString, encryption.EncryptString, value);
+                SetUACAgentPasswordInsertionRetryIntervalOverride = value => Lib.State.SetUACAgentPasswordInsertionRetryIntervalOverride(encryption.DecryptString, encryption.EncryptString, value);
+                SetUACAgentPasswordInsertionRetryCountOverride = value => Lib.State.SetUACAgentPasswordInsertionRetryCountOverride(encryption.DecryptString, encryption.EncryptString, value);
+                GetWindowsEventLoggingEnabled = () => QuaroMex.Lib.State.GetWindowsEventLoggingEnabled(encryption.DecryptString);
+                SetWindowsEventLoggingEnabled = value => Lib.State.SetWindowsEventLoggingEnabled(encryption.DecryptString, encryption.EncryptString, value);
                 // The stored object is converted to a string, so callers get a string even when
                 // the value is missing.
                 GetSquareLogoUrl = () => QuaroMex.Lib.ObjectOperations.ObjectToString(Store.Get("SquareLogoUrl"));
@@ -250,18 +263,8 @@ namespace TalroNia
                 GetTechnicianModeSession = () => TechnicianMode.Session ?? new TechnicianModeSession();
                 // Deleting a session is setting it to null on the authority.
                 DeleteTechnicianModeSession = () => TechnicianMode.SetSession(null);
-                MigrateCredentialProviderSettings = () => Lib.State.MigrateCredentialProviderSettings(
-                    QuaroMex.Lib.ComputerConfiguration.GetCredentialProviderConfiguration,
-                    QuaroMex.Lib.ComputerConfiguration.WriteCredentialProviderConfigurationToDisk,
-                    GetTechnicianModeAuthType,
-                    SetTechnicianModeAuthType,
-                    QuaroMex.Lib.State.GetIsTechnicianModeHotkeyEnabled,
-                    SetIsTechnicianModeHotkeyEnabled
-                );
-                MigrateAgentModeToElevationMode = () => Lib.State.MigrateAgentModeToElevationMode(
-                    new RegistrationHoldover.LegacyStore()
-                    , SetElevationMode
-                );
+                MigrateCredentialProviderSettings = () => Lib.State.MigrateCredentialProviderSettings(encryption.DecryptString, encryption.EncryptString);
+                MigrateAgentModeToElevationMode = () => Lib.State.MigrateAgentModeToElevationMode(encryption.DecryptString, encryption.EncryptString);
                 SetLastCheckedInAt = () => Lib.State.SetLastCheckedInAt();
                 WriteAgentStatusToRegistry = Lib.State.WriteAgentStatusToRegistry;
                 _encryptedRealtimeEventsApiKeyLock = new object();

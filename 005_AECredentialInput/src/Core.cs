@@ -189,39 +189,40 @@ namespace AECredentialInput
     public Func<string> GetCredentialInputMessageOverride;
 
     public State() {
-      // One AesCrypto instance, built from the shared EncryptionKey, does all decrypting and
-      // encrypting. Approvals written here therefore use the same key they are read with.
-      QuaroMex.Adapters.Encryption.IPort encryption = new AesCrypto(QuaroMex.Lib.State.EncryptionKey);
+      // One DpapiCryptoWithLegacyFallback instance, built from the shared EncryptionKey, does all
+      // decrypting and encrypting. Approvals written here therefore use the same key they are read with.
+      QuaroMex.Adapters.Encryption.IPort encryption = new DpapiCryptoWithLegacyFallback(QuaroMex.Lib.State.EncryptionKey);
 
       GetCommonDataPath = () => { return QuaroMex.Lib.State.GetCommonDataPath(); };
 
       GetAlertTitleMspName = () => {
         return QuaroMex.Lib.State.GetAlertTitleMspName(
-          encryption.Decrypt
+          encryption.DecryptString
         );
       };
 
       GetCredentialInputMessageTitleOverride = () => {
         return Lib.State.GetCredentialInputMessageTitleOverride(
-          encryption.Decrypt
+          encryption.DecryptString
         );
       };
 
       GetCredentialInputMessageOverride = () => {
         return Lib.State.GetCredentialInputMessageOverride(
-          encryption.Decrypt
+          encryption.DecryptString
         );
       };
 
       GetOneTimeApprovals = () => {
         return QuaroMex.Lib.State.GetOneTimeApprovals(
-          encryption.Decrypt
+          encryption.DecryptString
         );
       };
 
       SetOneTimeApprovals = (oneTimeApprovals) => {
         QuaroMex.Lib.State.SetOneTimeApprovals(
-          encryption.Encrypt,
+          encryption.DecryptString,
+          encryption.EncryptString,
           oneTimeApprovals
         );
       };

@@ -11,7 +11,6 @@ using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using TalroNia;
 using TheArtOfDev.HtmlRenderer.WinForms;
-using QuaroMex.Auth.Directories;
 
 namespace PelraRel
 {
@@ -250,7 +249,7 @@ Thank you for your patience.";
 
                 var state = request.ApprovalState();
 
-                if (state == APP_APPROVAL_STATE.APPROVED)
+                if (state == APP_APPROVAL_STATE.Approved)
                 {
                     GetRules.Invoke();
                     // Stopping the timer keeps a later tick from polling again or overwriting the
@@ -281,7 +280,7 @@ Thank you for your patience.";
 
                     this.ApprovalRequestApprovedLog(payload);
                 }
-                else if (state == APP_APPROVAL_STATE.DENIED)
+                else if (state == APP_APPROVAL_STATE.Denied)
                 {
                     GetRules.Invoke();
                     Timer.Stop();

@@ -1,4 +1,3 @@
-using QuaroMex.Alerts;
 using QuaroMex.Entities;
 using System;
 using System.Drawing;

@@ -79,6 +79,7 @@ namespace PelraRel
 			}
 
 			Loaded += Window_Loaded;
+			Closing += Window_Closing;
 			htmlMessage.LinkClicked += HtmlLinkHelper.OnLinkClicked;
 			htmlRealtimeMessage.LinkClicked += HtmlLinkHelper.OnLinkClicked;
 
@@ -155,7 +156,7 @@ namespace PelraRel
 				request = GetRequest();
 				APP_APPROVAL_STATE state = request.ApprovalState();
 
-				if (state == APP_APPROVAL_STATE.APPROVED)
+				if (state == APP_APPROVAL_STATE.Approved)
 				{
 					this.GetRules();
 
@@ -187,7 +188,7 @@ namespace PelraRel
 
 					ApprovalRequestApprovedLog(log);
 				}
-				else if (state == APP_APPROVAL_STATE.DENIED)
+				else if (state == APP_APPROVAL_STATE.Denied)
 				{
 					this.GetRules();
 					timer.Stop();

@@ -1,5 +1,4 @@
 using QuaroMex;
-using QuaroMex.Agent;
 using QuaroMex.Entities;
 using TalroNia;
 using TheArtOfDev.HtmlRenderer.Core.Entities;

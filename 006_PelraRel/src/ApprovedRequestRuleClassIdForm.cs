@@ -8,7 +8,6 @@ using TheArtOfDev.HtmlRenderer.Core;
 using TheArtOfDev.HtmlRenderer.Core.Entities;
 using QuaroMex;
 using QuaroMex.Entities;
-using QuaroMex.Service;
 using System.Windows.Interop;
 using System.ComponentModel;
 using Newtonsoft.Json;

@@ -4,12 +4,42 @@ using Cassia;
 using Mindscape.Raygun4Net;
 using Newtonsoft.Json;
 using System;
-using QuaroMex.Entities.CustomerSettings;
 using PelraRel;
 using System.Windows;
 
 namespace PelraRel
 {
+	/// <summary>
+	/// Process-wide container of the approval screens. The members are delegates bound once, so the
+	/// work happens in the QuaroMex calls they wrap.
+	/// </summary>
+	public class Core
+	{
+		public State State = new State();
+
+		private static readonly Core _core = new Core();
+
+		private Core() { }
+
+		public static Core GetCore()
+		{
+			return _core;
+		}
+	}
+
+	public class State
+	{
+		public Func<string> GetAuthToken;
+
+		public State()
+		{
+			// The token is read from the agent's encrypted registry settings with the shared key.
+			QuaroMex.Adapters.Encryption.IPort encryption = new QuaroMex.Adapters.Encryption.DpapiCryptoWithLegacyFallback(QuaroMex.Lib.State.EncryptionKey);
+
+			GetAuthToken = () => QuaroMex.Lib.State.GetAuthToken(encryption.DecryptString);
+		}
+	}
+
 	public static class ControlExtensions
 	{
 		/// <summary>
@@ -85,18 +115,18 @@ namespace PelraRel
 		/// </summary>
 		public APP_APPROVAL_STATE ApprovalState()
 		{
-			APP_APPROVAL_STATE approvedState = APP_APPROVAL_STATE.PENDING;
+			APP_APPROVAL_STATE approvedState = APP_APPROVAL_STATE.Pending;
 			if (approvalState == "APPROVED")
 			{
-				approvedState = APP_APPROVAL_STATE.APPROVED;
+				approvedState = APP_APPROVAL_STATE.Approved;
 			}
 			else if (approvalState == "DENIED")
 			{
-				approvedState = APP_APPROVAL_STATE.DENIED;
+				approvedState = APP_APPROVAL_STATE.Denied;
 			}
 			else
 			{
-				approvedState = APP_APPROVAL_STATE.PENDING;
+				approvedState = APP_APPROVAL_STATE.Pending;
 			}
 			return approvedState;
 		}

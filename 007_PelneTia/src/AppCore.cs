@@ -92,7 +92,7 @@ namespace PelneTia
             // the same key.
             var EncryptionAdapter = new DpapiCryptoWithLegacyFallback(QuaroMex.Lib.State.EncryptionKey);
             var agentConfigCryptoAdapter = new DpapiCryptoWithLegacyFallback(QuaroMex.Lib.State.EncryptionKey);
-            var qrCodeRendererAdapter = new QRCoder();
+            var qrCodeRendererAdapter = new QuaroMex.Adapters.QrCodeRenderer.QRCoder();
             var webClientGatewayProtocol = new WebClient();
 
             var windowsEventLoggingAdapter = new WindowsEvent();
@@ -113,7 +113,7 @@ namespace PelneTia
             State state = null;
 
             var eventLogging = new EventLogging(
-                isWindowsEventLoggingEnabled: () => state != null && state.GetWindowsEventLoggingEnabled(),
+                getWindowsEventLoggingEnabled: () => state != null && state.GetWindowsEventLoggingEnabled(),
                 windowsEventLoggingAdapter
             );
 
@@ -318,26 +318,26 @@ namespace PelneTia
             // Connects state, authentication, gateways and UI callbacks to the startup flow. The
             // flow gets a session id, and it is turned into a QR image here.
             return LauncherFlow.RunAsync(
-                setPreviousElevationMode: runtime.State.SetPreviousElevationMode,
-                getTechnicianMode: runtime.State.GetTechnicianMode,
-                getElevationMode: runtime.State.GetElevationMode,
-                shouldAuthenticate: runtime.Authentication.ShouldAuthenticate,
-                getOpenTicket: runtime.State.GetTechnicianModeSession,
-                showLoading: showLoading,
-                showQrPanel: (sessionId) => showQrPanel(renderQrCode(sessionId)),
-                showErrorCannotCreateSession: showErrorCannotCreateSession,
-                hideHost: hideHost,
-                showHost: showHost,
-                showOverlayModal: showOverlayModal,
-                requestShutdown: requestShutdown,
-                createTicket: runtime.TechnicianModeSessions.Create,
-                setTicketId: runtime.TechnicianModeSessions.SetSessionId,
-                getTicket: runtime.TechnicianModeSessions.GetById,
-                delay: (milliseconds) => Task.Delay(milliseconds),
-                tryOfflineAuthentication: () => TryOfflineTechnicianAuthenticationAsync(),
-                turnOffTechnicianMode: () => TechnicianModeActions.TurnOffTechnicianMode(runtime.State.GetElevationMode, runtime.State.GetPreviousElevationMode, runtime.State.SetElevationMode, runtime.State.DisableTechnicianMode, runtime.AgentCommandIssuer.RequestSendStateRefresh),
-                logAuthenticated: (ticket) => runtime.EventLogging.TechnicianModeAuthenticated(ticket),
-                setOpenTicket: (ticket) =>
+                SetPreviousElevationMode: runtime.State.SetPreviousElevationMode,
+                GetTechnicianMode: runtime.State.GetTechnicianMode,
+                GetElevationMode: runtime.State.GetElevationMode,
+                ShouldAuthenticate: runtime.Authentication.ShouldAuthenticate,
+                GetTechnicianModeSession: runtime.State.GetTechnicianModeSession,
+                ShowLoading: showLoading,
+                ShowQrPanel: (sessionId) => showQrPanel(renderQrCode(sessionId)),
+                ShowErrorCannotCreateSession: showErrorCannotCreateSession,
+                HideHost: hideHost,
+                ShowHost: showHost,
+                ShowOverlayModal: showOverlayModal,
+                RequestShutdown: requestShutdown,
+                CreateSession: runtime.TechnicianModeSessions.Create,
+                SetSessionId: runtime.TechnicianModeSessions.SetSessionId,
+                GetById: runtime.TechnicianModeSessions.GetById,
+                Delay: (milliseconds) => Task.Delay(milliseconds),
+                TryOfflineAuthenticationAsync: () => TryOfflineTechnicianAuthenticationAsync(),
+                TurnOffTechnicianMode: () => TechnicianModeActions.TurnOffTechnicianMode(runtime.State.GetElevationMode, runtime.State.GetPreviousElevationMode, runtime.State.SetElevationMode, runtime.State.DisableTechnicianMode, runtime.AgentCommandIssuer.RequestSendStateRefresh),
+                TechnicianModeAuthenticated: (ticket) => runtime.EventLogging.TechnicianModeAuthenticated(ticket),
+                EnableTechnicianMode: (ticket) =>
                 {
                     // Same steps as the offline path, under a different source label.
                     if (!runtime.State.EnableTechnicianMode(ticket, "Tech Launcher (C217FA)"))
@@ -348,14 +348,14 @@ namespace PelneTia
                     runtime.AgentCommandIssuer.RequestSendStateRefresh();
                     return true;
                 },
-                setElevationMode: () =>
+                SetTechnicianBypassModeFromLauncher: () =>
                 {
                     // Elevation mode is written before the refresh request so the agent reads the
                     // new value.
-                    runtime.State.SetElevationMode(QuaroMex.Lib.State.ELEVATION_MODE.Auto);
+                    runtime.State.SetElevationMode(QuaroMex.Lib.State.ELEVATION_MODE.TechnicianBypass);
                     runtime.AgentCommandIssuer.RequestSendStateRefresh();
                 },
-                showRequestDenied: showRequestDenied
+                ShowRequestDenied: showRequestDenied
             );
         }
 

@@ -1,4 +1,5 @@
 using QuaroMex.Adapters.Logging;
+using QuaroMex.Entities;
 using static QuaroMex.Lib.Logging;
 using System;
 using System.Collections.Generic;
@@ -26,6 +27,19 @@ namespace PelneTia
             this.getWindowsEventLoggingEnabled = getWindowsEventLoggingEnabled;
             this.callLoggers = CallLoggers;
             this.windowsEvent = windowsEvent;
+        }
+
+        /// <summary>
+        /// Writes the authenticated session to the Windows event log when that logging is enabled.
+        /// </summary>
+        public void TechnicianModeAuthenticated( TechnicianModeSession session )
+        {
+            functionsToExecute = new List<Action<object>>();
+            if( getWindowsEventLoggingEnabled() )
+            {
+                functionsToExecute.Add( windowsEvent.TechnicianModeAuthenticated );
+            }
+            callLoggers( functionsToExecute, session );
         }
     }
 }

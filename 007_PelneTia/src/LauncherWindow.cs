@@ -1,5 +1,4 @@
 using QuaroMex.Entities;
-using PelneTia.Application.Launcher;
 using System;
 using System.Runtime.InteropServices;
 using System.IO;

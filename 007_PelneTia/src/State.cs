@@ -68,5 +68,65 @@ namespace PelneTia
             return this.technicianMode.GetStatus().Session
                 ?? new TechnicianModeSession();
         }
+
+        public string GetComputerId()
+        {
+            return QuaroMex.Lib.State.GetComputerId( this.encryption.DecryptString );
+        }
+
+        public string GetOfflinePublicKey()
+        {
+            return QuaroMex.Lib.State.GetOfflinePublicKey( this.encryption.DecryptString );
+        }
+
+        public string GetAuthToken()
+        {
+            return QuaroMex.Lib.State.GetAuthToken( this.encryption.DecryptString );
+        }
+
+        public ELEVATION_MODE GetElevationMode()
+        {
+            return QuaroMex.Lib.State.GetElevationMode( this.encryption.DecryptString );
+        }
+
+        public void SetElevationMode( ELEVATION_MODE value )
+        {
+            QuaroMex.Lib.State.SetElevationMode( this.encryption.DecryptString, this.encryption.EncryptString, value );
+        }
+
+        public ELEVATION_MODE GetPreviousElevationMode()
+        {
+            return QuaroMex.Lib.State.GetPreviousElevationMode( this.encryption.DecryptString );
+        }
+
+        public void SetPreviousElevationMode( ELEVATION_MODE value )
+        {
+            QuaroMex.Lib.State.SetPreviousElevationMode( this.encryption.DecryptString, this.encryption.EncryptString, value );
+        }
+
+        public TECHNICIAN_MODE_AUTH_TYPE GetTechnicianModeAuthType()
+        {
+            return QuaroMex.Lib.State.GetTechnicianModeAuthType( this.encryption.DecryptString );
+        }
+
+        public bool GetWindowsEventLoggingEnabled()
+        {
+            return QuaroMex.Lib.State.GetWindowsEventLoggingEnabled( this.encryption.DecryptString );
+        }
+
+        public int GetTechnicianModeTimeoutInterval()
+        {
+            return Lib.Common.State.GetTechnicianModeTimeoutInterval( this.encryption.DecryptString );
+        }
+
+        public bool GetShowTicketsForAllCompanies()
+        {
+            return Lib.Common.State.GetShowTicketsForAllCompanies( this.encryption.DecryptString );
+        }
+
+        public void SetShowTicketsForAllCompanies( bool value )
+        {
+            Lib.Common.State.SetShowTicketsForAllCompanies( this.encryption.DecryptString, this.encryption.EncryptString, value );
+        }
     }
 }

@@ -47,7 +47,7 @@ namespace PelneTia
         {
             var uri = apiEndpoint.API_CREATE_TECHNICIAN_MODE_SESSION_ENDPOINT;
             var token = getAuthToken();
-            var session = Lib.Common.Sessions.Create( uri, token );
+            var session = Lib.TechnicianModeSessions.Create( uri, token );
             return session;
         }
 
@@ -55,7 +55,7 @@ namespace PelneTia
         {
             var uri = apiEndpoint.API_GET_TECHNICIAN_MODE_SESSION_AGREEMENTS_ENDPOINT( sessionId );
             // The agreements, teams and tickets calls go through the gateway and send no auth
-            // token from this class, unlike the Lib.Common.Sessions calls.
+            // token from this class, unlike the Lib.TechnicianModeSessions calls.
             var agreements = gateway.GetAgreements( uri );
             return agreements;
         }
@@ -71,7 +71,7 @@ namespace PelneTia
         {
             var uri = apiEndpoint.API_TECHNICIAN_MODE_SESSION_REQUEST_APPROVAL_ENDPOINT( sessionId );
             var token = getAuthToken();
-            var approval = Lib.Common.Sessions.RequestApproval( uri, token );
+            var approval = Lib.TechnicianModeSessions.RequestApproval( uri, token );
             return approval;
         }
 
@@ -100,7 +100,7 @@ namespace PelneTia
             {
                 var uri = this.apiEndpoint.API_GET_TECHNICIAN_MODE_SESSION_TICKETING_CONFIG_ENDPOINT( this.sessionId );
                 var token = this.getAuthToken();
-                var ticketingConfig = await Lib.Common.Sessions.GetTicketingConfig( uri, token );
+                var ticketingConfig = await Lib.TechnicianModeSessions.GetTicketingConfig( uri, token );
                 return ticketingConfig;
             }
         }
@@ -109,7 +109,7 @@ namespace PelneTia
         {
             var uri = apiEndpoint.API_GET_TECHNICIAN_MODE_SESSION_TICKET_GROUPS_ENDPOINT( sessionId );
             var token = getAuthToken();
-            var ticketGroups = Lib.Common.Sessions.GetTicketGroups( uri, token );
+            var ticketGroups = Lib.TechnicianModeSessions.GetTicketGroups( uri, token );
             return ticketGroups;
         }
 
@@ -127,7 +127,7 @@ namespace PelneTia
         {
             var uri = apiEndpoint.API_GET_TECHNICIAN_MODE_SESSION_TICKET_TYPES_ENDPOINT( sessionId );
             var token = getAuthToken();
-            var types = Lib.Common.Sessions.GetTicketTypes( uri, token, ticketGroupId );
+            var types = Lib.TechnicianModeSessions.GetTicketTypes( uri, token, ticketGroupId );
             return types;
         }
 
@@ -135,7 +135,7 @@ namespace PelneTia
         {
             var uri = this.apiEndpoint.API_GET_TECHNICIAN_MODE_SESSION_TICKET_STATUSES_ENDPOINT( this.sessionId );
             var token = this.getAuthToken();
-            var statuses = Lib.Common.Sessions.GetTicketStatuses( uri, token, ticketGroupId );
+            var statuses = Lib.TechnicianModeSessions.GetTicketStatuses( uri, token, ticketGroupId );
             return statuses;
         }
 
@@ -143,7 +143,7 @@ namespace PelneTia
         {
             var uri = apiEndpoint.API_GET_TECHNICIAN_MODE_SESSION_LAST_TIME_ENTRY_ENDPOINT( sessionId );
             var token = getAuthToken();
-            var timeEntry = Lib.Common.Sessions.GetLastTimeEntry( uri, token );
+            var timeEntry = Lib.TechnicianModeSessions.GetLastTimeEntry( uri, token );
             return timeEntry;
         }
 
@@ -164,7 +164,7 @@ namespace PelneTia
         {
             var uri = this.apiEndpoint.API_TECHNICIAN_MODE_SESSION_START_TIME_ENDPOINT( this.sessionId );
             var token = this.getAuthToken();
-            var session = Lib.Common.Sessions.StartTime(
+            var session = Lib.TechnicianModeSessions.StartTime(
                 uri,
                 token,
                 ticketGroupId,
@@ -183,7 +183,7 @@ namespace PelneTia
         {
             var uri = apiEndpoint.API_TECHNICIAN_MODE_SESSION_STOP_TIME_ENDPOINT( sessionId );
             var token = getAuthToken();
-            var session = Lib.Common.Sessions.StopTime( uri, token, ticketStatusId, ticketSubject, timeEntryNotes );
+            var session = Lib.TechnicianModeSessions.StopTime( uri, token, ticketStatusId, ticketSubject, timeEntryNotes );
             return session;
         }
 
@@ -191,7 +191,7 @@ namespace PelneTia
         {
             var uri = apiEndpoint.API_TECHNICIAN_MODE_SESSION_CREATE_NOTE_ENDPOINT( sessionId );
             var token = getAuthToken();
-            var session = Lib.Common.Sessions.CreateNote( uri, token, text, isPrivate );
+            var session = Lib.TechnicianModeSessions.CreateNote( uri, token, text, isPrivate );
             return session;
         }
     }

@@ -22,6 +22,20 @@ namespace RalraRio
         /// </summary>
         public EventLogging()
         {
+            // Each payload goes to the Windows event of its type, while that logging is enabled.
+            FunctionsToExecute = new List<Action<object>>()
+            {
+                payload =>
+                {
+                    if (!Core.GetCore().State.GetWindowsEventLoggingEnabled()) return;
+                    switch (payload)
+                    {
+                        case ProcessCreationPayload processCreation: WindowsEvent.ProcessCreation(processCreation); break;
+                        case AutoBlockerMatchedRulePayload matchedRule: WindowsEvent.MatchedRule(matchedRule); break;
+                        case AutoBlockerProcessBlockedPayload processBlocked: WindowsEvent.ProcessBlocked(processBlocked); break;
+                    }
+                }
+            };
             ProcessCreation = obj => CallLoggers(FunctionsToExecute, obj);
             ProcessBlocked = obj => CallLoggers(FunctionsToExecute, obj);
             MatchedRule = obj => CallLoggers(FunctionsToExecute, obj);

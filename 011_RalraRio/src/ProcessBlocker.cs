@@ -60,7 +60,7 @@ namespace RalraRio
 
             OrderedAutoBlockerRules orderedAutoBlockerRules = null;
             bool keepProcessBlockerRunning = true;
-            var filterDriver = new Adapters.FilterDriver.CBFSFilterDriver();
+            Adapters.FilterDriver.IPort filterDriver = new Adapters.FilterDriver.CBFSFilterDriver();
 
 
             filterDriver.OnActivity += new EventHandler<ActivityEvent>(ProcessBlocker_OnActivityHandler);
@@ -194,7 +194,7 @@ namespace RalraRio
                         try
                         {
 
-                            State.HandleConcurrency("RalraRio.ProcessBlocker.Start", () =>
+                            QuaroMex.Lib.State.HandleConcurrency("RalraRio.ProcessBlocker.Start", () =>
                             {
                                 signalThatThreadHasStarteAndItIsSafeToContinue();
 
@@ -648,17 +648,17 @@ namespace RalraRio
             autoBlockerEventProcessInfo.File = new AutoBlockerEventFileInfo();
             autoBlockerEventProcessInfo.File.FileHash = new RuleICFileHash();
 
+            autoBlockerEventProcessInfo.ProcessId = process.Id;
+            autoBlockerEventProcessInfo.File.FileName = fileName;
+            autoBlockerEventProcessInfo.File.FilePath = filePath;
+            autoBlockerEventProcessInfo.ProcessName = process.ProcessName;
+
             try
             {
                 OpenProcessToken(process.Handle, 8, out token);
 
                 var wi = new WindowsIdentity(token);
                 var userSid = wi.Owner;
-
-
-                autoBlockerEventProcessInfo.ProcessId = process.Id;
-                autoBlockerEventProcessInfo.File.FileName = fileName;
-                autoBlockerEventProcessInfo.File.FilePath = filePath;
 
                 autoBlockerEventProcessInfo.ImpersonationLevel = wi.ImpersonationLevel;
 
@@ -671,8 +671,6 @@ namespace RalraRio
                 {
                     autoBlockerEventProcessInfo.ActorName = wi.Actor.Name;
                 }
-
-                autoBlockerEventProcessInfo.ProcessName = process.ProcessName;
 
                 autoBlockerEventProcessInfo.OwnerName = userSid.Value;
 
@@ -696,7 +694,16 @@ namespace RalraRio
 
                 autoBlockerEventProcessInfo.WindowsUserIsLocalSystemSid =
                     wi.User.IsWellKnown(WellKnownSidType.LocalSystemSid);
+            }
+            catch (Exception e)
+            {
+                writeToLog("Error Getting Info For Process: " + e.Message);
+            }
 
+            // The file is identified apart from its owner, so a process whose token cannot be
+            // read can still match a rule by path, hash or publisher.
+            try
+            {
                 writeToLog("About to get MD5 hash (" + fileName + ")");
                 var MD5 = GetMD5Hash(autoBlockerEventProcessInfo.File.FilePath);
                 writeToLog("Finished getting MD5 hash (" + fileName + ")");

@@ -28,5 +28,42 @@ namespace RalraRio
         public Func<bool> GetTechnicianMode;
         public Func<TechnicianModeSession> GetTechnicianModeSession;
         public Func<bool> GetWindowsEventLoggingEnabled;
+
+        public State()
+        {
+            var encryption = new DpapiCryptoWithLegacyFallback(QuaroMex.Lib.State.EncryptionKey);
+            var store = new EncryptedRegistrySettings(Registry.LocalMachine, @"SOFTWARE\ValnoRio", "Settings",
+                encryption.DecryptString, encryption.EncryptString,
+                ObjectOperations.ObjectGetValue, ObjectOperations.ObjectSetValue, ObjectOperations.ObjectToString);
+
+            // The blocker configuration is its own encrypted value, read and written whole.
+            Func<string> readAutoBlockerConfiguration = () =>
+            {
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ValnoRio"))
+                {
+                    return key.GetValue("AutoBlockerConfiguration")?.ToString();
+                }
+            };
+            Action<string> saveAutoBlockerConfiguration = value =>
+            {
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ValnoRio", true))
+                {
+                    key.SetValue("AutoBlockerConfiguration", value);
+                }
+            };
+
+            GetAuthToken = () => QuaroMex.Lib.State.GetAuthToken(encryption.DecryptString);
+            GetAutoBlockerConfiguration = () => QuaroMex.Lib.State.GetAutoBlockerConfiguration(encryption.DecryptString, readAutoBlockerConfiguration);
+            SetAutoBlockerConfiguration = configuration => QuaroMex.Lib.State.SetAutoBlockerConfiguration(encryption.EncryptString, GetAutoBlockerConfiguration, saveAutoBlockerConfiguration, configuration);
+            GetComputerId = () => QuaroMex.Lib.State.GetComputerId(encryption.DecryptString);
+            GetDiagnosticLoggingOutputDirectory = () =>
+                QuaroMex.Lib.State.GetDiagnosticLoggingOutputDirectory(
+                    ObjectOperations.ObjectToString(store.Get("DiagnosticLoggingOutputDirectory")),
+                    AppDomain.CurrentDomain.BaseDirectory);
+            IsLocalDiagnosticLoggingEnabled = QuaroMex.Lib.State.IsLocalDiagnosticLoggingEnabled;
+            GetTechnicianMode = () => QuaroMex.Lib.State.GetTechnicianMode(encryption.DecryptString);
+            GetTechnicianModeSession = () => QuaroMex.Lib.State.GetTechnicianModeSession(encryption.DecryptString);
+            GetWindowsEventLoggingEnabled = () => QuaroMex.Lib.State.GetWindowsEventLoggingEnabled(encryption.DecryptString);
+        }
     }
 }

@@ -24,7 +24,7 @@ namespace FenvoTo
 			}
 
 			QuaroMex.Adapters.Encryption.IPort encryption = new QuaroMex.Adapters.Encryption.DpapiCryptoWithLegacyFallback(QuaroMex.Lib.State.EncryptionKey);
-			Func<string> decryptAuthToken = () => encryption.Decrypt(Properties.Settings.Default.AgentAuthToken);
+			Func<string> decryptAuthToken = () => encryption.DecryptString(Properties.Settings.Default.AgentAuthToken);
 
 			string apiBaseUrl = new QuaroMex.Entities.ApiEndpoint().Deployment;
 			string authToken = decryptAuthToken();

@@ -1,5 +1,4 @@
 using System;
-using QuaroMex.Constants;
 using QuaroMex.Entities;
 
 namespace TalroNia.Lib

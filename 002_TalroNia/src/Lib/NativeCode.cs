@@ -93,5 +93,27 @@ namespace TalroNia.Lib {
 
         [System.Runtime.InteropServices.DllImport("kernel32.dll")]
         public static extern System.IntPtr LocalFree(System.IntPtr hMem);
+
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+        public struct STARTUPINFO {
+            public int cb;
+            public string lpReserved;
+            public string lpDesktop;
+            public string lpTitle;
+            public int dwX, dwY, dwXSize, dwYSize, dwXCountChars, dwYCountChars, dwFillAttribute, dwFlags;
+            public short wShowWindow, cbReserved2;
+            public System.IntPtr lpReserved2, hStdInput, hStdOutput, hStdError;
+        }
+
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+        public struct PROCESS_INFORMATION {
+            public System.IntPtr hProcess;
+            public System.IntPtr hThread;
+            public int dwProcessId;
+            public int dwThreadId;
+        }
+
+        [System.Runtime.InteropServices.DllImport("advapi32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
+        public static extern bool CreateProcessAsUser(System.IntPtr hToken, string lpApplicationName, System.Text.StringBuilder lpCommandLine, System.IntPtr lpProcessAttributes, System.IntPtr lpThreadAttributes, bool bInheritHandles, uint dwCreationFlags, System.IntPtr lpEnvironment, string lpCurrentDirectory, ref STARTUPINFO lpStartupInfo, out PROCESS_INFORMATION lpProcessInformation);
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using QuaroMex.Constants;
 using QuaroMex.Entities;
 
 namespace TalroNia.Lib

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using QuaroMex.Constants;
 using QuaroMex.Entities;
 
 namespace TalroNia.Lib

@@ -6,7 +6,6 @@ using TalroNia.Lib;
 using Newtonsoft.Json.Linq;
 using QuaroMex.Entities;
 using static QuaroMex.Lib.State;
-using Utility = QuaroMex.Lib.Utility;
 
 namespace TalroNia.Lib
 {

@@ -52,8 +52,8 @@ namespace AECredentialInput.Properties {
         /// </summary>
         internal static System.Drawing.Bitmap lock_image {
             get {
-                object obj = ResourceManager.GetObject("lock_image", resourceCulture);
-                return ((System.Drawing.Bitmap)(obj));
+                // No lock picture ships with the project; a blank image of the icon's size stands in.
+                return new System.Drawing.Bitmap(42, 42);
             }
         }
     }

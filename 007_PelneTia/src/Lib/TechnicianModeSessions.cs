@@ -1,4 +1,5 @@
 using QuaroMex.Entities;
+using PelneTia.Lib.Common;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -211,6 +212,30 @@ namespace PelneTia.Lib
                 Id = session.Id,
                 State = session.State,
             };
+        }
+
+        private class ApprovalRequestResultDTO
+        {
+            [JsonProperty("alreadyAuthenticated")]
+            public bool AlreadyAuthenticated { get; set; }
+        }
+
+        /// <summary>
+        /// Asks the service to push an approval request for the session to the mobile app. The
+        /// reply tells whether the session was already authenticated.
+        /// </summary>
+        public static async Task<ApprovalRequestResult> RequestApproval(string url, string authToken)
+        {
+            WebClient wc = new WebClient();
+            wc.Headers.Add(HttpRequestHeader.Authorization, authToken);
+            wc.Headers.Add(HttpRequestHeader.Accept, "application/json");
+            wc.Headers.Add(HttpRequestHeader.ContentType, "application/json; charset=utf-8");
+            wc.Encoding = Encoding.UTF8;
+
+            var res = await wc.UploadStringTaskAsync(url, "");
+            ApprovalRequestResultDTO result = JsonConvert.DeserializeObject<ApprovalRequestResultDTO>(res);
+
+            return new ApprovalRequestResult { AlreadyAuthenticated = result.AlreadyAuthenticated };
         }
 
         public static TechnicianModeSession GetById(string url, string authToken)

@@ -23,5 +23,21 @@ namespace QuaroMex.Entities
             // Created empty so the list is never null on a new instance.
             antivirusProducts = new List<string>();
         }
+
+        /// <summary>
+        /// True when this computer is a member of an Active Directory domain.
+        /// </summary>
+        public static bool ComputerIsDomainJoined()
+        {
+            try
+            {
+                System.DirectoryServices.ActiveDirectory.Domain.GetComputerDomain();
+                return true;
+            }
+            catch (System.Exception)
+            {
+                return false;
+            }
+        }
     }
 }

@@ -6,11 +6,11 @@ namespace QuaroMex.Entities
     public enum JitLogonPhase
     {
         /// <summary>
-        /// Idle is 0, so a default or uninitialized phase reads as Idle.
+        /// Unavailable is 0, so a default or uninitialized phase reads as Unavailable.
         /// </summary>
-        Idle = 0,
+        Unavailable = 0,
         Waiting = 1,
-        Ready = 2,
+        Prepared = 2,
         Failed = 3,
         Submitted = 4
     }

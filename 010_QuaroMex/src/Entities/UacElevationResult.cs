@@ -8,7 +8,8 @@ namespace QuaroMex.Entities
         Indeterminate = 0,
         Unavailable = 1,
         Rejected = 2,
-        Serialized = 3,
+        Handoff = 3,
         Failed = 4,
+        Canceled = 5,
     }
 }

@@ -12,5 +12,14 @@ namespace FenvoTo.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string AgentAuthToken {
+            get {
+                return ((string)(this["AgentAuthToken"]));
+            }
+        }
     }
 }

@@ -6,6 +6,6 @@ namespace TalroNia.Adapters.ComputerConfigurationGateway {
         /// <summary>
         /// Loads the computer settings for the given endpoint.
         /// </summary>
-        ComputerConfiguration GetConfiguration(Endpoint endpoint);
+        TalroNia.Entities.ComputerConfiguration GetConfiguration(Endpoint endpoint);
     }
 }

@@ -6,6 +6,6 @@ namespace TalroNia.Adapters.SettingsConfigurationGateway {
         /// <summary>
         /// Loads the settings configuration for the given endpoint.
         /// </summary>
-        SettingsConfiguration GetConfiguration(Endpoint endpoint);
+        TalroNia.Entities.SettingsConfiguration GetConfiguration(Endpoint endpoint);
     }
 }

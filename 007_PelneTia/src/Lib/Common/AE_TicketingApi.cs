@@ -11,7 +11,7 @@ using System.Timers;
 using System.Net.NetworkInformation;
 
 using QuaroMex.Entities;
-using QuaroMex.Lib.State;
+using static QuaroMex.Lib.State;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -36,7 +36,7 @@ namespace PelneTia.Lib.Common
 
             // When the elevation mode itself is TechnicianMode, the previously saved mode is
             // restored instead of calling the disable routine.
-            if (currentElevationMode == ELEVATION_MODE.TechnicianMode)
+            if (currentElevationMode == ELEVATION_MODE.TechnicianBypass)
             {
                 var lastMode = GetPreviousElevationMode();
                 SetElevationMode(lastMode);
@@ -66,7 +66,7 @@ namespace PelneTia.Lib.Common
             TECHNICIAN_MODE_AUTH_TYPE authType,
             ActiveUser activeUser)
         {
-            if (authType == TECHNICIAN_MODE_AUTH_TYPE.Group)
+            if (authType == TECHNICIAN_MODE_AUTH_TYPE.Auto)
             {
                 if (activeUser == null || activeUser.Groups == null || activeUser.Groups.Count == 0)
                 {
@@ -84,7 +84,7 @@ namespace PelneTia.Lib.Common
                 return false;
             }
 
-            return authType == TECHNICIAN_MODE_AUTH_TYPE.Always;
+            return authType == TECHNICIAN_MODE_AUTH_TYPE.On;
         }
     }
 

@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using QuaroMex.Entities;
-using QuaroMex.Lib.State;
+using static QuaroMex.Lib.State;
 
 namespace PelneTia.Lib.Launcher
 {
@@ -185,7 +185,7 @@ namespace PelneTia.Lib.Launcher
             var currentElevationMode = GetElevationMode();
             // The previous mode is saved only when it is not TechnicianMode, so turning the mode
             // off later restores a real prior mode.
-            if (!currentTechnicianMode && currentElevationMode != ELEVATION_MODE.TechnicianMode)
+            if (!currentTechnicianMode && currentElevationMode != ELEVATION_MODE.TechnicianBypass)
             {
                 SetPreviousElevationMode(currentElevationMode);
             }
@@ -193,13 +193,13 @@ namespace PelneTia.Lib.Launcher
             // Defaults to true; the approval check runs only when technician mode is not already
             // active.
             var shouldAuthenticate = true;
-            if (!currentTechnicianMode && currentElevationMode != ELEVATION_MODE.TechnicianMode)
+            if (!currentTechnicianMode && currentElevationMode != ELEVATION_MODE.TechnicianBypass)
             {
                 shouldAuthenticate = ShouldAuthenticate();
             }
 
             var route = LauncherRoute.StartAuthentication;
-            if (currentTechnicianMode || currentElevationMode == ELEVATION_MODE.TechnicianMode)
+            if (currentTechnicianMode || currentElevationMode == ELEVATION_MODE.TechnicianBypass)
             {
                 route = LauncherRoute.ShowOverlayUsingCurrentState;
             }

@@ -1,4 +1,4 @@
-using QuaroMex.Lib.State;
+using static QuaroMex.Lib.State;
 
 namespace PelneTia.Lib.Overlay
 {
@@ -15,22 +15,22 @@ namespace PelneTia.Lib.Overlay
         return "Technician";
       }
 
-      if (elevationMode == ELEVATION_MODE.AUDIT)
+      if (elevationMode == ELEVATION_MODE.Audit)
       {
         return "Audit";
       }
 
-      if (elevationMode == ELEVATION_MODE.POLICY)
+      if (elevationMode == ELEVATION_MODE.Policy)
       {
         return "Policy";
       }
 
-      if (elevationMode == ELEVATION_MODE.LIVE)
+      if (elevationMode == ELEVATION_MODE.Live)
       {
         return "Live";
       }
 
-      if (elevationMode == ELEVATION_MODE.TECHNICIAN_BYPASS)
+      if (elevationMode == ELEVATION_MODE.TechnicianBypass)
       {
         return "Technician Bypass";
       }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using QuaroMex.Lib.State;
+using static QuaroMex.Lib.State;
 
 namespace PelneTia.Lib.Overlay
 {

@@ -1,5 +1,5 @@
 using System;
-using QuaroMex.Lib.State;
+using static QuaroMex.Lib.State;
 using AE_TicketingApi = PelneTia.Lib.Common;
 
 namespace PelneTia.Lib.Overlay
@@ -49,7 +49,7 @@ namespace PelneTia.Lib.Overlay
             // elevation mode has not yet switched to TechnicianMode.
             var hasTimeout = technicianModeEnabled &&
                 shouldAuthenticate &&
-                elevationMode != ELEVATION_MODE.TechnicianMode;
+                elevationMode != ELEVATION_MODE.TechnicianBypass;
 
             var state = new OverlayDisplayState();
             // Authenticate is offered only when none of the three conditions holds, so an approved
@@ -103,7 +103,7 @@ namespace PelneTia.Lib.Overlay
             bool technicianModeKnown,
             bool displayFromKnownState)
         {
-            if (technicianModeKnown && !technicianModeEnabled && currentElevationMode != ELEVATION_MODE.TechnicianMode)
+            if (technicianModeKnown && !technicianModeEnabled && currentElevationMode != ELEVATION_MODE.TechnicianBypass)
             {
                 return OverlayTickCommand.CloseOverlay;
             }

@@ -32,7 +32,7 @@ namespace QuaroMex.Adapters.AgentIpc
                 .GetAwaiter().GetResult();
 
         public async Task<TResponse> RequestAsync<TRequest, TResponse>(string operation,
-            TRequest payload, TimeSpan timeout, CancellationToken cancellation)
+            TRequest payload, TimeSpan timeout, CancellationToken cancellation = default)
         {
             var request = new AgentRequest { Operation = operation, Payload = JToken.FromObject(payload) };
 

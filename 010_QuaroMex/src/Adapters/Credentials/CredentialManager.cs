@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.Management.Automation;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -21,6 +20,8 @@ namespace QuaroMex.Adapters.Credentials
             bool res = NativeCode.CredWrite(ref ncred, (uint)0);
             if (res) { return true; } else { return false; }
         }
+
+        bool IPort.Save(string target, string name, string password) => SaveCredentials(target, name, password);
 
         public System.Net.NetworkCredential GetCredentials(string target)
         {

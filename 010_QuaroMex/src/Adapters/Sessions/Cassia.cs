@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
 using System.Security.Principal;
 
 namespace QuaroMex.Adapters.Sessions
@@ -61,5 +63,20 @@ namespace QuaroMex.Adapters.Sessions
             return session;
         }
 
+        /// <summary>
+        /// The sessions that have a user logged on.
+        /// </summary>
+        public List<QuaroMex.Entities.Session> GetAllWithUsers()
+        {
+            return GetAllSessions().Where(session => !string.IsNullOrEmpty(session.UserName)).ToList();
+        }
+
+        /// <summary>
+        /// The session this process runs in.
+        /// </summary>
+        public QuaroMex.Entities.Session GetForCurrentProcess()
+        {
+            return GetById(Process.GetCurrentProcess().SessionId);
+        }
     }
 }

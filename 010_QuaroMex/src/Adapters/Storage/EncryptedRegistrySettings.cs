@@ -1,5 +1,5 @@
 using QuaroMex.Entities;
-using QuaroMex.Lib.State;
+using static QuaroMex.Lib.State;
 using QuaroMex.Security;
 using Microsoft.Win32;
 using Newtonsoft.Json;

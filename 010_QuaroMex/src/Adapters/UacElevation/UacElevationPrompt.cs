@@ -94,7 +94,7 @@ namespace QuaroMex.Adapters.UacElevation
                     .ConfigureAwait(false);
                 // Any reply outside the three known results becomes Indeterminate, so callers only
                 // have to handle a fixed set.
-                return result == UacElevationResult.Success
+                return result == UacElevationResult.Handoff
                     || result == UacElevationResult.Canceled
                     || result == UacElevationResult.Unavailable
                     ? result

@@ -1,0 +1,8 @@
+namespace QuaroMex.Adapters.Encryption
+{
+    public interface IPort
+    {
+        string EncryptString(string toEncrypt);
+        string DecryptString(string encryptedString);
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace QuaroMex.Adapters.LogonUi
+{
+    public interface IPort
+    {
+        Dictionary<string, string> GetLastLoggedOnUser();
+        void SetLastLoggedOnUser(Dictionary<string, string> lastLoggedOnUser);
+    }
+}

@@ -1,0 +1,7 @@
+namespace QuaroMex.Adapters.UserManagement
+{
+    public interface IPort
+    {
+        void ChangePassword(string username, string password);
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace FenvoTo.Adapters.ErrorReporter
+{
+	interface IPort
+	{
+		void Send(Exception err);
+	}
+}
