@@ -20,7 +20,7 @@ namespace TalroNia {
                                    .GetDiagnosticLoggingOutputDirectory(),
                                  Core.GetCore().State
                                    .IsLocalDiagnosticLoggingEnabled(),
-                                 out startedAt, "TalroNia", WriteLine,
+                                 ref startedAt, "TalroNia", WriteLine,
                                  Core.GetCore().State.GetComputerId() );
       };
 

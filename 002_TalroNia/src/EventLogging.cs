@@ -38,16 +38,21 @@ namespace TalroNia
         public Action<string, string> BlockerModeChanged;
 
         /// <summary>
-        /// The list is passed to CallLoggers on every event, so the loggers that run are the ones
-        /// in it at the moment of the call.
+        /// Gives the loggers of one event, decided at the moment of the call: its Windows event
+        /// while Windows event logging is enabled, otherwise none.
         /// </summary>
-        private List<Action<object>> FunctionsToExecute;
+        private Func<Action<object>, List<Action<object>>> FunctionsToExecute;
+
+        private IPort WindowsEvent;
 
         private Action<List<Action<object>>, object> CallLoggers;
 
         public EventLogging()
         {
-            var WindowsEvent = new WindowsEvent();
+            WindowsEvent = new WindowsEvent();
+            FunctionsToExecute = windowsEvent => Core.GetCore().State.GetWindowsEventLoggingEnabled()
+                ? new List<Action<object>> { windowsEvent }
+                : new List<Action<object>>();
             // CallLoggers is stored as a delegate so the dispatch can be replaced without touching
             // each event.
             CallLoggers = QuaroMex.Lib.Logging.CallLoggers;
@@ -68,56 +73,56 @@ namespace TalroNia
             AgentLoginError = payload => AgentLoginError_IsEnabled(payload);
             // These events have no wrapper method and go straight to CallLoggers with the object
             // they receive.
-            TechnicianModeAuthenticated = obj => CallLoggers(FunctionsToExecute, obj);
-            TemporaryUserDeleted = obj => CallLoggers(FunctionsToExecute, obj);
-            TemporaryUserDeletedError = obj => CallLoggers(FunctionsToExecute, obj);
+            TechnicianModeAuthenticated = obj => CallLoggers(FunctionsToExecute(WindowsEvent.TechnicianModeAuthenticated), obj);
+            TemporaryUserDeleted = obj => CallLoggers(FunctionsToExecute(WindowsEvent.TemporaryUserDeleted), obj);
+            TemporaryUserDeletedError = obj => CallLoggers(FunctionsToExecute(WindowsEvent.TemporaryUserDeletedError), obj);
             // Packed as [blockerMode, unixTime]; loggers read the values by position.
-            BlockerModeChanged = (blockerMode, unixTime) => CallLoggers(FunctionsToExecute, new object[] { blockerMode, unixTime });
+            BlockerModeChanged = (blockerMode, unixTime) => CallLoggers(FunctionsToExecute(WindowsEvent.BlockerModeChanged), new object[] { blockerMode, unixTime });
         }
 
         private void IsEnabled_ElevationModeChanged(string[] payload)
         {
-            CallLoggers(FunctionsToExecute, payload);
+            CallLoggers(FunctionsToExecute(WindowsEvent.ElevationModeChanged), payload);
         }
 
         private void IsEnabled_AutoBlockerModeChanged(string[] payload)
         {
-            CallLoggers(FunctionsToExecute, payload);
+            CallLoggers(FunctionsToExecute(WindowsEvent.BlockerModeChanged), payload);
         }
 
         private void UACSettingsChanged_IsEnabled(object obj)
         {
-            CallLoggers(FunctionsToExecute, obj);
+            CallLoggers(FunctionsToExecute(WindowsEvent.UACSettingsChanged), obj);
         }
 
         private void IsEnabled_TechnicianModeChanged(object[] value)
         {
-            CallLoggers(FunctionsToExecute, value);
+            CallLoggers(FunctionsToExecute(WindowsEvent.TechnicianModeChanged), value);
         }
 
         private void RemoveAdminPrivilegesSettingChanged_IsEnabled(bool value)
         {
-            CallLoggers(FunctionsToExecute, value);
+            CallLoggers(FunctionsToExecute(WindowsEvent.RemoveAdminPrivilegesSettingChanged), value);
         }
 
         private void UACLoadingOverlaySettingChanged_IsEnabled(bool value)
         {
-            CallLoggers(FunctionsToExecute, value);
+            CallLoggers(FunctionsToExecute(WindowsEvent.UACLoadingOverlaySettingChanged), value);
         }
 
         private void AreLocalTempRequestsDeniedSettingChanged_IsEnabled(bool value)
         {
-            CallLoggers(FunctionsToExecute, value);
+            CallLoggers(FunctionsToExecute(WindowsEvent.AreLocalTempRequestsDeniedSettingChanged), value);
         }
 
         private void AgentRegistrationError_IsEnabled(string payload)
         {
-            CallLoggers(FunctionsToExecute, payload);
+            CallLoggers(FunctionsToExecute(WindowsEvent.AgentRegistrationError), payload);
         }
 
         private void AgentLoginError_IsEnabled(string payload)
         {
-            CallLoggers(FunctionsToExecute, payload);
+            CallLoggers(FunctionsToExecute(WindowsEvent.AgentLoginError), payload);
         }
     }
 }

@@ -31,7 +31,7 @@ namespace TalroNia
                     DiagnosticLogging.Start(
                         Core.GetCore().State.GetDiagnosticLoggingOutputDirectory(),
                         Core.GetCore().State.IsLocalDiagnosticLoggingEnabled(),
-                        out startedAt,
+                        ref startedAt,
                         "TalroNia",
                         WriteLine,
                         Core.GetCore().State.GetComputerId());

@@ -38,7 +38,7 @@ namespace AEGetCurrentUser
                 {
                     // This runs as whatever identity owns the process, so under Run As it can name
                     // a different account than WMI would.
-                    username = UserPrincipal.Current.Name;
+                    username = CurrentPrincipalName();
                 }
                 catch (Exception)
                 {
@@ -48,6 +48,23 @@ namespace AEGetCurrentUser
             // Last resort: environment variable (may be wrong for Run As scenarios)
             username ??= Environment.UserName;
 
+            List<string> groupList = new List<string>();
+
+            // The lookups below need System.DirectoryServices.AccountManagement, so they sit in local
+            // functions, which load it only when called. Where it is missing (Mono has none) the call
+            // fails, and the name and groups come from the fallbacks, as when every lookup fails.
+            string CurrentPrincipalName() => UserPrincipal.Current.Name;
+
+            try
+            {
+                AddGroups();
+            }
+            catch (Exception)
+            {
+            }
+
+            void AddGroups()
+            {
             PrincipalContext context;
 
             // Creating a Domain context throws when the machine is not joined to a domain or
@@ -60,8 +77,6 @@ namespace AEGetCurrentUser
             {
                 context = new PrincipalContext(ContextType.Machine);
             }
-
-            List<string> groupList = new List<string>();
 
             // Search in Domain
             try
@@ -108,6 +123,7 @@ namespace AEGetCurrentUser
                 } catch (Exception)
                 {
                 }
+            }
             }
 
             // Get Env.Vars of user context

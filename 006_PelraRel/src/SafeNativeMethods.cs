@@ -9,8 +9,9 @@ namespace PelraRel
         private static extern uint NativeGetDpiForWindow(IntPtr hwnd);
 
         /// <summary>
-        /// The DPI of the window. Where user32 or the call is absent the result is 0, as for a
-        /// failed call.
+        /// The DPI of the window. Where user32 or the call is absent the window is taken as unscaled
+        /// (96 DPI, 100%), the default the forms' scaling assumes; 0, what a failed call returns on
+        /// Windows, would size the forms to nothing.
         /// </summary>
         public static uint GetDpiForWindow(IntPtr hwnd)
         {
@@ -20,7 +21,7 @@ namespace PelraRel
             }
             catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
             {
-                return 0;
+                return 96;
             }
         }
     }

@@ -73,7 +73,7 @@ namespace TheArtOfDev.HtmlRenderer.WinForms
         if (m.Groups[4].Success)
         {
           string text = WebUtility.HtmlDecode(Regex.Replace(m.Groups[4].Value, @"\s+", " "));
-          foreach (Match w in Regex.Matches(text, @"\S+\s*|\s+"))
+          foreach (Match w in Regex.Matches(text, @"\S+|\s+"))
           {
             words.Add(new Word { Text = w.Value, Href = href, Attributes = attributes });
           }
@@ -124,14 +124,23 @@ namespace TheArtOfDev.HtmlRenderer.WinForms
             y += lineHeight;
             continue;
           }
-          Size size = TextRenderer.MeasureText(word.Text, word.Href != null ? linkFont : Font, new Size(int.MaxValue, int.MaxValue), flags);
-          if (x > left && x + size.Width - TextRenderer.MeasureText(" ", Font, Size.Empty, flags).Width > right && word.Text.Trim() != "")
+          int width;
+          if (word.Text.Trim() == "")
           {
-            x = left;
-            y += lineHeight;
+            // Measuring drops trailing blanks, so a space is the width it adds between two letters.
+            width = x == left ? 0 : TextRenderer.MeasureText("x x", Font, Size.Empty, flags).Width - TextRenderer.MeasureText("xx", Font, Size.Empty, flags).Width;
           }
-          word.Bounds = new Rectangle(x, y, size.Width, lineHeight);
-          x += size.Width;
+          else
+          {
+            width = TextRenderer.MeasureText(word.Text, word.Href != null ? linkFont : Font, Size.Empty, flags).Width;
+            if (x > left && x + width > right)
+            {
+              x = left;
+              y += lineHeight;
+            }
+          }
+          word.Bounds = new Rectangle(x, y, width, lineHeight);
+          x += width;
         }
       }
 

@@ -6,6 +6,7 @@ using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Collections;
+using System.Linq;
 using System.DirectoryServices.AccountManagement;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
@@ -69,6 +70,76 @@ namespace TalroNia.Adapters
                 AttemptId = attemptId,
                 IsDomainLogInEnabled = configuration.IsDomainLogInEnabled,
                 PublicKey = publicKey
+            };
+        }
+
+        /// <summary>
+        /// Turns the approved request into a signed-in-ready account: the request is fetched (none
+        /// exists offline, where the configured log-in account is made an administrator), its
+        /// encrypted payload decrypted when domain log-in is on, the local account created or
+        /// reused with a fresh password, the logon policies recorded and set, and the groups plus
+        /// Users granted.
+        /// </summary>
+        public JitLogonCredential Prepare(JitLogonAuthentication authentication, CancellationToken cancellation)
+        {
+            if (configuration == null)
+            {
+                throw new InvalidOperationException("JIT preparation has not started.");
+            }
+            var domain = Environment.MachineName;
+            var username = configuration.LogInUsername;
+            string password = null;
+            var groupSids = new List<string> { TalroNia.Entities.BuiltinGroupSids.Administrators };
+            if (!authentication.Offline)
+            {
+                var request = getRequest(authentication.RequestId);
+                if (request?.Data == null || request.Expired)
+                {
+                    throw new JitLogonPreparationException("The log-in request is no longer available.");
+                }
+                username = request.Data.Username ?? username;
+                var groupNames = request.Data.SelectedLocalGroups;
+                if (configuration.IsDomainLogInEnabled && !string.IsNullOrEmpty(request.Data.EncryptedPayload))
+                {
+                    var payload = Newtonsoft.Json.JsonConvert.DeserializeObject<OperatingSystemLogInRequestDataEncryptedPayload>(
+                        encryption.Decrypt(request.Data.EncryptedPayload, privateKey));
+                    domain = request.Data.DomainName;
+                    username = payload.LoginCredentials.Username;
+                    password = payload.LoginCredentials.Password;
+                    groupNames = payload.SelectedLocalGroups;
+                }
+                groupSids = groupNames == null ? new List<string>() : groupNames.Select(name => findLocalSid(name)).Where(sid => sid != null).ToList();
+            }
+            cancellation.ThrowIfCancellationRequested();
+            string userSid;
+            if (password != null)
+            {
+                // A domain account is not created here; its SID may take a moment to resolve.
+                var account = new NTAccount(domain, username);
+                userSid = resolveSid(() => (SecurityIdentifier)account.Translate(typeof(SecurityIdentifier)),
+                    delay => Task.Delay(delay, cancellation).Wait())?.Value;
+            }
+            else
+            {
+                password = new QuaroMex.Adapters.PasswordGenerator.RNGCrypto().Generate(127);
+                CreateUser(domain, username, password, configuration.DeleteUserOnLogOff, cancellation);
+                // A reused account gets the fresh password too; the agent changes it again at logon.
+                new QuaroMex.Adapters.UserManagement.DirectoryEntryUserManagement().ChangePassword(username, password);
+                userSid = findLocalSid(username);
+            }
+            if (userSid == null)
+            {
+                throw new JitLogonPreparationException("The log-in account could not be resolved.");
+            }
+            SetLogonPolicy(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System", "EnableFirstLogonAnimation", 0);
+            SetLogonPolicy(@"SOFTWARE\Policies\Microsoft\Windows\OOBE", "DisablePrivacyExperience", 1);
+            grant(userSid, WithUsers(groupSids));
+            return new JitLogonCredential
+            {
+                AttemptId = authentication.AttemptId,
+                Username = domain + "\\" + username,
+                Password = password,
+                UserSid = userSid
             };
         }
 

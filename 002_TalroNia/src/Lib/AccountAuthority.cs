@@ -4,7 +4,8 @@ using System.Security.Principal;
 namespace TalroNia.Lib
 {
     /// <summary>
-    /// Looks up local accounts of this computer (the WinNT container) by name or by SID.
+    /// Looks up local accounts and groups of this computer (the WinNT container) by name, or
+    /// accounts by SID.
     /// </summary>
     public static class AccountAuthority
     {
@@ -22,7 +23,7 @@ namespace TalroNia.Lib
             try
             {
                 using (var root = new System.DirectoryServices.DirectoryEntry("WinNT://" + Environment.MachineName + ",computer"))
-                using (var user = root.Children.Find(name, "user"))
+                using (var user = root.Children.Find(name))
                 {
                     var sid = new SecurityIdentifier((byte[])user.Properties["objectSid"].Value, 0);
                     return new Account { Name = name, Sid = sid.Value };

@@ -115,5 +115,20 @@ namespace TalroNia.Lib {
 
         [System.Runtime.InteropServices.DllImport("advapi32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
         public static extern bool CreateProcessAsUser(System.IntPtr hToken, string lpApplicationName, System.Text.StringBuilder lpCommandLine, System.IntPtr lpProcessAttributes, System.IntPtr lpThreadAttributes, bool bInheritHandles, uint dwCreationFlags, System.IntPtr lpEnvironment, string lpCurrentDirectory, ref STARTUPINFO lpStartupInfo, out PROCESS_INFORMATION lpProcessInformation);
+
+        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
+        public static extern bool GetNamedPipeClientProcessId(Microsoft.Win32.SafeHandles.SafePipeHandle Pipe, out uint ClientProcessId);
+
+        [System.Runtime.InteropServices.DllImport("advapi32.dll", SetLastError = true)]
+        public static extern bool OpenProcessToken(System.IntPtr ProcessHandle, uint DesiredAccess, out System.IntPtr TokenHandle);
+
+        /// <summary>
+        /// TokenType 1 is a primary token, as CreateProcessAsUser needs.
+        /// </summary>
+        [System.Runtime.InteropServices.DllImport("advapi32.dll", SetLastError = true)]
+        public static extern bool DuplicateTokenEx(System.IntPtr hExistingToken, uint dwDesiredAccess, System.IntPtr lpTokenAttributes, int ImpersonationLevel, int TokenType, out System.IntPtr phNewToken);
+
+        [System.Runtime.InteropServices.DllImport("advapi32.dll", SetLastError = true)]
+        public static extern bool SetTokenInformation(System.IntPtr TokenHandle, TOKEN_INFORMATION_CLASS TokenInformationClass, ref int TokenInformation, int TokenInformationLength);
     }
 }

@@ -9,6 +9,8 @@ using static QuaroMex.Lib.State;
 
 namespace TalroNia.Lib
 {
+    using Settings = QuaroMex.Lib.State.Settings;
+
     /// <summary>
     /// Keeps the agent's configuration and status under HKLM\SOFTWARE\ValnoRio. Most settings live
     /// in one encrypted JSON value, "Settings", and each setter rewrites that whole value.
@@ -139,11 +141,11 @@ namespace TalroNia.Lib
         /// </summary>
         public static void SetConnectionStateOffline(Action<CONNECTION_STATE> SetConnectionState)
         {
-            SetConnectionState(CONNECTION_STATE.OFFLINE);
+            SetConnectionState(CONNECTION_STATE.Offline);
         }
         public static void SetConnectionStateOnline(Action<CONNECTION_STATE> SetConnectionState)
         {
-            SetConnectionState(CONNECTION_STATE.ONLINE);
+            SetConnectionState(CONNECTION_STATE.Online);
         }
         public static void SetCredentialInputMessageTitleOverride(Func<string, string> DecryptString, Func<string, string> EncryptString, string value)
         {

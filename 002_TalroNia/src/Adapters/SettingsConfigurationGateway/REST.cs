@@ -28,7 +28,7 @@ namespace TalroNia.Adapters.SettingsConfigurationGateway
             POST = _post;
         }
 
-        public SettingsConfiguration GetConfiguration(Endpoint endpoint)
+        public TalroNia.Entities.SettingsConfiguration GetConfiguration(Endpoint endpoint)
         {
             // A fresh token is requested on every call rather than cached here.
             string settingsConfigurationJson = GET(GetAuthorizationToken(), endpoint.ResourceUrl, endpoint.Version);
@@ -44,7 +44,7 @@ namespace TalroNia.Adapters.SettingsConfigurationGateway
         /// Copies each field one to one. Primitive fields missing from the JSON arrive as their
         /// defaults (0 or false), not as null.
         /// </summary>
-        private SettingsConfiguration MapEntity(SettingsConfigurationDTO dto)
+        private TalroNia.Entities.SettingsConfiguration MapEntity(SettingsConfigurationDTO dto)
         {
             // The nested log-in block is optional. It stays null when the server omits it, so
             // consumers must check before use.
@@ -61,7 +61,7 @@ namespace TalroNia.Adapters.SettingsConfigurationGateway
                 };
             }
 
-            SettingsConfiguration settingsConfiguration = new SettingsConfiguration
+            TalroNia.Entities.SettingsConfiguration settingsConfiguration = new TalroNia.Entities.SettingsConfiguration
             {
                 TechnicianModeTimeoutInterval = dto.TechnicianModeTimeoutInterval,
                 TechnicianModeAuthType = dto.TechnicianModeAuthType,

@@ -78,7 +78,10 @@ namespace QuaroMex.Adapters.AgentIpc
         private static async Task<Stream> ConnectToAgentAsync(CancellationToken cancellation)
         {
             // Identification level lets the agent identify the caller without impersonating it.
-            var pipe = new NamedPipeClientStream(".", "ValnoRio.Agent.v1",
+            // Access rights can be asked for only on Windows; elsewhere the pipe is opened read/write.
+            var pipe = Environment.OSVersion.Platform != PlatformID.Win32NT
+                ? new NamedPipeClientStream(".", "ValnoRio.Agent.v1", PipeDirection.InOut, PipeOptions.Asynchronous, TokenImpersonationLevel.Identification)
+                : new NamedPipeClientStream(".", "ValnoRio.Agent.v1",
                 PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes
                     | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes
                     | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadPermissions

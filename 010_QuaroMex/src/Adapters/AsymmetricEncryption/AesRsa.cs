@@ -17,7 +17,7 @@ namespace QuaroMex.Adapters.AsymmetricEncryption
             string pub, priv;
             // A new RSACng uses its default key size; both key strings come from the same
             // instance, so they always match.
-            using (RSA rsa = new RSACng())
+            using (RSA rsa = ManagedRsa.Create())
             {
                 pub = rsa.ToXmlString(false);
                 priv = rsa.ToXmlString(true);
@@ -28,7 +28,7 @@ namespace QuaroMex.Adapters.AsymmetricEncryption
         {
             var encryptedPayload = StringHelper.Base64ToObject<AesEncryptedPayload>(base64EncryptedPayload);
             byte[] decryptedKey;
-            using (var rsa = new RSACng())
+            using (var rsa = ManagedRsa.Create())
             {
                 rsa.FromXmlString(privateKey);
                 // This fails with a CryptographicException when the private key does not match the
@@ -74,7 +74,7 @@ namespace QuaroMex.Adapters.AsymmetricEncryption
                     encryptedData = memoryStream.ToArray();
                 }
                 byte[] encryptedKey;
-                using (var rsa = new RSACng())
+                using (var rsa = ManagedRsa.Create())
                 {
                     rsa.FromXmlString(publicKey);
                     // OAEP-SHA256 here must match the padding Decrypt uses; the 32-byte key fits

@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Win32;
+using QuaroMex.Adapters.AgentIpc;
+using QuaroMex.Entities;
+using QuaroMex.Entities.AgentIpc;
+using TalroNia;
+using TalroNia.Lib;
+using Xunit;
+
+namespace Security.Tests.TalroNia
+{
+    /// <summary>
+    /// The agent service (002) started as its Main starts it, asked through a real AgentPipeClient
+    /// on pipe ValnoRio.Agent.v1. Windows' pipe-client identification and the start of processes
+    /// in a session are the host here: each connection is identified as the next caller a test
+    /// queues, and the JIT launcher start is recorded.
+    /// </summary>
+    [Collection("AgentPipe")]
+    public class AgentPipeTests : IDisposable
+    {
+        const int Session = 3;
+        static readonly Process Self = Process.GetCurrentProcess();
+        static readonly AgentCaller Provider = Caller(Session, "S-1-5-18", AgentService.LogonUiPath);
+        static readonly AgentCaller Launcher = Caller(Session, "S-1-5-18", AgentService.JitLauncherPath);
+        static readonly AgentCaller Consent = Caller(Session, "S-1-5-18", AgentService.ConsentPath);
+        static readonly AgentCaller TechnicianModeLauncher = Caller(Session, "S-1-5-18", AgentService.TechnicianModeLauncherPath);
+        static readonly AgentCaller User = Caller(Session, "S-1-5-21-1-2-3-1001", @"C:\Users\user\app.exe");
+
+        static AgentCaller Caller(int session, string sid, string path) =>
+            new AgentCaller(Self.Id, Self.StartTime.ToUniversalTime().Ticks, session, sid, path);
+
+        readonly ConcurrentQueue<AgentCaller> callers = new ConcurrentQueue<AgentCaller>();
+        readonly BlockingCollection<Guid> launched = new BlockingCollection<Guid>();
+        readonly BlockingCollection<AgentCaller> closed = new BlockingCollection<AgentCaller>();
+        readonly List<JitLogonAuthentication> prepared = new List<JitLogonAuthentication>();
+        readonly AgentService service = new AgentService();
+        readonly AgentPipeClient client = new AgentPipeClient();
+
+        public AgentPipeTests()
+        {
+            Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ValnoRio").Close();
+            service.IdentifyCaller = pipe => callers.TryDequeue(out var caller) ? caller : null;
+            service.LaunchJitLauncher = (provider, attemptId) => { launched.Add(attemptId); return Launcher; };
+            service.CloseProcess = closed.Add;
+            var createPreparation = service.CreateJitLogonPreparation;
+            service.CreateJitLogonPreparation = () => new AccountsStandIn(createPreparation(), prepared);
+            service.StartAgent();
+            Core.GetCore().State.SetOperatingSystemLogInRequestsConfiguration(
+                new OperatingSystemLogInRequestsConfiguration { IsEnabled = true, LogInUsername = "tech" });
+        }
+
+        public void Dispose()
+        {
+            client.Dispose();
+            service.StopAgent();
+        }
+
+        /// <summary>
+        /// Windows local accounts are the host of JIT preparation: Start runs the agent's own
+        /// preparation, Prepare hands out the account it would have made.
+        /// </summary>
+        sealed class AccountsStandIn : IJitLogonPreparation
+        {
+            readonly IJitLogonPreparation real;
+            readonly List<JitLogonAuthentication> prepared;
+            public AccountsStandIn(IJitLogonPreparation real, List<JitLogonAuthentication> prepared) { this.real = real; this.prepared = prepared; }
+            public JitLogonStart Start(Guid attemptId) => real.Start(attemptId);
+            public JitLogonCredential Prepare(JitLogonAuthentication authentication, CancellationToken cancellation)
+            {
+                lock (prepared) prepared.Add(authentication);
+                return new JitLogonCredential { AttemptId = authentication.AttemptId, Username = @"PC\tech", Password = "secret", UserSid = "S-1-5-21-1-2-3-1001" };
+            }
+            public void Dispose() => real.Dispose();
+        }
+
+        /// <summary>
+        /// Sends one request as the given caller; returns once the agent has taken the connection.
+        /// </summary>
+        Task<TResponse> As<TRequest, TResponse>(AgentCaller caller, string operation, TRequest payload, int seconds = 10)
+        {
+            callers.Enqueue(caller);
+            var reply = client.RequestAsync<TRequest, TResponse>(operation, payload, TimeSpan.FromSeconds(seconds), CancellationToken.None);
+            Assert.True(SpinWait.SpinUntil(() => callers.IsEmpty || reply.IsCompleted, 5000), "the agent took no connection");
+            return reply;
+        }
+
+        TResponse Ask<TRequest, TResponse>(AgentCaller caller, string operation, TRequest payload) =>
+            As<TRequest, TResponse>(caller, operation, payload).GetAwaiter().GetResult();
+
+        static string Refusal(Func<object> request) =>
+            Assert.Throws<IOException>(() => request()).Message;
+
+        (Task<JitLogonStatus> wait, Guid attemptId) StartJitLogon()
+        {
+            var wait = As<JitLogonWait, JitLogonStatus>(Provider, JitLogonOperations.WaitForLogon, new JitLogonWait { StartIfMissing = true }, 60);
+            Assert.True(launched.TryTake(out var attemptId, 10000), "the launcher was not started");
+            return (wait, attemptId);
+        }
+
+        [Fact]
+        public void JitLogon_LauncherIsStartedWithTheAttempt_AndTheProviderCollectsThePreparedCredential()
+        {
+            var (wait, attemptId) = StartJitLogon();
+
+            var parameters = Ask<JitLogonAttempt, JitLogonStart>(Launcher, JitLogonOperations.GetParameters, new JitLogonAttempt { AttemptId = attemptId });
+            Assert.Equal((attemptId, false, ""), (parameters.AttemptId, parameters.IsDomainLogInEnabled, parameters.PublicKey));
+            Assert.True(Ask<JitLogonAuthentication, bool>(Launcher, JitLogonOperations.ReportAuthentication,
+                new JitLogonAuthentication { AttemptId = attemptId, RequestId = "request-1" }));
+
+            var status = wait.GetAwaiter().GetResult();
+            Assert.Equal((attemptId, JitLogonPhase.Prepared), (status.AttemptId, status.Phase));
+            Assert.Equal("request-1", Assert.Single(prepared).RequestId);
+            // The launcher is closed once preparation ends.
+            Assert.True(closed.TryTake(out var closedLauncher, 5000));
+            Assert.Equal(Launcher, closedLauncher);
+
+            var credential = Ask<JitLogonAttempt, JitLogonCredential>(Provider, JitLogonOperations.Collect, new JitLogonAttempt { AttemptId = attemptId });
+            Assert.Equal((attemptId, @"PC\tech", "secret", "S-1-5-21-1-2-3-1001"), (credential.AttemptId, credential.Username, credential.Password, credential.UserSid));
+            // The logon that follows in that session hands the request on to technician mode, once.
+            Assert.Equal("request-1", Core.GetCore().JitLogonBroker.TakeLogonRequest(Session, "S-1-5-21-1-2-3-1001"));
+            Assert.Null(Core.GetCore().JitLogonBroker.TakeLogonRequest(Session, "S-1-5-21-1-2-3-1001"));
+        }
+
+        [Fact]
+        public void JitLogon_CancelEndsTheWaitAndClosesTheLauncher()
+        {
+            var (wait, attemptId) = StartJitLogon();
+
+            Assert.True(Ask<JitLogonAttempt, bool>(Provider, JitLogonOperations.Cancel, new JitLogonAttempt { AttemptId = attemptId }));
+
+            Assert.Throws<IOException>(() => wait.GetAwaiter().GetResult());
+            Assert.True(closed.TryTake(out var closedLauncher, 5000));
+            Assert.Equal(Launcher, closedLauncher);
+        }
+
+        [Fact]
+        public void JitLogon_RefusesParametersToAnyProgramButTheLauncher()
+        {
+            var (wait, attemptId) = StartJitLogon();
+            var otherProgram = Caller(Session, "S-1-5-18", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Other.exe"));
+
+            Assert.Contains("Unauthorized", Refusal(() => Ask<JitLogonAttempt, JitLogonStart>(otherProgram, JitLogonOperations.GetParameters, new JitLogonAttempt { AttemptId = attemptId })));
+            Assert.Contains("OperationFailed", Refusal(() => Ask<JitLogonAttempt, JitLogonCredential>(Provider, JitLogonOperations.Collect, new JitLogonAttempt { AttemptId = attemptId })));
+            Assert.False(wait.IsCompleted);
+        }
+
+        static UacElevationApprovedCredential ApprovedCredential() =>
+            new UacElevationApprovedCredential { RequestId = Guid.NewGuid(), Username = @"PC\admin", Password = "secret" };
+
+        static UacCredentialDelivery DeliveryToThisPrompt(UacElevationApprovedCredential credential) =>
+            new UacCredentialDelivery { ProcessId = Self.Id, ProcessStartTimeUtcTicks = Self.StartTime.ToUniversalTime().Ticks, Credential = credential };
+
+        [Fact]
+        public void Uac_DeliveredCredentialReachesThePrompt_AndTheApproverLearnsTheHandoff()
+        {
+            var providerId = Guid.NewGuid();
+            var prompt = As<UacProviderRequest, UacElevationApprovedCredential>(Consent, UacElevationOperations.WaitForCredential, new UacProviderRequest { ProviderId = providerId }, 30);
+            var credential = ApprovedCredential();
+
+            var delivery = As<UacCredentialDelivery, UacElevationResult>(User, UacElevationOperations.DeliverCredential, DeliveryToThisPrompt(credential), 10);
+
+            var received = prompt.GetAwaiter().GetResult();
+            Assert.Equal((credential.RequestId, credential.Username, credential.Password), (received.RequestId, received.Username, received.Password));
+            Assert.True(Ask<UacSerializationReport, bool>(Consent, UacElevationOperations.ReportSerialization,
+                new UacSerializationReport { ProviderId = providerId, RequestId = credential.RequestId, Result = UacElevationResult.Handoff }));
+            Assert.Equal(UacElevationResult.Handoff, delivery.GetAwaiter().GetResult());
+        }
+
+        [Fact]
+        public void Uac_RefusesDeliveryFromAnotherSession_AndReportsOtherThanHandoffOrFailed()
+        {
+            var providerId = Guid.NewGuid();
+            var prompt = As<UacProviderRequest, UacElevationApprovedCredential>(Consent, UacElevationOperations.WaitForCredential, new UacProviderRequest { ProviderId = providerId }, 30);
+            var credential = ApprovedCredential();
+
+            Assert.Equal(UacElevationResult.Unavailable, Ask<UacCredentialDelivery, UacElevationResult>(
+                Caller(Session + 1, User.UserSid, User.ExecutablePath), UacElevationOperations.DeliverCredential, DeliveryToThisPrompt(credential)));
+            Assert.Contains("InvalidRequest", Refusal(() => Ask<UacSerializationReport, bool>(Consent, UacElevationOperations.ReportSerialization,
+                new UacSerializationReport { ProviderId = providerId, RequestId = credential.RequestId, Result = UacElevationResult.Canceled })));
+            Assert.False(prompt.IsCompleted);
+        }
+    }
+}
