@@ -13,8 +13,9 @@ using TalroNia.Lib;
 namespace TalroNia
 {
     /// <summary>
-    /// The "ValnoRioAgent" service: creates Core, migrates the stored settings, and serves the
-    /// agent pipe with the JIT logon, UAC and technician-mode handlers. Session changes go to the
+    /// The "ValnoRioAgent" service: creates Core, migrates the stored settings, serves the agent
+    /// pipe with the JIT logon, UAC and technician-mode handlers, and runs the periodic jobs
+    /// against the API (AgentJobs). Session changes go to the
     /// operating-system log-in requests. The Windows facilities it uses are delegate fields, set in
     /// the constructor and replaceable before StartAgent.
     /// </summary>
@@ -43,6 +44,7 @@ namespace TalroNia
         public Func<IJitLogonPreparation> CreateJitLogonPreparation;
 
         private AgentPipeServer pipeServer;
+        private AgentJobs jobs;
 
         public AgentService()
         {
@@ -129,10 +131,15 @@ namespace TalroNia
 
             pipeServer = new AgentPipeServer(dispatcher, IdentifyCaller, core.ComputerStateLog.WriteLine);
             pipeServer.Start();
+
+            jobs = new AgentJobs(core);
+            jobs.Start();
         }
 
         public void StopAgent()
         {
+            jobs?.Dispose();
+            jobs = null;
             pipeServer?.Dispose();
             pipeServer = null;
             var core = Core.GetCore();

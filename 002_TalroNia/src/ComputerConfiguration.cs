@@ -54,11 +54,11 @@ namespace TalroNia
 
                 // Server values are in seconds and the retry settings are in milliseconds, so each
                 // is multiplied by 1000; for example, 5 becomes 5000.
-                Core.GetCore(null, null).RetryInterval.loginMultiplier = (computerConfiguration.RetryIntervalRegistrationMultiplierOverride * 1000);
-                Core.GetCore(null, null).RetryInterval.loginMaxJitter = (computerConfiguration.RetryIntervalRegistrationMaxJitterOverride * 1000);
-                Core.GetCore(null, null).RetryInterval.loginMaxBackoff = (computerConfiguration.RetryIntervalRegistrationMaxBackoffOverride * 1000);
+                Core.GetCore(null, null).RetryInterval.registrationMultiplier = (computerConfiguration.RetryIntervalRegistrationMultiplierOverride * 1000);
+                Core.GetCore(null, null).RetryInterval.registrationMaxJitter = (computerConfiguration.RetryIntervalRegistrationMaxJitterOverride * 1000);
+                Core.GetCore(null, null).RetryInterval.registrationMaxBackoff = (computerConfiguration.RetryIntervalRegistrationMaxBackoffOverride * 1000);
                 // Collision counts are plain counts and are not scaled.
-                Core.GetCore(null, null).RetryInterval.loginMaxCollisions = computerConfiguration.RetryIntervalRegistrationMaxCollisionsOverride;
+                Core.GetCore(null, null).RetryInterval.registrationMaxCollisions = computerConfiguration.RetryIntervalRegistrationMaxCollisionsOverride;
                 Core.GetCore(null, null).RetryInterval.loginMultiplier = (computerConfiguration.RetryIntervalLoginMultiplierOverride * 1000);
                 Core.GetCore(null, null).RetryInterval.loginMaxJitter = (computerConfiguration.RetryIntervalLoginMaxJitterOverride * 1000);
                 Core.GetCore(null, null).RetryInterval.loginMaxBackoff = (computerConfiguration.RetryIntervalLoginMaxBackoffOverride * 1000);

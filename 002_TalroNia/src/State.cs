@@ -95,6 +95,15 @@ namespace TalroNia
         public void ClearUpdatedAt() =>
             ChangeUpdatedAt(updatedAt => updatedAt.Clear());
 
+        /// <summary>
+        /// -1 when no time is stored for the name.
+        /// </summary>
+        public long GetUpdatedAt(string name)
+        {
+            using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\ValnoRio"))
+                return Lib.State.GetUpdatedAt(encryption.DecryptString, key.GetValue("Settings")?.ToString(), name);
+        }
+
         private void ChangeUpdatedAt(Action<Dictionary<string, long>> change)
         {
             using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\ValnoRio", true))
@@ -210,7 +219,7 @@ namespace TalroNia
                     return QuaroMex.Lib.State.GetDiagnosticLoggingOutputDirectory(QuaroMex.Lib.ObjectOperations.ObjectToString(Store.Get("DiagnosticLoggingOutputDirectory")), System.AppDomain.CurrentDomain.BaseDirectory);
                 };
                 SetDiagnosticLoggingOutputDirectory = value => Store.Set("DiagnosticLoggingOutputDirectory", value);
-                // Reads raw JSON from HKLM\SOFTWARE\ValnoRio; OpenSubKey returns null when the key
+                // Reads the stored value from HKLM\SOFTWARE\ValnoRio; OpenSubKey returns null when the key
                 // is absent, and Close is skipped if GetValue throws.
                 Func<string> readAutoBlockerConfiguration = () =>
                 {
@@ -227,25 +236,10 @@ namespace TalroNia
                     key.SetValue("AutoBlockerConfiguration", value);
                     key.Close();
                 };
-                // An empty or absent value yields null rather than a default object, so callers
-                // must handle null.
-                GetAutoBlockerConfiguration = () =>
-                {
-                    var configuration = readAutoBlockerConfiguration();
-                    var result = string.IsNullOrEmpty(configuration) ?
-                        null
-                            :
-                        Newtonsoft.Json.JsonConvert.DeserializeObject<AutoBlockerConfiguration>(configuration)
-                    ;
-
-                    return result;
-                };
-                SetAutoBlockerConfiguration = c =>
-                {
-                    // A null configuration is stored as a default object, so after a write the
-                    // getter returns a non-null object.
-                    writeAutoBlockerConfiguration(Newtonsoft.Json.JsonConvert.SerializeObject(c ?? new AutoBlockerConfiguration()));
-                };
+                // Stored encrypted, as 011 and the shared library read it; an absent value reads as
+                // a default configuration, and a save must pass back an object read here.
+                GetAutoBlockerConfiguration = () => QuaroMex.Lib.State.GetAutoBlockerConfiguration(encryption.DecryptString, readAutoBlockerConfiguration);
+                SetAutoBlockerConfiguration = c => QuaroMex.Lib.State.SetAutoBlockerConfiguration(encryption.EncryptString, GetAutoBlockerConfiguration, writeAutoBlockerConfiguration, c);
                 // Null is stored as an empty string.
                 SetCertificateAuthorityMode = mode => Store.Set("CertificateAuthorityMode", mode ?? "");
                 SetOperatingSystemLogInRequestsConfiguration = operatingSystemLogInRequestsConfiguration =>

@@ -129,6 +129,39 @@ namespace AEDomainControllerAgent
                 }
                 finally { grantAndSweepLock.Release(); }
             };
+
+            // Provision a JIT domain account for each authenticated processing request.
+            HandleAuthenticatedProcessingRequests = () =>
+            {
+                var core = Core.GetCore();
+                return Lib.DomainController.HandleAuthenticatedProcessingRequests(
+                    domainControllerInterface.AddUserToGroups,
+                    domainControllerInterface.AssignUserToOrganizationalUnit,
+                    domainControllerInterface.ChangeUserPassword,
+                    domainControllerInterface.CreateUser,
+                    (string message, string publicKey) => Lib.DomainController.EncryptPayload(
+                        EncryptPayload,
+                        core.DomainControllerLog.WriteLine,
+                        core.DomainControllerLog.WriteTitleLine,
+                        message,
+                        publicKey),
+                    EnterGrantAndSweepLock,
+                    ExitGrantAndSweepLock,
+                    passwordGenerator.Generate,
+                    core.OperatingSystemLogInRequests.GetAllAuthenticatedProcessingRequests,
+                    core.CertificateAuthority.GetPublicKeyByFingerprint,
+                    () => core.CertificateAuthority.IsRequired(core.State.GetCertificateAuthorityMode()),
+                    core.DomainControllerInfo.GetDomainControllerGuid,
+                    core.OperatingSystemLogInRequests.NotifyError,
+                    core.OperatingSystemLogInRequests.NotifyRequestProcessed,
+                    domainControllerInterface.RemoveUserFromGroups,
+                    queueForRemoval,
+                    ScheduleJitGrantRemoval,
+                    core.AsymmetricEncryption.VerifySignatureDer,
+                    core.AsymmetricEncryption.VerifySignatureP1363,
+                    core.DomainControllerLog.WriteLine,
+                    core.DomainControllerLog.WriteTitleLine);
+            };
         }
 
         private void EnterGrantAndSweepLock()
@@ -177,7 +210,7 @@ namespace AEDomainControllerAgent
                 QuaroMex.Lib.DiagnosticLogging.Start(
                     Core.GetCore().State.GetDiagnosticLoggingOutputDirectory(),
                     Core.GetCore().State.IsLocalDiagnosticLoggingEnabled(),
-                    out startedAt,
+                    ref startedAt,
                     "AEDomainControllerAgent",
                     WriteLine,
                     Core.GetCore().State.GetComputerId());

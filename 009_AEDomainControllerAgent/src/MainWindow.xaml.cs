@@ -55,11 +55,6 @@ namespace AEDomainControllerAgent
             StartGroupRemovalSweepTimer();
         }
 
-        public class DomainControllerAgentActionPayload
-        {
-            public string Command { get; set; }
-        }
-
         private async void OnDomainControllerActionFileCreated(object sender, FileSystemEventArgs e)
         {            
             
@@ -69,10 +64,7 @@ namespace AEDomainControllerAgent
             {
                 core.DomainControllerLog.WriteLine("Command received");
 
-                string line = File.ReadLines(e.FullPath).ElementAt(0);
-                Byte[] bytesLine = Convert.FromBase64String(line);
-                string lineText = Encoding.UTF8.GetString(bytesLine);
-                var payload = JsonConvert.DeserializeObject<DomainControllerAgentActionPayload>(lineText);
+                var payload = DomainControllerAgentActionPayload.ReadFromFile(e.FullPath);
 
                 core.DomainControllerLog.WriteLine("Command decoded as: " + payload.Command);
 

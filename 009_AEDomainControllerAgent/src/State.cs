@@ -30,38 +30,32 @@ namespace AEDomainControllerAgent
 
         public State()
         {
-            // The identification object is initialized once here and captured by GetComputerId, so
-            // every call reuses the same instance.
-            var Id = new BiometricIdentification();
-            Id.Initialize();
+            QuaroMex.Adapters.Encryption.IPort encryption = new DpapiCryptoWithLegacyFallback(QuaroMex.Lib.State.EncryptionKey);
 
-            QuaroMex.Adapters.Encryption.IPort encryption = new Encryption();
-
-            var Store = new EncryptedRegistrySettings(
-                encryption: encryption,
-                registryLocation: new RegistryLocation(),
-                logger: new FileLogger());
+            var Store = new EncryptedRegistrySettings(Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\ValnoRio", "Settings",
+                encryption.DecryptString, encryption.EncryptString,
+                ObjectOperations.ObjectGetValue, ObjectOperations.ObjectSetValue, ObjectOperations.ObjectToString);
 
             // The "as" cast yields null when the stored value is missing or not a string, so
             // callers must handle a null token.
-            GetAuthToken = () => Store.Get(name: "AuthToken") as string;
+            GetAuthToken = () => Store.Get("AuthToken") as string;
 
             // Unlike the token, the mode is converted with ObjectToString rather than cast, so
             // non-string stored values still produce text.
-            GetCertificateAuthorityMode = () => ObjectOperations.ObjectToString(obj: Store.Get(name: "CertificateAuthorityMode"));
+            GetCertificateAuthorityMode = () => ObjectOperations.ObjectToString(Store.Get("CertificateAuthorityMode"));
 
-            GetComputerId = () =>  Id.GetBiometricId();
+            GetComputerId = () => QuaroMex.Lib.State.GetComputerId(encryption.DecryptString);
 
             GetDiagnosticLoggingOutputDirectory = () =>
             {
                 var DiagnosticLoggingOutputDirectory = ObjectOperations.ObjectToString(
-                    obj: Store.Get(name: "DiagnosticLoggingOutputDirectory"));
+                    Store.Get("DiagnosticLoggingOutputDirectory"));
 
                 // The stored folder is resolved against the application base directory, not the
                 // process working directory.
                 return QuaroMex.Lib.State.GetDiagnosticLoggingOutputDirectory(
-                    diagnosticLoggingOutputDirectory: DiagnosticLoggingOutputDirectory,
-                    currentDirectory: AppDomain.CurrentDomain.BaseDirectory);
+                    valueFromState: DiagnosticLoggingOutputDirectory,
+                    fallbackValue: AppDomain.CurrentDomain.BaseDirectory);
             };
 
             GetWindowsEventLoggingEnabled = () =>

@@ -128,6 +128,7 @@ namespace RalraRio
                     }
 
                     var result = Lib.ProcessBlocker.DetermineActionBasedOnRules(orderedAutoBlockerRules, processCreationEvent, autoBlockerMode, technicianMode);
+writeToLog("DEBUGZ " + JsonConvert.SerializeObject(orderedAutoBlockerRules.GetRules()) + " EVENT " + JsonConvert.SerializeObject(processCreationEvent.ProcessInfo.File) + " -> " + result.ActionToBeTaken);
                     writeToLog(string.Format("[{0}] Finished determining action based on rules", processCreationEvent.ProcessInfo.ProcessId));
                     return result;
                 }
@@ -889,7 +890,7 @@ namespace RalraRio
             }
             catch (Exception e2)
             {
-                Core.GetCore().ProcessBlocker.OnShowOnForm(Core.GetCore().ProcessBlocker, "*** Error WindowsLogEventProcessBlocked***" + e2.Message + Environment.NewLine + Environment.NewLine);
+                Core.GetCore().ProcessBlocker.OnShowOnForm?.Invoke(Core.GetCore().ProcessBlocker, "*** Error WindowsLogEventProcessBlocked***" + e2.Message + Environment.NewLine + Environment.NewLine);
             }
         }
         // product actions - what to do when a process is created
@@ -948,7 +949,7 @@ namespace RalraRio
             }
             catch (Exception e2)
             {
-                Core.GetCore().ProcessBlocker.OnShowOnForm(Core.GetCore().ProcessBlocker, "*** Error WindowsLogEventMatchedRule***" + e2.Message + Environment.NewLine + Environment.NewLine);
+                Core.GetCore().ProcessBlocker.OnShowOnForm?.Invoke(Core.GetCore().ProcessBlocker, "*** Error WindowsLogEventMatchedRule***" + e2.Message + Environment.NewLine + Environment.NewLine);
             }
         }
 

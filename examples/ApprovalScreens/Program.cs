@@ -110,7 +110,8 @@ namespace ApprovalScreens
         static void Admin(string requestId, string decision)
         {
             Console.WriteLine("admin: " + decision + " " + requestId);
-            Call("POST", "/stub/requests/" + requestId + "/" + decision, "{}");
+            Call("POST", "/stub/approval-requests/" + requestId + "/" + decision, decision == "deny"
+                ? "{\"denialReason\":\"Not needed on this computer\"}" : "{\"ticketIdDisplay\":\"4711\"}");
         }
 
         static string Call(string method, string path, string body)

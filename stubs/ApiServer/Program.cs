@@ -78,6 +78,7 @@ namespace ApiServer
         static readonly Dictionary<string, JObject> agentUpdates = new Dictionary<string, JObject>();
         static readonly Dictionary<string, byte[]> agentUpdatePayloads = new Dictionary<string, byte[]>();
         static readonly Dictionary<string, JObject> agentUpdateRequests = new Dictionary<string, JObject>();
+        static readonly Dictionary<string, JObject> approvalRequests = new Dictionary<string, JObject>();
         static readonly JArray calls = new JArray();
 
         static readonly string[] RequestDataKeys = { "certificateAuthorityFingerprint", "encryptedPayload", "mobileDevicePublicKey", "mobileDevicePublicKeySignature", "payload", "payloadSignature" };
@@ -164,6 +165,10 @@ namespace ApiServer
                 return new JObject();
             });
 
+            // Elevation approval requests (006).
+            Route("POST", "/api/requests", CreateApprovalRequest);
+            Route("GET", "/api/requests/{id}", c => FindApprovalRequest(c["id"]));
+
             // The admin portal and the mobile app.
             Route("GET", "/stub/calls", c => calls);
             Route("PUT", "/stub/agent", c => Merge(agent, c.Json));
@@ -183,6 +188,7 @@ namespace ApiServer
             Route("POST", "/stub/requests/{id}/approve", ApproveRequest);
             Route("POST", "/stub/requests/{id}/authenticate", ApproveRequest);
             Route("POST", "/stub/requests/{id}/deny", c => SetState(FindRequest(c["id"]), "denied", "pending"));
+            Route("POST", "/stub/requests/{id}/fail", c => SetState(FindRequest(c["id"]), "failed", "pending", "authenticatedProcessing"));
             Route("POST", "/stub/requests/{id}/expire", c => { var r = FindRequest(c["id"]); r["expired"] = true; return RequestWrapper(r); });
 
             Route("GET", "/stub/technician-mode-sessions", c => new JArray(sessions.Values));
@@ -202,6 +208,25 @@ namespace ApiServer
                 return AddAll(list, c.Token);
             });
             Route("GET", "/stub/time-entries", c => timeEntries);
+
+            Route("GET", "/stub/approval-requests", c => new JArray(approvalRequests.Values));
+            Route("POST", "/stub/approval-requests", CreateApprovalRequest);
+            Route("POST", "/stub/approval-requests/{id}/approve", c =>
+            {
+                var r = FindPendingApprovalRequest(c["id"]);
+                var body = c.Json;
+                r["approvalState"] = "APPROVED";
+                r["ruleCreated"] = (bool?)body["ruleCreated"] ?? false;
+                r["ticketingSystemInfo"]["ticketIdDisplay"] = body["ticketIdDisplay"];
+                return r;
+            });
+            Route("POST", "/stub/approval-requests/{id}/deny", c =>
+            {
+                var r = FindPendingApprovalRequest(c["id"]);
+                r["approvalState"] = "DENIED";
+                r["denialReason"] = c.Json["denialReason"];
+                return r;
+            });
 
             Route("POST", "/stub/agent-updates", c =>
             {
@@ -477,6 +502,35 @@ namespace ApiServer
             var open = timeEntries.OfType<JObject>().LastOrDefault(e => (string)e["sessionId"] == (string)s["id"] && e["timeEnd"].Type == JTokenType.Null);
             if (open != null) open["timeEnd"] = now.ToString();
             return open;
+        }
+
+        // ---- Elevation approval requests ----
+
+        /// <summary>
+        /// Body: the request as the agent describes it (elevationType, event data, ...); answers
+        /// {"request":{...}} with the new id, PENDING.
+        /// </summary>
+        static object CreateApprovalRequest(Call c)
+        {
+            var body = c.Json;
+            var r = new JObject
+            {
+                ["id"] = NewId(), ["approvalState"] = "PENDING", ["ruleCreated"] = false,
+                ["event"] = new JObject { ["id"] = (string)body.SelectToken("event.id") ?? NewId(), ["data"] = body.SelectToken("event.data") ?? body["data"] },
+                ["ticketingSystemInfo"] = new JObject { ["ticketIdDisplay"] = null }, ["denialReason"] = null, ["elevationType"] = body["elevationType"]
+            };
+            approvalRequests[(string)r["id"]] = r;
+            return new JObject { ["request"] = r };
+        }
+
+        static JObject FindApprovalRequest(string id) =>
+            approvalRequests.TryGetValue(id, out var r) ? r : throw new ApiError(404, "unknown request " + id);
+
+        static JObject FindPendingApprovalRequest(string id)
+        {
+            var r = FindApprovalRequest(id);
+            if ((string)r["approvalState"] != "PENDING") throw new ApiError(409, "request is " + r["approvalState"]);
+            return r;
         }
 
         // ---- Agent updates ----

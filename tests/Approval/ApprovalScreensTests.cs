@@ -12,6 +12,7 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using PelraRel;
+using Security.Tests.Support;
 using QuaroMex.Entities;
 using TheArtOfDev.HtmlRenderer.Core.Entities;
 using Xunit;
@@ -37,6 +38,24 @@ namespace Security.Tests.Approval
             var encryption = new QuaroMex.Adapters.Encryption.DpapiCryptoWithLegacyFallback(QuaroMex.Lib.State.EncryptionKey);
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ValnoRio").Close();
             TalroNia.Lib.State.SetAuthToken(encryption.DecryptString, encryption.EncryptString, Token);
+        }
+
+        [Fact]
+        public void WaitScreen_FollowsTheAdminsDecisionInTheStandInApi()
+        {
+            using (var api = new ApiServerFixture())
+            {
+                var id = (string)api.Post("/stub/approval-requests", new { @event = new { id = "e1" } })["request"]["id"];
+                var wait = ShowWait(api.BaseUrl + "/api/requests", id, null);
+                Pump(() => false, 1500);
+                Assert.Empty(calls);
+
+                api.Post("/stub/approval-requests/" + id + "/approve", new { ruleCreated = true });
+                Pump(() => calls.Any(c => c.StartsWith("approved log")));
+
+                Assert.Equal(new[] { "getRules", "rule form " + id, "approved log " + id + " e1 Approved True" }, calls);
+                wait.Dispose();
+            }
         }
 
         [Theory]
@@ -130,6 +149,48 @@ namespace Security.Tests.Approval
         }
 
         [Theory]
+        [InlineData("ClassId", "BtnOK", "createOneTimeApproval setup.exe r1|complete r1")]
+        [InlineData("RuleClassId", "BtnOK", "complete r1")]
+        [InlineData("Denied", "BtnOK", "complete r1")]
+        [InlineData("DeniedRule", "BtnOK", "complete r1")]
+        [InlineData("PasswordMode", "BtnOK", "complete r1")]
+        [InlineData("Duplicate", "BtnOK", "complete")]
+        [InlineData("FileVerification", "BtnOK", "complete")]
+        [InlineData("Denied", "TechnicianMode", "technician")]
+        [InlineData("Duplicate", "TechnicianMode", "technician|complete")]
+        public void NoticeForms_CloseWithComplete(string name, string control, string expected)
+        {
+            var request = new PelraRel.Request { Id = "r1" };
+            var config = new PelraRelConfig { mspName = "MSP" };
+            Action technician = () => calls.Add("technician");
+            Action<string> complete = id => calls.Add("complete " + id);
+            Action<string> cancel = id => calls.Add("cancel " + id);
+            Action done = () => calls.Add("complete");
+            var forms = new Dictionary<string, Func<Form>>
+            {
+                ["ClassId"] = () => new ApprovedRequestClassIdForm(request, App, config, (a, r) => calls.Add("createOneTimeApproval " + a.fileName + " " + r.Id), technician, complete),
+                ["RuleClassId"] = () => new ApprovedRequestRuleClassIdForm(request, App, config, technician, complete),
+                ["Denied"] = () => new DeniedRequestForm(request, App, config, technician, complete, cancel),
+                ["DeniedRule"] = () => new DeniedRequestRuleForm(request, App, config, technician, complete, cancel),
+                ["PasswordMode"] = () => new ApprovalRequestRulePasswordModeForm(request, App, config, technician, complete),
+                ["Duplicate"] = () => new DuplicateRequestForm(request, App, config, technician, done),
+                ["FileVerification"] = () => new FileVerificationErrorForm(config, technician, done),
+            };
+            var form = forms[name]();
+            form.Show();
+            Pump(() => false, 200);
+
+            var clicked = form.Controls.Find(control, true)[0];
+            if (clicked is LinkLabel link)
+                typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+            else
+                ((Button)clicked).PerformClick();
+
+            Assert.Equal(expected.Split('|'), calls);
+            Assert.False(form.Visible);
+        }
+
+        [Theory]
         [InlineData("https://help.example.com/a?b=1", true)]
         [InlineData("mailto:help@example.com", true)]
         [InlineData("file:///etc/passwd", false)]
@@ -175,19 +236,21 @@ namespace Security.Tests.Approval
                 () => calls.Add("technician"), launch, complete, cancel);
         }
 
-        ApprovalRequest ShowWait(RequestsApi api, string interval)
+        ApprovalRequest ShowWait(RequestsApi api, string interval) => ShowWait(api.Url + "api/requests", "r1", interval);
+
+        ApprovalRequest ShowWait(string endpoint, string requestId, string interval)
         {
             Action<object> log(string what) => p =>
             {
                 var payload = (RequestLogPayload)p;
                 calls.Add(what + " log " + payload.RequestId + " " + payload.EventId + " " + payload.ApprovalState + " " + payload.RuleCreated);
             };
-            return new ApprovalRequest(new MainWindow(), App, "r1", new PelraRelConfig { realtimeTimeoutIntervalOverride = interval },
+            return new ApprovalRequest(new MainWindow(), App, requestId, new PelraRelConfig { realtimeTimeoutIntervalOverride = interval },
                 () => { calls.Add("getRules"); return new List<Rule>(); },
                 (r, a) => calls.Add("approved form " + r.Id),
                 (r, a) => calls.Add("rule form " + r.Id),
                 () => calls.Add("complete"),
-                api.Url + "api/requests", log("approved"), log("denied"), log("delayed"));
+                endpoint, log("approved"), log("denied"), log("delayed"));
         }
 
         static string Reply(string state, bool ruleCreated, string ticket) => JsonConvert.SerializeObject(new

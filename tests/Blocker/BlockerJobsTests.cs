@@ -7,6 +7,7 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using QuaroMex.Entities;
+using Security.Tests.Support;
 using Xunit;
 
 namespace Security.Tests.Blocker
@@ -35,14 +36,14 @@ namespace Security.Tests.Blocker
             var name = Name("reload");
             var allowedByRule = FilterDriverTests.CopyOfSleep(name);
             var blockedByRule = FilterDriverTests.CopyOfSleep(name);
-            using (var server = StandInServer.Start())
-            using (var run = new BlockerRun(server.BaseUrl, BlockerRun.Configuration(name, new List<AutoBlockerRule>())).Start("mono", $"\"{BlockerRun.Exe}\" {Console}"))
+            using (var api = new ApiServerFixture())
+            using (var run = new BlockerRun(api.BaseUrl, BlockerRun.Configuration(name, new List<AutoBlockerRule>())).Start("mono", $"\"{BlockerRun.Exe}\" {Console}"))
             {
                 Assert.True(run.WaitForLog("Blocker has been started"));
                 Assert.True(BlockerRun.RunsToItsEnd(blockedByRule));
 
                 // The company blocks the file by name; this computer allows one copy by path.
-                server.Post("/stub/autoblocker-rules", JsonConvert.SerializeObject(new[]
+                api.Post("/stub/autoblocker-rules", JsonConvert.SerializeObject(new[]
                 {
                     Rule("company-block", "block", "company", fileName: name),
                     Rule("computer-allow", "allow", "computer", filePath: allowedByRule)
@@ -51,7 +52,10 @@ namespace Security.Tests.Blocker
                 var gateway = new QuaroMex.Adapters.AutoBlockerGateway.REST(() => "blocker-token", new QuaroMex.Adapters.GatewayProtocol.WebClient().Get, new QuaroMex.Adapters.GatewayProtocol.WebClient().Get);
                 var configuration = BlockerRun.Configuration(name, gateway.GetRules(new ApiEndpoint().API_AUTO_BLOCKER_CHECKIN_RULES_ENDPOINT));
                 using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ValnoRio"))
+                {
                     key.SetValue("AutoBlockerConfiguration", BlockerRun.Encryption.EncryptString(JsonConvert.SerializeObject(configuration)));
+                    key.Flush();
+                }
                 var trigger = Path.Combine(run.TempDirectory, "autoblockerUpdate.txt");
                 File.WriteAllText(trigger, "");
 
@@ -68,8 +72,8 @@ namespace Security.Tests.Blocker
             var blocked = FilterDriverTests.CopyOfSleep(name);
             var allowed = FilterDriverTests.CopyOfSleep(name);
             var configuration = BlockerRun.Configuration(name, new List<AutoBlockerRule>() { Rule("block-by-path", "block", "computer", filePath: blocked) });
-            using (var server = StandInServer.Start())
-            using (var run = new BlockerRun(server.BaseUrl, configuration).Start("mono", $"\"{BlockerRun.Exe}\" {Console}"))
+            using (var api = new ApiServerFixture())
+            using (var run = new BlockerRun(api.BaseUrl, configuration).Start("mono", $"\"{BlockerRun.Exe}\" {Console}"))
             {
                 Assert.True(run.WaitForLog("Blocker has been started"));
 
@@ -77,9 +81,10 @@ namespace Security.Tests.Blocker
                 Assert.True(BlockerRun.RunsToItsEnd(allowed));
 
                 Assert.True(run.WaitForLog("Finished determining action based on rules"));
-                JArray events = null;
-                Assert.True(BlockerRun.Eventually(() => (events = JArray.Parse(server.Get("/stub/autoblocker-events"))).Count == 2));
-                var reported = events.Select(e => e["event"]).ToDictionary(e => (string)e["Data"]["FilePath"]);
+                Dictionary<string, JToken> reported = null;
+                Assert.True(BlockerRun.Eventually(() => (reported = api.Get("/stub/autoblocker-events").Select(e => e["event"])
+                    .Where(e => new[] { blocked, allowed }.Contains((string)e["Data"]["FilePath"]))
+                    .ToDictionary(e => (string)e["Data"]["FilePath"])).Count == 2));
                 Assert.Equal("blocked", (string)reported[blocked]["Outcome"]);
                 Assert.Equal("block-by-path", (string)reported[blocked]["Data"]["MatchedRule"]["id"]);
                 Assert.Equal("allowed", (string)reported[allowed]["Outcome"]);

@@ -1,7 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
-using System.IO.Pipes;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -18,63 +19,93 @@ using QuaroMex.Entities;
 using QuaroMex.Entities.AgentIpc;
 using QuaroMex.Lib.AgentIpc;
 
+using TalroNia.Lib;
+
 namespace Security.Tests.Launcher
 {
     /// <summary>
-    /// The agent's side of the JIT launcher: jit.get-parameters.v1 and
-    /// jit.report-authentication.v1 served on the agent pipe through QuaroMex's dispatcher, with
-    /// the reports kept.
+    /// The agent's JIT handoff as the agent (002) serves it: its JitLogonBroker on its pipe server.
+    /// Windows' pipe-client identification and the start of a process in the logon session are
+    /// the host: the credential provider's wait is identified as the provider, every other
+    /// connection as the launcher, and the launch runs the launcher's Main in this process on an
+    /// STA thread of its own. The local accounts made for the log-in are the host too: Prepare
+    /// keeps the reported authentication and hands out an account.
     /// </summary>
-    sealed class TestAgent : IDisposable
+    sealed class TestAgent : IDisposable, IJitLogonPreparation
     {
-        public readonly Guid AttemptId = Guid.NewGuid();
-        public readonly List<JitLogonAuthentication> Reports = new List<JitLogonAuthentication>();
-        private readonly AgentRequestDispatcher dispatcher = new AgentRequestDispatcher();
-        private readonly CancellationTokenSource stopping = new CancellationTokenSource();
-        private readonly Task loop;
-        private NamedPipeServerStream waiting;
+        static readonly Process Self = Process.GetCurrentProcess();
+        static readonly AgentCaller Provider = new AgentCaller(Self.Id, Self.StartTime.ToUniversalTime().Ticks, 1, "S-1-5-18", "LogonUI.exe");
+        static readonly AgentCaller Launcher = new AgentCaller(Self.Id, Self.StartTime.ToUniversalTime().Ticks, 1, "S-1-5-18", "AEOperatingSystemLogInRequestLauncher.exe");
+
+        private readonly ConcurrentQueue<AgentCaller> callers = new ConcurrentQueue<AgentCaller>();
+        private readonly List<JitLogonAuthentication> reports = new List<JitLogonAuthentication>();
+        private readonly JitLogonBroker broker;
+        private readonly TalroNia.AgentPipeServer server;
+        private readonly AgentPipeClient provider = new AgentPipeClient();
+        public Guid AttemptId;
+        public Thread LauncherThread;
+        public Task<JitLogonStatus> Wait;
 
         public TestAgent()
         {
-            dispatcher.Register<JitLogonAttempt, JitLogonStart>(JitLogonOperations.GetParameters, JitLogonOperations.RequestTimeout,
-                _ => true, a => a.AttemptId == AttemptId,
-                (caller, a, token) => Task.FromResult(new JitLogonStart { AttemptId = a.AttemptId, PublicKey = "agent-key" }));
-            dispatcher.Register<JitLogonAuthentication, bool>(JitLogonOperations.ReportAuthentication, JitLogonOperations.RequestTimeout,
-                _ => true, a => a.AttemptId == AttemptId,
-                (caller, a, token) => { lock (Reports) Reports.Add(a); return Task.FromResult(true); });
-            loop = Task.Run(ServeAsync);
+            var dispatcher = new AgentRequestDispatcher();
+            broker = new JitLogonBroker(Launch, _ => { }, caller => caller == Launcher && LauncherThread != null && !LauncherThread.IsAlive, () => this);
+            broker.RegisterHandlers(dispatcher, caller => caller.ExecutablePath == Provider.ExecutablePath, caller => caller.ExecutablePath == Launcher.ExecutablePath);
+            server = new TalroNia.AgentPipeServer(dispatcher, pipe => callers.TryDequeue(out var caller) ? caller : Launcher, _ => { });
+            server.Start();
         }
 
-        public JitLogonAuthentication[] ReportsSoFar()
+        /// <summary>
+        /// The credential provider asks for a JIT log-in; the agent launches the launcher for the
+        /// new attempt. Returns the launcher's window once it shows.
+        /// </summary>
+        public MainForm StartLogIn()
         {
-            lock (Reports) return Reports.ToArray();
+            LauncherRig.Qr.Clear();
+            callers.Enqueue(Provider);
+            Wait = provider.RequestAsync<JitLogonWait, JitLogonStatus>(JitLogonOperations.WaitForLogon,
+                new JitLogonWait { StartIfMissing = true }, JitLogonOperations.Lifetime, CancellationToken.None);
+            return LauncherRig.WaitUntil(() => Application.OpenForms.Cast<Form>().ToArray().OfType<MainForm>().FirstOrDefault(f => f.Visible),
+                LauncherRig.Timeout, "the launcher window");
         }
 
-        private async Task ServeAsync()
+        private AgentCaller Launch(AgentCaller caller, Guid attemptId)
         {
-            var caller = new AgentCaller(0, 0, 1, "S-1-5-18", "launcher");
-            while (!stopping.IsCancellationRequested)
-            {
-                using (var pipe = waiting = new NamedPipeServerStream("ValnoRio.Agent.v1", PipeDirection.InOut,
-                    NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
-                {
-                    try
-                    {
-                        await pipe.WaitForConnectionAsync(stopping.Token).ConfigureAwait(false);
-                        var request = await AgentPipeProtocol.ReadAsync<AgentRequest>(pipe, stopping.Token).ConfigureAwait(false);
-                        var response = await dispatcher.DispatchAsync(caller, request, stopping.Token).ConfigureAwait(false);
-                        await AgentPipeProtocol.WriteAsync(pipe, response, stopping.Token).ConfigureAwait(false);
-                    }
-                    catch (Exception) { }
-                }
-            }
+            AttemptId = attemptId;
+            var main = typeof(MainForm).Assembly.EntryPoint;
+            LauncherThread = new Thread(() => main.Invoke(null, new object[] { new[] { attemptId.ToString() } }));
+            LauncherThread.SetApartmentState(ApartmentState.STA);
+            LauncherThread.IsBackground = true;
+            LauncherThread.Start();
+            return Launcher;
         }
+
+        public void WaitForLauncherExit()
+        {
+            if (!LauncherThread.Join(LauncherRig.Timeout)) throw new TimeoutException("The launcher did not exit.");
+        }
+
+        public JitLogonAuthentication[] Reports()
+        {
+            lock (reports) return reports.ToArray();
+        }
+
+        JitLogonStart IJitLogonPreparation.Start(Guid attemptId) =>
+            new JitLogonStart { AttemptId = attemptId, PublicKey = "agent-key" };
+
+        JitLogonCredential IJitLogonPreparation.Prepare(JitLogonAuthentication authentication, CancellationToken cancellation)
+        {
+            lock (reports) reports.Add(authentication);
+            return new JitLogonCredential { AttemptId = authentication.AttemptId, Username = @"PC\jit", Password = "secret", UserSid = "S-1-5-21-1-2-3-1001" };
+        }
+
+        void IDisposable.Dispose() { }
 
         public void Dispose()
         {
-            stopping.Cancel();
-            try { waiting?.Dispose(); } catch (Exception) { }
-            try { loop.Wait(2000); } catch (Exception) { }
+            provider.Dispose();
+            server.Dispose();
+            broker.Dispose();
         }
     }
 
@@ -106,8 +137,8 @@ namespace Security.Tests.Launcher
     }
 
     /// <summary>
-    /// What the launcher needs around it: the agent's settings in (Mono's) registry, the agent on
-    /// its pipe, and the form run on a UI thread of its own as Program.Main runs it.
+    /// What the launcher needs around it: the agent's settings in (Mono's) registry, a way to read
+    /// its QR codes and private parts, and the admin's side of the offline challenge.
     /// </summary>
     static class LauncherRig
     {
@@ -130,10 +161,9 @@ namespace Security.Tests.Launcher
         public static readonly string OfflinePublicKeyBase64;
 
         /// <summary>
-        /// The agent's encrypted settings and the API address; deployment null leaves no server to
-        /// reach.
+        /// The agent's encrypted settings: its API token, computer id and offline public key.
         /// </summary>
-        public static void SetAgentSettings(string deployment)
+        public static void SeedAgentSettings()
         {
             var encryption = new QuaroMex.Adapters.Encryption.DpapiCryptoWithLegacyFallback(QuaroMex.Lib.State.EncryptionKey);
             using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ValnoRio"))
@@ -144,37 +174,31 @@ namespace Security.Tests.Launcher
                     ComputerId = ComputerId,
                     OfflinePublicKey = OfflinePublicKeyBase64
                 })));
-                key.SetValue("Deployment", deployment ?? "http://127.0.0.1:9");
             }
         }
 
         /// <summary>
-        /// Program.Main's steps after the log start: the parameters from the agent, then the form
-        /// on an STA thread until it exits. Returns the form once it is up.
+        /// Points the API address at a closed port until disposed, so creating a request fails.
         /// </summary>
-        public static (MainForm form, Thread thread) Start(TestAgent agent)
+        public static IDisposable ApiUnreachable()
         {
-            Qr.Clear();
-            var core = Core.GetCore();
-            var parameters = core.GetJitParameters(new JitLogonAttempt { AttemptId = agent.AttemptId });
-            MainForm form = null;
-            var shown = new ManualResetEventSlim();
-            var thread = new Thread(() =>
+            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ValnoRio"))
             {
-                form = new MainForm(core, parameters);
-                form.Shown += (s, e) => shown.Set();
-                Application.Run(form);
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.IsBackground = true;
-            thread.Start();
-            if (!shown.Wait(Timeout)) throw new TimeoutException("The launcher window did not show.");
-            return (form, thread);
+                var deployment = key.GetValue("Deployment");
+                key.SetValue("Deployment", "http://127.0.0.1:9");
+                return new Restore(() =>
+                {
+                    using (var again = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ValnoRio"))
+                        again.SetValue("Deployment", deployment ?? "");
+                });
+            }
         }
 
-        public static void WaitForExit(Thread thread)
+        sealed class Restore : IDisposable
         {
-            if (!thread.Join(Timeout)) throw new TimeoutException("The launcher did not exit.");
+            private readonly Action undo;
+            public Restore(Action undo) { this.undo = undo; }
+            public void Dispose() => undo();
         }
 
         public static T WaitUntil<T>(Func<T> probe, TimeSpan timeout, string what) where T : class

@@ -3,27 +3,110 @@ using System.Linq;
 using System.Windows.Forms;
 using AEOperatingSystemLogInRequestLauncher;
 using AEOperatingSystemLogInRequestLauncher.Lib;
+using Newtonsoft.Json.Linq;
+using QuaroMex.Entities;
 using QuaroMex.Lib;
+using Security.Tests.Support;
 using Xunit;
 using static Security.Tests.Launcher.LauncherRig;
 
 namespace Security.Tests.Launcher
 {
     /// <summary>
-    /// The JIT log-in launcher (001), run as Program.Main runs it, against an agent on the pipe.
-    /// WinForms: run under xvfb-run.
+    /// The JIT log-in launcher (001), started from its Main by the agent's JIT broker for the
+    /// attempt the broker made, against the stand-in API server. WinForms: run under xvfb-run.
     /// </summary>
     [Collection("AgentPipe")]
-    public class LauncherTests
+    public class LauncherTests : IClassFixture<ApiServerFixture>
     {
-        sealed class MainFormParts
+        readonly ApiServerFixture api;
+
+        public LauncherTests(ApiServerFixture api)
+        {
+            this.api = api;
+            api.Put("/stub/agent", new { authToken = AuthToken });
+            SeedAgentSettings();
+        }
+
+        JObject Request(string id) => (JObject)api.Get("/stub/requests/" + id);
+
+        [Fact]
+        public void OnlineQrLogIn_CreatesTheRequest_ShowsItsQr_AndReportsTheAuthenticationToTheAgent()
+        {
+            using (var agent = new TestAgent())
+            {
+                agent.StartLogIn();
+                var qr = Qr.WaitFor("requestId", Timeout);
+                var id = (string)qr["requestId"];
+                Assert.Equal("agent-key", (string)qr["publicKey"]);
+                // Local groups from the machine's store, less BUILTIN\Users; no domain part off a domain.
+                var sent = (JObject)Request(id)["body"];
+                var groups = sent["selectedLocalGroups"].Values<string>().ToList();
+                Assert.Contains("root", groups);
+                Assert.DoesNotContain("users", groups);
+                Assert.Null(sent["domainName"]);
+
+                api.Post("/stub/requests/" + id + "/approve");
+                agent.WaitForLauncherExit();
+
+                var report = Assert.Single(agent.Reports());
+                Assert.Equal((agent.AttemptId, id, false), (report.AttemptId, report.RequestId, report.Offline));
+                Assert.Equal(JitLogonPhase.Prepared, agent.Wait.GetAwaiter().GetResult().Phase);
+            }
+        }
+
+        [Fact]
+        public void PushApproval_LinkRequestsApproval_AndClosingTheWindowWithdrawsIt()
+        {
+            using (var agent = new TestAgent())
+            {
+                var form = agent.StartLogIn();
+                var id = (string)Qr.WaitFor("requestId", Timeout)["requestId"];
+                var link = Field<LinkLabel>(form, "LinkRequestApproval");
+
+                OnUiThread(form, () => Call(form, "LinkRequestApproval_LinkClicked", link, null));
+                WaitUntil(() => (string)form.Invoke(new Func<string>(() => link.Text)) ==
+                    "Approval request sent. Waiting for approval from the mobile app.", "the approval status");
+                Assert.Single(Request(id)["approvalRequests"]);
+
+                OnUiThread(form, form.Close);
+                agent.WaitForLauncherExit();
+                Assert.Equal("withdrawn", (string)Request(id)["state"]);
+                Assert.Empty(agent.Reports());
+                // Ends the poll, which a withdrawn request does not.
+                api.Post("/stub/requests/" + id + "/expire");
+            }
+        }
+
+        [Theory]
+        [InlineData("expire", "Can not authenticate the Request.", "pending")]
+        [InlineData("deny", "The Request was denied.", "denied")]
+        [InlineData("fail", "Can not authenticate the Request.", "failed")]
+        public void Poll_EndsOnExpiredDeniedOrFailed_WithItsMessage_AndNoReport(string action, string message, string state)
+        {
+            using (var agent = new TestAgent())
+            {
+                agent.StartLogIn();
+                var id = (string)Qr.WaitFor("requestId", Timeout)["requestId"];
+
+                api.Post("/stub/requests/" + id + "/" + action);
+                Assert.Equal(message, DismissMessageBox());
+                agent.WaitForLauncherExit();
+
+                Assert.Empty(agent.Reports());
+                // Without a pushed approval nothing is withdrawn.
+                Assert.Equal(state, (string)Request(id)["state"]);
+            }
+        }
+
+        sealed class CodeEntry
         {
             public MainForm Form;
             public PlaceholderTextBox Code;
             public RoundedButton Submit;
             public Label Error;
 
-            public MainFormParts(MainForm form)
+            public CodeEntry(MainForm form)
             {
                 Form = form;
                 Code = Field<PlaceholderTextBox>(form, "TextOfflineChallengeResponse");
@@ -46,66 +129,60 @@ namespace Security.Tests.Launcher
         }
 
         [Fact]
-        public void OfflineChallenge_WhenCreateFails_RightCodeIsReportedOffline()
+        public void OfflineChallenge_WhenCreateFails_TheRightCodeIsReportedOffline()
         {
-            SetAgentSettings(null);
+            using (ApiUnreachable())
             using (var agent = new TestAgent())
             {
-                var (form, thread) = Start(agent);
-                var parts = new MainFormParts(form);
+                var entry = new CodeEntry(agent.StartLogIn());
                 var secret = OpenChallenge((string)Qr.WaitFor("offlineChallenge", Timeout)["offlineChallenge"]);
-                Assert.Equal(ComputerId, (string)secret["computerId"]);
-                Assert.Equal(OfflineJitAdminFlow.PURPOSE_JIT_LOG_IN, (int)secret["purpose"]);
+                Assert.Equal((ComputerId, OfflineJitAdminFlow.PURPOSE_JIT_LOG_IN), ((string)secret["computerId"], (int)secret["purpose"]));
 
-                parts.Enter(((string)secret["code"]).ToLowerInvariant());
-                WaitForExit(thread);
+                entry.Enter(((string)secret["code"]).ToLowerInvariant());
+                agent.WaitForLauncherExit();
 
-                var report = Assert.Single(agent.ReportsSoFar());
+                var report = Assert.Single(agent.Reports());
                 Assert.Equal((agent.AttemptId, true), (report.AttemptId, report.Offline));
                 Assert.True(Guid.TryParse(report.RequestId, out _));
             }
         }
 
         [Fact]
-        public void OfflineChallenge_WrongCodesPauseTwoSecondsAndTwoMinutesFromTheFourthMiss()
+        public void OfflineChallenge_WrongCodesPauseTwoSeconds_AndTwoMinutesFromTheFourthMiss()
         {
-            SetAgentSettings(null);
+            using (ApiUnreachable())
             using (var agent = new TestAgent())
             {
-                var (form, thread) = Start(agent);
-                var parts = new MainFormParts(form);
+                var entry = new CodeEntry(agent.StartLogIn());
                 var code = (string)OpenChallenge((string)Qr.WaitFor("offlineChallenge", Timeout)["offlineChallenge"])["code"];
                 var wrong = (code[0] == 'A' ? "B" : "A") + code.Substring(1);
 
-                foreach (var expectedPause in new[] { 2000, 2000, 2000, 120000 })
+                foreach (var pause in new[] { 2000, 2000, 2000, 120000 })
                 {
-                    parts.Enter(wrong);
-                    var after = (Tuple<bool, bool, string, int>)form.Invoke(new Func<Tuple<bool, bool, string, int>>(() => Tuple.Create(
-                        parts.Submit.Enabled, parts.Error.Visible, parts.Error.Text,
-                        Field<Timer>(form, "_offlineCooldownTimer").Interval)));
-                    Assert.Equal(Tuple.Create(false, true, "Response code was not accepted.", expectedPause), after);
+                    entry.Enter(wrong);
+                    var after = (Tuple<bool, bool, string, int>)entry.Form.Invoke(new Func<Tuple<bool, bool, string, int>>(() => Tuple.Create(
+                        entry.Submit.Enabled, entry.Error.Visible, entry.Error.Text, Field<Timer>(entry.Form, "_offlineCooldownTimer").Interval)));
+                    Assert.Equal(Tuple.Create(false, true, "Response code was not accepted.", pause), after);
                 }
 
-                Assert.Empty(agent.ReportsSoFar());
-                OnUiThread(form, form.Close);
-                WaitForExit(thread);
+                Assert.Empty(agent.Reports());
+                OnUiThread(entry.Form, entry.Form.Close);
+                agent.WaitForLauncherExit();
             }
         }
 
         [Fact]
-        public void OfflineChallenge_SealsTheCodeForTheKeyHolderAndValidatesTypedInput()
+        public void OfflineChallenge_SealsTheCodeForTheKeyHolder_AndValidatesTypedInput()
         {
             var (challenge, code) = OfflineJitAdminFlow.GenerateChallenge("pc-1", OfflinePublicKeyBase64);
-            var encoded = OfflineChallengeResponse.EncodeOfflineChallengeData(challenge);
-            var secret = OpenChallenge(encoded);
+            var secret = OpenChallenge(OfflineChallengeResponse.EncodeOfflineChallengeData(challenge));
             Assert.Equal((code, 2, "pc-1"), ((string)secret["code"], (int)secret["purpose"], (string)secret["computerId"]));
             Assert.Matches("^[A-HJ-NP-Z2-9]{8}$", code);
             Assert.DoesNotContain(code, challenge);
             Assert.NotEqual(code, OfflineJitAdminFlow.GenerateChallenge("pc-1", OfflinePublicKeyBase64).responseCodePlaintext);
 
             Assert.True(OfflineJitAdminFlow.ValidateResponse(code, " " + code.ToLowerInvariant() + " "));
-            var wrong = (code[7] == '2' ? "3" : "2");
-            Assert.False(OfflineJitAdminFlow.ValidateResponse(code, code.Substring(0, 7) + wrong));
+            Assert.False(OfflineJitAdminFlow.ValidateResponse(code, code.Substring(0, 7) + (code[7] == '2' ? "3" : "2")));
             Assert.False(OfflineJitAdminFlow.ValidateResponse(code, code.Substring(0, 7)));
             Assert.False(OfflineJitAdminFlow.ValidateResponse(code, null));
             Assert.False(OfflineJitAdminFlow.ValidateResponse(null, ""));

@@ -9,6 +9,7 @@ using Microsoft.Win32;
 using QuaroMex.Adapters.AgentIpc;
 using QuaroMex.Entities;
 using QuaroMex.Entities.AgentIpc;
+using Security.Tests.Support;
 using TalroNia;
 using TalroNia.Lib;
 using Xunit;
@@ -22,7 +23,7 @@ namespace Security.Tests.TalroNia
     /// queues, and the JIT launcher start is recorded.
     /// </summary>
     [Collection("AgentPipe")]
-    public class AgentPipeTests : IDisposable
+    public class AgentPipeTests : IClassFixture<ApiServerFixture>, IDisposable
     {
         const int Session = 3;
         static readonly Process Self = Process.GetCurrentProcess();
@@ -41,18 +42,26 @@ namespace Security.Tests.TalroNia
         readonly List<JitLogonAuthentication> prepared = new List<JitLogonAuthentication>();
         readonly AgentService service = new AgentService();
         readonly AgentPipeClient client = new AgentPipeClient();
+        readonly ApiServerFixture api;
+        readonly Func<IJitLogonPreparation> realPreparation;
+        Func<IJitLogonPreparation> preparation;
 
-        public AgentPipeTests()
+        public AgentPipeTests(ApiServerFixture api)
         {
+            this.api = api;
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ValnoRio").Close();
             service.IdentifyCaller = pipe => callers.TryDequeue(out var caller) ? caller : null;
             service.LaunchJitLauncher = (provider, attemptId) => { launched.Add(attemptId); return Launcher; };
             service.CloseProcess = closed.Add;
-            var createPreparation = service.CreateJitLogonPreparation;
-            service.CreateJitLogonPreparation = () => new AccountsStandIn(createPreparation(), prepared);
+            realPreparation = service.CreateJitLogonPreparation;
+            preparation = () => new AccountsStandIn(realPreparation(), prepared);
+            service.CreateJitLogonPreparation = () => preparation();
             service.StartAgent();
             Core.GetCore().State.SetOperatingSystemLogInRequestsConfiguration(
                 new OperatingSystemLogInRequestsConfiguration { IsEnabled = true, LogInUsername = "tech" });
+            Core.GetCore().State.SetAuthToken("agent-token");
+            api.Put("/stub/agent", new { authToken = "agent-token" });
+            Core.GetCore().State.TechnicianMode.Disable(new TechnicianModeChange { ChangedBy = "test" });
         }
 
         public void Dispose()
@@ -150,6 +159,22 @@ namespace Security.Tests.TalroNia
             Assert.False(wait.IsCompleted);
         }
 
+        [Fact]
+        public void JitLogon_ARequestTheServerExpiredFailsTheAttemptWithItsReason()
+        {
+            preparation = realPreparation;
+            var requestId = (string)Newtonsoft.Json.Linq.JObject.Parse(new QuaroMex.Adapters.GatewayProtocol.WebClient()
+                .Send("agent-token", api.BaseUrl + "/api/operatingSystemLogInRequests", "{\"selectedLocalGroups\":[\"Administrators\"]}"))["operatingSystemLogInRequest"]["id"];
+            api.Post("/stub/requests/" + requestId + "/expire");
+            var (wait, attemptId) = StartJitLogon();
+
+            Assert.True(Ask<JitLogonAuthentication, bool>(Launcher, JitLogonOperations.ReportAuthentication,
+                new JitLogonAuthentication { AttemptId = attemptId, RequestId = requestId }));
+
+            var status = wait.GetAwaiter().GetResult();
+            Assert.Equal((JitLogonPhase.Failed, "The log-in request is no longer available."), (status.Phase, status.Error));
+        }
+
         static UacElevationApprovedCredential ApprovedCredential() =>
             new UacElevationApprovedCredential { RequestId = Guid.NewGuid(), Username = @"PC\admin", Password = "secret" };
 
@@ -184,6 +209,43 @@ namespace Security.Tests.TalroNia
             Assert.Contains("InvalidRequest", Refusal(() => Ask<UacSerializationReport, bool>(Consent, UacElevationOperations.ReportSerialization,
                 new UacSerializationReport { ProviderId = providerId, RequestId = credential.RequestId, Result = UacElevationResult.Canceled })));
             Assert.False(prompt.IsCompleted);
+        }
+    
+        string NewServerSession() => (string)Newtonsoft.Json.Linq.JObject.Parse(new QuaroMex.Adapters.GatewayProtocol.WebClient()
+            .Send("agent-token", api.BaseUrl + "/api/technicianModeSessions", "{}"))["id"];
+
+        TechnicianModeStatus Status() => Ask<TechnicianModeQuery, TechnicianModeStatus>(User, TechnicianModeOperations.GetStatus, new TechnicianModeQuery());
+
+        [Fact]
+        public void TechnicianMode_EnabledWithAnAuthenticatedServerSession_AndDisabled()
+        {
+            var sessionId = NewServerSession();
+            api.Post("/stub/technician-mode-sessions/" + sessionId + "/authenticate", new { technicianFullName = "Tech Nician" });
+            Assert.False(Status().Enabled);
+
+            Assert.True(Ask<TechnicianModeGrant, bool>(TechnicianModeLauncher, TechnicianModeOperations.Enable,
+                new TechnicianModeGrant { ChangedBy = "Tech Nician", Session = new TechnicianModeSession { Id = sessionId } }));
+
+            var status = Status();
+            Assert.Equal((true, sessionId, "authenticated"), (status.Enabled, status.Session?.Id, status.Session?.State));
+            // The other programs read the registry copy.
+            var encryption = new QuaroMex.Adapters.Encryption.DpapiCryptoWithLegacyFallback(QuaroMex.Lib.State.EncryptionKey);
+            Assert.True(QuaroMex.Lib.State.GetTechnicianMode(encryption.DecryptString));
+
+            Assert.True(Ask<TechnicianModeChange, bool>(TechnicianModeLauncher, TechnicianModeOperations.Disable, new TechnicianModeChange { ChangedBy = "Tech Nician" }));
+            status = Status();
+            Assert.Equal((false, null), (status.Enabled, status.Session));
+            Assert.False(QuaroMex.Lib.State.GetTechnicianMode(encryption.DecryptString));
+        }
+
+        [Fact]
+        public void TechnicianMode_RefusesASessionTheServerHasNotAuthenticated_AndEnableFromOtherPrograms()
+        {
+            var grant = new TechnicianModeGrant { ChangedBy = "Tech Nician", Session = new TechnicianModeSession { Id = NewServerSession() } };
+
+            Assert.False(Ask<TechnicianModeGrant, bool>(TechnicianModeLauncher, TechnicianModeOperations.Enable, grant));
+            Assert.Contains("Unauthorized", Refusal(() => Ask<TechnicianModeGrant, bool>(User, TechnicianModeOperations.Enable, grant)));
+            Assert.False(Status().Enabled);
         }
     }
 }

@@ -40,6 +40,22 @@ namespace Security.Tests.TechMode
         }
 
         [Fact]
+        public void NonSystemStartAsksTheAgentToRelaunch()
+        {
+            using (var world = new TechModeWorld())
+            {
+                Directory.Delete(world.CommonDataPath);
+                var launcher = Core.CreateForCurrentProcess().UseCases.Launcher;
+                launcher.EnsureLocalAgentCommandInfrastructure();
+                launcher.RequestTechnicianModeLauncherRelaunchFromNonSystemProcess();
+
+                var line = File.ReadAllLines(Path.Combine(world.CommonDataPath, "launchTechnicianModeLauncher.txt")).Single();
+                var request = JObject.Parse(System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(line)));
+                Assert.Equal(System.Diagnostics.Process.GetCurrentProcess().SessionId, (int)request["sessionId"]);
+            }
+        }
+
+        [Fact]
         public async Task StartWithOnlineApproval()
         {
             using (var world = new TechModeWorld())

@@ -48,7 +48,10 @@ namespace Security.Tests.TechMode
                 offlinePublicKey = Convert.ToBase64String(Encoding.UTF8.GetBytes(rsa.ToXmlString(false)));
             }
 
-            var exe = Path.Combine(RepositoryRoot(), "stubs", "ApiServer", "bin", "Debug", "net48", "ApiServer.exe");
+            // A server of its own, so each test sees only the sessions and time entries it made.
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ApiServer.exe");
+            if (!File.Exists(exe))
+                exe = Path.Combine(RepositoryRoot(), "stubs", "ApiServer", "bin", "Debug", "net48", "ApiServer.exe");
             api = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" 0 --parent " + Process.GetCurrentProcess().Id)
             {
                 UseShellExecute = false, RedirectStandardOutput = true
@@ -88,6 +91,16 @@ namespace Security.Tests.TechMode
             agent = new AgentPipeServer(dispatcher,
                 pipe => new AgentCaller(self.Id, self.StartTime.ToUniversalTime().Ticks, 1, "S-1-5-18", AgentService.TechnicianModeLauncherPath), _ => { });
             agent.Start();
+
+            // Waits until the agent answers, as a running service would.
+            using (var client = new QuaroMex.Adapters.AgentIpc.AgentPipeClient())
+            {
+                for (int i = 0; ; i++)
+                {
+                    try { client.Request<TechnicianModeQuery, TechnicianModeStatus>(TechnicianModeOperations.GetStatus, new TechnicianModeQuery(), TimeSpan.FromSeconds(5)); break; }
+                    catch (Exception) when (i < 50) { System.Threading.Thread.Sleep(100); }
+                }
+            }
         }
 
         static string RepositoryRoot()
@@ -122,7 +135,10 @@ namespace Security.Tests.TechMode
             using (var stream = new MemoryStream(png))
             using (var bitmap = new Bitmap(stream))
             {
-                var result = new ZXing.BarcodeReader().Decode(bitmap);
+                var reader = new ZXing.BarcodeReader();
+                reader.Options.PureBarcode = true;
+                reader.Options.TryHarder = true;
+                var result = reader.Decode(bitmap);
                 return JObject.Parse(result.Text);
             }
         }

@@ -76,7 +76,7 @@ namespace TalroNia.Adapters.RealtimeEvents
                 // to hex digits and dashes.
                 var encodedChannels = computerId ?? "";
                 var v = "1.2";
-                var url = $"https://main.realtime.ably.net/event-stream?channels={encodedChannels}&v={v}&key={plainAblyKey}";
+                var url = $"{RealtimeEventsHost()}/event-stream?channels={encodedChannels}&v={v}&key={plainAblyKey}";
                 // Kept across reconnects and sent as Last-Event-ID, so the server can resume after
                 // the last dispatched event.
                 string lastId = null; // For continuity if we must reconnect
@@ -225,6 +225,15 @@ namespace TalroNia.Adapters.RealtimeEvents
         /// Expects "&lt;ivHex&gt;:&lt;cipherHex&gt;" and decrypts it with AES-CBC and PKCS7
         /// padding. Any failure is reported through errorMessage instead of being thrown.
         /// </summary>
+        /// <summary>
+        /// The stream host, from HKLM\SOFTWARE\ValnoRio\RealtimeEventsHost when set.
+        /// </summary>
+        private static string RealtimeEventsHost()
+        {
+            using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ValnoRio"))
+                return (key?.GetValue("RealtimeEventsHost") as string)?.TrimEnd('/') ?? "https://main.realtime.ably.net";
+        }
+
         private bool TryDecryptAblySubscriberApiKey(string encryptedPayload, out string plainAblyKey, out string errorMessage)
         {
             plainAblyKey = null;

@@ -34,7 +34,7 @@ namespace PelneTia.Lib.Common
         {
             var currentElevationMode = GetElevationMode();
 
-            // When the elevation mode itself is TechnicianMode, the previously saved mode is
+            // When the elevation mode itself is TechnicianBypass, the previously saved mode is
             // restored instead of calling the disable routine.
             if (currentElevationMode == ELEVATION_MODE.TechnicianBypass)
             {

@@ -183,7 +183,7 @@ namespace PelneTia.Lib.Launcher
 
             var currentTechnicianMode = GetTechnicianMode();
             var currentElevationMode = GetElevationMode();
-            // The previous mode is saved only when it is not TechnicianMode, so turning the mode
+            // The previous mode is saved only when it is not TechnicianBypass, so turning the mode
             // off later restores a real prior mode.
             if (!currentTechnicianMode && currentElevationMode != ELEVATION_MODE.TechnicianBypass)
             {

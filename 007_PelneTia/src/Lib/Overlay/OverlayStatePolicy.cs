@@ -46,7 +46,7 @@ namespace PelneTia.Lib.Overlay
                 string.IsNullOrWhiteSpace(currentSession.TicketingInfo.TimeEnd);
 
             // Approval is still pending when technician mode is on, approval is required, and the
-            // elevation mode has not yet switched to TechnicianMode.
+            // elevation mode has not yet switched to TechnicianBypass.
             var hasTimeout = technicianModeEnabled &&
                 shouldAuthenticate &&
                 elevationMode != ELEVATION_MODE.TechnicianBypass;
@@ -94,7 +94,7 @@ namespace PelneTia.Lib.Overlay
 
         /// <summary>
         /// Close takes precedence: once technician mode is known to be off and the elevation mode
-        /// is not TechnicianMode, nothing else is checked.
+        /// is not TechnicianBypass, nothing else is checked.
         /// </summary>
         public static OverlayTickCommand ResolveStateTickCommand(
             ELEVATION_MODE previousElevationMode,

@@ -42,6 +42,7 @@ namespace QuaroMex.Adapters.Storage
             // OpenSubKey returns null when the path is missing, and then the next call throws.
             RegistryKey registryKey = OpenSubKey(RootNode, SubKeyPath, true);
             var registryValue = ObjectToString(RegistryGetValue(registryKey, KeyName));
+            RegistryClose(registryKey);
             // A missing or empty value means nothing has been stored yet, so every key reads as
             // null.
             if (registryValue != null && registryValue != "")
