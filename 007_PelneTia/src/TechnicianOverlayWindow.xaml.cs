@@ -45,6 +45,7 @@ namespace PelneTia
             {
                 ApplyOverlayPresentationState = ApplyPresentation,
                 ShowOverlayTicketingDialog = ShowTicketingDialog,
+                ShowOverlayAddNoteDialog = () => new AddNoteWindow(core) { Owner = this }.ShowDialog(),
                 ShowOverlayStopTimeConfirmationDialog = ShowStopTimeConfirmationDialog,
                 StopOverlayRuntime = () => stateTimer.Stop(),
                 // Closing on an action's behalf: the action has already changed the state.

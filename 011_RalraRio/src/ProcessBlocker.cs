@@ -128,7 +128,6 @@ namespace RalraRio
                     }
 
                     var result = Lib.ProcessBlocker.DetermineActionBasedOnRules(orderedAutoBlockerRules, processCreationEvent, autoBlockerMode, technicianMode);
-writeToLog("DEBUGZ " + JsonConvert.SerializeObject(orderedAutoBlockerRules.GetRules()) + " EVENT " + JsonConvert.SerializeObject(processCreationEvent.ProcessInfo.File) + " -> " + result.ActionToBeTaken);
                     writeToLog(string.Format("[{0}] Finished determining action based on rules", processCreationEvent.ProcessInfo.ProcessId));
                     return result;
                 }

@@ -50,6 +50,23 @@ namespace ApiServer
         public JObject Json => Token as JObject ?? throw new ApiError(400, "a JSON object is expected");
     }
 
+    /// <summary>
+    /// An open realtime event stream (server-sent events) on some channels.
+    /// </summary>
+    class Subscriber
+    {
+        public HashSet<string> Channels;
+        public List<string> Missed;
+        public HttpListenerResponse Response;
+
+        public void Write(string frame)
+        {
+            var bytes = Encoding.UTF8.GetBytes(frame);
+            Response.OutputStream.Write(bytes, 0, bytes.Length);
+            Response.OutputStream.Flush();
+        }
+    }
+
     static class Program
     {
         const long RequestTtlMs = 10 * 60 * 1000;
@@ -80,6 +97,11 @@ namespace ApiServer
         static readonly Dictionary<string, JObject> agentUpdateRequests = new Dictionary<string, JObject>();
         static readonly Dictionary<string, JObject> approvalRequests = new Dictionary<string, JObject>();
         static readonly JArray calls = new JArray();
+        // Realtime events: the stand-in's own subscriber key, the events pushed and the open streams.
+        static readonly string realtimeKey = NewId();
+        const string RealtimeKeySecret = "YOUR_SUBSCRIBER_KEY_ENCRYPTION_SECRET"; // the agent's placeholder secret
+        static readonly List<Tuple<long, string, string>> realtimeEvents = new List<Tuple<long, string, string>>();
+        static readonly List<Subscriber> subscribers = new List<Subscriber>();
 
         static readonly string[] RequestDataKeys = { "certificateAuthorityFingerprint", "encryptedPayload", "mobileDevicePublicKey", "mobileDevicePublicKeySignature", "payload", "payloadSignature" };
         static readonly string[] AgentUpdateStatuses = { "downloadStarted", "downloadFailed", "verificationFailed", "started", "completed", "failed" };
@@ -169,6 +191,18 @@ namespace ApiServer
             Route("POST", "/api/requests", CreateApprovalRequest);
             Route("GET", "/api/requests/{id}", c => FindApprovalRequest(c["id"]));
 
+            // Realtime events (002's subscription), as server-sent events.
+            Route("GET", "/event-stream", c =>
+            {
+                if (c.Query("key") != realtimeKey)
+                    return "event: error\ndata: " + new JObject { ["code"] = 40101, ["statusCode"] = 401, ["message"] = "invalid key" }.ToString(Formatting.None) + "\n\n";
+                var channels = new HashSet<string>((c.Query("channels") ?? "").Split(','));
+                long.TryParse(c.Request.Headers["Last-Event-ID"], out var lastId);
+                var missed = c.Request.Headers["Last-Event-ID"] == null ? new List<string>()
+                    : realtimeEvents.Where(e => e.Item1 > lastId && channels.Contains(e.Item2)).Select(e => e.Item3).ToList();
+                return new Subscriber { Channels = channels, Missed = missed };
+            });
+
             // The admin portal and the mobile app.
             Route("GET", "/stub/calls", c => calls);
             Route("PUT", "/stub/agent", c => Merge(agent, c.Json));
@@ -209,6 +243,27 @@ namespace ApiServer
             });
             Route("GET", "/stub/time-entries", c => timeEntries);
 
+            Route("POST", "/stub/realtime/{channel}", c =>
+            {
+                var body = c.Json;
+                var message = body["message"];
+                var id = realtimeEvents.Count + 1;
+                var data = new JObject
+                {
+                    ["name"] = (string)body["name"] ?? "message", ["channel"] = c["channel"],
+                    ["data"] = message == null ? "" : message.Type == JTokenType.String ? (string)message : message.ToString(Formatting.None)
+                };
+                var frame = "id: " + id + "\ndata: " + data.ToString(Formatting.None) + "\n\n";
+                realtimeEvents.Add(Tuple.Create((long)id, c["channel"], frame));
+                int delivered = 0;
+                foreach (var subscriber in subscribers.Where(x => x.Channels.Contains(c["channel"])).ToList())
+                {
+                    try { subscriber.Write(frame); delivered++; }
+                    catch (Exception) { subscribers.Remove(subscriber); }
+                }
+                return new JObject { ["id"] = id, ["delivered"] = delivered };
+            });
+            Route("GET", "/stub/realtime", c => new JObject { ["key"] = realtimeKey, ["encryptedKey"] = EncryptedRealtimeKey(), ["openStreams"] = subscribers.Count });
             Route("GET", "/stub/approval-requests", c => new JArray(approvalRequests.Values));
             Route("POST", "/stub/approval-requests", CreateApprovalRequest);
             Route("POST", "/stub/approval-requests/{id}/approve", c =>
@@ -248,6 +303,7 @@ namespace ApiServer
             var result = (JObject)configuration.DeepClone();
             Merge(result, updatedAt);
             if (result["pendingActions"] == null) result["pendingActions"] = new JArray();
+            if (result["encryptedRealtimeEventsApiKey"] == null) result["encryptedRealtimeEventsApiKey"] = EncryptedRealtimeKey();
             if (result["endpoints"] == null)
             {
                 JObject At(string path) => new JObject { ["resourceUrl"] = c.Base + path, ["version"] = 1 };
@@ -260,6 +316,25 @@ namespace ApiServer
                 };
             }
             return result;
+        }
+
+        /// <summary>
+        /// "&lt;ivHex&gt;:&lt;cipherHex&gt;": AES-256-CBC of the subscriber key, keyed by the first 32
+        /// characters of base64(SHA256(secret)), as the agent decrypts it.
+        /// </summary>
+        static string EncryptedRealtimeKey()
+        {
+            using (var sha = SHA256.Create())
+            using (var aes = Aes.Create())
+            {
+                aes.Key = Encoding.UTF8.GetBytes(Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(RealtimeKeySecret))).Substring(0, 32));
+                aes.GenerateIV();
+                aes.Mode = CipherMode.CBC;
+                aes.Padding = PaddingMode.PKCS7;
+                var plain = Encoding.UTF8.GetBytes(realtimeKey);
+                var cipher = aes.CreateEncryptor().TransformFinalBlock(plain, 0, plain.Length);
+                return BitConverter.ToString(aes.IV).Replace("-", "").ToLower() + ":" + BitConverter.ToString(cipher).Replace("-", "").ToLower();
+            }
         }
 
         // ---- Operating-system log-in requests ----
@@ -601,9 +676,14 @@ namespace ApiServer
             int status = 200;
             object result;
             string body;
-            using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
-                body = reader.ReadToEnd();
-            var path = request.Url.AbsolutePath.Length > 1 ? request.Url.AbsolutePath.TrimEnd('/') : request.Url.AbsolutePath;
+            string path;
+            try
+            {
+                using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
+                    body = reader.ReadToEnd();
+                path = request.Url.AbsolutePath.Length > 1 ? request.Url.AbsolutePath.TrimEnd('/') : request.Url.AbsolutePath;
+            }
+            catch (Exception) { return; }
             try
             {
                 lock (sync)
@@ -630,20 +710,35 @@ namespace ApiServer
             catch (FormatException e) { status = 400; result = new JObject { ["error"] = e.Message }; }
             catch (Exception e) { status = 500; result = new JObject { ["error"] = e.ToString() }; }
 
-            byte[] bytes;
-            if (result is byte[] raw) { bytes = raw; context.Response.ContentType = "application/octet-stream"; }
-            else
-            {
-                bytes = Encoding.UTF8.GetBytes(result is JToken token ? token.ToString(Formatting.None) : JsonConvert.SerializeObject(result));
-                context.Response.ContentType = "application/json; charset=utf-8";
-            }
             Console.WriteLine(request.HttpMethod + " " + path + " -> " + status);
             try
             {
-                context.Response.StatusCode = status;
-                context.Response.ContentLength64 = bytes.Length;
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
+                var response = context.Response;
+                response.StatusCode = status;
+                if (result is Subscriber subscriber)
+                {
+                    // An event stream stays open; events are written as they are pushed.
+                    response.ContentType = "text/event-stream";
+                    response.SendChunked = true;
+                    subscriber.Response = response;
+                    lock (sync)
+                    {
+                        foreach (var missed in subscriber.Missed) subscriber.Write(missed);
+                        subscribers.Add(subscriber);
+                    }
+                    return;
+                }
+                byte[] bytes;
+                if (result is byte[] raw) { bytes = raw; response.ContentType = "application/octet-stream"; }
+                else if (result is string text) { bytes = Encoding.UTF8.GetBytes(text); response.ContentType = "text/event-stream"; }
+                else
+                {
+                    bytes = Encoding.UTF8.GetBytes(result is JToken token ? token.ToString(Formatting.None) : JsonConvert.SerializeObject(result));
+                    response.ContentType = "application/json; charset=utf-8";
+                }
+                response.ContentLength64 = bytes.Length;
+                response.OutputStream.Write(bytes, 0, bytes.Length);
+                response.Close();
             }
             catch (Exception) { }
         }
@@ -679,7 +774,10 @@ namespace ApiServer
             var listener = Listen(port, out var baseUrl);
             if (args.Contains("--set-registry"))
                 using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ValnoRio"))
+                {
                     key.SetValue("Deployment", baseUrl);
+                    key.SetValue("RealtimeEventsHost", baseUrl);
+                }
             var parent = Array.IndexOf(args, "--parent");
             if (parent >= 0 && parent + 1 < args.Length)
             {
@@ -699,7 +797,7 @@ namespace ApiServer
             while (true)
             {
                 var context = listener.GetContext();
-                ThreadPool.QueueUserWorkItem(_ => Handle(context, baseUrl));
+                ThreadPool.QueueUserWorkItem(_ => { try { Handle(context, baseUrl); } catch (Exception) { } });
             }
         }
     }

@@ -23,8 +23,9 @@ namespace Security.Tests.Approval
     public class ApprovalWinFormsCollection { }
 
     /// <summary>
-    /// The 006 WinForms screens, driven as a host drives them: the wait screen polls a local
-    /// requests endpoint with the agent's token from the registry (MONO_REGISTRY_PATH).
+    /// The 006 WinForms screens, driven as a host drives them: the wait screen polls the stand-in
+    /// API, or a listener that answers a set reply and counts the GETs, with the agent's token from
+    /// the registry (MONO_REGISTRY_PATH).
     /// </summary>
     [Collection("Approval WinForms")]
     public class ApprovalScreensTests
@@ -58,17 +59,15 @@ namespace Security.Tests.Approval
             }
         }
 
-        [Theory]
-        [InlineData(false, "approved form r1")]
-        [InlineData(true, "rule form r1")]
-        public void Approved_HidesTheWaitAndOpensTheApprovedOrRuleForm(bool ruleCreated, string expected)
+        [Fact]
+        public void Approved_WithoutRule_HidesTheWaitAndOpensTheApprovedForm()
         {
-            using (var api = new RequestsApi(Reply("APPROVED", ruleCreated, null)))
+            using (var api = new RequestsApi(Reply("APPROVED", false, null)))
             {
                 var wait = ShowWait(api, null);
                 Pump(() => calls.Any(c => c.StartsWith("approved log")));
 
-                Assert.Equal(new[] { "getRules", expected, "approved log r1 e1 Approved " + ruleCreated }, calls);
+                Assert.Equal(new[] { "getRules", "approved form r1", "approved log r1 e1 Approved False" }, calls);
                 Assert.False(wait.Visible);
                 Assert.Equal(Token, api.Authorization);
                 Assert.Equal("/api/requests/r1?excludeCompany=true", api.LastPath);

@@ -65,6 +65,8 @@ namespace Security.Tests.Launcher
             callers.Enqueue(Provider);
             Wait = provider.RequestAsync<JitLogonWait, JitLogonStatus>(JitLogonOperations.WaitForLogon,
                 new JitLogonWait { StartIfMissing = true }, JitLogonOperations.Lifetime, CancellationToken.None);
+            System.IO.File.AppendAllText("/tmp/launcher/launch-error.txt", "start\n");
+            System.Threading.Tasks.Task.Delay(5000).ContinueWith(_ => System.IO.File.AppendAllText("/tmp/launcher/launch-error.txt", "wait: " + Wait.Status + " " + Wait.Exception + " launched=" + (LauncherThread != null) + "\n"));
             return LauncherRig.WaitUntil(() => Application.OpenForms.Cast<Form>().ToArray().OfType<MainForm>().FirstOrDefault(f => f.Visible),
                 LauncherRig.Timeout, "the launcher window");
         }
@@ -73,7 +75,11 @@ namespace Security.Tests.Launcher
         {
             AttemptId = attemptId;
             var main = typeof(MainForm).Assembly.EntryPoint;
-            LauncherThread = new Thread(() => main.Invoke(null, new object[] { new[] { attemptId.ToString() } }));
+            LauncherThread = new Thread(() =>
+            {
+                try { main.Invoke(null, new object[] { new[] { attemptId.ToString() } }); }
+                catch (Exception e) { System.IO.File.AppendAllText("/tmp/launcher/launch-error.txt", e + "\n"); }
+            });
             LauncherThread.SetApartmentState(ApartmentState.STA);
             LauncherThread.IsBackground = true;
             LauncherThread.Start();

@@ -14,7 +14,7 @@ namespace Security.Tests.Support
     /// <summary>
     /// Starts the stand-in API server (stubs/ApiServer) under mono on a free 127.0.0.1 port and
     /// points ApiEndpoint at it (HKLM\SOFTWARE\ValnoRio\Deployment, in the registry that
-    /// MONO_REGISTRY_PATH names). Use as IClassFixture&lt;ApiServerFixture&gt; or
+    /// MONO_REGISTRY_PATH names; RealtimeEventsHost too, for 002's event stream). Use as IClassFixture&lt;ApiServerFixture&gt; or
     /// `using (var api = new ApiServerFixture())`. Every fixture in the test process shares one
     /// server; it stops when the last one is disposed (or when the test process ends).
     /// Post/Put/Get/Delete call the stand-in (e.g. api.Post("/stub/requests/" + id + "/approve")).
@@ -38,7 +38,10 @@ namespace Security.Tests.Support
                 users++;
                 // Written on every fixture, in case a test changed it meanwhile.
                 using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ValnoRio"))
+                {
                     key.SetValue("Deployment", baseUrl);
+                    key.SetValue("RealtimeEventsHost", baseUrl);
+                }
             }
         }
 

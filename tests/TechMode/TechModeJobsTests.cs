@@ -276,6 +276,11 @@ namespace Security.Tests.TechMode
                 Assert.True(core.UseCases.Overlay.ResolveOverlayDisplayState(updated, true, ELEVATION_MODE.Live, true, config).ShouldSetupTicketingMode);
                 Assert.Equal(entry["id"].ToString(), (await ticketing.GetLastTimeEntry()).Id);
 
+                // A note to the running ticket (the overlay's Add Note).
+                await ticketing.CreateNote("Replaced the toner", true);
+                var note = world.Api("GET", "/stub/technician-mode-sessions").Single()["notes"].Single();
+                Assert.Equal(("Replaced the toner", true, "k1"), ((string)note["text"], (bool)note["isPrivate"], (string)note["ticketId"]));
+
                 // The "all companies" choice is kept in the agent's settings.
                 ticketing.SetShowTicketsForAllCompanies(true);
                 Assert.True(Core.CreateForCurrentProcess().UseCases.Ticketing.GetShowTicketsForAllCompanies());

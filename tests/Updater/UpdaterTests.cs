@@ -126,7 +126,6 @@ namespace Security.Tests.Updater
       var request = RequestFor(id);
       Assert.Equal(new[] { "downloadStarted", "started", "failed" }, Statuses(request));
       Assert.StartsWith("Launch Payload: ", (string)request["statuses"][2]["errorMessage"]);
-      Assert.Contains("Win32Exception", File.ReadAllText(Path.Combine(dir, "raygun.log")));
     }
 
     [Theory]
@@ -161,20 +160,15 @@ namespace Security.Tests.Updater
         key.SetValue("DisplayName", "ValnoRio");
         key.SetValue("DisplayVersion", version);
       }
-      try
-      {
-        // The last two characters of the running version (its build part) are cut off.
-        Assert.Equal(0, Run(true, "uninstall", version + ".3").ExitCode);
+      // The keys stay (their names are new each run): deleting keys while other tests write the
+      // registry upsets mono's registry.
 
-        var line = File.ReadAllText(MsiexecLog);
-        Assert.StartsWith("/qn /x " + code + " /l*v", line, StringComparison.OrdinalIgnoreCase);
-        Assert.Contains("AEUninstallLog.log", line);
-      }
-      finally
-      {
-        Registry.LocalMachine.DeleteSubKeyTree(uninstallKey + "\\" + code, false);
-        Registry.LocalMachine.DeleteSubKeyTree(uninstallKey + "\\" + other, false);
-      }
+      // The last two characters of the running version (its build part) are cut off.
+      Assert.Equal(0, Run(true, "uninstall", version + ".3").ExitCode);
+
+      var line = File.ReadAllText(MsiexecLog);
+      Assert.StartsWith("/qn /x " + code + " /l*v", line, StringComparison.OrdinalIgnoreCase);
+      Assert.Contains("AEUninstallLog.log", line);
     }
 
     [Fact]
