@@ -1,4 +1,3 @@
-using QuaroMex.Adapters.Logs;
 using QuaroMex.Adapters.PasswordGenerator;
 using QuaroMex.Adapters.Sessions;
 using QuaroMex.Adapters.UserManagement;

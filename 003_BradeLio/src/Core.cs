@@ -81,17 +81,23 @@ namespace BradeLio
   {
     public EventLogging()
     {
-      // Created here only for its constructor's effects; the local is not referenced afterwards.
+      // The Windows event log writer: events 7002-7005.
       QuaroMex.Adapters.Logging.WindowsEvent WindowsEvent = new QuaroMex.Adapters.Logging.WindowsEvent();
+      // An event's loggers, decided at the call: its Windows event while Windows event logging is
+      // enabled, otherwise none. A failing writer is noted in the diagnostic log and never reaches
+      // the provider's callers.
+      FunctionsToExecute = windowsEvent => Core.GetCore().State.GetWindowsEventLoggingEnabled()
+        ? new System.Collections.Generic.List<System.Action<System.Object>> { payload => { try { windowsEvent(payload); } catch(System.Exception e) { Core.GetCore().CredentialProviderLog.WriteLine("Windows event not written (" + e.GetType().Name + ")."); } } }
+        : new System.Collections.Generic.List<System.Action<System.Object>>();
       // Every event below goes through this one dispatcher together with FunctionsToExecute.
       CallLoggers = QuaroMex.Lib.Logging.CallLoggers;
 
       // Load errors and submission errors are logged as warnings, while successful submission is
       // logged as a success audit.
-      CredentialProviderLoadError                             = value => CallLoggers(FunctionsToExecute, QuaroMex.Lib.LogWithContext.WarningMessage(value, "ADD_MESSAGE", 0x00001000, QuaroMex.Lib.WindowsEvent.Send       (value)   ));
-      CredentialProviderCredentialSubmitted                   = value => CallLoggers(FunctionsToExecute, QuaroMex.Lib.LogWithContext.SuccessAudit(value, "ADD_MESSAGE", 0x00001000, QuaroMex.Lib.WindowsEvent.Send       (value)   ));
-      CredentialProviderCredentialSubmissionError             = value => CallLoggers(FunctionsToExecute, QuaroMex.Lib.LogWithContext.WarningMessage(value, "ADD_MESSAGE", 0x00001000, QuaroMex.Lib.WindowsEvent.Send       (value)   ));
-      CredentialProviderCredentialSubmissionReportResultError = value => CallLoggers(FunctionsToExecute, QuaroMex.Lib.LogWithContext.WarningMessage(value, "ADD_MESSAGE", 0x00001000, QuaroMex.Lib.WindowsEvent.Send       (value)   ));
+      CredentialProviderLoadError                             = value => CallLoggers(FunctionsToExecute(WindowsEvent.CredentialProviderLoadError                            ), value);
+      CredentialProviderCredentialSubmitted                   = value => CallLoggers(FunctionsToExecute(WindowsEvent.CredentialProviderCredentialSubmitted                  ), value);
+      CredentialProviderCredentialSubmissionError             = value => CallLoggers(FunctionsToExecute(WindowsEvent.CredentialProviderCredentialSubmissionError            ), value);
+      CredentialProviderCredentialSubmissionReportResultError = value => CallLoggers(FunctionsToExecute(WindowsEvent.CredentialProviderCredentialSubmissionReportResultError), value);
     }
 
     //  Methods
@@ -101,7 +107,7 @@ namespace BradeLio
     public System.Action<System.Object                       > CredentialProviderCredentialSubmissionReportResultError;
 
     //  State
-    private System.Collections.Generic.List<System.Action<System.Object>> FunctionsToExecute;
+    private System.Func<System.Action<System.Object>, System.Collections.Generic.List<System.Action<System.Object>>> FunctionsToExecute;
     /// <summary>
     /// Holds the library's dispatcher so that tests can replace how the logger list is called.
     /// </summary>

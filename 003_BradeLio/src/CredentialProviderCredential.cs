@@ -13,7 +13,6 @@ using System.Threading;
 using System.Reflection;
 using System.Text;
 using QuaroMex.Entities;
-using QuaroMex.JitAdminApi;
 using QuaroMex.Lib;
 using System.Diagnostics;
 

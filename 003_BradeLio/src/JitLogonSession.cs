@@ -7,8 +7,8 @@ using QuaroMex.Entities;
 namespace BradeLio
 {
   /// <summary>
-  /// Tracks one just-in-time log-on attempt against the local agent. Its state moves Idle to Ready
-  /// or Pending, and it stays usable until disposed.
+  /// Tracks one just-in-time log-on attempt against the local agent. Its state moves Unavailable to Prepared
+  /// or Failed, and it stays usable until disposed.
   /// </summary>
   public sealed class JitLogonSession : IDisposable
   {
@@ -34,10 +34,10 @@ namespace BradeLio
     }
 
     /// <summary>
-    /// Pending counts as wanting auto log-on so that serialization runs and can show the failure
+    /// Failed counts as wanting auto log-on so that serialization runs and can show the failure
     /// message on the tile.
     /// </summary>
-    public bool              WantsAutoLogon { get { lock(sync) return !disposed && (status.Phase == JitLogonPhase.Ready || status.Phase == JitLogonPhase.Pending); } }
+    public bool              WantsAutoLogon { get { lock(sync) return !disposed && (status.Phase == JitLogonPhase.Prepared || status.Phase == JitLogonPhase.Failed); } }
     public Task              Observe()      => Begin(false);
     public Task              Start()        => Begin(true);
 
@@ -50,7 +50,7 @@ namespace BradeLio
         if(observing)
         {
           // A Start during an Observe is recorded here so the running loop retries with
-          // StartIfMissing set if the agent replies Idle.
+          // StartIfMissing set if the agent replies Unavailable.
           startRequested |= start;
           return observation;
         }
@@ -69,14 +69,14 @@ namespace BradeLio
         {
           JitLogonStatus next = await agent.RequestAsync<JitLogonWait, JitLogonStatus>("jit.wait-for-logon.v1", new JitLogonWait { StartIfMissing = start }, JitLogonOperations.Lifetime, lifetime.Token).ConfigureAwait(false);
           // Rejects malformed replies: unknown phase, an error text over 1024 characters, or a
-          // non-Idle phase without an attempt id.
-          if(next == null || !Enum.IsDefined(typeof(JitLogonPhase), next.Phase) || next.Error?.Length > 1024 || (next.Phase != JitLogonPhase.Idle && next.AttemptId == Guid.Empty)) throw new InvalidOperationException("Invalid JIT logon status.");
+          // non-Unavailable phase without an attempt id.
+          if(next == null || !Enum.IsDefined(typeof(JitLogonPhase), next.Phase) || next.Error?.Length > 1024 || (next.Phase != JitLogonPhase.Unavailable && next.AttemptId == Guid.Empty)) throw new InvalidOperationException("Invalid JIT logon status.");
 
           lock(sync)
           {
             // A reply that arrives after Dispose is dropped, and the host is not notified.
             if(disposed) return;
-            if(next.Phase == JitLogonPhase.Idle && startRequested)
+            if(next.Phase == JitLogonPhase.Unavailable && startRequested)
             {
               startRequested = false;
               start = true;
@@ -95,9 +95,9 @@ namespace BradeLio
         lock(sync)
         {
           if(disposed) return;
-          // On failure, a requested start becomes Pending, so the tile surfaces an error instead
+          // On failure, a requested start becomes Failed, so the tile surfaces an error instead
           // of staying silently idle.
-          status = new JitLogonStatus { Phase = start || startRequested ? JitLogonPhase.Pending : JitLogonPhase.Idle };
+          status = new JitLogonStatus { Phase = start || startRequested ? JitLogonPhase.Failed : JitLogonPhase.Unavailable };
           observing = false;
           startRequested = false;
           try { log?.Invoke("JIT wait ended (" + e.GetType().Name + ")."); } catch(Exception) { }
@@ -118,13 +118,13 @@ namespace BradeLio
       JitLogonStatus current;
       lock(sync)
       {
-        if(disposed || (status.Phase != JitLogonPhase.Ready && status.Phase != JitLogonPhase.Pending)) return false;
+        if(disposed || (status.Phase != JitLogonPhase.Prepared && status.Phase != JitLogonPhase.Failed)) return false;
         current = status;
         // Status is reset before the agent is contacted, so a credential is consumed at most once.
         status = new JitLogonStatus();
       }
 
-      if(current.Phase == JitLogonPhase.Pending)
+      if(current.Phase == JitLogonPhase.Failed)
       {
         Cancel(current.AttemptId);
         error = current.Error ?? FailureMessage;

@@ -20,13 +20,14 @@ namespace BradeLio
 
         public State()
         {
-            // The three entropy values feed the key protection. They must match the writer of
-            // these settings, or every read fails.
-            var memory = new GuardedMemory(GlobalOperations.Entropy1, GlobalOperations.Entropy2, GlobalOperations.Entropy3);
-            IPort encryption = new EncryptionAdapter(memory);
-            var store = new EncryptedRegistrySettings(encryption);
+            // The settings are the encrypted "Settings" value the agent writes; the key must match
+            // the writer's, or every read fails.
+            QuaroMex.Adapters.Encryption.IPort encryption = new DpapiCryptoWithLegacyFallback(QuaroMex.Lib.State.EncryptionKey);
+            var store = new EncryptedRegistrySettings(Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\ValnoRio", "Settings",
+                encryption.DecryptString, encryption.EncryptString,
+                ObjectOperations.ObjectGetValue, ObjectOperations.ObjectSetValue, ObjectOperations.ObjectToString);
 
-            GetComputerId = () => store.Get(SettingsOperations.ComputerId) as string;
+            GetComputerId = () => store.Get("ComputerId") as string;
             // The shared helper combines the stored directory with the assembly's base directory,
             // presumably as a fallback when no directory is stored.
             GetDiagnosticLoggingOutputDirectory = () =>
@@ -34,7 +35,7 @@ namespace BradeLio
                     ObjectOperations.ObjectToString(store.Get("DiagnosticLoggingOutputDirectory")),
                     AppDomain.CurrentDomain.BaseDirectory);
             GetWindowsEventLoggingEnabled = () =>
-                ObjectOperations.ObjectToBool(store.Get(SettingsOperations.WindowsEventLoggingEnabled));
+                ObjectOperations.ObjectToBool(store.Get("WindowsEventLoggingEnabled"));
             IsLocalDiagnosticLoggingEnabled = () => QuaroMex.Lib.State.IsLocalDiagnosticLoggingEnabled();
 
             CredentialProviderFailedCount = 0;

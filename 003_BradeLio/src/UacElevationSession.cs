@@ -91,14 +91,14 @@ namespace BradeLio
                     // The credential is only valid inside pack. Complete clears the field right
                     // after, so pack must copy what it needs.
                     bool packed = pack(credential);
-                    Complete(packed ? UacElevationResult.HostSerialized : UacElevationResult.Rejected);
+                    Complete(packed ? UacElevationResult.Handoff : UacElevationResult.Failed);
                     return packed;
                 }
                 catch
                 {
-                    // A throwing pack still completes the session as Rejected, so the report in
+                    // A throwing pack still completes the session as Failed, so the report in
                     // RunAsync is never left waiting.
-                    Complete(UacElevationResult.Rejected);
+                    Complete(UacElevationResult.Failed);
                     throw;
                 }
             }
@@ -150,7 +150,7 @@ namespace BradeLio
                 // A serialization in progress owns the credential, and a completed session must
                 // not call SetResult again, which would throw.
                 if (state == SubmissionState.Serializing || state == SubmissionState.Completed) return;
-                Complete(UacElevationResult.Rejected);
+                Complete(UacElevationResult.Failed);
             }
         }
 
@@ -194,7 +194,7 @@ namespace BradeLio
             {
                 approved = await RegisterWithRetryAsync().ConfigureAwait(false);
                 // Captured before validation so that even an incomplete credential with an id
-                // still gets a Rejected report in finally.
+                // still gets a Failed report in finally.
                 requestId = approved?.RequestId ?? Guid.Empty;
                 lock (sync)
                 {

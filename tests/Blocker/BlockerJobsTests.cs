@@ -19,13 +19,23 @@ namespace Security.Tests.Blocker
     [Collection("Blocker runs")]
     public class BlockerJobsTests
     {
-        static readonly string Console = "-launched-by-ae-agent";
+        static readonly string LaunchedByAgent = "-launched-by-ae-agent";
 
         static AutoBlockerRule Rule(string id, string action, string level, string filePath = null, string fileName = null)
         {
             var rule = new AutoBlockerRule() { Id = id, ActionAsString = action, Level = level };
             rule.ProcessInfo.File = new RuleICFile() { FilePath = filePath, FileName = fileName };
             return rule;
+        }
+
+        /// <summary>
+        /// The stand-in server, taking the token the blocker runs are seeded with.
+        /// </summary>
+        static ApiServerFixture Api()
+        {
+            var api = new ApiServerFixture();
+            api.Put("/stub/agent", new { authToken = "blocker-token" });
+            return api;
         }
 
         static string Name(string prefix) => prefix + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -36,8 +46,8 @@ namespace Security.Tests.Blocker
             var name = Name("reload");
             var allowedByRule = FilterDriverTests.CopyOfSleep(name);
             var blockedByRule = FilterDriverTests.CopyOfSleep(name);
-            using (var api = new ApiServerFixture())
-            using (var run = new BlockerRun(api.BaseUrl, BlockerRun.Configuration(name, new List<AutoBlockerRule>())).Start("mono", $"\"{BlockerRun.Exe}\" {Console}"))
+            using (var api = Api())
+            using (var run = new BlockerRun(api.BaseUrl, BlockerRun.Configuration(name, new List<AutoBlockerRule>())).Start("mono", $"\"{BlockerRun.Exe}\" {LaunchedByAgent}"))
             {
                 Assert.True(run.WaitForLog("Blocker has been started"));
                 Assert.True(BlockerRun.RunsToItsEnd(blockedByRule));
@@ -71,9 +81,11 @@ namespace Security.Tests.Blocker
             var name = Name("block");
             var blocked = FilterDriverTests.CopyOfSleep(name);
             var allowed = FilterDriverTests.CopyOfSleep(name);
-            var configuration = BlockerRun.Configuration(name, new List<AutoBlockerRule>() { Rule("block-by-path", "block", "computer", filePath: blocked) });
-            using (var api = new ApiServerFixture())
-            using (var run = new BlockerRun(api.BaseUrl, configuration).Start("mono", $"\"{BlockerRun.Exe}\" {Console}"))
+            var expired = Rule("expired", "block", "computer", fileName: name);
+            expired.Expiration = DateTime.UtcNow.AddDays(-1);
+            var configuration = BlockerRun.Configuration(name, new List<AutoBlockerRule>() { Rule("block-by-path", "block", "computer", filePath: blocked), expired });
+            using (var api = Api())
+            using (var run = new BlockerRun(api.BaseUrl, configuration).Start("mono", $"\"{BlockerRun.Exe}\" {LaunchedByAgent}"))
             {
                 Assert.True(run.WaitForLog("Blocker has been started"));
 
@@ -89,6 +101,9 @@ namespace Security.Tests.Blocker
                 Assert.Equal("block-by-path", (string)reported[blocked]["Data"]["MatchedRule"]["id"]);
                 Assert.Equal("allowed", (string)reported[allowed]["Outcome"]);
                 Assert.Equal("matchingRuleNotFound", (string)reported[allowed]["Data"]["OutcomeReason"]);
+
+                // The expired rule did not apply and is pruned from the stored configuration.
+                Assert.True(BlockerRun.Eventually(() => new RalraRio.State().GetAutoBlockerConfiguration().Rules.All(rule => rule.Id != "expired")));
             }
         }
 

@@ -105,6 +105,10 @@ namespace Security.Tests.Blocker
             {
                 File.WriteAllText(Path.Combine(TempDirectory, "autoblockerClose.txt"), "");
                 if (Process != null && !Process.WaitForExit(10000)) Process.Kill();
+                // mono-service runs the service in a process of its own, named in its lock file;
+                // there Environment.Exit does not end it.
+                var serviceLock = Path.Combine(Directory, "service.lock");
+                if (File.Exists(serviceLock)) Process.GetProcessById(int.Parse(File.ReadAllText(serviceLock).Trim())).Kill();
             }
             catch (Exception)
             {

@@ -24,6 +24,7 @@ namespace Security.Tests.CredentialInput
   {
     static readonly DpapiCryptoWithLegacyFallback Crypto = new DpapiCryptoWithLegacyFallback(QuaroMex.Lib.State.EncryptionKey);
     readonly string dir = Path.Combine(Path.GetTempPath(), "credinput-" + Guid.NewGuid().ToString("N"));
+    readonly string plainUserDir = Path.Combine("/tmp", "credinput-" + Guid.NewGuid().ToString("N"));
     readonly Core core;
 
     public CredentialInputTests()
@@ -37,6 +38,7 @@ namespace Security.Tests.CredentialInput
     {
       core.Credentials = new AECredentialInput.Credentials();
       try { Directory.Delete(dir, true); } catch (Exception) { }
+      try { Directory.Delete(plainUserDir, true); } catch (Exception) { }
     }
 
     static string Encode(object o) => Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(o)));
@@ -97,9 +99,9 @@ namespace Security.Tests.CredentialInput
       return File.ReadAllText(path).Trim();
     }
 
-    static Process Run(string args, string registry, bool asPlainUser)
+    Process Run(string args, string registry, bool asPlainUser)
     {
-      var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AECredentialInput.exe");
+      var exe = Path.Combine(plainUserDir, "app", "AECredentialInput.exe");
       var info = asPlainUser
         ? new ProcessStartInfo("runuser", "-u nobody -- mono \"" + exe + "\" " + args)
         : new ProcessStartInfo("mono", "\"" + exe + "\" " + args);
@@ -107,6 +109,7 @@ namespace Security.Tests.CredentialInput
       info.RedirectStandardError = true;
       info.RedirectStandardOutput = true;
       info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
+      info.EnvironmentVariables["TMPDIR"] = plainUserDir;
       var p = Process.Start(info);
       p.StandardOutput.ReadToEnd();
       p.WaitForExit(60000);
@@ -114,17 +117,22 @@ namespace Security.Tests.CredentialInput
     }
 
     /// <summary>
-    /// A private registry a plain user can read: HKLM\SOFTWARE\ValnoRio\CommonDataPath = data.
+    /// A copy of the program and a private registry a plain user can reach (the test run's temp
+    /// directory may be closed to others): HKLM\SOFTWARE\ValnoRio\CommonDataPath = data.
     /// </summary>
     string PlainUserRegistry(string data)
     {
-      var registry = Path.Combine(dir, "reg");
+      var bin = AppDomain.CurrentDomain.BaseDirectory;
+      Directory.CreateDirectory(Path.Combine(plainUserDir, "app"));
+      foreach (var file in Directory.GetFiles(bin, "*.dll").Concat(Directory.GetFiles(bin, "*.exe")))
+        File.Copy(file, Path.Combine(plainUserDir, "app", Path.GetFileName(file)));
+      var registry = Path.Combine(plainUserDir, "reg");
       var key = Path.Combine(registry, "LocalMachine", "software", "valnorio");
       Directory.CreateDirectory(key);
       Directory.CreateDirectory(data);
       File.WriteAllText(Path.Combine(key, "values.xml"),
         "<values>\n<value name=\"CommonDataPath\"\ntype=\"string\">" + System.Security.SecurityElement.Escape(data) + "</value>\n</values>");
-      Process.Start("chmod", "-R a+rwX \"" + dir + "\"").WaitForExit();
+      Process.Start("chmod", "-R a+rwX \"" + plainUserDir + "\"").WaitForExit();
       return registry;
     }
 
@@ -132,7 +140,7 @@ namespace Security.Tests.CredentialInput
     public void PlainUserRecordsItsSessionAndExits()
     {
       bool root = Environment.UserName == "root";
-      var data = Path.Combine(dir, "data");
+      var data = Path.Combine(plainUserDir, "data");
       var registry = PlainUserRegistry(data);
 
       var p = Run(Encode(new { FilePath = "/bin/true", TriggerIdentifier = "t" }), registry, root);
@@ -146,7 +154,7 @@ namespace Security.Tests.CredentialInput
     [Fact]
     public void BadBase64ArgumentStopsTheProgramBeforeAnythingIsWritten()
     {
-      var data = Path.Combine(dir, "data");
+      var data = Path.Combine(plainUserDir, "data");
       var registry = PlainUserRegistry(data);
 
       var p = Run("not*base64", registry, Environment.UserName == "root");

@@ -18,38 +18,34 @@ using QuaroMex.Adapters.AgentIpc;
 using QuaroMex.Entities;
 using QuaroMex.Entities.AgentIpc;
 using QuaroMex.Lib.AgentIpc;
-
 using TalroNia.Lib;
 
 namespace Security.Tests.Launcher
 {
     /// <summary>
-    /// The agent's JIT handoff as the agent (002) serves it: its JitLogonBroker on its pipe server.
-    /// Windows' pipe-client identification and the start of a process in the logon session are
-    /// the host: the credential provider's wait is identified as the provider, every other
-    /// connection as the launcher, and the launch runs the launcher's Main in this process on an
-    /// STA thread of its own. The local accounts made for the log-in are the host too: Prepare
-    /// keeps the reported authentication and hands out an account.
+    /// The agent's JIT handoff as the agent (002) serves it: its JitLogonBroker on its pipe server,
+    /// one for the test class. Windows' pipe-client identification and the start of a process in
+    /// the logon session are the host: the credential provider's wait is identified as the
+    /// provider, every other connection as the launcher, and the launch runs the launcher's Main in
+    /// this process on an STA thread of its own. The local accounts made for the log-in are the
+    /// host too: Prepare keeps the reported authentication and hands out an account.
     /// </summary>
-    sealed class TestAgent : IDisposable, IJitLogonPreparation
+    public sealed class LauncherAgentFixture : IDisposable
     {
         static readonly Process Self = Process.GetCurrentProcess();
-        static readonly AgentCaller Provider = new AgentCaller(Self.Id, Self.StartTime.ToUniversalTime().Ticks, 1, "S-1-5-18", "LogonUI.exe");
+        internal static readonly AgentCaller Provider = new AgentCaller(Self.Id, Self.StartTime.ToUniversalTime().Ticks, 1, "S-1-5-18", "LogonUI.exe");
         static readonly AgentCaller Launcher = new AgentCaller(Self.Id, Self.StartTime.ToUniversalTime().Ticks, 1, "S-1-5-18", "AEOperatingSystemLogInRequestLauncher.exe");
 
         private readonly ConcurrentQueue<AgentCaller> callers = new ConcurrentQueue<AgentCaller>();
-        private readonly List<JitLogonAuthentication> reports = new List<JitLogonAuthentication>();
         private readonly JitLogonBroker broker;
         private readonly TalroNia.AgentPipeServer server;
-        private readonly AgentPipeClient provider = new AgentPipeClient();
-        public Guid AttemptId;
-        public Thread LauncherThread;
-        public Task<JitLogonStatus> Wait;
+        internal readonly AgentPipeClient Client = new AgentPipeClient();
+        private JitLogIn current;
 
-        public TestAgent()
+        public LauncherAgentFixture()
         {
             var dispatcher = new AgentRequestDispatcher();
-            broker = new JitLogonBroker(Launch, _ => { }, caller => caller == Launcher && LauncherThread != null && !LauncherThread.IsAlive, () => this);
+            broker = new JitLogonBroker(Launch, _ => { }, caller => caller == Launcher && current?.LauncherThread?.IsAlive == false, () => new Preparation(this));
             broker.RegisterHandlers(dispatcher, caller => caller.ExecutablePath == Provider.ExecutablePath, caller => caller.ExecutablePath == Launcher.ExecutablePath);
             server = new TalroNia.AgentPipeServer(dispatcher, pipe => callers.TryDequeue(out var caller) ? caller : Launcher, _ => { });
             server.Start();
@@ -57,61 +53,96 @@ namespace Security.Tests.Launcher
 
         /// <summary>
         /// The credential provider asks for a JIT log-in; the agent launches the launcher for the
-        /// new attempt. Returns the launcher's window once it shows.
+        /// new attempt. Returns once the launcher's window shows.
         /// </summary>
-        public MainForm StartLogIn()
+        internal JitLogIn StartLogIn()
         {
             LauncherRig.Qr.Clear();
+            current = new JitLogIn(this);
             callers.Enqueue(Provider);
-            Wait = provider.RequestAsync<JitLogonWait, JitLogonStatus>(JitLogonOperations.WaitForLogon,
+            current.Wait = Client.RequestAsync<JitLogonWait, JitLogonStatus>(JitLogonOperations.WaitForLogon,
                 new JitLogonWait { StartIfMissing = true }, JitLogonOperations.Lifetime, CancellationToken.None);
-            System.IO.File.AppendAllText("/tmp/launcher/launch-error.txt", "start\n");
-            System.Threading.Tasks.Task.Delay(5000).ContinueWith(_ => System.IO.File.AppendAllText("/tmp/launcher/launch-error.txt", "wait: " + Wait.Status + " " + Wait.Exception + " launched=" + (LauncherThread != null) + "\n"));
-            return LauncherRig.WaitUntil(() => Application.OpenForms.Cast<Form>().ToArray().OfType<MainForm>().FirstOrDefault(f => f.Visible),
+            current.Form = LauncherRig.WaitUntil(() => Application.OpenForms.Cast<Form>().ToArray().OfType<MainForm>().FirstOrDefault(f => f.Visible),
                 LauncherRig.Timeout, "the launcher window");
+            return current;
         }
 
         private AgentCaller Launch(AgentCaller caller, Guid attemptId)
         {
-            AttemptId = attemptId;
+            current.AttemptId = attemptId;
             var main = typeof(MainForm).Assembly.EntryPoint;
-            LauncherThread = new Thread(() =>
-            {
-                try { main.Invoke(null, new object[] { new[] { attemptId.ToString() } }); }
-                catch (Exception e) { System.IO.File.AppendAllText("/tmp/launcher/launch-error.txt", e + "\n"); }
-            });
-            LauncherThread.SetApartmentState(ApartmentState.STA);
-            LauncherThread.IsBackground = true;
-            LauncherThread.Start();
+            var thread = new Thread(() => main.Invoke(null, new object[] { new[] { attemptId.ToString() } }));
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            current.LauncherThread = thread;
             return Launcher;
         }
+
+        /// <summary>
+        /// The provider drops the attempt, as it does when the sign-in screen goes away.
+        /// </summary>
+        internal void Cancel(Guid attemptId)
+        {
+            callers.Enqueue(Provider);
+            try { Client.Request<JitLogonAttempt, bool>(JitLogonOperations.Cancel, new JitLogonAttempt { AttemptId = attemptId }, JitLogonOperations.RequestTimeout); }
+            catch (Exception) { }
+        }
+
+        sealed class Preparation : IJitLogonPreparation
+        {
+            private readonly LauncherAgentFixture agent;
+            public Preparation(LauncherAgentFixture agent) { this.agent = agent; }
+
+            public JitLogonStart Start(Guid attemptId) =>
+                new JitLogonStart { AttemptId = attemptId, PublicKey = "agent-key" };
+
+            public JitLogonCredential Prepare(JitLogonAuthentication authentication, CancellationToken cancellation)
+            {
+                lock (agent.current.Reports) agent.current.Reports.Add(authentication);
+                return new JitLogonCredential { AttemptId = authentication.AttemptId, Username = @"PC\jit", Password = "secret", UserSid = "S-1-5-21-1-2-3-1001" };
+            }
+
+            public void Dispose() { }
+        }
+
+        public void Dispose()
+        {
+            Client.Dispose();
+            server.Dispose();
+            broker.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// One JIT log-in: the attempt, the provider's wait, the launcher and what it reported.
+    /// </summary>
+    sealed class JitLogIn : IDisposable
+    {
+        private readonly LauncherAgentFixture agent;
+        public Guid AttemptId;
+        public Thread LauncherThread;
+        public MainForm Form;
+        public Task<JitLogonStatus> Wait;
+        public readonly List<JitLogonAuthentication> Reports = new List<JitLogonAuthentication>();
+
+        public JitLogIn(LauncherAgentFixture agent) { this.agent = agent; }
 
         public void WaitForLauncherExit()
         {
             if (!LauncherThread.Join(LauncherRig.Timeout)) throw new TimeoutException("The launcher did not exit.");
         }
 
-        public JitLogonAuthentication[] Reports()
+        public JitLogonAuthentication[] ReportsSoFar()
         {
-            lock (reports) return reports.ToArray();
+            lock (Reports) return Reports.ToArray();
         }
-
-        JitLogonStart IJitLogonPreparation.Start(Guid attemptId) =>
-            new JitLogonStart { AttemptId = attemptId, PublicKey = "agent-key" };
-
-        JitLogonCredential IJitLogonPreparation.Prepare(JitLogonAuthentication authentication, CancellationToken cancellation)
-        {
-            lock (reports) reports.Add(authentication);
-            return new JitLogonCredential { AttemptId = authentication.AttemptId, Username = @"PC\jit", Password = "secret", UserSid = "S-1-5-21-1-2-3-1001" };
-        }
-
-        void IDisposable.Dispose() { }
 
         public void Dispose()
         {
-            provider.Dispose();
-            server.Dispose();
-            broker.Dispose();
+            agent.Cancel(AttemptId);
+            if (LauncherThread.IsAlive && Form.IsHandleCreated)
+                try { Form.Invoke(new Action(Form.Close)); } catch (Exception) { }
         }
     }
 

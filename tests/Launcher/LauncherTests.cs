@@ -17,13 +17,15 @@ namespace Security.Tests.Launcher
     /// attempt the broker made, against the stand-in API server. WinForms: run under xvfb-run.
     /// </summary>
     [Collection("AgentPipe")]
-    public class LauncherTests : IClassFixture<ApiServerFixture>
+    public class LauncherTests : IClassFixture<ApiServerFixture>, IClassFixture<LauncherAgentFixture>
     {
         readonly ApiServerFixture api;
+        readonly LauncherAgentFixture agent;
 
-        public LauncherTests(ApiServerFixture api)
+        public LauncherTests(ApiServerFixture api, LauncherAgentFixture agent)
         {
             this.api = api;
+            this.agent = agent;
             api.Put("/stub/agent", new { authToken = AuthToken });
             SeedAgentSettings();
         }
@@ -33,9 +35,8 @@ namespace Security.Tests.Launcher
         [Fact]
         public void OnlineQrLogIn_CreatesTheRequest_ShowsItsQr_AndReportsTheAuthenticationToTheAgent()
         {
-            using (var agent = new TestAgent())
+            using (var login = agent.StartLogIn())
             {
-                agent.StartLogIn();
                 var qr = Qr.WaitFor("requestId", Timeout);
                 var id = (string)qr["requestId"];
                 Assert.Equal("agent-key", (string)qr["publicKey"]);
@@ -47,20 +48,20 @@ namespace Security.Tests.Launcher
                 Assert.Null(sent["domainName"]);
 
                 api.Post("/stub/requests/" + id + "/approve");
-                agent.WaitForLauncherExit();
+                login.WaitForLauncherExit();
 
-                var report = Assert.Single(agent.Reports());
-                Assert.Equal((agent.AttemptId, id, false), (report.AttemptId, report.RequestId, report.Offline));
-                Assert.Equal(JitLogonPhase.Prepared, agent.Wait.GetAwaiter().GetResult().Phase);
+                var report = Assert.Single(login.ReportsSoFar());
+                Assert.Equal((login.AttemptId, id, false), (report.AttemptId, report.RequestId, report.Offline));
+                Assert.Equal(JitLogonPhase.Prepared, login.Wait.GetAwaiter().GetResult().Phase);
             }
         }
 
         [Fact]
         public void PushApproval_LinkRequestsApproval_AndClosingTheWindowWithdrawsIt()
         {
-            using (var agent = new TestAgent())
+            using (var login = agent.StartLogIn())
             {
-                var form = agent.StartLogIn();
+                var form = login.Form;
                 var id = (string)Qr.WaitFor("requestId", Timeout)["requestId"];
                 var link = Field<LinkLabel>(form, "LinkRequestApproval");
 
@@ -70,9 +71,9 @@ namespace Security.Tests.Launcher
                 Assert.Single(Request(id)["approvalRequests"]);
 
                 OnUiThread(form, form.Close);
-                agent.WaitForLauncherExit();
+                login.WaitForLauncherExit();
                 Assert.Equal("withdrawn", (string)Request(id)["state"]);
-                Assert.Empty(agent.Reports());
+                Assert.Empty(login.ReportsSoFar());
                 // Ends the poll, which a withdrawn request does not.
                 api.Post("/stub/requests/" + id + "/expire");
             }
@@ -84,16 +85,15 @@ namespace Security.Tests.Launcher
         [InlineData("fail", "Can not authenticate the Request.", "failed")]
         public void Poll_EndsOnExpiredDeniedOrFailed_WithItsMessage_AndNoReport(string action, string message, string state)
         {
-            using (var agent = new TestAgent())
+            using (var login = agent.StartLogIn())
             {
-                agent.StartLogIn();
                 var id = (string)Qr.WaitFor("requestId", Timeout)["requestId"];
 
                 api.Post("/stub/requests/" + id + "/" + action);
                 Assert.Equal(message, DismissMessageBox());
-                agent.WaitForLauncherExit();
+                login.WaitForLauncherExit();
 
-                Assert.Empty(agent.Reports());
+                Assert.Empty(login.ReportsSoFar());
                 // Without a pushed approval nothing is withdrawn.
                 Assert.Equal(state, (string)Request(id)["state"]);
             }
@@ -132,17 +132,17 @@ namespace Security.Tests.Launcher
         public void OfflineChallenge_WhenCreateFails_TheRightCodeIsReportedOffline()
         {
             using (ApiUnreachable())
-            using (var agent = new TestAgent())
+            using (var login = agent.StartLogIn())
             {
-                var entry = new CodeEntry(agent.StartLogIn());
+                var entry = new CodeEntry(login.Form);
                 var secret = OpenChallenge((string)Qr.WaitFor("offlineChallenge", Timeout)["offlineChallenge"]);
                 Assert.Equal((ComputerId, OfflineJitAdminFlow.PURPOSE_JIT_LOG_IN), ((string)secret["computerId"], (int)secret["purpose"]));
 
                 entry.Enter(((string)secret["code"]).ToLowerInvariant());
-                agent.WaitForLauncherExit();
+                login.WaitForLauncherExit();
 
-                var report = Assert.Single(agent.Reports());
-                Assert.Equal((agent.AttemptId, true), (report.AttemptId, report.Offline));
+                var report = Assert.Single(login.ReportsSoFar());
+                Assert.Equal((login.AttemptId, true), (report.AttemptId, report.Offline));
                 Assert.True(Guid.TryParse(report.RequestId, out _));
             }
         }
@@ -151,9 +151,9 @@ namespace Security.Tests.Launcher
         public void OfflineChallenge_WrongCodesPauseTwoSeconds_AndTwoMinutesFromTheFourthMiss()
         {
             using (ApiUnreachable())
-            using (var agent = new TestAgent())
+            using (var login = agent.StartLogIn())
             {
-                var entry = new CodeEntry(agent.StartLogIn());
+                var entry = new CodeEntry(login.Form);
                 var code = (string)OpenChallenge((string)Qr.WaitFor("offlineChallenge", Timeout)["offlineChallenge"])["code"];
                 var wrong = (code[0] == 'A' ? "B" : "A") + code.Substring(1);
 
@@ -165,9 +165,9 @@ namespace Security.Tests.Launcher
                     Assert.Equal(Tuple.Create(false, true, "Response code was not accepted.", pause), after);
                 }
 
-                Assert.Empty(agent.Reports());
+                Assert.Empty(login.ReportsSoFar());
                 OnUiThread(entry.Form, entry.Form.Close);
-                agent.WaitForLauncherExit();
+                login.WaitForLauncherExit();
             }
         }
 

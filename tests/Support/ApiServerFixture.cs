@@ -47,7 +47,12 @@ namespace Security.Tests.Support
 
         static void Start()
         {
+            // Copied beside the tests by the project reference; else the stand-in's own build output.
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ApiServer.exe");
+            for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); !File.Exists(exe) && dir != null; dir = dir.Parent)
+                foreach (var configuration in new[] { "Debug", "Release" })
+                    if (!File.Exists(exe))
+                        exe = Path.Combine(dir.FullName, "stubs", "ApiServer", "bin", configuration, "net48", "ApiServer.exe");
             var info = new ProcessStartInfo("mono", "\"" + exe + "\" 0 --parent " + Process.GetCurrentProcess().Id)
             {
                 UseShellExecute = false,

@@ -47,6 +47,20 @@ namespace BradeLio.Interop
         CPSI_SUCCESS    = 3
     }
 
+    public enum _CREDENTIAL_PROVIDER_FIELD_TYPE
+    {
+        CPFT_INVALID        = 0,
+        CPFT_LARGE_TEXT     = 1,
+        CPFT_SMALL_TEXT     = 2,
+        CPFT_COMMAND_LINK   = 3,
+        CPFT_EDIT_TEXT      = 4,
+        CPFT_PASSWORD_TEXT  = 5,
+        CPFT_TILE_IMAGE     = 6,
+        CPFT_CHECKBOX       = 7,
+        CPFT_COMBOBOX       = 8,
+        CPFT_SUBMIT_BUTTON  = 9
+    }
+
     #endregion
 
     #region COM Structs
@@ -66,6 +80,19 @@ namespace BradeLio.Interop
         /// not the buffer.
         /// </summary>
         public IntPtr rgbSerialization;        
+    }
+
+    /// <summary>
+    /// One field as GetFieldDescriptorAt hands it to the host, in CoTaskMem memory the host frees.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct _CREDENTIAL_PROVIDER_FIELD_DESCRIPTOR
+    {
+        public uint dwFieldID;
+        public _CREDENTIAL_PROVIDER_FIELD_TYPE cpft;
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string pszLabel;
+        public Guid guidFieldType;
     }
 
     #endregion
