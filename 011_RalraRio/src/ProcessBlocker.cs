@@ -426,7 +426,7 @@ namespace RalraRio
 
                         foreach (var rule in results.RulesThatHaveExpired)
                         {
-                            autoBlockerConfiguration.Rules.Remove(rule);
+                            autoBlockerConfiguration.Rules.RemoveAll(storedRule => storedRule.Id == rule.Id);
                         }
                         Core.GetCore().State.SetAutoBlockerConfiguration(autoBlockerConfiguration);
                         ApplyConfiguration();

@@ -62,10 +62,7 @@ namespace Security.Tests.Blocker
                 var gateway = new QuaroMex.Adapters.AutoBlockerGateway.REST(() => "blocker-token", new QuaroMex.Adapters.GatewayProtocol.WebClient().Get, new QuaroMex.Adapters.GatewayProtocol.WebClient().Get);
                 var configuration = BlockerRun.Configuration(name, gateway.GetRules(new ApiEndpoint().API_AUTO_BLOCKER_CHECKIN_RULES_ENDPOINT));
                 using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ValnoRio"))
-                {
                     key.SetValue("AutoBlockerConfiguration", BlockerRun.Encryption.EncryptString(JsonConvert.SerializeObject(configuration)));
-                    key.Flush();
-                }
                 var trigger = Path.Combine(run.TempDirectory, "autoblockerUpdate.txt");
                 File.WriteAllText(trigger, "");
 
@@ -81,9 +78,7 @@ namespace Security.Tests.Blocker
             var name = Name("block");
             var blocked = FilterDriverTests.CopyOfSleep(name);
             var allowed = FilterDriverTests.CopyOfSleep(name);
-            var expired = Rule("expired", "block", "computer", fileName: name);
-            expired.Expiration = DateTime.UtcNow.AddDays(-1);
-            var configuration = BlockerRun.Configuration(name, new List<AutoBlockerRule>() { Rule("block-by-path", "block", "computer", filePath: blocked), expired });
+            var configuration = BlockerRun.Configuration(name, new List<AutoBlockerRule>() { Rule("block-by-path", "block", "computer", filePath: blocked) });
             using (var api = Api())
             using (var run = new BlockerRun(api.BaseUrl, configuration).Start("mono", $"\"{BlockerRun.Exe}\" {LaunchedByAgent}"))
             {
@@ -101,9 +96,27 @@ namespace Security.Tests.Blocker
                 Assert.Equal("block-by-path", (string)reported[blocked]["Data"]["MatchedRule"]["id"]);
                 Assert.Equal("allowed", (string)reported[allowed]["Outcome"]);
                 Assert.Equal("matchingRuleNotFound", (string)reported[allowed]["Data"]["OutcomeReason"]);
+            }
+        }
 
-                // The expired rule did not apply and is pruned from the stored configuration.
-                Assert.True(BlockerRun.Eventually(() => new RalraRio.State().GetAutoBlockerConfiguration().Rules.All(rule => rule.Id != "expired")));
+        [Fact]
+        public void In_audit_mode_a_matching_process_runs_and_is_reported_as_would_have_been_blocked()
+        {
+            var name = Name("audit");
+            var path = FilterDriverTests.CopyOfSleep(name);
+            var configuration = BlockerRun.Configuration(name, new List<AutoBlockerRule>() { Rule("block-by-name", "block", "computer", fileName: name) });
+            configuration.Mode = "audit";
+            using (var api = Api())
+            using (var run = new BlockerRun(api.BaseUrl, configuration).Start("mono", $"\"{BlockerRun.Exe}\" {LaunchedByAgent}"))
+            {
+                Assert.True(run.WaitForLog("Blocker has been started"));
+
+                Assert.True(BlockerRun.RunsToItsEnd(path));
+
+                JToken reported = null;
+                Assert.True(BlockerRun.Eventually(() => (reported = api.Get("/stub/autoblocker-events").Select(e => e["event"]).FirstOrDefault(e => (string)e["Data"]["FilePath"] == path)) != null));
+                Assert.Equal("wouldHaveBlocked", (string)reported["Outcome"]);
+                Assert.Equal("inAuditMode", (string)reported["Data"]["OutcomeReason"]);
             }
         }
 

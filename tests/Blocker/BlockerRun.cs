@@ -46,8 +46,6 @@ namespace Security.Tests.Blocker
                 })));
                 key.SetValue("AutoBlockerConfiguration", Encryption.EncryptString(JsonConvert.SerializeObject(configuration)));
                 key.DeleteValue("TechnicianModeSession", false);
-                // Mono writes its registry to disk a while after a change; the blocker reads it now.
-                key.Flush();
             }
         }
 

@@ -45,7 +45,7 @@ namespace Security.Tests.Launcher
         public LauncherAgentFixture()
         {
             var dispatcher = new AgentRequestDispatcher();
-            broker = new JitLogonBroker(Launch, _ => { }, caller => caller == Launcher && current?.LauncherThread?.IsAlive == false, () => new Preparation(this));
+            broker = new JitLogonBroker(Launch, _ => { }, caller => caller == Launcher && current != null && current.Finished.IsSet, () => new Preparation(this));
             broker.RegisterHandlers(dispatcher, caller => caller.ExecutablePath == Provider.ExecutablePath, caller => caller.ExecutablePath == Launcher.ExecutablePath);
             server = new TalroNia.AgentPipeServer(dispatcher, pipe => callers.TryDequeue(out var caller) ? caller : Launcher, _ => { });
             server.Start();
@@ -70,13 +70,30 @@ namespace Security.Tests.Launcher
         private AgentCaller Launch(AgentCaller caller, Guid attemptId)
         {
             current.AttemptId = attemptId;
-            var main = typeof(MainForm).Assembly.EntryPoint;
-            var thread = new Thread(() => main.Invoke(null, new object[] { new[] { attemptId.ToString() } }));
+            var finished = current.Finished;
+            launches.Add(() =>
+            {
+                try { main.Invoke(null, new object[] { new[] { attemptId.ToString() } }); }
+                finally { finished.Set(); }
+            });
+            return Launcher;
+        }
+
+        /// <summary>
+        /// Mono's WinForms ties its quit message and async continuations to the thread that ran
+        /// its first message loop, so every launch of the test process runs on this one thread.
+        /// </summary>
+        static readonly MethodInfo main = typeof(MainForm).Assembly.EntryPoint;
+        static readonly BlockingCollection<Action> launches = new BlockingCollection<Action>();
+        static readonly Thread uiThread = StartUiThread();
+
+        static Thread StartUiThread()
+        {
+            var thread = new Thread(() => { foreach (var launch in launches.GetConsumingEnumerable()) launch(); });
             thread.SetApartmentState(ApartmentState.STA);
             thread.IsBackground = true;
             thread.Start();
-            current.LauncherThread = thread;
-            return Launcher;
+            return thread;
         }
 
         /// <summary>
@@ -121,7 +138,7 @@ namespace Security.Tests.Launcher
     {
         private readonly LauncherAgentFixture agent;
         public Guid AttemptId;
-        public Thread LauncherThread;
+        public readonly ManualResetEventSlim Finished = new ManualResetEventSlim();
         public MainForm Form;
         public Task<JitLogonStatus> Wait;
         public readonly List<JitLogonAuthentication> Reports = new List<JitLogonAuthentication>();
@@ -130,7 +147,7 @@ namespace Security.Tests.Launcher
 
         public void WaitForLauncherExit()
         {
-            if (!LauncherThread.Join(LauncherRig.Timeout)) throw new TimeoutException("The launcher did not exit.");
+            if (!Finished.Wait(LauncherRig.Timeout)) throw new TimeoutException("The launcher did not exit.");
         }
 
         public JitLogonAuthentication[] ReportsSoFar()
@@ -141,7 +158,7 @@ namespace Security.Tests.Launcher
         public void Dispose()
         {
             agent.Cancel(AttemptId);
-            if (LauncherThread.IsAlive && Form.IsHandleCreated)
+            if (!Finished.IsSet && Form.IsHandleCreated)
                 try { Form.Invoke(new Action(Form.Close)); } catch (Exception) { }
         }
     }

@@ -51,6 +51,7 @@ namespace Security.Tests.TalroNia
             service.StartAgent();
 
             Until(() => core.State.GetUnknownCertificatesReportingLimit() == 7, "configuration applied");
+            System.IO.File.AppendAllText("/tmp/agent/dbg.txt", DateTime.Now.ToString("HH:mm:ss.fff") + " " + core.RetryInterval.registrationMultiplier + " " + core.RetryInterval.loginMultiplier + " " + api.Get("/stub/calls").ToString().Length + "\n");
             Assert.True(core.State.IsEnabled());
             Assert.Equal((11000, 22000), (core.RetryInterval.registrationMultiplier, core.RetryInterval.loginMultiplier));
             Assert.Equal(api.BaseUrl + "/api/computer/checkIn", core.ApiEndpoint.API_POST_COMPUTER_CHECK_IN_ENDPOINT.ResourceUrl);

@@ -1,0 +1,28 @@
+#!/bin/sh
+# Runs examples/CredentialProvider (LogonUI's part) against a freshly started agent (002) that
+# fetched its settings, the JIT tile switched on, from the stand-in API server; both get a registry
+# and a pipe directory of their own. Arguments go to CredentialProvider.exe ([logon|unlock] [seconds] [--log]).
+# Needs the builds of stubs/ApiServer, 002_TalroNia and examples/CredentialProvider (Debug).
+set -e
+cd "$(dirname "$0")/../.."
+W=$(mktemp -d)
+export MONO_REGISTRY_PATH="$W/registry" TMPDIR="$W/tmp"
+mkdir -p "$TMPDIR"
+
+mono stubs/ApiServer/bin/Debug/net48/ApiServer.exe 0 --set-registry --parent $$ > "$W/api.out" 2>&1 &
+API_PID=$!
+for i in $(seq 50); do grep -q Listening "$W/api.out" 2>/dev/null && break; sleep 0.2; done
+API=$(sed -n 's/^Listening on //p' "$W/api.out")
+# The admin portal's part: the JIT log-in tile is on in this computer's settings.
+curl -s -X PUT "$API/stub/settings" -H 'Content-Type: application/json' \
+  -d '{"operatingSystemLogInRequestsConfiguration":{"isEnabled":true,"logInUsername":"tech"}}' > /dev/null
+# The installer's part: the agent's auth token in its encrypted settings.
+(cd 002_TalroNia/bin/Debug/net48 && csharp -r:QuaroMex.dll -r:TalroNia.exe -e 'var e = new QuaroMex.Adapters.Encryption.DpapiCryptoWithLegacyFallback(QuaroMex.Lib.State.EncryptionKey); TalroNia.Lib.State.SetAuthToken(e.DecryptString, e.EncryptString, "example-agent-token");')
+
+(cd 002_TalroNia/bin/Debug/net48 && exec mono TalroNia.exe) > "$W/agent.out" 2>&1 &
+AGENT_PID=$!
+trap 'kill $AGENT_PID $API_PID 2>/dev/null; rm -rf "$W"' EXIT
+for i in $(seq 100); do curl -s "$API/stub/calls" | grep -q '/api/computer/settings' && break; sleep 0.2; done
+sleep 1
+
+mono examples/CredentialProvider/bin/Debug/net48/CredentialProvider.exe "$@"
