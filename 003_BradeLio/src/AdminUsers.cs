@@ -1,3 +1,4 @@
+using QuaroMex.Adapters.Logs;
 using QuaroMex.Adapters.PasswordGenerator;
 using QuaroMex.Adapters.Sessions;
 using QuaroMex.Adapters.UserManagement;

@@ -1,7 +1,7 @@
 #!/bin/sh
 # Runs examples/CredentialProvider (LogonUI's part) against a freshly started agent (002) that
 # fetched its settings, the JIT tile switched on, from the stand-in API server; both get a registry
-# and a pipe directory of their own. Arguments go to CredentialProvider.exe ([logon|unlock] [seconds] [--log]).
+# and a pipe directory of their own. Arguments go to CredentialProvider.exe ([logon|unlock|credui] [seconds] [--log]).
 # Needs the builds of stubs/ApiServer, 002_TalroNia and examples/CredentialProvider (Debug).
 set -e
 cd "$(dirname "$0")/../.."
@@ -25,4 +25,7 @@ trap 'kill $AGENT_PID $API_PID 2>/dev/null; rm -rf "$W"' EXIT
 for i in $(seq 100); do curl -s "$API/stub/calls" | grep -q '/api/computer/settings' && break; sleep 0.2; done
 sleep 1
 
-mono examples/CredentialProvider/bin/Debug/net48/CredentialProvider.exe "$@"
+EXE=examples/CredentialProvider/bin/Debug/net48/CredentialProvider.exe
+# Windows loads the provider for a UAC prompt only inside consent.exe.
+case " $* " in *" credui "*) cp "$EXE" "${EXE%/*}/consent.exe"; EXE="${EXE%/*}/consent.exe";; esac
+mono "$EXE" "$@"

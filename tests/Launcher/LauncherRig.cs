@@ -38,16 +38,16 @@ namespace Security.Tests.Launcher
 
         private readonly ConcurrentQueue<AgentCaller> callers = new ConcurrentQueue<AgentCaller>();
         private readonly JitLogonBroker broker;
-        private readonly TalroNia.AgentPipeServer server;
+        private readonly global::TalroNia.AgentPipeServer server;
         internal readonly AgentPipeClient Client = new AgentPipeClient();
         private JitLogIn current;
 
         public LauncherAgentFixture()
         {
             var dispatcher = new AgentRequestDispatcher();
-            broker = new JitLogonBroker(Launch, _ => { }, caller => caller == Launcher && current != null && current.Finished.IsSet, () => new Preparation(this));
+            broker = new JitLogonBroker(Launch, _ => { }, caller => caller == Launcher && current?.Launcher != null && current.Launcher.HasExited, () => new Preparation(this));
             broker.RegisterHandlers(dispatcher, caller => caller.ExecutablePath == Provider.ExecutablePath, caller => caller.ExecutablePath == Launcher.ExecutablePath);
-            server = new TalroNia.AgentPipeServer(dispatcher, pipe => callers.TryDequeue(out var caller) ? caller : Launcher, _ => { });
+            server = new global::TalroNia.AgentPipeServer(dispatcher, pipe => callers.TryDequeue(out var caller) ? caller : Launcher, _ => { });
             server.Start();
         }
 
@@ -57,43 +57,24 @@ namespace Security.Tests.Launcher
         /// </summary>
         internal JitLogIn StartLogIn()
         {
-            LauncherRig.Qr.Clear();
             current = new JitLogIn(this);
             callers.Enqueue(Provider);
             current.Wait = Client.RequestAsync<JitLogonWait, JitLogonStatus>(JitLogonOperations.WaitForLogon,
                 new JitLogonWait { StartIfMissing = true }, JitLogonOperations.Lifetime, CancellationToken.None);
-            current.Form = LauncherRig.WaitUntil(() => Application.OpenForms.Cast<Form>().ToArray().OfType<MainForm>().FirstOrDefault(f => f.Visible),
-                LauncherRig.Timeout, "the launcher window");
+            LauncherRig.WaitUntil(() => current.Launcher != null && current.Launcher.IsShown, "the launcher window");
             return current;
         }
 
         private AgentCaller Launch(AgentCaller caller, Guid attemptId)
         {
             current.AttemptId = attemptId;
-            var finished = current.Finished;
-            launches.Add(() =>
-            {
-                try { main.Invoke(null, new object[] { new[] { attemptId.ToString() } }); }
-                finally { finished.Set(); }
-            });
+            // Mono's WinForms ties its quit message and async continuations to the first thread
+            // that ran a message loop in an application domain, so each launch gets a domain of
+            // its own, as a new process would.
+            var domain = AppDomain.CreateDomain("launcher-" + attemptId, null, AppDomain.CurrentDomain.SetupInformation);
+            current.Launcher = (LauncherInDomain)domain.CreateInstanceAndUnwrap(typeof(LauncherInDomain).Assembly.FullName, typeof(LauncherInDomain).FullName);
+            current.Launcher.Start(attemptId.ToString());
             return Launcher;
-        }
-
-        /// <summary>
-        /// Mono's WinForms ties its quit message and async continuations to the thread that ran
-        /// its first message loop, so every launch of the test process runs on this one thread.
-        /// </summary>
-        static readonly MethodInfo main = typeof(MainForm).Assembly.EntryPoint;
-        static readonly BlockingCollection<Action> launches = new BlockingCollection<Action>();
-        static readonly Thread uiThread = StartUiThread();
-
-        static Thread StartUiThread()
-        {
-            var thread = new Thread(() => { foreach (var launch in launches.GetConsumingEnumerable()) launch(); });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.IsBackground = true;
-            thread.Start();
-            return thread;
         }
 
         /// <summary>
@@ -138,8 +119,7 @@ namespace Security.Tests.Launcher
     {
         private readonly LauncherAgentFixture agent;
         public Guid AttemptId;
-        public readonly ManualResetEventSlim Finished = new ManualResetEventSlim();
-        public MainForm Form;
+        public LauncherInDomain Launcher;
         public Task<JitLogonStatus> Wait;
         public readonly List<JitLogonAuthentication> Reports = new List<JitLogonAuthentication>();
 
@@ -147,7 +127,7 @@ namespace Security.Tests.Launcher
 
         public void WaitForLauncherExit()
         {
-            if (!Finished.Wait(LauncherRig.Timeout)) throw new TimeoutException("The launcher did not exit.");
+            LauncherRig.WaitUntil(() => Launcher.HasExited, "the launcher to exit");
         }
 
         public JitLogonAuthentication[] ReportsSoFar()
@@ -158,9 +138,94 @@ namespace Security.Tests.Launcher
         public void Dispose()
         {
             agent.Cancel(AttemptId);
-            if (!Finished.IsSet && Form.IsHandleCreated)
-                try { Form.Invoke(new Action(Form.Close)); } catch (Exception) { }
+            try { Launcher?.Close(); } catch (Exception) { }
         }
+    }
+
+    /// <summary>
+    /// The launcher in its own application domain: Program.Main run on an STA thread, with the
+    /// QR codes it shows kept and its window's parts reachable for the test.
+    /// </summary>
+    public sealed class LauncherInDomain : MarshalByRefObject
+    {
+        private readonly RecordingQrCodeRenderer qr = new RecordingQrCodeRenderer();
+        private readonly ManualResetEventSlim finished = new ManualResetEventSlim();
+        private MainForm form;
+
+        public override object InitializeLifetimeService() => null;
+
+        public void Start(string attemptId)
+        {
+            Core.GetCore().QrCodeRenderer = qr;
+            var thread = new Thread(() =>
+            {
+                try { typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { new[] { attemptId } }); }
+                finally { finished.Set(); }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+        }
+
+        public bool HasExited => finished.IsSet;
+
+        public bool IsShown
+        {
+            get
+            {
+                form = form ?? Application.OpenForms.Cast<Form>().ToArray().OfType<MainForm>().FirstOrDefault(f => f.Visible);
+                return form != null;
+            }
+        }
+
+        /// <summary>
+        /// The JSON of the last QR code shown that has the property.
+        /// </summary>
+        public string WaitForQr(string property) => qr.WaitFor(property, LauncherRig.Timeout).ToString();
+
+        public void ClickRequestApproval()
+        {
+            var link = LauncherRig.Field<LinkLabel>(form, "LinkRequestApproval");
+            OnUi(() => { LauncherRig.Call(form, "LinkRequestApproval_LinkClicked", link, null); return 0; });
+        }
+
+        public string ApprovalStatus() => OnUi(() => LauncherRig.Field<LinkLabel>(form, "LinkRequestApproval").Text);
+
+        /// <summary>
+        /// Types the response code once the button would take it, clicks, and returns the state
+        /// after: button enabled, error shown, error text, cooldown in ms.
+        /// </summary>
+        public string EnterCode(string code)
+        {
+            var text = LauncherRig.Field<PlaceholderTextBox>(form, "TextOfflineChallengeResponse");
+            var submit = LauncherRig.Field<RoundedButton>(form, "ButtonOfflineChallengeSubmit");
+            var error = LauncherRig.Field<Label>(form, "LabelOfflineChallengeError");
+            LauncherRig.WaitUntil(() => OnUi(() => { text.Text = code; return submit.Enabled; }), "the submit button");
+            OnUi(() => { submit.PerformClick(); return 0; });
+            return HasExited ? "exited" : OnUi(() => string.Join("|", submit.Enabled, error.Visible, error.Text,
+                LauncherRig.Field<System.Windows.Forms.Timer>(form, "_offlineCooldownTimer")?.Interval));
+        }
+
+        /// <summary>
+        /// Closes the message box the launcher shows (Mono's WinForms keeps it among the open
+        /// forms) and returns its text.
+        /// </summary>
+        public string DismissMessageBox()
+        {
+            var box = LauncherRig.WaitUntil(() => Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm"),
+                LauncherRig.Timeout, "a message box");
+            var text = (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
+            box.Invoke(new Action(box.Close));
+            return text;
+        }
+
+        public void Close()
+        {
+            if (!HasExited && form != null && form.IsHandleCreated)
+                try { form.Invoke(new Action(form.Close)); } catch (Exception) { }
+        }
+
+        private T OnUi<T>(Func<T> read) => (T)form.Invoke(read);
     }
 
     /// <summary>
@@ -179,11 +244,6 @@ namespace Security.Tests.Launcher
 
         public byte[] RenderToPngBytes(object payload) => inner.RenderToPngBytes(payload);
 
-        public void Clear()
-        {
-            lock (payloads) payloads.Clear();
-        }
-
         public JObject WaitFor(string property, TimeSpan timeout)
         {
             return LauncherRig.WaitUntil(() => { lock (payloads) return payloads.LastOrDefault(p => p[property] != null); }, timeout, "QR code with " + property);
@@ -200,7 +260,6 @@ namespace Security.Tests.Launcher
         public const string AuthToken = "launcher-test-token";
         public const string ComputerId = "launcher-test-computer";
         public static readonly string OfflinePrivateKey;
-        public static readonly RecordingQrCodeRenderer Qr = new RecordingQrCodeRenderer();
 
         static LauncherRig()
         {
@@ -209,7 +268,6 @@ namespace Security.Tests.Launcher
                 OfflinePrivateKey = rsa.ToXmlString(true);
                 OfflinePublicKeyBase64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(rsa.ToXmlString(false)));
             }
-            Core.GetCore().QrCodeRenderer = Qr;
         }
 
         public static readonly string OfflinePublicKeyBase64;
@@ -278,8 +336,6 @@ namespace Security.Tests.Launcher
         public static void Call(object owner, string name, params object[] args) =>
             owner.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(owner, args);
 
-        public static void OnUiThread(Control control, Action action) => control.Invoke(action);
-
         /// <summary>
         /// The admin's side of the offline challenge: opens the sealed data with the private key
         /// and reads the response code.
@@ -294,19 +350,6 @@ namespace Security.Tests.Launcher
                 secret["computerId"] = envelope["computerId"];
                 return secret;
             }
-        }
-
-        /// <summary>
-        /// Closes the message box the launcher shows (Mono's WinForms keeps it among the open
-        /// forms) and returns its text.
-        /// </summary>
-        public static string DismissMessageBox()
-        {
-            var box = WaitUntil(() => Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm"),
-                Timeout, "a message box");
-            var text = (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
-            box.Invoke(new Action(box.Close));
-            return text;
         }
     }
 }

@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Windows.Forms;
-using AEOperatingSystemLogInRequestLauncher;
 using AEOperatingSystemLogInRequestLauncher.Lib;
 using Newtonsoft.Json.Linq;
 using QuaroMex.Entities;
@@ -32,12 +30,14 @@ namespace Security.Tests.Launcher
 
         JObject Request(string id) => (JObject)api.Get("/stub/requests/" + id);
 
+        static JObject Qr(JitLogIn login, string property) => JObject.Parse(login.Launcher.WaitForQr(property));
+
         [Fact]
         public void OnlineQrLogIn_CreatesTheRequest_ShowsItsQr_AndReportsTheAuthenticationToTheAgent()
         {
             using (var login = agent.StartLogIn())
             {
-                var qr = Qr.WaitFor("requestId", Timeout);
+                var qr = Qr(login, "requestId");
                 var id = (string)qr["requestId"];
                 Assert.Equal("agent-key", (string)qr["publicKey"]);
                 // Local groups from the machine's store, less BUILTIN\Users; no domain part off a domain.
@@ -61,16 +61,13 @@ namespace Security.Tests.Launcher
         {
             using (var login = agent.StartLogIn())
             {
-                var form = login.Form;
-                var id = (string)Qr.WaitFor("requestId", Timeout)["requestId"];
-                var link = Field<LinkLabel>(form, "LinkRequestApproval");
+                var id = (string)Qr(login, "requestId")["requestId"];
 
-                OnUiThread(form, () => Call(form, "LinkRequestApproval_LinkClicked", link, null));
-                WaitUntil(() => (string)form.Invoke(new Func<string>(() => link.Text)) ==
-                    "Approval request sent. Waiting for approval from the mobile app.", "the approval status");
+                login.Launcher.ClickRequestApproval();
+                WaitUntil(() => login.Launcher.ApprovalStatus() == "Approval request sent. Waiting for approval from the mobile app.", "the approval status");
                 Assert.Single(Request(id)["approvalRequests"]);
 
-                OnUiThread(form, form.Close);
+                login.Launcher.Close();
                 login.WaitForLauncherExit();
                 Assert.Equal("withdrawn", (string)Request(id)["state"]);
                 Assert.Empty(login.ReportsSoFar());
@@ -87,44 +84,15 @@ namespace Security.Tests.Launcher
         {
             using (var login = agent.StartLogIn())
             {
-                var id = (string)Qr.WaitFor("requestId", Timeout)["requestId"];
+                var id = (string)Qr(login, "requestId")["requestId"];
 
                 api.Post("/stub/requests/" + id + "/" + action);
-                Assert.Equal(message, DismissMessageBox());
+                Assert.Equal(message, login.Launcher.DismissMessageBox());
                 login.WaitForLauncherExit();
 
                 Assert.Empty(login.ReportsSoFar());
                 // Without a pushed approval nothing is withdrawn.
                 Assert.Equal(state, (string)Request(id)["state"]);
-            }
-        }
-
-        sealed class CodeEntry
-        {
-            public MainForm Form;
-            public PlaceholderTextBox Code;
-            public RoundedButton Submit;
-            public Label Error;
-
-            public CodeEntry(MainForm form)
-            {
-                Form = form;
-                Code = Field<PlaceholderTextBox>(form, "TextOfflineChallengeResponse");
-                Submit = Field<RoundedButton>(form, "ButtonOfflineChallengeSubmit");
-                Error = Field<Label>(form, "LabelOfflineChallengeError");
-            }
-
-            /// <summary>
-            /// Types the code once the button would take it, and clicks.
-            /// </summary>
-            public void Enter(string code)
-            {
-                WaitUntil(() => (bool)Form.Invoke(new Func<bool>(() =>
-                {
-                    Code.Text = code;
-                    return Submit.Enabled;
-                })), "the submit button");
-                OnUiThread(Form, () => Submit.PerformClick());
             }
         }
 
@@ -134,11 +102,10 @@ namespace Security.Tests.Launcher
             using (ApiUnreachable())
             using (var login = agent.StartLogIn())
             {
-                var entry = new CodeEntry(login.Form);
-                var secret = OpenChallenge((string)Qr.WaitFor("offlineChallenge", Timeout)["offlineChallenge"]);
+                var secret = OpenChallenge((string)Qr(login, "offlineChallenge")["offlineChallenge"]);
                 Assert.Equal((ComputerId, OfflineJitAdminFlow.PURPOSE_JIT_LOG_IN), ((string)secret["computerId"], (int)secret["purpose"]));
 
-                entry.Enter(((string)secret["code"]).ToLowerInvariant());
+                login.Launcher.EnterCode(((string)secret["code"]).ToLowerInvariant());
                 login.WaitForLauncherExit();
 
                 var report = Assert.Single(login.ReportsSoFar());
@@ -153,21 +120,13 @@ namespace Security.Tests.Launcher
             using (ApiUnreachable())
             using (var login = agent.StartLogIn())
             {
-                var entry = new CodeEntry(login.Form);
-                var code = (string)OpenChallenge((string)Qr.WaitFor("offlineChallenge", Timeout)["offlineChallenge"])["code"];
+                var code = (string)OpenChallenge((string)Qr(login, "offlineChallenge")["offlineChallenge"])["code"];
                 var wrong = (code[0] == 'A' ? "B" : "A") + code.Substring(1);
 
                 foreach (var pause in new[] { 2000, 2000, 2000, 120000 })
-                {
-                    entry.Enter(wrong);
-                    var after = (Tuple<bool, bool, string, int>)entry.Form.Invoke(new Func<Tuple<bool, bool, string, int>>(() => Tuple.Create(
-                        entry.Submit.Enabled, entry.Error.Visible, entry.Error.Text, Field<Timer>(entry.Form, "_offlineCooldownTimer").Interval)));
-                    Assert.Equal(Tuple.Create(false, true, "Response code was not accepted.", pause), after);
-                }
+                    Assert.Equal("False|True|Response code was not accepted.|" + pause, login.Launcher.EnterCode(wrong));
 
                 Assert.Empty(login.ReportsSoFar());
-                OnUiThread(entry.Form, entry.Form.Close);
-                login.WaitForLauncherExit();
             }
         }
 

@@ -12,7 +12,10 @@ namespace Security.Tests.TalroNia
 {
     /// <summary>
     /// The agent's periodic jobs as its start sets them going, against the stand-in API server;
-    /// each test seeds the server, starts the agent and waits for what lands in state or registry.
+    /// each test seeds the server, starts the agent, waits (watching the server only) until the
+    /// job made its calls, stops the agent and reads what landed in state or registry. (Mono's
+    /// registry drops a key open in one thread when another thread closes the same key, so the
+    /// test does not read it while the agent runs.)
     /// </summary>
     [Collection("AgentPipe")]
     public class AgentJobsTests : IClassFixture<ApiServerFixture>, IDisposable
@@ -30,13 +33,33 @@ namespace Security.Tests.TalroNia
             core.State.SetAuthToken("agent-token");
             core.State.SetComputerId("0f8fad5b-d9cb-469f-a165-70867728950e");
             core.State.ClearUpdatedAt();
+            api.Put("/stub/configuration", new { computerCheckInPingIntervalOverride = 0 });
+            // Comparing with this machine's roots builds every chain, which is slow under Mono; only
+            // the root-certificate test has a cached server list to compare.
+            core.RootCertificates.rootCertificates = null;
             api.Put("/stub/agent", new { authToken = "agent-token" });
         }
 
         public void Dispose() => service.StopAgent();
 
-        static void Until(Func<bool> condition, string what) =>
-            Assert.True(SpinWait.SpinUntil(() => { try { return condition(); } catch (Exception) { return false; } }, Wait), what);
+        /// <summary>
+        /// Starts the agent, waits until it has made the given API calls in that order ("GET
+        /// /api/..."), and stops it once its running job is done.
+        /// </summary>
+        void RunAgentUntilItCalls(params string[] calls)
+        {
+            var before = api.Get("/stub/calls").Count();
+            service.StartAgent();
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                Thread.Sleep(100);
+                var next = 0;
+                foreach (var call in api.Get("/stub/calls").Skip(before))
+                    if (next < calls.Length && (string)call["method"] + " " + (string)call["path"] == calls[next]) next++;
+                return next == calls.Length;
+            }, Wait), string.Join(", ", calls));
+            service.StopAgent();
+        }
 
         static RegistryKey AgentStatus() => Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ValnoRio\AgentStatus");
 
@@ -48,10 +71,9 @@ namespace Security.Tests.TalroNia
                 isEnabled = true, unknownCertificatesReportingLimit = 7, offlinePublicKey = "offline-key",
                 retryIntervalRegistrationMultiplierOverride = 11, retryIntervalLoginMultiplierOverride = 22
             });
-            service.StartAgent();
+            RunAgentUntilItCalls("GET /api/computer/autoBlockerRules");
 
-            Until(() => core.State.GetUnknownCertificatesReportingLimit() == 7, "configuration applied");
-            System.IO.File.AppendAllText("/tmp/agent/dbg.txt", DateTime.Now.ToString("HH:mm:ss.fff") + " " + core.RetryInterval.registrationMultiplier + " " + core.RetryInterval.loginMultiplier + " " + api.Get("/stub/calls").ToString().Length + "\n");
+            Assert.Equal(7, core.State.GetUnknownCertificatesReportingLimit());
             Assert.True(core.State.IsEnabled());
             Assert.Equal((11000, 22000), (core.RetryInterval.registrationMultiplier, core.RetryInterval.loginMultiplier));
             Assert.Equal(api.BaseUrl + "/api/computer/checkIn", core.ApiEndpoint.API_POST_COMPUTER_CHECK_IN_ENDPOINT.ResourceUrl);
@@ -60,13 +82,12 @@ namespace Security.Tests.TalroNia
         [Fact]
         public void CheckIn_ReachesTheServer_AndTheAgentStatusIsWritten()
         {
-            api.Put("/stub/configuration", new { isEnabled = true });
-            var before = api.Get("/stub/check-ins").Count();
-            service.StartAgent();
+            api.Put("/stub/configuration", new { isEnabled = true, computerCheckInPingIntervalOverride = 1 });
+            // A check-in once the configuration is applied.
+            RunAgentUntilItCalls("GET /api/computer/autoBlockerRules", "POST /api/computer/checkIn");
 
-            Until(() => api.Get("/stub/check-ins").Count() > before, "check-in");
             Assert.Equal("agent-token", (string)api.Get("/stub/check-ins").Last()["authorization"]);
-            Until(() => AgentStatus().GetValue("LastCheckedInAt") != null, "LastCheckedInAt");
+            Assert.NotNull(AgentStatus().GetValue("LastCheckedInAt"));
             Assert.Equal(1, AgentStatus().GetValue("IsEnabled"));
         }
 
@@ -74,9 +95,9 @@ namespace Security.Tests.TalroNia
         public void Settings_AreFetchedAndStored()
         {
             api.Put("/stub/settings", new { alertTitleMspName = "Acme IT", areLocalTempRequestsDenied = true });
-            service.StartAgent();
+            RunAgentUntilItCalls("GET /api/computer/rules");
 
-            Until(() => core.State.GetAreLocalTempRequestsDenied(), "settings applied");
+            Assert.True(core.State.GetAreLocalTempRequestsDenied());
             Assert.Equal("Acme IT", QuaroMex.Lib.State.GetAlertTitleMspName(Decrypt));
             Assert.NotEqual(-1, core.State.GetUpdatedAt("Settings"));
         }
@@ -89,9 +110,8 @@ namespace Security.Tests.TalroNia
         {
             var id = "rule-" + Guid.NewGuid().ToString("N");
             api.Post("/stub/rules", new[] { new { id, approved = true, elevationType = "admin" } });
-            service.StartAgent();
+            RunAgentUntilItCalls("GET /api/computer/autoBlockerRules");
 
-            Until(() => core.State.GetRules().Any(rule => rule.Id == id), "rules stored");
             Assert.True(core.State.GetRules().Single(rule => rule.Id == id).IsAdminElevation());
         }
 
@@ -100,9 +120,9 @@ namespace Security.Tests.TalroNia
         {
             var thumbprint = Guid.NewGuid().ToString("N").ToUpperInvariant();
             api.Post("/stub/root-certificates", new[] { new { allowed = true, thumbprint } });
-            service.StartAgent();
+            RunAgentUntilItCalls("GET /api/computer/rootCertificates");
 
-            Until(() => core.RootCertificates.rootCertificates.Any(c => c.Thumbprint == thumbprint), "root certificates cached");
+            Assert.True(SpinWait.SpinUntil(() => core.RootCertificates.rootCertificates?.Any(c => c.Thumbprint == thumbprint) == true, Wait), "root certificates cached");
             // Allowed by the server, absent from this machine's trusted roots.
             Assert.Contains(core.RootCertificates.GetAllNotPresent(), c => c.Thumbprint == thumbprint);
         }
@@ -114,9 +134,9 @@ namespace Security.Tests.TalroNia
             File.Delete(trigger);
             var id = "ab-" + Guid.NewGuid().ToString("N");
             api.Post("/stub/autoblocker-rules", new[] { new { id, action = "block" } });
-            service.StartAgent();
+            RunAgentUntilItCalls("GET /api/computer/autoBlockerRules");
 
-            Until(() => File.Exists(trigger), "AutoBlocker told");
+            Assert.True(File.Exists(trigger), "AutoBlocker told");
             // Read as 011 reads it.
             var stored = QuaroMex.Lib.State.GetAutoBlockerConfiguration(Decrypt,
                 () => Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ValnoRio").GetValue("AutoBlockerConfiguration") as string);

@@ -92,13 +92,15 @@ namespace Security.Tests.TechMode
                 pipe => new AgentCaller(self.Id, self.StartTime.ToUniversalTime().Ticks, 1, "S-1-5-18", AgentService.TechnicianModeLauncherPath), _ => { });
             agent.Start();
 
-            // Waits until the agent answers, as a running service would.
+            // Waits until the agent answers steadily, as a running service would: on Mono a pipe
+            // server of an earlier test may still hold an accept on the same name, which resets
+            // the one connection it takes.
             using (var client = new QuaroMex.Adapters.AgentIpc.AgentPipeClient())
             {
-                for (int i = 0; ; i++)
+                for (int i = 0, answered = 0; answered < 3; i++)
                 {
-                    try { client.Request<TechnicianModeQuery, TechnicianModeStatus>(TechnicianModeOperations.GetStatus, new TechnicianModeQuery(), TimeSpan.FromSeconds(5)); break; }
-                    catch (Exception) when (i < 50) { System.Threading.Thread.Sleep(100); }
+                    try { client.Request<TechnicianModeQuery, TechnicianModeStatus>(TechnicianModeOperations.GetStatus, new TechnicianModeQuery(), TimeSpan.FromSeconds(5)); answered++; }
+                    catch (Exception) when (i < 50) { answered = 0; System.Threading.Thread.Sleep(100); }
                 }
             }
         }

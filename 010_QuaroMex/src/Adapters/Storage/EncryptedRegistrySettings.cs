@@ -40,7 +40,7 @@ namespace QuaroMex.Adapters.Storage
         public object Get(string key)
         {
             // OpenSubKey returns null when the path is missing, and then the next call throws.
-            RegistryKey registryKey = OpenSubKey(RootNode, SubKeyPath, true);
+            RegistryKey registryKey = OpenSubKey(RootNode, SubKeyPath, false);
             var registryValue = ObjectToString(RegistryGetValue(registryKey, KeyName));
             RegistryClose(registryKey);
             // A missing or empty value means nothing has been stored yet, so every key reads as
