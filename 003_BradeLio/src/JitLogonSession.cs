@@ -7,8 +7,8 @@ using QuaroMex.Entities;
 namespace BradeLio
 {
   /// <summary>
-  /// Tracks one just-in-time log-on attempt against the local agent. Its state moves Unavailable to Prepared
-  /// or Failed, and it stays usable until disposed.
+  /// Tracks one just-in-time log-on attempt against the local agent. Its state moves Unavailable
+  /// to Prepared or Failed, and it stays usable until disposed.
   /// </summary>
   public sealed class JitLogonSession : IDisposable
   {

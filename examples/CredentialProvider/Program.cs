@@ -24,8 +24,7 @@ namespace CredentialProvider
       // A UAC prompt enumerates the administrators (CREDUIWIN_ENUMERATE_ADMINS).
       uint flags = scenario == _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CREDUI ? (uint)BradeLio.Program.CredentialFlag.CREDUIWIN_ENUMERATE_ADMINS : 0;
       int seconds = 600;
-      foreach(var arg in args) int.TryParse(arg, out seconds);
-      if(seconds == 0) seconds = 600;
+      foreach(var arg in args) if(int.TryParse(arg, out int given)) seconds = given;
 
       var provider = new BradeLio.Program();
       if(Array.IndexOf(args, "--log") >= 0)

@@ -38,7 +38,7 @@ namespace Security.Tests.Approval
         {
             var encryption = new QuaroMex.Adapters.Encryption.DpapiCryptoWithLegacyFallback(QuaroMex.Lib.State.EncryptionKey);
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ValnoRio").Close();
-            TalroNia.Lib.State.SetAuthToken(encryption.DecryptString, encryption.EncryptString, Token);
+            global::TalroNia.Lib.State.SetAuthToken(encryption.DecryptString, encryption.EncryptString, Token);
         }
 
         [Fact]

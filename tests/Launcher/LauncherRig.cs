@@ -27,13 +27,13 @@ namespace Security.Tests.Launcher
     /// one for the test class. Windows' pipe-client identification and the start of a process in
     /// the logon session are the host: the credential provider's wait is identified as the
     /// provider, every other connection as the launcher, and the launch runs the launcher's Main in
-    /// this process on an STA thread of its own. The local accounts made for the log-in are the
-    /// host too: Prepare keeps the reported authentication and hands out an account.
+    /// an application domain of its own. The local accounts made for the log-in are the host too:
+    /// Prepare keeps the reported authentication and hands out an account.
     /// </summary>
     public sealed class LauncherAgentFixture : IDisposable
     {
         static readonly Process Self = Process.GetCurrentProcess();
-        internal static readonly AgentCaller Provider = new AgentCaller(Self.Id, Self.StartTime.ToUniversalTime().Ticks, 1, "S-1-5-18", "LogonUI.exe");
+        static readonly AgentCaller Provider = new AgentCaller(Self.Id, Self.StartTime.ToUniversalTime().Ticks, 1, "S-1-5-18", "LogonUI.exe");
         static readonly AgentCaller Launcher = new AgentCaller(Self.Id, Self.StartTime.ToUniversalTime().Ticks, 1, "S-1-5-18", "AEOperatingSystemLogInRequestLauncher.exe");
 
         private readonly ConcurrentQueue<AgentCaller> callers = new ConcurrentQueue<AgentCaller>();
@@ -259,18 +259,26 @@ namespace Security.Tests.Launcher
         public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
         public const string AuthToken = "launcher-test-token";
         public const string ComputerId = "launcher-test-computer";
-        public static readonly string OfflinePrivateKey;
+        public static string OfflinePrivateKey => OfflineKey.Private;
+        public static string OfflinePublicKeyBase64 => OfflineKey.PublicBase64;
 
-        static LauncherRig()
+        /// <summary>
+        /// The organization's offline key pair, made once (and only where a test uses it).
+        /// </summary>
+        static class OfflineKey
         {
-            using (var rsa = new RSACryptoServiceProvider(2048))
+            public static readonly string Private;
+            public static readonly string PublicBase64;
+
+            static OfflineKey()
             {
-                OfflinePrivateKey = rsa.ToXmlString(true);
-                OfflinePublicKeyBase64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(rsa.ToXmlString(false)));
+                using (var rsa = new RSACryptoServiceProvider(2048))
+                {
+                    Private = rsa.ToXmlString(true);
+                    PublicBase64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(rsa.ToXmlString(false)));
+                }
             }
         }
-
-        public static readonly string OfflinePublicKeyBase64;
 
         /// <summary>
         /// The agent's encrypted settings: its API token, computer id and offline public key.

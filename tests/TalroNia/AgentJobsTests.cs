@@ -48,6 +48,12 @@ namespace Security.Tests.TalroNia
         /// </summary>
         void RunAgentUntilItCalls(params string[] calls)
         {
+            StartAgentUntilItCalls(api, service, calls);
+            service.StopAgent();
+        }
+
+        internal static void StartAgentUntilItCalls(ApiServerFixture api, AgentService service, params string[] calls)
+        {
             var before = api.Get("/stub/calls").Count();
             service.StartAgent();
             Assert.True(SpinWait.SpinUntil(() =>
@@ -58,7 +64,6 @@ namespace Security.Tests.TalroNia
                     if (next < calls.Length && (string)call["method"] + " " + (string)call["path"] == calls[next]) next++;
                 return next == calls.Length;
             }, Wait), string.Join(", ", calls));
-            service.StopAgent();
         }
 
         static RegistryKey AgentStatus() => Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ValnoRio\AgentStatus");

@@ -56,12 +56,14 @@ namespace Security.Tests.TalroNia
             realPreparation = service.CreateJitLogonPreparation;
             preparation = () => new AccountsStandIn(realPreparation(), prepared);
             service.CreateJitLogonPreparation = () => preparation();
-            service.StartAgent();
-            Core.GetCore().State.SetOperatingSystemLogInRequestsConfiguration(
-                new OperatingSystemLogInRequestsConfiguration { IsEnabled = true, LogInUsername = "tech" });
             Core.GetCore().State.SetAuthToken("agent-token");
             api.Put("/stub/agent", new { authToken = "agent-token" });
+            api.Put("/stub/settings", new { operatingSystemLogInRequestsConfiguration = new { isEnabled = true, logInUsername = "tech" } });
             Core.GetCore().State.TechnicianMode.Disable(new TechnicianModeChange { ChangedBy = "test" });
+            Core.GetCore().RootCertificates.rootCertificates = null;
+            // Under Mono, writers of one registry key in two threads break each other: the test
+            // starts once the agent's first configuration run has written its state.
+            AgentJobsTests.StartAgentUntilItCalls(api, service, "GET /api/computer/autoBlockerRules");
         }
 
         public void Dispose()
