@@ -27,6 +27,7 @@ namespace TalroNia
         private readonly Dictionary<string, long> retryNotBefore = new Dictionary<string, long>();
         private readonly object sync = new object();
         private int checkInInterval = (int)DefaultPingInterval.TotalMilliseconds;
+        private bool checkingIn;
         private int refreshForced;
         private string realtimeKey;
         private bool disposed;
@@ -38,10 +39,13 @@ namespace TalroNia
             checkInTimer = new Timer(_ => Run(CheckInJob));
         }
 
+        /// <summary>
+        /// The first check-in follows the first applied configuration, which gives its endpoint
+        /// and interval.
+        /// </summary>
         public void Start()
         {
             configurationTimer.Change(0, Timeout.Infinite);
-            checkInTimer.Change(0, Timeout.Infinite);
         }
 
         /// <summary>
@@ -93,6 +97,11 @@ namespace TalroNia
 
                 next = Interval(configuration.ComputerConfigurationPingIntervalOverride);
                 checkInInterval = Interval(configuration.ComputerCheckInPingIntervalOverride);
+                if (!checkingIn)
+                {
+                    checkingIn = true;
+                    checkInTimer.Change(0, Timeout.Infinite);
+                }
             }
             catch (Exception ex)
             {

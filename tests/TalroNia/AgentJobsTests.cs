@@ -33,7 +33,6 @@ namespace Security.Tests.TalroNia
             core.State.SetAuthToken("agent-token");
             core.State.SetComputerId("0f8fad5b-d9cb-469f-a165-70867728950e");
             core.State.ClearUpdatedAt();
-            api.Put("/stub/configuration", new { computerCheckInPingIntervalOverride = 0 });
             // Comparing with this machine's roots builds every chain, which is slow under Mono; only
             // the root-certificate test has a cached server list to compare.
             core.RootCertificates.rootCertificates = null;
@@ -87,9 +86,8 @@ namespace Security.Tests.TalroNia
         [Fact]
         public void CheckIn_ReachesTheServer_AndTheAgentStatusIsWritten()
         {
-            api.Put("/stub/configuration", new { isEnabled = true, computerCheckInPingIntervalOverride = 1 });
-            // A check-in once the configuration is applied.
-            RunAgentUntilItCalls("GET /api/computer/autoBlockerRules", "POST /api/computer/checkIn");
+            api.Put("/stub/configuration", new { isEnabled = true });
+            RunAgentUntilItCalls("POST /api/computer/checkIn");
 
             Assert.Equal("agent-token", (string)api.Get("/stub/check-ins").Last()["authorization"]);
             Assert.NotNull(AgentStatus().GetValue("LastCheckedInAt"));

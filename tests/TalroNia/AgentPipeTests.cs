@@ -62,8 +62,9 @@ namespace Security.Tests.TalroNia
             Core.GetCore().State.TechnicianMode.Disable(new TechnicianModeChange { ChangedBy = "test" });
             Core.GetCore().RootCertificates.rootCertificates = null;
             // Under Mono, writers of one registry key in two threads break each other: the test
-            // starts once the agent's first configuration run has written its state.
-            AgentJobsTests.StartAgentUntilItCalls(api, service, "GET /api/computer/autoBlockerRules");
+            // starts once the agent's first configuration run has written its state (it checks in
+            // after that).
+            AgentJobsTests.StartAgentUntilItCalls(api, service, "POST /api/computer/checkIn");
         }
 
         public void Dispose()
