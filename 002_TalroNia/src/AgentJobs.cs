@@ -130,6 +130,7 @@ namespace TalroNia
                 retryNotBefore.Remove(name);
                 core.RetryInterval.ResetItemFetchCollisionCount();
                 core.ComputerConfigurationLog.WriteLine(name + " applied");
+                core.ComputerConfigurationLog.WriteLine("DEBUG rules after " + name + ": " + (core.State.GetRules()?.Count.ToString() ?? "null") + " thread " + Thread.CurrentThread.ManagedThreadId);
             }
             catch (Exception ex)
             {

@@ -1,8 +1,13 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.IO.Pipes;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using QuaroMex.Adapters.AgentIpc;
@@ -126,6 +131,8 @@ namespace TalroNia
         /// </summary>
         public static AgentCaller IdentifyCaller(NamedPipeServerStream pipe)
         {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return IdentifyUnixCaller(pipe);
             uint processId;
             if (!NativeCode.GetNamedPipeClientProcessId(pipe.SafePipeHandle, out processId))
                 return null;
@@ -133,6 +140,50 @@ namespace TalroNia
             {
                 return new AgentCaller((int)processId, process.StartTime.ToUniversalTime().Ticks,
                     process.SessionId, ProcessUserSid(process), process.MainModule.FileName);
+            }
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct UnixCredentials { public int pid; public uint uid; public uint gid; }
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern int getsockopt(int socket, int level, int name, ref UnixCredentials value, ref int length);
+
+        [DllImport("libc")]
+        private static extern int getsid(int pid);
+
+        [DllImport("libc")]
+        private static extern int readlink(string path, byte[] buffer, int size);
+
+        /// <summary>
+        /// Under Mono the pipe is a Unix socket: the client's process id and uid come from
+        /// SO_PEERCRED, its session is its Unix session, its user SYSTEM where Mono counts the uid
+        /// as SYSTEM (uid 0), and its image, for a program Mono runs, the assembly it runs.
+        /// </summary>
+        private static AgentCaller IdentifyUnixCaller(NamedPipeServerStream pipe)
+        {
+            var socket = (System.Net.Sockets.Socket)pipe.SafePipeHandle.GetType()
+                .GetProperty("NamedPipeSocket", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(pipe.SafePipeHandle);
+            var peer = new UnixCredentials();
+            var length = Marshal.SizeOf(peer);
+            // SOL_SOCKET, SO_PEERCRED
+            if (getsockopt((int)socket.Handle, 1, 17, ref peer, ref length) != 0)
+                return null;
+            using (var process = Process.GetProcessById(peer.pid))
+            using (var identity = new WindowsIdentity((IntPtr)peer.uid))
+            {
+                var proc = "/proc/" + peer.pid + "/";
+                var image = process.MainModule.FileName;
+                var program = Path.GetFileName(image).StartsWith("mono", StringComparison.Ordinal)
+                    ? File.ReadAllText(proc + "cmdline").Split('\0').Skip(1).FirstOrDefault(arg => arg.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+                    : null;
+                if (program != null)
+                {
+                    var cwd = new byte[4096];
+                    image = Path.GetFullPath(Path.Combine(Encoding.UTF8.GetString(cwd, 0, Math.Max(0, readlink(proc + "cwd", cwd, cwd.Length))), program));
+                }
+                return new AgentCaller(peer.pid, process.StartTime.ToUniversalTime().Ticks,
+                    getsid(peer.pid), identity.IsSystem ? "S-1-5-18" : null, image);
             }
         }
 
@@ -165,6 +216,19 @@ namespace TalroNia
             // cancellation.
             try { waiting?.Dispose(); } catch (Exception) { }
             try { loop?.Wait(1000); } catch (Exception) { }
+            // Under Mono, servers of one pipe name in a process share one listening socket, and a
+            // pending wait outlives the cancellation and its instance: connections of our own take
+            // it, so that it cannot take a later client's connection and drop it.
+            for (var i = 0; i < 20 && Environment.OSVersion.Platform != PlatformID.Win32NT && loop?.IsCompleted == false; i++)
+            {
+                try
+                {
+                    using (var own = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut))
+                        own.Connect(100);
+                }
+                catch (Exception) { }
+                try { loop.Wait(100); } catch (Exception) { }
+            }
         }
     }
 }

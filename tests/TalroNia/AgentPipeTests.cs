@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
@@ -20,7 +21,7 @@ namespace Security.Tests.TalroNia
     /// The agent service (002) started as its Main starts it, asked through a real AgentPipeClient
     /// on pipe ValnoRio.Agent.v1. Windows' pipe-client identification and the start of processes
     /// in a session are the host here: each connection is identified as the next caller a test
-    /// queues, and the JIT launcher start is recorded.
+    /// queues, and the JIT launcher start is recorded (except where a test says otherwise).
     /// </summary>
     [Collection("AgentPipe")]
     public class AgentPipeTests : IClassFixture<ApiServerFixture>, IDisposable
@@ -44,6 +45,8 @@ namespace Security.Tests.TalroNia
         readonly AgentPipeClient client = new AgentPipeClient();
         readonly ApiServerFixture api;
         readonly Func<IJitLogonPreparation> realPreparation;
+        readonly Func<AgentCaller, Guid, AgentCaller> realLaunch;
+        readonly Action<AgentCaller> realClose;
         Func<IJitLogonPreparation> preparation;
 
         public AgentPipeTests(ApiServerFixture api)
@@ -51,6 +54,8 @@ namespace Security.Tests.TalroNia
             this.api = api;
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ValnoRio").Close();
             service.IdentifyCaller = pipe => callers.TryDequeue(out var caller) ? caller : null;
+            realLaunch = service.LaunchJitLauncher;
+            realClose = service.CloseProcess;
             service.LaunchJitLauncher = (provider, attemptId) => { launched.Add(attemptId); return Launcher; };
             service.CloseProcess = closed.Add;
             realPreparation = service.CreateJitLogonPreparation;
@@ -64,7 +69,9 @@ namespace Security.Tests.TalroNia
             // Under Mono, writers of one registry key in two threads break each other: the test
             // starts once the agent's first configuration run has written its state (it checks in
             // after that).
-            AgentJobsTests.StartAgentUntilItCalls(api, service, "POST /api/computer/checkIn");
+            // A constructor that fails gets no Dispose: its agent would keep serving the pipe.
+            try { AgentJobsTests.StartAgentUntilItCalls(api, service, "POST /api/computer/checkIn"); }
+            catch (Exception) { service.StopAgent(); throw; }
         }
 
         public void Dispose()
@@ -137,6 +144,33 @@ namespace Security.Tests.TalroNia
             // The logon that follows in that session hands the request on to technician mode, once.
             Assert.Equal("request-1", Core.GetCore().JitLogonBroker.TakeLogonRequest(Session, "S-1-5-21-1-2-3-1001"));
             Assert.Null(Core.GetCore().JitLogonBroker.TakeLogonRequest(Session, "S-1-5-21-1-2-3-1001"));
+        }
+
+        /// <summary>
+        /// The agent starts the real launcher (001) in its own process; that process is known by
+        /// what the pipe tells of it (under Mono: its Unix socket's peer) and gets its attempt.
+        /// </summary>
+        [Fact]
+        public void JitLogon_TheStartedLauncherProcessIsIdentifiedByThePipe_AndItsApprovalPreparesTheLogon()
+        {
+            service.StopAgent();
+            service.IdentifyCaller = pipe => callers.TryDequeue(out var caller) ? caller : AgentPipeServer.IdentifyCaller(pipe);
+            service.LaunchJitLauncher = realLaunch;
+            service.CloseProcess = realClose;
+            AgentJobsTests.StartAgentUntilItCalls(api, service, "POST /api/computer/checkIn");
+            var unixSession = int.Parse(File.ReadAllText("/proc/self/stat").Split(')')[1].Split(' ')[4]);
+            var provider = new AgentCaller(Self.Id, Self.StartTime.ToUniversalTime().Ticks, unixSession, "S-1-5-18", AgentService.LogonUiPath);
+            var before = api.Get("/stub/requests").Count();
+
+            var wait = As<JitLogonWait, JitLogonStatus>(provider, JitLogonOperations.WaitForLogon, new JitLogonWait { StartIfMissing = true }, 90);
+            // The launcher creates its request once it has its parameters.
+            Assert.True(SpinWait.SpinUntil(() => { Thread.Sleep(200); return api.Get("/stub/requests").Count() > before; }, 60000), "the launcher made no request");
+            var requestId = (string)api.Get("/stub/requests").Last["id"];
+            api.Post("/stub/requests/" + requestId + "/approve", new { technicianFullName = "Tess" });
+
+            var status = wait.GetAwaiter().GetResult();
+            Assert.Equal(JitLogonPhase.Prepared, status.Phase);
+            Assert.Equal(requestId, Assert.Single(prepared).RequestId);
         }
 
         [Fact]
