@@ -58,6 +58,15 @@ namespace TalroNia
                 if (!disposed) configurationTimer.Change(0, Timeout.Infinite);
         }
 
+        /// <summary>
+        /// Checks in (and writes the agent status) now, as sendStateRefresh.txt asks.
+        /// </summary>
+        public void CheckInNow()
+        {
+            lock (sync)
+                if (!disposed && checkingIn) checkInTimer.Change(0, Timeout.Infinite);
+        }
+
         private void Run(Action job)
         {
             // One job run at a time, so a forced refresh never overlaps a scheduled one.
@@ -130,7 +139,6 @@ namespace TalroNia
                 retryNotBefore.Remove(name);
                 core.RetryInterval.ResetItemFetchCollisionCount();
                 core.ComputerConfigurationLog.WriteLine(name + " applied");
-                core.ComputerConfigurationLog.WriteLine("DEBUG rules after " + name + ": " + (core.State.GetRules()?.Count.ToString() ?? "null") + " thread " + Thread.CurrentThread.ManagedThreadId);
             }
             catch (Exception ex)
             {

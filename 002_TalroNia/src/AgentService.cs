@@ -32,6 +32,10 @@ namespace TalroNia
         /// </summary>
         public static readonly string TechnicianModeLauncherPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PelneTia.exe");
         /// <summary>
+        /// 005's credential input, next to this executable.
+        /// </summary>
+        public static readonly string CredentialInputPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AECredentialInput.exe");
+        /// <summary>
         /// Credential providers run inside LogonUI at sign-in and inside consent for UAC prompts.
         /// </summary>
         public static readonly string LogonUiPath = Path.Combine(Environment.SystemDirectory, "LogonUI.exe");
@@ -45,6 +49,7 @@ namespace TalroNia
 
         private AgentPipeServer pipeServer;
         private AgentJobs jobs;
+        private AgentCommands commands;
 
         public AgentService()
         {
@@ -52,7 +57,7 @@ namespace TalroNia
             CanHandleSessionChangeEvent = true;
 
             IdentifyCaller = AgentPipeServer.IdentifyCaller;
-            LaunchJitLauncher = (provider, attemptId) => StartInSession(provider.SessionId, JitLauncherPath, attemptId.ToString());
+            LaunchJitLauncher = (provider, attemptId) => StartInSession(provider.SessionId, JitLauncherPath, attemptId.ToString(), @"winsta0\winlogon");
             CloseProcess = caller =>
             {
                 using (var process = FindProcess(caller))
@@ -134,10 +139,18 @@ namespace TalroNia
 
             jobs = new AgentJobs(core);
             jobs.Start();
+
+            commands = new AgentCommands(commonDataPath,
+                sessionId => StartInSession(sessionId, CredentialInputPath, "", @"winsta0\default"),
+                sessionId => StartInSession(sessionId, TechnicianModeLauncherPath, "", @"winsta0\default"),
+                jobs.CheckInNow,
+                core.ComputerStateLog.WriteLine);
         }
 
         public void StopAgent()
         {
+            commands?.Dispose();
+            commands = null;
             jobs?.Dispose();
             jobs = null;
             pipeServer?.Dispose();
@@ -183,11 +196,11 @@ namespace TalroNia
         }
 
         /// <summary>
-        /// Starts a program as LocalSystem on the secure desktop of a session, with a copy of this
-        /// service's token moved to that session. Where those calls are absent the program is
-        /// started plainly. The result describes the started process.
+        /// Starts a program as LocalSystem on a desktop of a session (the secure one at sign-in),
+        /// with a copy of this service's token moved to that session. Where those calls are absent
+        /// the program is started plainly. The result describes the started process.
         /// </summary>
-        private static AgentCaller StartInSession(int sessionId, string exe, string args)
+        private static AgentCaller StartInSession(int sessionId, string exe, string args, string desktop)
         {
             int processId;
             try
@@ -213,7 +226,7 @@ namespace TalroNia
                         return null;
                     var startupInfo = new NativeCode.STARTUPINFO();
                     startupInfo.cb = System.Runtime.InteropServices.Marshal.SizeOf(startupInfo);
-                    startupInfo.lpDesktop = @"winsta0\winlogon";
+                    startupInfo.lpDesktop = desktop;
                     NativeCode.PROCESS_INFORMATION processInfo;
                     if (!NativeCode.CreateProcessAsUser(token, null, new StringBuilder("\"" + exe + "\" " + args), IntPtr.Zero, IntPtr.Zero,
                             false, 0, IntPtr.Zero, null, ref startupInfo, out processInfo))

@@ -37,6 +37,9 @@ namespace Security.Tests.TalroNia
             // the root-certificate test has a cached server list to compare.
             core.RootCertificates.rootCertificates = null;
             api.Put("/stub/agent", new { authToken = "agent-token" });
+            // The realtime subscription logs from its own thread; under Mono a registry read in
+            // another thread can hide a write from the next read, so only the realtime test has it.
+            api.Put("/stub/configuration", new { encryptedRealtimeEventsApiKey = "" });
         }
 
         public void Dispose() => service.StopAgent();
@@ -144,6 +147,38 @@ namespace Security.Tests.TalroNia
             var stored = QuaroMex.Lib.State.GetAutoBlockerConfiguration(Decrypt,
                 () => Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ValnoRio").GetValue("AutoBlockerConfiguration") as string);
             Assert.Contains(stored.Rules, rule => rule.Id == id);
+        }
+    
+        [Fact]
+        public void RealtimeEvents_AreReceivedOnTheComputersChannel_AndForceARefresh()
+        {
+            api.Put("/stub/configuration", new { encryptedRealtimeEventsApiKey = (string)api.Get("/stub/realtime")["encryptedKey"] });
+            var streams = (int)api.Get("/stub/realtime")["openStreams"];
+            service.StartAgent();
+            Assert.True(SpinWait.SpinUntil(() => { Thread.Sleep(100); return (int)api.Get("/stub/realtime")["openStreams"] > streams; }, Wait), "subscribed");
+            var before = api.Get("/stub/calls").Count();
+
+            Assert.Equal(1, (int)api.Post("/stub/realtime/0f8fad5b-d9cb-469f-a165-70867728950e", new { message = "settings changed" })["delivered"]);
+
+            // Fetched again although nothing changed on the server.
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                Thread.Sleep(100);
+                return api.Get("/stub/calls").Skip(before).Any(call => (string)call["path"] == "/api/computer/settings");
+            }, Wait), "refresh");
+        }
+    
+        [Fact]
+        public void ASendStateRefreshCommandFileMakesTheAgentCheckInAgain()
+        {
+            var commandFile = Path.Combine(QuaroMex.Lib.State.GetCommonDataPath() ?? QuaroMex.Lib.ApplicationPaths.GetDefaultCommonDataDirectory(), "sendStateRefresh.txt");
+            StartAgentUntilItCalls(api, service, "POST /api/computer/checkIn");
+            var before = api.Get("/stub/check-ins").Count();
+
+            File.WriteAllText(commandFile, Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("{\"requestedAt\":1}")) + Environment.NewLine);
+
+            Assert.True(SpinWait.SpinUntil(() => { Thread.Sleep(100); return api.Get("/stub/check-ins").Count() > before; }, Wait), "checked in again");
+            Assert.True(SpinWait.SpinUntil(() => !File.Exists(commandFile), Wait), "command file removed");
         }
     }
 }

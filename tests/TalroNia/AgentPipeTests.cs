@@ -45,24 +45,24 @@ namespace Security.Tests.TalroNia
         readonly AgentPipeClient client = new AgentPipeClient();
         readonly ApiServerFixture api;
         readonly Func<IJitLogonPreparation> realPreparation;
-        readonly Func<AgentCaller, Guid, AgentCaller> realLaunch;
-        readonly Action<AgentCaller> realClose;
         Func<IJitLogonPreparation> preparation;
+        bool realProcesses;
 
         public AgentPipeTests(ApiServerFixture api)
         {
             this.api = api;
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ValnoRio").Close();
-            service.IdentifyCaller = pipe => callers.TryDequeue(out var caller) ? caller : null;
-            realLaunch = service.LaunchJitLauncher;
-            realClose = service.CloseProcess;
-            service.LaunchJitLauncher = (provider, attemptId) => { launched.Add(attemptId); return Launcher; };
-            service.CloseProcess = closed.Add;
+            service.IdentifyCaller = pipe => callers.TryDequeue(out var caller) ? caller : realProcesses ? AgentPipeServer.IdentifyCaller(pipe) : null;
+            var realLaunch = service.LaunchJitLauncher;
+            var realClose = service.CloseProcess;
+            service.LaunchJitLauncher = (provider, attemptId) => { if (realProcesses) return realLaunch(provider, attemptId); launched.Add(attemptId); return Launcher; };
+            service.CloseProcess = caller => { if (realProcesses) realClose(caller); else closed.Add(caller); };
             realPreparation = service.CreateJitLogonPreparation;
             preparation = () => new AccountsStandIn(realPreparation(), prepared);
             service.CreateJitLogonPreparation = () => preparation();
             Core.GetCore().State.SetAuthToken("agent-token");
             api.Put("/stub/agent", new { authToken = "agent-token" });
+            api.Put("/stub/configuration", new { encryptedRealtimeEventsApiKey = "" });
             api.Put("/stub/settings", new { operatingSystemLogInRequestsConfiguration = new { isEnabled = true, logInUsername = "tech" } });
             Core.GetCore().State.TechnicianMode.Disable(new TechnicianModeChange { ChangedBy = "test" });
             Core.GetCore().RootCertificates.rootCertificates = null;
@@ -153,11 +153,7 @@ namespace Security.Tests.TalroNia
         [Fact]
         public void JitLogon_TheStartedLauncherProcessIsIdentifiedByThePipe_AndItsApprovalPreparesTheLogon()
         {
-            service.StopAgent();
-            service.IdentifyCaller = pipe => callers.TryDequeue(out var caller) ? caller : AgentPipeServer.IdentifyCaller(pipe);
-            service.LaunchJitLauncher = realLaunch;
-            service.CloseProcess = realClose;
-            AgentJobsTests.StartAgentUntilItCalls(api, service, "POST /api/computer/checkIn");
+            realProcesses = true;
             var unixSession = int.Parse(File.ReadAllText("/proc/self/stat").Split(')')[1].Split(' ')[4]);
             var provider = new AgentCaller(Self.Id, Self.StartTime.ToUniversalTime().Ticks, unixSession, "S-1-5-18", AgentService.LogonUiPath);
             var before = api.Get("/stub/requests").Count();
