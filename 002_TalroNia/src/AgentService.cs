@@ -114,6 +114,7 @@ namespace TalroNia
             var core = Core.GetCore(commonDataPath, Path.Combine(commonDataPath, "squareLogo.bmp"));
             core.State.SetCommonDataPath(commonDataPath);
             core.ComputerStateLog.Start();
+            core.ComputerConfigurationLog.Start();
             core.State.MigrateCredentialProviderSettings();
             core.State.MigrateAgentModeToElevationMode();
 
