@@ -37,9 +37,10 @@ namespace TalroNia
         public static readonly string CredentialInputPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AECredentialInput.exe");
         /// <summary>
         /// Credential providers run inside LogonUI at sign-in and inside consent for UAC prompts.
+        /// Where the runtime has no system directory (Mono), they are looked for in the directory the agent started in.
         /// </summary>
-        public static readonly string LogonUiPath = Path.Combine(Environment.SystemDirectory, "LogonUI.exe");
-        public static readonly string ConsentPath = Path.Combine(Environment.SystemDirectory, "consent.exe");
+        public static readonly string LogonUiPath = Path.GetFullPath(Path.Combine(Environment.SystemDirectory, "LogonUI.exe"));
+        public static readonly string ConsentPath = Path.GetFullPath(Path.Combine(Environment.SystemDirectory, "consent.exe"));
 
         public Func<NamedPipeServerStream, AgentCaller> IdentifyCaller;
         public Func<AgentCaller, Guid, AgentCaller> LaunchJitLauncher;

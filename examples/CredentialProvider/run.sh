@@ -13,19 +13,22 @@ mono stubs/ApiServer/bin/Debug/net48/ApiServer.exe 0 --set-registry --parent $$ 
 API_PID=$!
 for i in $(seq 50); do grep -q Listening "$W/api.out" 2>/dev/null && break; sleep 0.2; done
 API=$(sed -n 's/^Listening on //p' "$W/api.out")
+echo "Stand-in API: $API (the mobile app's part: POST $API/stub/requests/<id>/approve; GET $API/stub/requests lists them)"
 # The admin portal's part: the JIT log-in tile is on in this computer's settings.
 curl -s -X PUT "$API/stub/settings" -H 'Content-Type: application/json' \
   -d '{"operatingSystemLogInRequestsConfiguration":{"isEnabled":true,"logInUsername":"tech"}}' > /dev/null
 # The installer's part: the agent's auth token in its encrypted settings.
 (cd 002_TalroNia/bin/Debug/net48 && csharp -r:QuaroMex.dll -r:TalroNia.exe -e 'var e = new QuaroMex.Adapters.Encryption.DpapiCryptoWithLegacyFallback(QuaroMex.Lib.State.EncryptionKey); TalroNia.Lib.State.SetAuthToken(e.DecryptString, e.EncryptString, "example-agent-token");')
 
-(cd 002_TalroNia/bin/Debug/net48 && exec mono TalroNia.exe) > "$W/agent.out" 2>&1 &
+EXE=examples/CredentialProvider/bin/Debug/net48/CredentialProvider.exe
+# Windows loads the provider in LogonUI, and for a UAC prompt only inside consent.exe. Mono has no system
+# directory, so the agent looks for both in the directory it starts in: the example's, where it stands under those names.
+case " $* " in *" credui "*) HOST=consent.exe;; *) HOST=LogonUI.exe;; esac
+cp "$EXE" "${EXE%/*}/$HOST"; EXE="${EXE%/*}/$HOST"
+(cd "${EXE%/*}" && exec mono "$OLDPWD/002_TalroNia/bin/Debug/net48/TalroNia.exe") > "$W/agent.out" 2>&1 &
 AGENT_PID=$!
 trap 'kill $AGENT_PID $API_PID 2>/dev/null; rm -rf "$W"' EXIT
 for i in $(seq 100); do curl -s "$API/stub/calls" | grep -q '/api/computer/settings' && break; sleep 0.2; done
 sleep 1
 
-EXE=examples/CredentialProvider/bin/Debug/net48/CredentialProvider.exe
-# Windows loads the provider for a UAC prompt only inside consent.exe.
-case " $* " in *" credui "*) cp "$EXE" "${EXE%/*}/consent.exe"; EXE="${EXE%/*}/consent.exe";; esac
 mono "$EXE" "$@"
