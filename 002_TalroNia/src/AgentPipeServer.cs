@@ -156,6 +156,17 @@ namespace TalroNia
         private static extern int readlink(string path, byte[] buffer, int size);
 
         /// <summary>
+        /// A process's Unix session, as the session of a caller under Mono. Where the session's
+        /// leader lies outside this PID namespace (a container) the session reads as 0, which
+        /// Windows keeps for services: all such processes count as one user session, 1.
+        /// </summary>
+        public static int UnixSession(int processId)
+        {
+            var session = getsid(processId);
+            return session > 0 ? session : 1;
+        }
+
+        /// <summary>
         /// Under Mono the pipe is a Unix socket: the client's process id and uid come from
         /// SO_PEERCRED, its session is its Unix session, its user SYSTEM where Mono counts the uid
         /// as SYSTEM (uid 0), and its image, for a program Mono runs, the assembly it runs.
@@ -183,7 +194,7 @@ namespace TalroNia
                     image = Path.GetFullPath(Path.Combine(Encoding.UTF8.GetString(cwd, 0, Math.Max(0, readlink(proc + "cwd", cwd, cwd.Length))), program));
                 }
                 return new AgentCaller(peer.pid, process.StartTime.ToUniversalTime().Ticks,
-                    getsid(peer.pid), identity.IsSystem ? "S-1-5-18" : null, image);
+                    UnixSession(peer.pid), identity.IsSystem ? "S-1-5-18" : null, image);
             }
         }
 

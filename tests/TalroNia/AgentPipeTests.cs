@@ -154,8 +154,7 @@ namespace Security.Tests.TalroNia
         public void JitLogon_TheStartedLauncherProcessIsIdentifiedByThePipe_AndItsApprovalPreparesTheLogon()
         {
             realProcesses = true;
-            var unixSession = int.Parse(File.ReadAllText("/proc/self/stat").Split(')')[1].Split(' ')[4]);
-            var provider = new AgentCaller(Self.Id, Self.StartTime.ToUniversalTime().Ticks, unixSession, "S-1-5-18", AgentService.LogonUiPath);
+            var provider = new AgentCaller(Self.Id, Self.StartTime.ToUniversalTime().Ticks, AgentPipeServer.UnixSession(Self.Id), "S-1-5-18", AgentService.LogonUiPath);
             var before = api.Get("/stub/requests").Count();
 
             var wait = As<JitLogonWait, JitLogonStatus>(provider, JitLogonOperations.WaitForLogon, new JitLogonWait { StartIfMissing = true }, 90);
