@@ -1,18 +1,21 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.DirectoryServices.AccountManagement;
 using System.Threading;
+using QuaroMex.Entities;
 using TalroNia.Entities;
 
 namespace TalroNia
 {
     /// <summary>
     /// The agent's own periodic work against the API. The configuration job fetches and applies
-    /// the computer configuration, then each item (settings, rules, AutoBlocker rules) whose
-    /// server time differs from the stored one, checks the root certificates and keeps the
-    /// realtime subscription; the check-in job checks in and writes the agent status. Intervals
-    /// come from the configuration's overrides (seconds), failures back off through RetryInterval,
-    /// and a realtime event forces a refresh.
+    /// the computer configuration, then each item (settings, rules, AutoBlocker rules, processes to
+    /// monitor) whose server time differs from the stored one, checks the root certificates and
+    /// keeps the realtime subscription; the check-in job checks in and writes the agent status;
+    /// the active users job stores the users of the active sessions for the technician-mode
+    /// launcher. Intervals come from the configuration's overrides (seconds), failures back off
+    /// through RetryInterval, and a realtime event forces a refresh.
     /// </summary>
     public sealed class AgentJobs : IDisposable
     {
@@ -24,9 +27,11 @@ namespace TalroNia
         private readonly Core core;
         private readonly Timer configurationTimer;
         private readonly Timer checkInTimer;
+        private readonly Timer activeUsersTimer;
         private readonly Dictionary<string, long> retryNotBefore = new Dictionary<string, long>();
         private readonly object sync = new object();
         private int checkInInterval = (int)DefaultPingInterval.TotalMilliseconds;
+        private int activeUsersInterval = (int)DefaultPingInterval.TotalMilliseconds;
         private bool checkingIn;
         private int refreshForced;
         private string realtimeKey;
@@ -37,15 +42,17 @@ namespace TalroNia
             this.core = core;
             configurationTimer = new Timer(_ => Run(ConfigurationJob));
             checkInTimer = new Timer(_ => Run(CheckInJob));
+            activeUsersTimer = new Timer(_ => Run(ActiveUsersJob));
         }
 
         /// <summary>
         /// The first check-in follows the first applied configuration, which gives its endpoint
-        /// and interval.
+        /// and interval. The active users are stored at once.
         /// </summary>
         public void Start()
         {
             configurationTimer.Change(0, Timeout.Infinite);
+            activeUsersTimer.Change(0, Timeout.Infinite);
         }
 
         /// <summary>
@@ -101,11 +108,13 @@ namespace TalroNia
                 FetchItem("Rules", configuration.RulesUpdatedAt, core.State.GetRules() != null, isRefreshForced,
                     () => core.State.SetRules(core.Rules.GetAll()));
                 FetchItem("AutoBlockerRules", configuration.AutoBlockerRulesUpdatedAt, true, isRefreshForced, UpdateAutoBlockerRules);
+                FetchItem("ProcessesToMonitor", configuration.ProcessesToMonitorUpdatedAt, true, isRefreshForced, UpdateProcessesToMonitor);
                 CheckRootCertificates();
                 KeepRealtimeSubscription(configuration.EncryptedRealtimeEventsApiKey);
 
                 next = Interval(configuration.ComputerConfigurationPingIntervalOverride);
                 checkInInterval = Interval(configuration.ComputerCheckInPingIntervalOverride);
+                activeUsersInterval = Interval(configuration.GetActiveUsersInfoInterval);
                 if (!checkingIn)
                 {
                     checkingIn = true;
@@ -155,10 +164,26 @@ namespace TalroNia
         /// </summary>
         private void UpdateAutoBlockerRules()
         {
+            UpdateAutoBlockerConfiguration((gateway, autoBlockerConfiguration) =>
+                autoBlockerConfiguration.Rules = gateway.GetRules(core.ApiEndpoint.API_AUTO_BLOCKER_CHECKIN_RULES_ENDPOINT));
+        }
+
+        /// <summary>
+        /// Stores the file names of the processes the AutoBlocker monitors, keeping its mode and
+        /// rules, and tells the AutoBlocker process to reload.
+        /// </summary>
+        private void UpdateProcessesToMonitor()
+        {
+            UpdateAutoBlockerConfiguration((gateway, autoBlockerConfiguration) =>
+                autoBlockerConfiguration.FileNamesOfProcessesToMonitor = gateway.GetAutoBlockerProcessesToMonitor(core.ApiEndpoint.API_AUTO_BLOCKER_PROCESSES_TO_MONITOR_ENDPOINT));
+        }
+
+        private void UpdateAutoBlockerConfiguration(Action<QuaroMex.Adapters.AutoBlockerGateway.REST, AutoBlockerConfiguration> update)
+        {
             var gateway = new QuaroMex.Adapters.AutoBlockerGateway.REST(() => core.State.GetAuthToken(),
                 new QuaroMex.Adapters.GatewayProtocol.WebClient().Get, new QuaroMex.Adapters.GatewayProtocol.WebClient().Get);
             var autoBlockerConfiguration = core.State.GetAutoBlockerConfiguration();
-            autoBlockerConfiguration.Rules = gateway.GetRules(core.ApiEndpoint.API_AUTO_BLOCKER_CHECKIN_RULES_ENDPOINT);
+            update(gateway, autoBlockerConfiguration);
             core.State.SetAutoBlockerConfiguration(autoBlockerConfiguration);
             Lib.AutoBlocker.NotifyAutoBlockerProcessOfUpdates(QuaroMex.Lib.ApplicationPaths.GetTempFilePath("autoblockerUpdate.txt"));
         }
@@ -218,6 +243,63 @@ namespace TalroNia
         }
 
         /// <summary>
+        /// Stores the user of each active session, with the groups where the host gives them, as
+        /// ActiveUsersInfo.
+        /// </summary>
+        private void ActiveUsersJob()
+        {
+            try
+            {
+                core.State.SetActiveUsers(core.Sessions.GetAllActive().Select(session =>
+                {
+                    var activeUser = QuaroMex.Lib.ActiveUsers.GetForCurrentProcess(session);
+                    activeUser.Groups = GroupsOf(activeUser);
+                    return activeUser;
+                }).ToList());
+            }
+            catch (Exception ex)
+            {
+                Report(core.ComputerStateLog.WriteLine, "Active users", ex);
+            }
+            activeUsersTimer.Change(activeUsersInterval, Timeout.Infinite);
+        }
+
+        /// <summary>
+        /// The user's groups as 004 looks them up (the domain, else this machine); null when the
+        /// lookup fails, which the technician-mode launcher takes as "verify".
+        /// </summary>
+        private static List<ActiveUserGroup> GroupsOf(ActiveUser activeUser)
+        {
+            try
+            {
+                return LookUpGroups(activeUser);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        // Apart from GroupsOf, so that a host without System.DirectoryServices.AccountManagement
+        // fails inside its try.
+        private static List<ActiveUserGroup> LookUpGroups(ActiveUser activeUser)
+        {
+            PrincipalContext context;
+            try
+            {
+                context = new PrincipalContext(ContextType.Domain);
+            }
+            catch (Exception)
+            {
+                context = new PrincipalContext(ContextType.Machine);
+            }
+            using (context)
+            using (var user = UserPrincipal.FindByIdentity(context, activeUser.Domain + "\\" + activeUser.Name))
+                return user?.GetAuthorizationGroups().OfType<GroupPrincipal>()
+                    .Select(group => new ActiveUserGroup { Sid = group.Sid.Value, Name = group.Name }).ToList();
+        }
+
+        /// <summary>
         /// UAC is on unless EnableLUA is set to 0.
         /// </summary>
         private static bool IsUacEnabled()
@@ -247,6 +329,7 @@ namespace TalroNia
                 disposed = true;
                 configurationTimer.Dispose();
                 checkInTimer.Dispose();
+                activeUsersTimer.Dispose();
                 core.RealtimeEvents.Unsubscribe();
             }
         }

@@ -17,8 +17,9 @@ echo "Stand-in API: $API (the mobile app's part: POST $API/stub/requests/<id>/ap
 # The admin portal's part: the JIT log-in tile is on in this computer's settings.
 curl -s -X PUT "$API/stub/settings" -H 'Content-Type: application/json' \
   -d '{"operatingSystemLogInRequestsConfiguration":{"isEnabled":true,"logInUsername":"tech"}}' > /dev/null
-# The installer's part: the agent's auth token in its encrypted settings.
-(cd 002_TalroNia/bin/Debug/net48 && csharp -r:QuaroMex.dll -r:TalroNia.exe -e 'var e = new QuaroMex.Adapters.Encryption.DpapiCryptoWithLegacyFallback(QuaroMex.Lib.State.EncryptionKey); TalroNia.Lib.State.SetAuthToken(e.DecryptString, e.EncryptString, "example-agent-token");')
+# The installer's and registration's part: the agent's auth token and computer id in its encrypted settings;
+# the command files and diagnostic logs go into this run's folder.
+(cd 002_TalroNia/bin/Debug/net48 && csharp -r:QuaroMex.dll -r:TalroNia.exe -e 'var s = TalroNia.Core.GetCore().State; s.SetAuthToken("example-agent-token"); s.SetComputerId("0f8fad5b-d9cb-469f-a165-70867728950e"); s.SetCommonDataPath("'"$W"'"); s.SetDiagnosticLoggingOutputDirectory("'"$W"'");')
 
 EXE=examples/CredentialProvider/bin/Debug/net48/CredentialProvider.exe
 # Windows loads the provider in LogonUI, and for a UAC prompt only inside consent.exe. Mono has no system

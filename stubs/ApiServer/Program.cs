@@ -84,6 +84,7 @@ namespace ApiServer
         static readonly JArray rootCertificates = new JArray();
         static readonly JArray autoBlockerRules = new JArray();
         static readonly JArray autoBlockerEvents = new JArray();
+        static readonly JArray processesToMonitor = new JArray();
         static readonly Dictionary<string, JObject> requests = new Dictionary<string, JObject>();
         static readonly Dictionary<string, JObject> sessions = new Dictionary<string, JObject>();
         static readonly JArray timeEntries = new JArray();
@@ -100,6 +101,8 @@ namespace ApiServer
         // Realtime events: the stand-in's own subscriber key, the events pushed and the open streams.
         static readonly string realtimeKey = NewId();
         const string RealtimeKeySecret = "YOUR_SUBSCRIBER_KEY_ENCRYPTION_SECRET"; // the agent's placeholder secret
+        // Encrypted once, so the configuration hands out the same value for the whole run.
+        static readonly string encryptedRealtimeKey = EncryptedRealtimeKey();
         static readonly List<Tuple<long, string, string>> realtimeEvents = new List<Tuple<long, string, string>>();
         static readonly List<Subscriber> subscribers = new List<Subscriber>();
 
@@ -115,6 +118,7 @@ namespace ApiServer
             Route("GET", "/api/computer/rules", c => new JObject { ["rules"] = rules });
             Route("GET", "/api/computer/rootCertificates", c => rootCertificates);
             Route("GET", "/api/computer/autoBlockerRules", c => new JObject { ["autoBlockerRules"] = autoBlockerRules });
+            Route("GET", "/api/computer/processesToMonitor", c => new JObject { ["processesToMonitor"] = processesToMonitor });
             Route("POST", "/api/computer/autoBlockerEvents", c => Add(autoBlockerEvents, new JObject { ["id"] = NewId(), ["receivedAt"] = Now(), ["event"] = c.Token }));
 
             // Operating-system log-in requests.
@@ -216,6 +220,7 @@ namespace ApiServer
             Route("POST", "/stub/autoblocker-rules", c => { Stamp("autoBlockerRulesUpdatedAt"); return AddAll(autoBlockerRules, c.Token); });
             Route("DELETE", "/stub/autoblocker-rules/{id}", c => { Stamp("autoBlockerRulesUpdatedAt"); return Remove(autoBlockerRules, c["id"]); });
             Route("GET", "/stub/autoblocker-events", c => autoBlockerEvents);
+            Route("POST", "/stub/processes-to-monitor", c => { Stamp("processesToMonitorUpdatedAt"); return AddAll(processesToMonitor, c.Token); });
 
             Route("GET", "/stub/requests", c => new JArray(requests.Values));
             Route("GET", "/stub/requests/{id}", c => FindRequest(c["id"]));
@@ -263,7 +268,7 @@ namespace ApiServer
                 }
                 return new JObject { ["id"] = id, ["delivered"] = delivered };
             });
-            Route("GET", "/stub/realtime", c => new JObject { ["key"] = realtimeKey, ["encryptedKey"] = EncryptedRealtimeKey(), ["openStreams"] = subscribers.Count });
+            Route("GET", "/stub/realtime", c => new JObject { ["key"] = realtimeKey, ["encryptedKey"] = encryptedRealtimeKey, ["openStreams"] = subscribers.Count });
             Route("GET", "/stub/approval-requests", c => new JArray(approvalRequests.Values));
             Route("POST", "/stub/approval-requests", CreateApprovalRequest);
             Route("POST", "/stub/approval-requests/{id}/approve", c =>
@@ -303,7 +308,7 @@ namespace ApiServer
             var result = (JObject)configuration.DeepClone();
             Merge(result, updatedAt);
             if (result["pendingActions"] == null) result["pendingActions"] = new JArray();
-            if (result["encryptedRealtimeEventsApiKey"] == null) result["encryptedRealtimeEventsApiKey"] = EncryptedRealtimeKey();
+            if (result["encryptedRealtimeEventsApiKey"] == null) result["encryptedRealtimeEventsApiKey"] = encryptedRealtimeKey;
             if (result["endpoints"] == null)
             {
                 JObject At(string path) => new JObject { ["resourceUrl"] = c.Base + path, ["version"] = 1 };
@@ -767,11 +772,56 @@ namespace ApiServer
             }
         }
 
+        /// <summary>
+        /// Mono's HttpListener answers a POST or PUT that has no Content-Length (as `curl -X POST`
+        /// sends it) with 411, so clients reach it through this front: each connection carries one
+        /// request, to which it adds "Content-Length: 0" where the request gives no length.
+        /// </summary>
+        static void Front(TcpListener front, Uri inner)
+        {
+            while (true)
+            {
+                var client = front.AcceptTcpClient();
+                new Thread(() => { try { Relay(client, inner); } catch (Exception) { } }) { IsBackground = true }.Start();
+            }
+        }
+
+        static void Relay(TcpClient client, Uri inner)
+        {
+            using (client)
+            using (var server = new TcpClient(inner.Host, inner.Port))
+            {
+                var fromClient = client.GetStream();
+                var toServer = server.GetStream();
+                var head = new StringBuilder();
+                while (!head.ToString().EndsWith("\r\n\r\n"))
+                {
+                    var b = fromClient.ReadByte();
+                    if (b < 0) return;
+                    head.Append((char)b);
+                }
+                bool Named(string line, params string[] names) => names.Any(n => line.StartsWith(n + ":", StringComparison.OrdinalIgnoreCase));
+                var lines = head.ToString().TrimEnd().Split(new[] { "\r\n" }, StringSplitOptions.None)
+                    .Where(line => !Named(line, "Host", "Connection")).ToList();
+                if (!lines.Any(line => Named(line, "Content-Length", "Transfer-Encoding"))) lines.Add("Content-Length: 0");
+                lines.Add("Host: " + inner.Authority);
+                lines.Add("Connection: close");
+                var request = Encoding.GetEncoding("ISO-8859-1").GetBytes(string.Join("\r\n", lines) + "\r\n\r\n");
+                toServer.Write(request, 0, request.Length);
+                fromClient.CopyToAsync(toServer);
+                toServer.CopyTo(fromClient);
+            }
+        }
+
         static int Main(string[] args)
         {
             int port = args.Length > 0 && int.TryParse(args[0], out var p) ? p : 0;
             Routes();
-            var listener = Listen(port, out var baseUrl);
+            var listener = Listen(0, out var innerUrl);
+            var front = new TcpListener(IPAddress.Loopback, port);
+            front.Start();
+            var baseUrl = "http://127.0.0.1:" + ((IPEndPoint)front.LocalEndpoint).Port;
+            new Thread(() => Front(front, new Uri(innerUrl))) { IsBackground = true }.Start();
             if (args.Contains("--set-registry"))
                 using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ValnoRio"))
                 {

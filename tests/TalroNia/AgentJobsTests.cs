@@ -148,6 +148,34 @@ namespace Security.Tests.TalroNia
                 () => Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ValnoRio").GetValue("AutoBlockerConfiguration") as string);
             Assert.Contains(stored.Rules, rule => rule.Id == id);
         }
+
+        [Fact]
+        public void ProcessesToMonitor_AreStoredKeepingTheBlockersMode()
+        {
+            core.State.SetAutoBlockerMode("live");
+            var fileName = "monitored-" + Guid.NewGuid().ToString("N") + ".exe";
+            api.Post("/stub/processes-to-monitor", new[] { new { fileName } });
+            RunAgentUntilItCalls("GET /api/computer/processesToMonitor");
+
+            var stored = QuaroMex.Lib.State.GetAutoBlockerConfiguration(Decrypt,
+                () => Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ValnoRio").GetValue("AutoBlockerConfiguration") as string);
+            Assert.Equal("live", stored.Mode);
+            Assert.Contains(fileName, stored.FileNamesOfProcessesToMonitor);
+        }
+
+        [Fact]
+        public void ActiveUsers_AreStoredForTheTechnicianModeLauncher()
+        {
+            using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ValnoRio", true))
+                key.DeleteValue("ActiveUsersInfo", false);
+            service.StartAgent();
+            Assert.True(SpinWait.SpinUntil(() => QuaroMex.Lib.State.GetActiveUsers().Count > 0, Wait), "active users stored");
+            service.StopAgent();
+
+            // This session's user, whose groups the host does not give here; 007 reads the list.
+            Assert.Equal(Environment.UserName, QuaroMex.Lib.State.GetActiveUsers().Single().Name);
+            Assert.True(PelneTia.Core.CreateForCurrentProcess().UseCases.Overlay.ShouldOverlayAuthenticate());
+        }
     
         [Fact]
         public void RealtimeEvents_AreReceivedOnTheComputersChannel_AndForceARefresh()

@@ -69,6 +69,8 @@ namespace QuaroMex.Entities
             set { autoBlockerCheckInRulesEndpoint = value; }
         }
 
+        public string API_AUTO_BLOCKER_PROCESSES_TO_MONITOR_ENDPOINT => Url("/api/computer/processesToMonitor");
+
         public string API_AUTO_BLOCKER_EVENTS_ENDPOINT => Url("/api/computer/autoBlockerEvents");
 
         public string API_GET_ROOT_CERTIFICATES_ENDPOINT => Url("/api/computer/rootCertificates");
