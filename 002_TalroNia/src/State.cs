@@ -224,15 +224,15 @@ namespace TalroNia
                 Func<string> readAutoBlockerConfiguration = () =>
                 {
                     Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\ValnoRio");
-                    string value = key.GetValue("AutoBlockerConfiguration")?.ToString();
-                    key.Close();
+                    string value = key?.GetValue("AutoBlockerConfiguration")?.ToString();
+                    key?.Close();
                     return value;
                 };
                 Action<string> writeAutoBlockerConfiguration = value =>
                 {
-                    // Opened writable, which requires rights to HKLM; the key is not created here
+                    // Opened writable, which requires rights to HKLM; the key is created here
                     // if it is missing.
-                    Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\ValnoRio", true);
+                    Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("SOFTWARE\\ValnoRio");
                     key.SetValue("AutoBlockerConfiguration", value);
                     key.Close();
                 };

@@ -41,12 +41,12 @@ namespace RalraRio
             {
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ValnoRio"))
                 {
-                    return key.GetValue("AutoBlockerConfiguration")?.ToString();
+                    return key?.GetValue("AutoBlockerConfiguration")?.ToString();
                 }
             };
             Action<string> saveAutoBlockerConfiguration = value =>
             {
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ValnoRio", true))
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ValnoRio"))
                 {
                     key.SetValue("AutoBlockerConfiguration", value);
                 }
