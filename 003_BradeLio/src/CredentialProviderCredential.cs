@@ -392,11 +392,11 @@ namespace BradeLio {
       uint status = (uint)ntsStatus;
       uint winStatus = NativeCode.LsaNtStatusToWinError(status);
       StringBuilder msgOut = new(256);
-      NativeCode.FormatMessage(NativeCode.FORMAT_MESSAGE.FROM_SYSTEM | NativeCode.FORMAT_MESSAGE.IGNORE_INSERTS, IntPtr.Zero, (int)winStatus, 0, out msgOut, msgOut.Capacity, IntPtr.Zero);
+      NativeCode.FormatMessage(NativeCode.FORMAT_MESSAGE.FROM_SYSTEM | NativeCode.FORMAT_MESSAGE.IGNORE_INSERTS, IntPtr.Zero, (int)winStatus, 0, msgOut, msgOut.Capacity, IntPtr.Zero);
 
       uint winSubstatus = NativeCode.LsaNtStatusToWinError((uint)ntsSubstatus);
       StringBuilder substatusMessage = new(256);
-      NativeCode.FormatMessage(NativeCode.FORMAT_MESSAGE.FROM_SYSTEM | NativeCode.FORMAT_MESSAGE.IGNORE_INSERTS, IntPtr.Zero, (int)winSubstatus, 0, out substatusMessage, substatusMessage.Capacity, IntPtr.Zero);
+      NativeCode.FormatMessage(NativeCode.FORMAT_MESSAGE.FROM_SYSTEM | NativeCode.FORMAT_MESSAGE.IGNORE_INSERTS, IntPtr.Zero, (int)winSubstatus, 0, substatusMessage, substatusMessage.Capacity, IntPtr.Zero);
 
       this.core.CredentialProviderLog.WriteLine(string.Format("ntsStatusCode: {0}; ntsSubstatusCode: {1}; win32ErrorCode: {2}", status, ntsSubstatus, winStatus));
       this.core.CredentialProviderLog.WriteLine($"Formatted Error Message (from ntsStatusCode): {msgOut.ToString().Trim()}");
@@ -484,7 +484,7 @@ namespace BradeLio {
         FROM_STRING = 0x00000400,
       }
       [DllImport("kernel32.dll")]
-      public static extern int FormatMessage(FORMAT_MESSAGE dwFlags, IntPtr lpSource, int dwMessageId, uint dwLanguageId, out StringBuilder msgOut, int nSize, IntPtr Arguments);
+      public static extern int FormatMessage(FORMAT_MESSAGE dwFlags, IntPtr lpSource, int dwMessageId, uint dwLanguageId, StringBuilder msgOut, int nSize, IntPtr Arguments);
       [StructLayout(LayoutKind.Sequential)]
       public struct LSA_STRING {
         public UInt16 Length;
