@@ -97,6 +97,7 @@ namespace AEGetCurrentUser
             }
             catch (Exception)
             {
+                groupList.Clear();
             }
 
             // If result are empty then search in Machine
