@@ -76,7 +76,14 @@ namespace PelraRel
             // message appears at once.
             if (TimerInterval == 0)
             {
-                request = GetRequest();
+                try
+                {
+                    request = GetRequest();
+                }
+                catch (Exception)
+                {
+                    request = null;
+                }
 
                 // GetDpiForWindow divided by 96 gives the scale, so at 144 DPI the factor is 1.5
                 // and a 220 px height becomes 330.
@@ -100,7 +107,7 @@ Thank you for your patience.";
                 {
                     var ticketIdDisplay = "n/a";
 
-                    if (request.TicketingSystemInfo?.TicketIdDisplay != null)
+                    if (request?.TicketingSystemInfo?.TicketIdDisplay != null)
                     {
                         ticketIdDisplay = request.TicketingSystemInfo.TicketIdDisplay;
                     }

@@ -109,17 +109,19 @@ namespace Security.Tests.Approval
             }
         }
 
-        [Fact]
-        public void IntervalZero_GetsTheRequestOnce_AndShowsTheNotificationMessage()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void IntervalZero_GetsTheRequestOnce_AndShowsTheNotificationMessage(bool getFails)
         {
-            using (var api = new RequestsApi(Reply("PENDING", false, "9")))
+            using (var api = new RequestsApi(Reply("PENDING", false, "9")) { Status = getFails ? 500 : 200 })
             {
                 var wait = ShowWait(api, "0");
                 Pump(() => false, 2500);
 
                 Assert.Equal(1, api.Gets);
                 Assert.StartsWith("A notification has been sent", Message(wait));
-                Assert.Contains("a service ticket has been opened (Ticket #9)", Message(wait));
+                Assert.Equal(!getFails, Message(wait).Contains("a service ticket has been opened (Ticket #9)"));
                 Assert.Empty(calls);
                 wait.Dispose();
             }
