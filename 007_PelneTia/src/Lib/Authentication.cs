@@ -12,10 +12,10 @@ namespace PelneTia.Lib
         /// <param name="activeUser">Technician.</param>
         public static bool ShouldAuthenticate(TECHNICIAN_MODE_AUTH_TYPE authType, ActiveUser activeUser)
         {
-            // Under ALL_TECHNICIANS, verification is required when nothing is known about the
+            // Under ADMIN_GROUP_TECHNICIANS, verification is required when nothing is known about the
             // user's groups, or when any group is the built-in Administrators group. Otherwise
-            // this returns true only for ADMIN_GROUP_TECHNICIANS.
-            if (authType == TECHNICIAN_MODE_AUTH_TYPE.ALL_TECHNICIANS)
+            // this returns true only for ALL_TECHNICIANS.
+            if (authType == TECHNICIAN_MODE_AUTH_TYPE.ADMIN_GROUP_TECHNICIANS)
             {
                 if (activeUser == null || activeUser.Groups == null || activeUser.Groups.Count == 0)
                     return true;
@@ -33,7 +33,7 @@ namespace PelneTia.Lib
                 }
             }
             else
-                return authType == TECHNICIAN_MODE_AUTH_TYPE.ADMIN_GROUP_TECHNICIANS;
+                return authType == TECHNICIAN_MODE_AUTH_TYPE.ALL_TECHNICIANS;
         }
     }
 }
