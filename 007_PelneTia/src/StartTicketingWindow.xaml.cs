@@ -667,11 +667,21 @@ namespace PelneTia
 
          // Setting ItemsSource and SelectedIndex raises SelectionChanged. The flag makes the
          // selection handler ignore these programmatic changes, so the reset to index 0 does not
-         // re-apply the "new ticket" defaults, such as overwriting the subject.
+         // overwrite the subject. The required flags are restored here to match "Create new ticket".
          isHydrating = true;
          cboTickets.ItemsSource = items;
          cboTickets.SelectedIndex = 0;
          isHydrating = false;
+
+         isTypeRequired = ticketingConfig.IsTicketTypeRequired;
+         isStatusRequired = ticketingConfig.IsStatusRequired;
+         isAgreementRequired = ticketingConfig.IsAgreementRequired;
+         isTeamRequired = ticketingConfig.IsTeamRequired;
+
+         ConfigureStatusLabel();
+         ConfigureTypeLabel();
+         ConfigureAgreementLabel();
+         ConfigureTeamLabel();
 
          // The return value is always 0, and callers ignore it.
          return 0;
