@@ -207,16 +207,25 @@ namespace AEDomainControllerAgent.Adapters.DomainController
                     DirectoryEntry entry = domainDirEntry.Children.Add("CN=" + LdapEscaping.EscapeAdsPathRdnValue(userName), "user");
                     entry.Properties["samAccountName"].Value = userName ?? "";
                     entry.CommitChanges();
-                    // The first commit creates the object. The password can only be set on an
-                    // existing object, and this is done before enabling so the account is never
-                    // enabled without a password.
-                    entry.Invoke("SetPassword", new object[] { password });
-                    entry.CommitChanges();
-                    // 512 is the normal-account flag with no disable bit, so this step enables the
-                    // account.
-                    int val = 512;
-                    entry.Properties["userAccountControl"].Value = val;
-                    entry.CommitChanges();
+                    try
+                    {
+                        // The first commit creates the object. The password can only be set on an
+                        // existing object, and this is done before enabling so the account is never
+                        // enabled without a password.
+                        entry.Invoke("SetPassword", new object[] { password });
+                        entry.CommitChanges();
+                        // 512 is the normal-account flag with no disable bit, so this step enables the
+                        // account.
+                        int val = 512;
+                        entry.Properties["userAccountControl"].Value = val;
+                        entry.CommitChanges();
+                    }
+                    catch
+                    {
+                        // Remove the half-created object so a later attempt creates it from scratch.
+                        domainDirEntry.Children.Remove(entry);
+                        throw;
+                    }
                     // Pin the primary group to Domain Users; a failure here is only a warning.
                     try
                     {
