@@ -38,7 +38,7 @@ namespace Security.Tests.DomainControllerAgent
             var encryption = new QuaroMex.Adapters.Encryption.DpapiCryptoWithLegacyFallback(QuaroMex.Lib.State.EncryptionKey);
             using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ValnoRio"))
                 key.SetValue("Settings", encryption.EncryptString(JsonConvert.SerializeObject(
-                    new QuaroMex.Lib.State.Settings { AuthToken = Token, ComputerId = "dc-1", CertificateAuthorityMode = "managed" })));
+                    new QuaroMex.Lib.State.Settings { AuthToken = Token, ComputerId = "dc-1", CertificateAuthorityMode = "file-based" })));
         }
 
         /// <summary>
@@ -171,21 +171,21 @@ namespace Security.Tests.DomainControllerAgent
         }
 
         [Fact]
-        public void Certificate_authority_is_required_unless_managed_without_keys_and_a_fingerprint_finds_one_key_file()
+        public void Certificate_authority_is_required_unless_file_based_without_keys_and_a_fingerprint_finds_one_key_file()
         {
             var directory = Path.Combine(Path.GetTempPath(), "dc-ca-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(directory);
             try
             {
                 var store = new AEDomainControllerAgent.Adapters.CertificateAuthorityStore.FileSystem(directory);
-                Assert.False(CertificateAuthorityEnforcement.IsRequired("managed", store.HasAny()));
-                Assert.True(CertificateAuthorityEnforcement.IsRequired("file-based", store.HasAny()));
+                Assert.True(CertificateAuthorityEnforcement.IsRequired("managed", store.HasAny()));
+                Assert.False(CertificateAuthorityEnforcement.IsRequired("file-based", store.HasAny()));
                 Assert.True(CertificateAuthorityEnforcement.IsRequired(null, store.HasAny()));
 
                 File.WriteAllText(Path.Combine(directory, "ca-0123456789abcdef.pem"), "key A");
                 File.WriteAllText(Path.Combine(directory, "old-fedcba9876543210.pem"), "key B");
                 File.WriteAllText(Path.Combine(directory, "new-fedcba9876543210.pem"), "key C");
-                Assert.True(CertificateAuthorityEnforcement.IsRequired("managed", store.HasAny()));
+                Assert.True(CertificateAuthorityEnforcement.IsRequired("file-based", store.HasAny()));
                 Assert.Equal("key A", store.GetPublicKeyByFingerprint("0123456789abcdef99"));
                 Assert.Null(store.GetPublicKeyByFingerprint("fedcba9876543210"));
                 Assert.Null(store.GetPublicKeyByFingerprint("0123456789abcde"));

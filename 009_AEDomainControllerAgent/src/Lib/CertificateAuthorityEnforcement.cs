@@ -14,7 +14,7 @@ namespace AEDomainControllerAgent.Lib
 
         public static bool IsRequired(string certificateAuthorityMode, bool isAnyCertificateAuthorityInstalled)
         {
-            if (string.Equals(certificateAuthorityMode, MODE_MANAGED, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(certificateAuthorityMode, MODE_FILE_BASED, StringComparison.OrdinalIgnoreCase))
             {
                 return isAnyCertificateAuthorityInstalled;
             }
