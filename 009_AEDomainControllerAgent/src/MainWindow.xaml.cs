@@ -26,6 +26,10 @@ namespace AEDomainControllerAgent
         // concurrently.
         private int _sweepRunning = 0;
 
+        // Guards the command handler so repeated change events for one
+        // command file cannot run it concurrently.
+        private int _actionRunning = 0;
+
         // Local accessor to Core singleton
         private Core core;
 
@@ -58,6 +62,11 @@ namespace AEDomainControllerAgent
         private async void OnDomainControllerActionFileCreated(object sender, FileSystemEventArgs e)
         {            
             
+            if (Interlocked.CompareExchange(ref _actionRunning, 1, 0) != 0)
+            {
+                return;
+            }
+
             System.Threading.Thread.Sleep(500);
       
             try
@@ -103,6 +112,10 @@ namespace AEDomainControllerAgent
             {
                 core.DomainControllerLog.WriteLine("Error when receiving command.");
                 core.DomainControllerLog.WriteLine("Error: " + Ex.Message);
+            }
+            finally
+            {
+                Interlocked.Exchange(ref _actionRunning, 0);
             }
 
         }
