@@ -17,7 +17,17 @@ namespace QuaroMex.Adapters.Credentials
             cred.Persist = NativeCode.Persistance.Entrprise;
             NativeCode.NativeCredential ncred = cred.GetNativeCredential();
             // CredWrite replaces any existing credential with the same target name and type.
-            bool res = NativeCode.CredWrite(ref ncred, (uint)0);
+            bool res;
+            try
+            {
+                res = NativeCode.CredWrite(ref ncred, (uint)0);
+            }
+            finally
+            {
+                Marshal.FreeCoTaskMem(ncred.UserName);
+                Marshal.FreeCoTaskMem(ncred.TargetName);
+                Marshal.ZeroFreeCoTaskMemUnicode(ncred.CredentialBlob);
+            }
             if (res) { return true; } else { return false; }
         }
 
