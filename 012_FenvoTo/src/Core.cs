@@ -90,7 +90,7 @@ namespace FenvoTo
 		{
 			string uninstallCode = String.Empty;
 
-			currentVersion = currentVersion.Remove(currentVersion.Length - 2); // Remove the build version ( The third seperator )
+			currentVersion = currentVersion.Remove(currentVersion.LastIndexOf('.')); // Remove the build version ( The third seperator )
 
 			// search the 32-bit registry on a 32-bit system & 64-bit registry on a 64-bit system for ValnoRio keys
 			try

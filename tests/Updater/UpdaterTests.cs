@@ -143,9 +143,10 @@ namespace Security.Tests.Updater
     }
 
     [Theory]
-    [InlineData(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall")]
-    [InlineData(@"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall")]
-    public void UninstallFindsTheProductCodeAndStartsMsiexec(string uninstallKey)
+    [InlineData(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", "3")]
+    [InlineData(@"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall", "3")]
+    [InlineData(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", "13")]
+    public void UninstallFindsTheProductCodeAndStartsMsiexec(string uninstallKey, string build)
     {
       var version = "7." + new Random().Next(1000, 9999) + ".0";
       var code = "{" + Guid.NewGuid().ToString().ToUpper() + "}";
@@ -163,8 +164,8 @@ namespace Security.Tests.Updater
       // The keys stay (their names are new each run): deleting keys while other tests write the
       // registry upsets mono's registry.
 
-      // The last two characters of the running version (its build part) are cut off.
-      Assert.Equal(0, Run(true, "uninstall", version + ".3").ExitCode);
+      // The running version's build part, after its last dot, is cut off.
+      Assert.Equal(0, Run(true, "uninstall", version + "." + build).ExitCode);
 
       var line = File.ReadAllText(MsiexecLog);
       Assert.StartsWith("/qn /x " + code + " /l*v", line, StringComparison.OrdinalIgnoreCase);
