@@ -8,7 +8,7 @@ namespace BradeLio
     /// </summary>
     public class AsymmetricEncryption
     {
-        public Func<(string privateKey, string publicKey)> CreateKeyPair;
+        public Func<(string publicKey, string privateKey)> CreateKeyPair;
         public Func<string, string, string> Decrypt;
 
         public AsymmetricEncryption()

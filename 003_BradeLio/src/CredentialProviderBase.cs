@@ -96,9 +96,9 @@ namespace BradeLio
             // never drops below zero.
             if (usage != _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CREDUI)
             {
-                int cpfc = core.CredentialProviderFailedCount.Get();
+                int failedCount = core.CredentialProviderFailedCount.Get();
                 core.CredentialProviderLog.WriteLine("Decrementing CredentialProviderFailedCount by 1");
-                core.CredentialProviderFailedCount.Set(cpfc > 0 ? cpfc - 1 : cpfc);
+                core.CredentialProviderFailedCount.Set(failedCount > 0 ? failedCount - 1 : failedCount);
             }
 
             return HRESULT.S_OK;

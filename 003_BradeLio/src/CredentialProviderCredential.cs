@@ -42,36 +42,36 @@ namespace BradeLio {
     public virtual int Advise(ICredentialProviderCredentialEvents pcpce) {
       this.core.CredentialProviderLog.WriteTitleLine("Method called on Credential Provider Credential: \"Advise\"");
       this._pcpce = pcpce;
-      return 0;
+      return HRESULT.S_OK;
     }
 
     public virtual int UnAdvise() {
       this.core.CredentialProviderLog.WriteTitleLine("Method called on Credential Provider Credential: \"UnAdvise\"");
-      return 0;
+      return HRESULT.S_OK;
     }
 
     public virtual int SetSelected(out int pbAutoLogon) {
       this.core.CredentialProviderLog.WriteLine("Credential Selected");
       // Zero means selecting the tile never submits on its own.
       pbAutoLogon = 0;
-      return 0;
+      return HRESULT.S_OK;
     }
 
     public virtual int SetDeselected() {
       this.core.CredentialProviderLog.WriteLine("Credential Deselected");
-      return 0;
+      return HRESULT.S_OK;
     }
 
     public virtual int GetFieldState(uint dwFieldID, out _CREDENTIAL_PROVIDER_FIELD_STATE pcpfs, out _CREDENTIAL_PROVIDER_FIELD_INTERACTIVE_STATE pcpfis) {
       this.view.GetFieldState((int)dwFieldID, out pcpfs, out pcpfis);
       this.core.CredentialProviderLog.WriteLine("Method called on Credential Provider Credential: \"GetFieldState\"");
-      return 0;
+      return HRESULT.S_OK;
     }
 
     public virtual int GetStringValue(uint dwFieldID, out string ppsz) {
       ppsz = this.view.GetValue((int)dwFieldID);
       this.core.CredentialProviderLog.WriteLine(string.Format("Get string value for field at index: {0}. Value: {1}", dwFieldID, ppsz));
-      return 0;
+      return HRESULT.S_OK;
     }
 
     public virtual int GetBitmapValue(uint dwFieldID, out IntPtr phbmp) {
@@ -97,7 +97,7 @@ namespace BradeLio {
       // success.
       phbmp = bmp?.GetHbitmap() ?? IntPtr.Zero;
 
-      return 0;
+      return HRESULT.S_OK;
     }
 
     Bitmap GetDefaultSquareLogo() {
@@ -124,7 +124,7 @@ namespace BradeLio {
       this.core.CredentialProviderLog.WriteLine(string.Format("Is checked: {0}", pbChecked != 0));
       this.core.CredentialProviderLog.WriteLine("Checkbox Label: " + ppszLabel);
       // E_NOTIMPL: this tile has no checkbox.
-      return unchecked((int)0x80004001u);
+      return HRESULT.E_NOTIMPL;
     }
 
     public virtual int GetSubmitButtonValue(uint dwFieldID, out uint pdwAdjacentTo) {
@@ -133,7 +133,7 @@ namespace BradeLio {
       this.core.CredentialProviderLog.WriteLine(string.Format("Index of field adjacent to submit button: {0}", this.view.SubmitButtonAdjacentFieldId));
       // The submit button is placed beside the field the view names.
       pdwAdjacentTo = this.view.SubmitButtonAdjacentFieldId;
-      return 0;
+      return HRESULT.S_OK;
     }
 
     public virtual int GetComboBoxValueCount(uint dwFieldID, out uint pcItems, out uint pdwSelectedItem) {
@@ -144,7 +144,7 @@ namespace BradeLio {
       this.core.CredentialProviderLog.WriteLine(string.Format("Item count: {0}", pcItems));
       this.core.CredentialProviderLog.WriteLine(string.Format("Selected item: {0}", pdwSelectedItem));
       // E_NOTIMPL: this tile has no combo box.
-      return unchecked((int)0x80004001u);
+      return HRESULT.E_NOTIMPL;
     }
 
     public virtual int GetComboBoxValueAt(uint dwFieldID, uint dwItem, out string ppszItem) {
@@ -154,7 +154,7 @@ namespace BradeLio {
       this.core.CredentialProviderLog.WriteLine(string.Format("Item index: {0}", dwItem));
       this.core.CredentialProviderLog.WriteLine("Item label: " + ppszItem);
       // E_NOTIMPL, as for the combo box count.
-      return unchecked((int)0x80004001u);
+      return HRESULT.E_NOTIMPL;
     }
 
     public virtual int SetStringValue(uint dwFieldID, string psz) {
@@ -162,7 +162,7 @@ namespace BradeLio {
       this.core.CredentialProviderLog.WriteTitleLine("Set String Value");
       this.core.CredentialProviderLog.WriteLine(string.Format("Field index: {0}", dwFieldID));
       this.core.CredentialProviderLog.WriteLine("Value: " + psz);
-      return 0;
+      return HRESULT.S_OK;
     }
 
     /// <summary>
@@ -181,7 +181,7 @@ namespace BradeLio {
       this.core.CredentialProviderLog.WriteLine(string.Format("Field index: {0}", dwFieldID));
       this.core.CredentialProviderLog.WriteLine(string.Format("Is checked: {0}", bChecked));
       // E_NOTIMPL: there is no checkbox to set.
-      return unchecked((int)0x80004001u);
+      return HRESULT.E_NOTIMPL;
     }
 
     public virtual int SetComboBoxSelectedValue(uint dwFieldID, uint dwSelectedItem) {
@@ -189,13 +189,13 @@ namespace BradeLio {
       this.core.CredentialProviderLog.WriteLine(string.Format("Field index: {0}", dwFieldID));
       this.core.CredentialProviderLog.WriteLine(string.Format("Selected item: {0}", dwSelectedItem));
       // E_NOTIMPL: there is no combo box to set.
-      return unchecked((int)0x80004001u);
+      return HRESULT.E_NOTIMPL;
     }
 
     public virtual int CommandLinkClicked(uint dwFieldID) {
       this.core.CredentialProviderLog.WriteTitleLine("Command Link Clicked");
       this.core.CredentialProviderLog.WriteLine(string.Format("Field index: {0}", dwFieldID));
-      return 0;
+      return HRESULT.S_OK;
     }
 
     public virtual int GetSerialization(
@@ -217,7 +217,7 @@ namespace BradeLio {
         // Unlock is refused outright, and the user is pointed to sign-out or switch user.
         if (usage == _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_UNLOCK_WORKSTATION) {
           this.SubmitError("JIT Admin cannot currently be used from a lock screen. Please use the Log Out or Switch User functionality.", out ppszOptionalStatusText, out pcpsiOptionalStatusIcon);
-          return 0;
+          return HRESULT.S_OK;
         }
 
         // Elevation prompts take a separate path that packs the credential supplied by the
@@ -228,13 +228,13 @@ namespace BradeLio {
 
         // Any other scenario returns no credential.
         if (usage != _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_LOGON) {
-          return 0;
+          return HRESULT.S_OK;
         }
 
         // Without a JIT logon on the provider there is nothing to submit.
         var jitLogon = this.view.Provider.JitLogon;
         if (jitLogon == null) {
-          return 0;
+          return HRESULT.S_OK;
         }
 
         _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION packed = new();
@@ -263,7 +263,7 @@ namespace BradeLio {
               this.core.EventLogging.CredentialProviderCredentialSubmitted(logonUsername);
             }
             catch (Exception) { }
-            return 0;
+            return HRESULT.S_OK;
           }
 
           // No credential yet. A failure reason is shown as an error. Otherwise the request is
@@ -275,7 +275,7 @@ namespace BradeLio {
             jitLogon.Start();
             ppszOptionalStatusText = WAITING_MESSAGE;
           }
-          return 0;
+          return HRESULT.S_OK;
         }
         finally {
           // Frees a buffer the callback packed when no credential is handed back, e.g. when
@@ -296,7 +296,7 @@ namespace BradeLio {
         pcpgsr = _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_NO_CREDENTIAL_NOT_FINISHED;
         this.SubmitError("Just-in-Time Log In could not be completed. Please try again.", out ppszOptionalStatusText, out pcpsiOptionalStatusIcon);
         this.core.CredentialProviderLog.WriteLine($"JIT logon ended ({ex.GetType().Name}).");
-        return 0;
+        return HRESULT.S_OK;
       }
     }
 
@@ -333,7 +333,7 @@ namespace BradeLio {
         }
       }
 
-      return 0;
+      return HRESULT.S_OK;
     }
 
     bool TryPackCredential(string domainUsername, string password, uint authPackage, ref _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION pcpcs) {
@@ -360,7 +360,7 @@ namespace BradeLio {
           return false;
         }
 
-        pcpcs.clsidCredentialProvider = Guid.Parse("00006D50-0000-0000-B090-00006B0B0000");
+        pcpcs.clsidCredentialProvider = Guid.Parse(QuaroMex.Lib.CredentialProvider.Clsid);
         pcpcs.rgbSerialization = packedCredential;
         pcpcs.cbSerialization = (uint)packageSize;
         pcpcs.ulAuthenticationPackage = authPackage;
@@ -408,7 +408,7 @@ namespace BradeLio {
 
       ppszOptionalStatusText = "An unexpected error occurred. Please try again.";
       pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_SUCCESS;
-      return 0;
+      return HRESULT.S_OK;
     }
 
     public virtual int GetUserSid(out string sid) {
@@ -416,7 +416,7 @@ namespace BradeLio {
       sid = null;
       this.core.CredentialProviderLog.WriteTitleLine("Method called on Credential Provider Credential: \"GetUserSid\"");
       this.core.CredentialProviderLog.WriteLine("Credential for user sid: " + (sid ?? "null"));
-      return 0;
+      return HRESULT.S_OK;
     }
 
     int RetrieveNegotiateAuthPackage(out uint authPackage) {
@@ -439,7 +439,7 @@ namespace BradeLio {
       catch (Exception ex) {
         this.core.CredentialProviderLog.WriteLine("Negotiate lookup failed: " + ex.Message);
         // E_FAIL. It is negative, so callers see failure.
-        return unchecked((int)0x80004005u);
+        return HRESULT.E_FAIL;
       }
       finally {
         // Closes the handle from LsaConnectUntrusted on every path, including a failed lookup.

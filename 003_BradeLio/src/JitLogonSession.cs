@@ -67,7 +67,7 @@ namespace BradeLio
       {
         while(true)
         {
-          JitLogonStatus next = await agent.RequestAsync<JitLogonWait, JitLogonStatus>("jit.wait-for-logon.v1", new JitLogonWait { StartIfMissing = start }, JitLogonOperations.Lifetime, lifetime.Token).ConfigureAwait(false);
+          JitLogonStatus next = await agent.RequestAsync<JitLogonWait, JitLogonStatus>(JitLogonOperations.WaitForLogon, new JitLogonWait { StartIfMissing = start }, JitLogonOperations.Lifetime, lifetime.Token).ConfigureAwait(false);
           // Rejects malformed replies: unknown phase, an error text over 1024 characters, or a
           // non-Unavailable phase without an attempt id.
           if(next == null || !Enum.IsDefined(typeof(JitLogonPhase), next.Phase) || next.Error?.Length > 1024 || (next.Phase != JitLogonPhase.Unavailable && next.AttemptId == Guid.Empty)) throw new InvalidOperationException("Invalid JIT logon status.");
@@ -134,7 +134,7 @@ namespace BradeLio
       JitLogonCredential credential = null;
       try
       {
-        credential = agent.Request<JitLogonAttempt, JitLogonCredential>("jit.collect.v1", new JitLogonAttempt { AttemptId = current.AttemptId }, TimeSpan.FromSeconds(2));
+        credential = agent.Request<JitLogonAttempt, JitLogonCredential>(JitLogonOperations.Collect, new JitLogonAttempt { AttemptId = current.AttemptId }, TimeSpan.FromSeconds(2));
         // The credential must be complete and belong to this attempt; a mismatched AttemptId is
         // treated as a failure.
         if(credential == null || !credential.IsComplete() || credential.AttemptId != current.AttemptId || !pack(credential)) throw new InvalidOperationException("JIT credential could not be serialized.");
@@ -170,7 +170,7 @@ namespace BradeLio
 
     private void SendCancel(Guid id, Action<string> write)
     {
-      try { agent.Request<JitLogonAttempt, bool>("jit.cancel.v1", new JitLogonAttempt { AttemptId = id }, TimeSpan.FromSeconds(2)); }
+      try { agent.Request<JitLogonAttempt, bool>(JitLogonOperations.Cancel, new JitLogonAttempt { AttemptId = id }, TimeSpan.FromSeconds(2)); }
       catch(Exception e) { try { if(write != null) write("JIT cancellation failed (" + e.GetType().Name + ")."); } catch(Exception) { } }
     }
 

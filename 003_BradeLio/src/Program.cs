@@ -10,7 +10,7 @@ using QuaroMex.Lib;
 namespace BradeLio
 {
   [ComVisible(true)]
-  [Guid("00006D50-0000-0000-B090-00006B0B0000")]
+  [Guid(QuaroMex.Lib.CredentialProvider.Clsid)]
   [ClassInterface(ClassInterfaceType.None)]
   [ProgId("BradeLio")]
   public class Program : CredentialProviderBase
@@ -40,12 +40,12 @@ namespace BradeLio
       core.CredentialProviderLog.WriteLine("QuaroMex assembly: " + typeof(ApplicationPaths).Assembly.Location);
 
       if(!IsSupportedScenario(cpus)) return NotActiveView();
-      bool uacElevation = cpus == _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CREDUI;
-      OperatingSystemLogInRequestsConfiguration jitLogon = null;
-      if(!uacElevation)
+      bool isUacElevation = cpus == _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CREDUI;
+      OperatingSystemLogInRequestsConfiguration jitLogonConfiguration = null;
+      if(!isUacElevation)
       {
-        jitLogon = (OperatingSystemLogInRequestsConfiguration)Core.GetCore().Settings.Get("OperatingSystemLogInRequestsConfiguration");
-        if(!IsLogInTileEnabled(jitLogon))
+        jitLogonConfiguration = (OperatingSystemLogInRequestsConfiguration)Core.GetCore().Settings.Get("OperatingSystemLogInRequestsConfiguration");
+        if(!IsLogInTileEnabled(jitLogonConfiguration))
         {
           core.CredentialProviderLog.WriteLine("Operating system log-in requests are disabled; returning NotActive");
           return NotActiveView();
@@ -68,7 +68,7 @@ namespace BradeLio
         }
       }
 
-      if(uacElevation)
+      if(isUacElevation)
       {
         // Limited to admin-enumerating CredUI hosted by consent.exe, which is where UAC elevation
         // prompts appear.
@@ -82,7 +82,7 @@ namespace BradeLio
 
       CredentialView View = new CredentialView(this, core) { Active = true };
       View.AddField(_CREDENTIAL_PROVIDER_FIELD_TYPE.CPFT_TILE_IMAGE, _CREDENTIAL_PROVIDER_FIELD_STATE.CPFS_DISPLAY_IN_BOTH, "Icon", null, Guid.Parse("2d837775-f6cd-464e-a745-482fd0b47493"));
-      string label = jitLogon.CredentialTileLabelOverride ?? "Just-in-Time Log In";
+      string label = jitLogonConfiguration.CredentialTileLabelOverride ?? "Just-in-Time Log In";
       // Hidden label; its value comes from the configured override when one is set.
       View.AddField(_CREDENTIAL_PROVIDER_FIELD_TYPE.CPFT_SMALL_TEXT, _CREDENTIAL_PROVIDER_FIELD_STATE.CPFS_HIDDEN, label, label);
       label = "Begin Just-in-Time Log In…";

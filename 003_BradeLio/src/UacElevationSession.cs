@@ -122,7 +122,7 @@ namespace BradeLio
                 // Uses a fixed two-second bound and no cancellation token, because the lifetime
                 // may already be cancelled by the time the result is reported.
                 bool ok = await agent.RequestAsync<UacSerializationReport, bool>(
-                    "uac.report-serialization.v1",
+                    UacElevationOperations.ReportSerialization,
                     new UacSerializationReport { ProviderId = providerId, RequestId = requestId, Result = result },
                     TimeSpan.FromSeconds(2), CancellationToken.None).ConfigureAwait(false);
                 WriteLog(ok
@@ -172,7 +172,7 @@ namespace BradeLio
                 try
                 {
                     return await agent.RequestAsync<UacProviderRequest, UacElevationApprovedCredential>(
-                        "uac.wait-for-credential.v1",
+                        UacElevationOperations.WaitForCredential,
                         new UacProviderRequest { ProviderId = providerId },
                         UacElevationOperations.PromptLifetime,
                         lifetime.Token).ConfigureAwait(false);
