@@ -13,11 +13,11 @@ namespace AEOperatingSystemLogInRequestLauncher
         /// what the agent serves.
         /// </summary>
         public QuaroMex.Entities.JitLogonStart GetJitParameters(QuaroMex.Entities.JitLogonAttempt attempt) =>
-            agent.Request<QuaroMex.Entities.JitLogonAttempt, QuaroMex.Entities.JitLogonStart>("jit.get-parameters.v1", attempt,
+            agent.Request<QuaroMex.Entities.JitLogonAttempt, QuaroMex.Entities.JitLogonStart>(QuaroMex.Entities.JitLogonOperations.GetParameters, attempt,
                 QuaroMex.Entities.JitLogonOperations.RequestTimeout);
 
         public bool ReportJitAuthentication(QuaroMex.Entities.JitLogonAuthentication authentication) =>
-            agent.Request<QuaroMex.Entities.JitLogonAuthentication, bool>("jit.report-authentication.v1", authentication,
+            agent.Request<QuaroMex.Entities.JitLogonAuthentication, bool>(QuaroMex.Entities.JitLogonOperations.ReportAuthentication, authentication,
                 QuaroMex.Entities.JitLogonOperations.RequestTimeout);
 
         public QuaroMex.Entities.ApiEndpoint ApiEndpoint = new QuaroMex.Entities.ApiEndpoint();

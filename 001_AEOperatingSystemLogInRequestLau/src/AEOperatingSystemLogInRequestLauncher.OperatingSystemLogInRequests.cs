@@ -18,15 +18,15 @@ namespace AEOperatingSystemLogInRequestLauncher
         /// </summary>
         public OperatingSystemLogInRequests() {
             {
-                var m = new WebClient();
+                var webClient = new WebClient();
 
                 var gateway = new REST(
                     () => Core.GetCore().State.GetAuthToken(), 
-                    m.Get, 
-                    m.Get, 
-                    m.Send, 
-                    m.Send,
-                    m.Patch);
+                    webClient.Get, 
+                    webClient.Get, 
+                    webClient.Send, 
+                    webClient.Send,
+                    webClient.Patch);
 
                 // The directory getters are passed as delegates, not values, so domain groups and
                 // units are queried only when the gateway calls them.

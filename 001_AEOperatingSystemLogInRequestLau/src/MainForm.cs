@@ -731,7 +731,7 @@ namespace AEOperatingSystemLogInRequestLauncher
             TextOfflineChallengeResponse.CharacterCasing = System.Windows.Forms.CharacterCasing.Upper;
             TextOfflineChallengeResponse.Font = new System.Drawing.Font("Consolas", 14F, System.Drawing.FontStyle.Regular);
             TextOfflineChallengeResponse.Location = new System.Drawing.Point(4, 7);
-            TextOfflineChallengeResponse.MaxLength = 8;
+            TextOfflineChallengeResponse.MaxLength = QuaroMex.Lib.OfflineChallengeResponse.ResponseCodeLength;
             TextOfflineChallengeResponse.Name = "TextOfflineChallengeResponse";
             TextOfflineChallengeResponse.Size = new System.Drawing.Size(184, 22);
             TextOfflineChallengeResponse.TabIndex = 0;
