@@ -22,10 +22,10 @@ namespace TalroNia
         /// </summary>
         public ComputerConfiguration()
         {
-            var request = new QuaroMex.Adapters.GatewayProtocol.WebClient();
+            var webClient = new QuaroMex.Adapters.GatewayProtocol.WebClient();
             // The auth token is read through a lambda on every request, so a token renewed after
             // construction is still used.
-            var gateway = new TalroNia.Adapters.ComputerConfigurationGateway.REST(() => (global::TalroNia.Core.GetCore(null, null).State.GetAuthToken()), request.Get, request.Send);
+            var gateway = new TalroNia.Adapters.ComputerConfigurationGateway.REST(() => (global::TalroNia.Core.GetCore(null, null).State.GetAuthToken()), webClient.Get, webClient.Send);
             CheckInWithApi = () => {
                 gateway.CheckInWithApi(Core.GetCore(null, null).ApiEndpoint.API_POST_COMPUTER_CHECK_IN_ENDPOINT);
             };

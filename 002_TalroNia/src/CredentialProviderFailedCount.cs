@@ -1,5 +1,4 @@
 using System;
-using Microsoft.Win32;
 
 namespace TalroNia
 {
@@ -14,12 +13,10 @@ namespace TalroNia
 
         public CredentialProviderFailedCount()
         {
-            // The null key is passed with an explicit RegistryKey cast so the call resolves to the
-            // overload that takes a key.
-            Get = () => (QuaroMex.Lib.CredentialProviderFailedCount.Get((RegistryKey)null));
+            Get = () => (QuaroMex.Lib.CredentialProviderFailedCount.Get(null));
 
             Set = (int count) => {
-                QuaroMex.Lib.CredentialProviderFailedCount.Set(count, (RegistryKey)null);
+                QuaroMex.Lib.CredentialProviderFailedCount.Set(count, null);
             };
         }
     }

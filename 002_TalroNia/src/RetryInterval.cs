@@ -65,9 +65,7 @@ namespace TalroNia
                 // 30000 inclusive.
                 var randomJitter = random.Next(0, registrationMaxJitter + 1);
 
-                var retryInterval = Lib.RetryInterval.GetBackoffInterval(registrationMultiplier, registrationMaxBackoff, randomJitter, slotTime);
-
-                return retryInterval;
+                return Lib.RetryInterval.GetBackoffInterval(registrationMultiplier, registrationMaxBackoff, randomJitter, slotTime);
             };
 
             ResetRegistrationCollisionCount = () =>
@@ -85,9 +83,7 @@ namespace TalroNia
                 var slotTime = possibleSlotTimes[random.Next(possibleSlotTimes.Count)];
                 var randomJitter = random.Next(0, loginMaxJitter + 1);
 
-                var retryInterval = Lib.RetryInterval.GetBackoffInterval(loginMultiplier, loginMaxBackoff, randomJitter, slotTime);
-
-                return retryInterval;
+                return Lib.RetryInterval.GetBackoffInterval(loginMultiplier, loginMaxBackoff, randomJitter, slotTime);
             };
 
             ResetLoginCollisionCount = () =>
@@ -129,9 +125,7 @@ namespace TalroNia
             var slotTime = possibleSlotTimes[random.Next(possibleSlotTimes.Count)];
             var randomJitter = random.Next(0, downloadConfigurationMaxJitter + 1);
 
-            var retryInterval = Lib.RetryInterval.GetBackoffInterval(downloadConfigurationMultiplier, downloadConfigurationMaxBackoff, randomJitter, slotTime);
-
-            return retryInterval;
+            return Lib.RetryInterval.GetBackoffInterval(downloadConfigurationMultiplier, downloadConfigurationMaxBackoff, randomJitter, slotTime);
         }
     }
 }

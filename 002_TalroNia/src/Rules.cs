@@ -15,8 +15,8 @@ namespace TalroNia
 
             var gateway = new Adapters.RulesGateway.REST(
                 () => Core.GetCore().State.GetAuthToken(),
-                (endpoint, authToken, timeoutMs) => webClient.Get(endpoint, authToken, timeoutMs),
-                (endpoint, authToken) => webClient.Send(endpoint, authToken));
+                webClient.Get,
+                webClient.Send);
 
             GetAll = () => gateway.GetAll(Core.GetCore().ApiEndpoint.API_CHECKIN_RULES_ENDPOINT);
         }

@@ -150,7 +150,7 @@ namespace TalroNia.Adapters
         /// </summary>
         private static List<string> WithUsers(List<string> groupSids)
         {
-            groupSids.Add("S-1-5-32-545");
+            groupSids.Add(TalroNia.Entities.BuiltinGroupSids.Users);
             return groupSids;
         }
 

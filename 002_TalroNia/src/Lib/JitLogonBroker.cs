@@ -91,20 +91,20 @@ namespace TalroNia.Lib
             Func<AgentCaller, bool> provider, Func<AgentCaller, bool> launcher)
         {
             dispatcher.Register<JitLogonWait, JitLogonStatus>(
-                "jit.wait-for-logon.v1",
+                JitLogonOperations.WaitForLogon,
                 JitLogonOperations.Lifetime, provider, _ => true, WaitForLogonAsync);
             dispatcher.Register<JitLogonAttempt, JitLogonCredential>(
-                "jit.collect.v1",
+                JitLogonOperations.Collect,
                 JitLogonOperations.RequestTimeout, provider, ValidAttempt,
                 (caller, request, token) => Task.FromResult(
                     Collect(caller, request)));
             dispatcher.Register<JitLogonAttempt, JitLogonStart>(
-                "jit.get-parameters.v1",
+                JitLogonOperations.GetParameters,
                 JitLogonOperations.RequestTimeout, launcher, ValidAttempt,
                 (caller, request, token) => Task.FromResult(
                     GetParameters(caller, request)));
             dispatcher.Register<JitLogonAuthentication, bool>(
-                "jit.report-authentication.v1",
+                JitLogonOperations.ReportAuthentication,
                 JitLogonOperations.RequestTimeout, launcher,
                 p => ValidAttempt(p) && !string.IsNullOrWhiteSpace(p.RequestId) &&
                     p.RequestId.Length <= 128 &&
@@ -112,7 +112,7 @@ namespace TalroNia.Lib
                 (caller, request, token) => Task.FromResult(
                     ReportAuthentication(caller, request)));
             dispatcher.Register<JitLogonAttempt, bool>(
-                "jit.cancel.v1",
+                JitLogonOperations.Cancel,
                 JitLogonOperations.RequestTimeout, provider, ValidAttempt,
                 (caller, request, token) => Task.FromResult(
                     Cancel(caller, request)));

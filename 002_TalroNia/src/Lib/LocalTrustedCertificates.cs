@@ -83,12 +83,12 @@ namespace TalroNia.Lib
 
         public static List<LocalTrustedCertificate> GetAllValid(List<LocalTrustedCertificate> certs)
         {
-            return certs.FindAll((System.Predicate<LocalTrustedCertificate>)(i => i.IsValid == true));
+            return certs.FindAll(i => i.IsValid == true);
         }
 
         public static List<LocalTrustedCertificate> GetAllInvalid(List<LocalTrustedCertificate> certs)
         {
-            return certs.FindAll((System.Predicate<LocalTrustedCertificate>)(i => i.IsValid == false));
+            return certs.FindAll(i => i.IsValid == false);
         }
 
         /// <summary>

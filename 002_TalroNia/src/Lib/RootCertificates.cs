@@ -34,12 +34,12 @@ namespace TalroNia.Lib
 
         public static List<RootCertificate> GetAllAllowed(List<RootCertificate> certs)
         {
-            return certs.FindAll((System.Predicate<RootCertificate>)(i => i.Allowed == true));
+            return certs.FindAll(i => i.Allowed == true);
         }
 
         public static List<RootCertificate> GetAllDisallowed(List<RootCertificate> certs)
         {
-            return certs.FindAll((System.Predicate<RootCertificate>)(i => i.Allowed == false));
+            return certs.FindAll(i => i.Allowed == false);
         }
 
         /// <summary>
@@ -48,7 +48,7 @@ namespace TalroNia.Lib
         /// </summary>
         public static List<RootCertificate> GetAllNotPresent(List<RootCertificate> rootCertificates, List<LocalTrustedCertificate> localCertificates)
         {
-            List<RootCertificate> missingOrImmutableRootCertificates = new List<RootCertificate>();
+            List<RootCertificate> notPresentRootCertificates = new List<RootCertificate>();
 
             foreach(var rootCertificate in rootCertificates)
             {
@@ -64,11 +64,11 @@ namespace TalroNia.Lib
 
                 if(isPresentInLocalCertificates == false)
                 {
-                    missingOrImmutableRootCertificates.Add(rootCertificate);
+                    notPresentRootCertificates.Add(rootCertificate);
                 }
             }
 
-            return missingOrImmutableRootCertificates;
+            return notPresentRootCertificates;
         }
     }
 

@@ -82,18 +82,18 @@ namespace TalroNia.Lib
             Func<AgentCaller, bool> reader, Func<AgentCaller, bool> launcher)
         {
             dispatcher.Register<TechnicianModeQuery, TechnicianModeStatus>(
-                "technician-mode.get-status.v1",
+                TechnicianModeOperations.GetStatus,
                 TechnicianModeOperations.RequestTimeout,
                 caller => reader(caller) || launcher(caller),
                 _ => true, (caller, request, token) =>
                     Task.FromResult(Status));
             dispatcher.Register<TechnicianModeGrant, bool>(
-                "technician-mode.enable.v1",
+                TechnicianModeOperations.Enable,
                 TechnicianModeOperations.EnableTimeout, launcher, g => IsValid(g) &&
                     g.Session != null,
                 (caller, request, token) => Task.Run(() => Enable(request, token), token));
             dispatcher.Register<TechnicianModeChange, bool>(
-                "technician-mode.disable.v1",
+                TechnicianModeOperations.Disable,
                 TechnicianModeOperations.RequestTimeout, launcher, IsValid,
                 (caller, request, token) => Task.FromResult(Disable(request)));
         }

@@ -43,11 +43,11 @@ namespace TalroNia.Lib
             Func<AgentCaller,bool> authorizeProvider,Func<AgentCaller,bool> authorizeApprover)
         {
             dispatcher.Register<UacProviderRequest,UacElevationApprovedCredential>(
-                "uac.wait-for-credential.v1",UacElevationOperations.PromptLifetime,authorizeProvider,IsValid,WaitForCredentialAsync);
+                UacElevationOperations.WaitForCredential,UacElevationOperations.PromptLifetime,authorizeProvider,IsValid,WaitForCredentialAsync);
             dispatcher.Register<UacCredentialDelivery,UacElevationResult>(
-                "uac.deliver-credential.v1",UacElevationOperations.DeliveryTimeout,authorizeApprover,IsValid,DeliverCredentialAsync);
+                UacElevationOperations.DeliverCredential,UacElevationOperations.DeliveryTimeout,authorizeApprover,IsValid,DeliverCredentialAsync);
             dispatcher.Register<UacSerializationReport,bool>(
-                "uac.report-serialization.v1",TimeSpan.FromSeconds(2),authorizeProvider,IsValid,ReportSerializationAsync);
+                UacElevationOperations.ReportSerialization,TimeSpan.FromSeconds(2),authorizeProvider,IsValid,ReportSerializationAsync);
         }
 
         private static bool IsValid(UacProviderRequest request)
@@ -117,7 +117,7 @@ namespace TalroNia.Lib
         }
 
         public async Task<UacElevationResult> DeliverCredentialAsync(
-            AgentCaller agent,UacCredentialDelivery request,CancellationToken cancellation)
+            AgentCaller approver,UacCredentialDelivery request,CancellationToken cancellation)
         {
             if(!IsValid(request)) throw new ArgumentException("Invalid approved credential.");
             // The approver may arrive before the prompt registers, so delivery first polls for a
@@ -131,7 +131,7 @@ namespace TalroNia.Lib
                 // Delivery is refused unless the waiting prompt runs in the same session as the
                 // approving caller.
                 if(!exchanges.TryGetValue(Tuple.Create(request.ProcessId,request.ProcessStartTimeUtcTicks),out exchange)||
-                    exchange.Provider.SessionId!=agent.SessionId)
+                    exchange.Provider.SessionId!=approver.SessionId)
                     return UacElevationResult.Unavailable;
                 // The first delivery claims the exchange with its request id; a repeat with the
                 // same id just waits on the same result, while a different id is answered

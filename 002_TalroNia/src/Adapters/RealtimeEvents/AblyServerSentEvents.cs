@@ -74,9 +74,9 @@ namespace TalroNia.Adapters.RealtimeEvents
                 var ct = Cts.Token;
                 // The computer id is not URL-encoded. That only works because validation limits it
                 // to hex digits and dashes.
-                var encodedChannels = computerId ?? "";
+                var channel = computerId ?? "";
                 var v = "1.2";
-                var url = $"{RealtimeEventsHost()}/event-stream?channels={encodedChannels}&v={v}&key={plainAblyKey}";
+                var url = $"{RealtimeEventsHost()}/event-stream?channels={channel}&v={v}&key={plainAblyKey}";
                 // Kept across reconnects and sent as Last-Event-ID, so the server can resume after
                 // the last dispatched event.
                 string lastId = null; // For continuity if we must reconnect
