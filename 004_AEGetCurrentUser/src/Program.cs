@@ -90,7 +90,7 @@ namespace AEGetCurrentUser
                         // Only group principals are kept, and duplicates are not removed.
                         if (group is GroupPrincipal)
                         {
-                            groupList.Add(((GroupPrincipal)group).Name);
+                            groupList.Add(group.Name);
                         }
                     }
                 }
@@ -101,7 +101,7 @@ namespace AEGetCurrentUser
             }
 
             // If result are empty then search in Machine
-            if (groupList.ToArray().Length == 0)
+            if (groupList.Count == 0)
             {
                 // When the domain lookup found nothing, or the first context was already Machine,
                 // the lookup is repeated against local accounts.
@@ -117,7 +117,7 @@ namespace AEGetCurrentUser
                         {
                             if (group is GroupPrincipal)
                             {
-                                groupList.Add(((GroupPrincipal)group).Name);
+                                groupList.Add(group.Name);
                             }
                         }
                     }
@@ -128,13 +128,13 @@ namespace AEGetCurrentUser
             }
 
             // Get Env.Vars of user context
-            List<Object> retList = new List<Object>();
+            List<Object> environmentVariables = new List<Object>();
 
             foreach (System.Collections.DictionaryEntry pair in Environment.GetEnvironmentVariables())
             {
                 // Each entry becomes a Key and Value pair, so the JSON holds an array instead of
                 // one object keyed by name.
-                retList.Add(new
+                environmentVariables.Add(new
                 {
                     Key = pair.Key,
                     Value = pair.Value
@@ -144,9 +144,9 @@ namespace AEGetCurrentUser
             // Serialize username, groups, ent.vars. to JSON
             string JSON = JsonConvert.SerializeObject(new
             {
-                Username = username.ToString(),
+                Username = username,
                 Groups = groupList.ToArray(),
-                EnvVars = retList.ToArray()
+                EnvVars = environmentVariables.ToArray()
             });
 
             // Passing false overwrites the file, so each run replaces the previous user's data.

@@ -40,10 +40,10 @@ namespace AECredentialInput
       MainMessage.Text = "Save Your User Credentials";
 
       // A null or empty override keeps the default title.
-      string MainMessageTemp = core.State.GetCredentialInputMessageTitleOverride();
-      if (MainMessageTemp != null && MainMessageTemp != "")
+      string titleOverride = core.State.GetCredentialInputMessageTitleOverride();
+      if (titleOverride != null && titleOverride != "")
       {
-        MainMessage.Text = MainMessageTemp;
+        MainMessage.Text = titleOverride;
       }
 
       ActiveUser activeUser = core.ActiveUsers.GetForCurrentProcess();
@@ -52,12 +52,12 @@ namespace AECredentialInput
 
       SecondaryMessage.Text = "User: " + userName;
 
-      string HtmlMessageTemp = core.State.GetCredentialInputMessageOverride();
-      if (HtmlMessageTemp != null && HtmlMessageTemp != "")
+      string messageOverride = core.State.GetCredentialInputMessageOverride();
+      if (messageOverride != null && messageOverride != "")
       {
         // The plain text is cleared and the HTML label is raised so that only one message shows.
         Description.Text = "";
-        HtmlMessage.Text = HtmlMessageTemp;
+        HtmlMessage.Text = messageOverride;
         HtmlMessage.Visible = true;
         HtmlMessage.BringToFront();
       }
@@ -166,8 +166,8 @@ namespace AECredentialInput
       this.Description = new System.Windows.Forms.Label();
       this.MSPName = new System.Windows.Forms.Label();
       this.panel2 = new System.Windows.Forms.Panel();
-      this.DescriptionLabel = new System.Windows.Forms.Label();
-      this.FileLabel = new System.Windows.Forms.Label();
+      this.ConfirmPasswordLabel = new System.Windows.Forms.Label();
+      this.PasswordLabel = new System.Windows.Forms.Label();
       this.Icon = new System.Windows.Forms.PictureBox();
       this.SecondaryMessage = new System.Windows.Forms.Label();
       this.panel1 = new System.Windows.Forms.Panel();
@@ -228,25 +228,25 @@ namespace AECredentialInput
       this.panel2.Size = new System.Drawing.Size(517, 1);
       this.panel2.TabIndex = 15;
       // 
-      // DescriptionLabel
+      // ConfirmPasswordLabel
       // 
-      this.DescriptionLabel.Font = new System.Drawing.Font("Arial", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-      this.DescriptionLabel.Location = new System.Drawing.Point(88, 109);
-      this.DescriptionLabel.Name = "DescriptionLabel";
-      this.DescriptionLabel.Size = new System.Drawing.Size(91, 36);
-      this.DescriptionLabel.TabIndex = 13;
-      this.DescriptionLabel.Text = "Confirm:";
-      this.DescriptionLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+      this.ConfirmPasswordLabel.Font = new System.Drawing.Font("Arial", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+      this.ConfirmPasswordLabel.Location = new System.Drawing.Point(88, 109);
+      this.ConfirmPasswordLabel.Name = "ConfirmPasswordLabel";
+      this.ConfirmPasswordLabel.Size = new System.Drawing.Size(91, 36);
+      this.ConfirmPasswordLabel.TabIndex = 13;
+      this.ConfirmPasswordLabel.Text = "Confirm:";
+      this.ConfirmPasswordLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
       // 
-      // FileLabel
+      // PasswordLabel
       // 
-      this.FileLabel.Font = new System.Drawing.Font("Arial", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-      this.FileLabel.Location = new System.Drawing.Point(88, 73);
-      this.FileLabel.Name = "FileLabel";
-      this.FileLabel.Size = new System.Drawing.Size(89, 36);
-      this.FileLabel.TabIndex = 11;
-      this.FileLabel.Text = "Password:";
-      this.FileLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+      this.PasswordLabel.Font = new System.Drawing.Font("Arial", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+      this.PasswordLabel.Location = new System.Drawing.Point(88, 73);
+      this.PasswordLabel.Name = "PasswordLabel";
+      this.PasswordLabel.Size = new System.Drawing.Size(89, 36);
+      this.PasswordLabel.TabIndex = 11;
+      this.PasswordLabel.Text = "Password:";
+      this.PasswordLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
       // 
       // Icon
       // 
@@ -370,8 +370,8 @@ namespace AECredentialInput
       this.panel3.Controls.Add(this.SecondaryMessage);
       this.panel3.Controls.Add(this.TxtPassword);
       this.panel3.Controls.Add(this.Icon);
-      this.panel3.Controls.Add(this.FileLabel);
-      this.panel3.Controls.Add(this.DescriptionLabel);
+      this.panel3.Controls.Add(this.PasswordLabel);
+      this.panel3.Controls.Add(this.ConfirmPasswordLabel);
       this.panel3.Location = new System.Drawing.Point(0, 289);
       this.panel3.Name = "panel3";
       this.panel3.Size = new System.Drawing.Size(543, 168);
@@ -413,8 +413,8 @@ namespace AECredentialInput
     private Label Description;
     private Label MSPName;
     private Panel panel2;
-    private Label DescriptionLabel;
-    private Label FileLabel;
+    private Label ConfirmPasswordLabel;
+    private Label PasswordLabel;
     private PictureBox Icon;
     private Label SecondaryMessage;
     private Panel panel1;

@@ -55,8 +55,7 @@ namespace AECredentialInput
         // Overwrites the file on each run with one line: base64 of {"sessionId": n}.
         using (var sw = new StreamWriter(filePath, false))
         {
-          string sessionIdString = Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(sessionIdObject)));
-          sw.WriteLine(sessionIdString);
+          sw.WriteLine(Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(sessionIdObject))));
           sw.Close();
         }
 
