@@ -38,10 +38,10 @@ namespace PelraRel
 
             // Runs on every close path, including the title-bar close box, so Complete is reported
             // once per close with the request's id.
-            FormClosing += DuplicateRequestForm_FormClosing;
+            FormClosing += ApprovalRequestRulePasswordModeForm_FormClosing;
         }
 
-        private void DuplicateRequestForm_FormClosing(object sender, FormClosingEventArgs e)
+        private void ApprovalRequestRulePasswordModeForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             // Called whether or not a button was pressed, so Request must be non-null by the time
             // the form closes.

@@ -73,9 +73,9 @@ namespace PelraRel
 			// 0 interval skips the countdown and shows the delay notice straight away.
 			if (alertConfig.realtimeTimeoutIntervalOverride != null)
 			{
-				var timer = TimerInterval;
-				int.TryParse(alertConfig.realtimeTimeoutIntervalOverride, out timer);
-				TimerInterval = timer;
+				var interval = TimerInterval;
+				int.TryParse(alertConfig.realtimeTimeoutIntervalOverride, out interval);
+				TimerInterval = interval;
 			}
 
 			Loaded += Window_Loaded;

@@ -37,7 +37,7 @@ namespace PelraRel
             this.Complete = complete;
             InitializeComponent();
 
-            FormClosing += ApprovalRequestClassIdForm_FormClosing;
+            FormClosing += ApprovedRequestClassIdForm_FormClosing;
         }
 
         private void ApprovedRequestClassIdForm_Load(object sender, EventArgs e)
@@ -149,7 +149,7 @@ namespace PelraRel
             }
         }
 
-        private void ApprovalRequestClassIdForm_FormClosing(object sender, FormClosingEventArgs e)
+        private void ApprovedRequestClassIdForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             // Every close is cancelled, including the title-bar button and Alt+F4, unless an OK or
             // technician-mode handler has set ButtonPressed first.

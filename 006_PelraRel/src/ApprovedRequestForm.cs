@@ -44,7 +44,7 @@ namespace PelraRel
 
             InitializeComponent();
 
-            this.FormClosing += ApprovalRequestForm_FormClosing;
+            this.FormClosing += ApprovedRequestForm_FormClosing;
         }
 
         private void ApprovedRequestForm_Load(object sender, EventArgs e)
@@ -98,15 +98,13 @@ namespace PelraRel
         {
             // Reading Handle creates the window if it does not exist yet. At 120 DPI the factor is
             // 1.25.
-            IntPtr hWnd = form.Handle;
-            uint dpi = SafeNativeMethods.GetDpiForWindow(hWnd);
             //below calculation assumes that 100% scaling = 96 DPI.
-            return (float)dpi / 96;
+            return SafeNativeMethods.GetDpiForWindow(form.Handle) / 96f;
         }
 
         TheArtOfDev.HtmlRenderer.WinForms.HtmlLabel GetHtmlLabel(Label targetLabel, EventHandler SizeChangedAction)
         {
-            var l = new TheArtOfDev.HtmlRenderer.WinForms.HtmlLabel()
+            var htmlLabel = new TheArtOfDev.HtmlRenderer.WinForms.HtmlLabel()
             {
                 Location = targetLabel.Location,
                 Size = targetLabel.Size,
@@ -117,21 +115,21 @@ namespace PelraRel
                 BackColor = System.Drawing.Color.Transparent,
                 Visible = false
             };
-            l.SizeChanged += SizeChangedAction;
-            l.LinkClicked += new EventHandler<TheArtOfDev.HtmlRenderer.Core.Entities.HtmlLinkClickedEventArgs>(OnLinkClicked);
-            return l;
+            htmlLabel.SizeChanged += SizeChangedAction;
+            htmlLabel.LinkClicked += new EventHandler<TheArtOfDev.HtmlRenderer.Core.Entities.HtmlLinkClickedEventArgs>(OnLinkClicked);
+            return htmlLabel;
         }
 
         void HtmlMessage_SizeChanged(Object sender, EventArgs e)
         {
-            TheArtOfDev.HtmlRenderer.WinForms.HtmlLabel l = (TheArtOfDev.HtmlRenderer.WinForms.HtmlLabel)sender;
+            TheArtOfDev.HtmlRenderer.WinForms.HtmlLabel htmlLabel = (TheArtOfDev.HtmlRenderer.WinForms.HtmlLabel)sender;
 
-            if (l.Text != null && l.Text != "")
+            if (htmlLabel.Text != null && htmlLabel.Text != "")
             {
                 var scale = GetDpiScalingFactor(this);
                 // Height follows the rendered HTML: label height plus 385 px scaled for DPI. For
                 // example, a scale of 1.5 adds 577 px. Width is left unchanged.
-                this.Size = new System.Drawing.Size(this.Size.Width, l.Size.Height + (int)(385 * scale));
+                this.Size = new System.Drawing.Size(this.Size.Width, htmlLabel.Size.Height + (int)(385 * scale));
             }
         }
 
@@ -149,7 +147,7 @@ namespace PelraRel
             }
         }
 
-    void ApprovalRequestForm_FormClosing(object sender, FormClosingEventArgs e)
+    void ApprovedRequestForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             // The window refuses to close until a button or the technician link has set
             // ButtonPressed, so the title bar close cannot dismiss it. Any new exit path must set

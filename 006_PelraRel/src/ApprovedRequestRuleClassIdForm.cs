@@ -37,7 +37,7 @@ namespace PelraRel
             this.OnTechnicianModePressed = onTechnicianModePressed;
             this.Complete = complete;
             InitializeComponent();
-            this.FormClosing += ApprovalRequestRuleForm_FormClosing;
+            this.FormClosing += ApprovedRequestRuleClassIdForm_FormClosing;
         }
 
         private void ApprovedRequestRuleClassIdForm_Load(object sender, EventArgs e)
@@ -135,7 +135,7 @@ namespace PelraRel
 
         }
 
-        private void ApprovalRequestRuleForm_FormClosing(object sender, FormClosingEventArgs e)
+        private void ApprovedRequestRuleClassIdForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             // Closing is cancelled unless a button handler set ButtonPressed first, so the
             // title-bar close box and Alt+F4 do nothing; every way out must set the flag before

@@ -40,7 +40,7 @@ namespace PelraRel
 
             InitializeComponent();
 
-            FormClosing += new FormClosingEventHandler(ApprovalRequestRuleForm_FormClosing);
+            FormClosing += new FormClosingEventHandler(ApprovedRequestRuleForm_FormClosing);
         }
 
         private void ApprovedRequestRuleForm_Load(object sender, EventArgs e)
@@ -124,13 +124,13 @@ namespace PelraRel
 
         private void HtmlMessage_SizeChanged(object sender, EventArgs e)
         {
-            HtmlLabel notificationUrgentMessage = (HtmlLabel)sender;
-            if (notificationUrgentMessage.Text != null && notificationUrgentMessage.Text != "")
+            HtmlLabel htmlLabel = (HtmlLabel)sender;
+            if (htmlLabel.Text != null && htmlLabel.Text != "")
             {
                 float scalingFactor = GetDpiScalingFactor(this);
                 // Height follows the HTML label plus a fixed 368 units scaled for DPI. At 144 DPI
                 // (factor 1.5), a 200-pixel label gives 200 + 552 = 752.
-                Size = new System.Drawing.Size(Size.Width, notificationUrgentMessage.Size.Height + (int)(368 * scalingFactor));
+                Size = new System.Drawing.Size(Size.Width, htmlLabel.Size.Height + (int)(368 * scalingFactor));
             }
         }
 
@@ -150,7 +150,7 @@ namespace PelraRel
         /// Closing is refused unless a button or the technician link has set ButtonPressed, so the
         /// title-bar close button and Alt+F4 leave the dialog open.
         /// </summary>
-        private void ApprovalRequestRuleForm_FormClosing(object sender, FormClosingEventArgs e)
+        private void ApprovedRequestRuleForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             if (!ButtonPressed)
             {

@@ -96,17 +96,17 @@ namespace PelraRel
 
             if (AlertConfig.duplicateRequestMessageOverride != null && AlertConfig.duplicateRequestMessageOverride != "")
             {
-                var m = "n/a";
+                var ticketNumber = "n/a";
                 if (Request.TicketingSystemInfo?.TicketIdDisplay != null)
                 {
-                    m = Request.TicketingSystemInfo.TicketIdDisplay;
+                    ticketNumber = Request.TicketingSystemInfo.TicketIdDisplay;
                 }
 
                 // The plain label is cleared so its text cannot show through the transparent HTML
                 // label, which is then brought above it.
                 SecondaryMessage.Text = "";
                 // $TICKET_NUMBER becomes the ticket id, or "n/a" when there is no ticket.
-                HtmlMessage.Text = AlertConfig.duplicateRequestMessageOverride.Replace("$TICKET_NUMBER", m);
+                HtmlMessage.Text = AlertConfig.duplicateRequestMessageOverride.Replace("$TICKET_NUMBER", ticketNumber);
                 HtmlMessage.Visible = true;
                 HtmlMessage.BringToFront();
             }

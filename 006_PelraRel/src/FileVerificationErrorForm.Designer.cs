@@ -252,7 +252,7 @@ namespace PelraRel {
       this.Name = "FileVerificationErrorForm";
       this.ShowIcon = false;
       this.ShowInTaskbar = false;
-      this.Load += new System.EventHandler(this.TempFileErrorForm_Load);
+      this.Load += new System.EventHandler(this.FileVerificationErrorForm_Load);
       pnlButtonAreaUnknown.ResumeLayout(false);
       pnlButtonAreaUnknown.PerformLayout();
       this.pnlContent.ResumeLayout(false);

@@ -20,10 +20,10 @@ namespace PelraRel {
       InitializeComponent();
 
       // Gracefully handle the user clicking out of this message
-      FormClosing += TempFileErrorForm_FormClosing;
+      FormClosing += FileVerificationErrorForm_FormClosing;
     }
 
-    private void TempFileErrorForm_Load(object sender, EventArgs e) {
+    private void FileVerificationErrorForm_Load(object sender, EventArgs e) {
       MSPName.Text = AlertConfig.mspName;
       MainMessage.Text = MAIN_MESSAGE;
       // The text has no format items, so the empty argument changes nothing. A literal brace added
@@ -36,7 +36,7 @@ namespace PelraRel {
     /// <summary>
     /// Every close path ends here, so Complete runs once per close, after any technician callback.
     /// </summary>
-    private void TempFileErrorForm_FormClosing(object sender, FormClosingEventArgs e) {
+    private void FileVerificationErrorForm_FormClosing(object sender, FormClosingEventArgs e) {
       Complete();
     }
 
