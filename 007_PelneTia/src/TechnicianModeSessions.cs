@@ -47,8 +47,7 @@ namespace PelneTia
         {
             var uri = apiEndpoint.API_CREATE_TECHNICIAN_MODE_SESSION_ENDPOINT;
             var token = getAuthToken();
-            var session = Lib.TechnicianModeSessions.Create( uri, token );
-            return session;
+            return Lib.TechnicianModeSessions.Create( uri, token );
         }
 
         public Task<List<TicketAgreement>> GetAgreements()
@@ -56,30 +55,26 @@ namespace PelneTia
             var uri = apiEndpoint.API_GET_TECHNICIAN_MODE_SESSION_AGREEMENTS_ENDPOINT( sessionId );
             // The agreements, teams and tickets calls go through the gateway and send no auth
             // token from this class, unlike the Lib.TechnicianModeSessions calls.
-            var agreements = gateway.GetAgreements( uri );
-            return agreements;
+            return gateway.GetAgreements( uri );
         }
 
         public TechnicianModeSession GetById( string id )
         {
             var uri = apiEndpoint.API_GET_TECHNICIAN_MODE_SESSION_ENDPOINT( id );
-            var session = commonGateway.GetById( uri );
-            return session;
+            return commonGateway.GetById( uri );
         }
 
         public Task<ApprovalRequestResult> RequestApproval()
         {
             var uri = apiEndpoint.API_TECHNICIAN_MODE_SESSION_REQUEST_APPROVAL_ENDPOINT( sessionId );
             var token = getAuthToken();
-            var approval = Lib.TechnicianModeSessions.RequestApproval( uri, token );
-            return approval;
+            return Lib.TechnicianModeSessions.RequestApproval( uri, token );
         }
 
         public Task<List<TicketTeam>> GetTeams( string ticketGroupId )
         {
             var uri = apiEndpoint.API_GET_TECHNICIAN_MODE_SESSION_TEAMS_ENDPOINT( sessionId );
-            var teams = this.gateway.GetTeams( uri, ticketGroupId );
-            return teams;
+            return this.gateway.GetTeams( uri, ticketGroupId );
         }
 
         /// <summary>
@@ -90,18 +85,16 @@ namespace PelneTia
         {
             if( this.sessionId == null )
             {
-                var ticketingConfig = new TicketingConfig
+                return new TicketingConfig
                 {
                     Enabled = false
                 };
-                return ticketingConfig;
             }
             else
             {
                 var uri = this.apiEndpoint.API_GET_TECHNICIAN_MODE_SESSION_TICKETING_CONFIG_ENDPOINT( this.sessionId );
                 var token = this.getAuthToken();
-                var ticketingConfig = await Lib.TechnicianModeSessions.GetTicketingConfig( uri, token );
-                return ticketingConfig;
+                return await Lib.TechnicianModeSessions.GetTicketingConfig( uri, token );
             }
         }
 
@@ -109,8 +102,7 @@ namespace PelneTia
         {
             var uri = apiEndpoint.API_GET_TECHNICIAN_MODE_SESSION_TICKET_GROUPS_ENDPOINT( sessionId );
             var token = getAuthToken();
-            var ticketGroups = Lib.TechnicianModeSessions.GetTicketGroups( uri, token );
-            return ticketGroups;
+            return Lib.TechnicianModeSessions.GetTicketGroups( uri, token );
         }
 
         /// <summary>
@@ -119,32 +111,28 @@ namespace PelneTia
         public Task<TicketsPaginationResponse> GetTickets( string ticketGroupId, bool showTicketsForAllCompanies, int skip )
         {
             var uri = apiEndpoint.API_GET_TECHNICIAN_MODE_SESSION_TICKETS_ENDPOINT( sessionId );
-            var pagination = gateway.GetTickets( uri, showTicketsForAllCompanies, skip, ticketGroupId );
-            return pagination;
+            return gateway.GetTickets( uri, showTicketsForAllCompanies, skip, ticketGroupId );
         }
 
         public Task<List<TicketType>> GetTicketTypes( string ticketGroupId )
         {
             var uri = apiEndpoint.API_GET_TECHNICIAN_MODE_SESSION_TICKET_TYPES_ENDPOINT( sessionId );
             var token = getAuthToken();
-            var types = Lib.TechnicianModeSessions.GetTicketTypes( uri, token, ticketGroupId );
-            return types;
+            return Lib.TechnicianModeSessions.GetTicketTypes( uri, token, ticketGroupId );
         }
 
         public Task<List<TicketStatus>> GetTicketStatuses( string ticketGroupId )
         {
             var uri = this.apiEndpoint.API_GET_TECHNICIAN_MODE_SESSION_TICKET_STATUSES_ENDPOINT( this.sessionId );
             var token = this.getAuthToken();
-            var statuses = Lib.TechnicianModeSessions.GetTicketStatuses( uri, token, ticketGroupId );
-            return statuses;
+            return Lib.TechnicianModeSessions.GetTicketStatuses( uri, token, ticketGroupId );
         }
 
         public Task<TimeEntry> GetLastTimeEntry()
         {
             var uri = apiEndpoint.API_GET_TECHNICIAN_MODE_SESSION_LAST_TIME_ENTRY_ENDPOINT( sessionId );
             var token = getAuthToken();
-            var timeEntry = Lib.TechnicianModeSessions.GetLastTimeEntry( uri, token );
-            return timeEntry;
+            return Lib.TechnicianModeSessions.GetLastTimeEntry( uri, token );
         }
 
         /// <summary>
@@ -164,7 +152,7 @@ namespace PelneTia
         {
             var uri = this.apiEndpoint.API_TECHNICIAN_MODE_SESSION_START_TIME_ENDPOINT( this.sessionId );
             var token = this.getAuthToken();
-            var session = Lib.TechnicianModeSessions.StartTime(
+            return Lib.TechnicianModeSessions.StartTime(
                 uri,
                 token,
                 ticketGroupId,
@@ -176,23 +164,20 @@ namespace PelneTia
                 ticketSubject,
                 lastTimeEntry,
                 timeEntryNotes );
-            return session;
         }
 
         public Task<TechnicianModeSession> StopTime( string ticketStatusId, string ticketSubject, string timeEntryNotes )
         {
             var uri = apiEndpoint.API_TECHNICIAN_MODE_SESSION_STOP_TIME_ENDPOINT( sessionId );
             var token = getAuthToken();
-            var session = Lib.TechnicianModeSessions.StopTime( uri, token, ticketStatusId, ticketSubject, timeEntryNotes );
-            return session;
+            return Lib.TechnicianModeSessions.StopTime( uri, token, ticketStatusId, ticketSubject, timeEntryNotes );
         }
 
         public Task<TechnicianModeSession> CreateNote( string text, bool isPrivate )
         {
             var uri = apiEndpoint.API_TECHNICIAN_MODE_SESSION_CREATE_NOTE_ENDPOINT( sessionId );
             var token = getAuthToken();
-            var session = Lib.TechnicianModeSessions.CreateNote( uri, token, text, isPrivate );
-            return session;
+            return Lib.TechnicianModeSessions.CreateNote( uri, token, text, isPrivate );
         }
     }
 }

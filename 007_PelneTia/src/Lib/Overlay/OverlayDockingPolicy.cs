@@ -163,15 +163,15 @@ namespace PelneTia.Lib.Overlay
     public static OverlaySizeClampState ResolveSizeClampState(OverlaySizeClampInput input)
     {
       var safeInput = input ?? new OverlaySizeClampInput();
-      // Despite the name, this is the largest allowed top: bottom − height − margin. Example: 1040
+      // The largest allowed top: bottom − height − margin. Example: 1040
       // − 600 − 16 = 424.
-      var maximumOverlayHeight = safeInput.AreaBottom - safeInput.Height - safeInput.BottomMargin;
+      var maximumOverlayTop = safeInput.AreaBottom - safeInput.Height - safeInput.BottomMargin;
       var minimumOverlayTop = safeInput.AreaTop;
 
       // When the window does not fit, the top pins to AreaTop.
-      if (maximumOverlayHeight < minimumOverlayTop) maximumOverlayHeight = minimumOverlayTop;
+      if (maximumOverlayTop < minimumOverlayTop) maximumOverlayTop = minimumOverlayTop;
 
-      var desiredTop = Math.Min(safeInput.PreferredTop, maximumOverlayHeight);
+      var desiredTop = Math.Min(safeInput.PreferredTop, maximumOverlayTop);
       desiredTop = Math.Max(minimumOverlayTop, desiredTop);
 
       return new OverlaySizeClampState

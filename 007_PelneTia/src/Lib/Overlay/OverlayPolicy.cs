@@ -35,8 +35,7 @@ namespace PelneTia.Lib.Overlay
         return "Technician Bypass";
       }
 
-      var modeText = elevationMode.ToString();
-      return modeText;
+      return elevationMode.ToString();
     }
   }
 }
