@@ -52,14 +52,14 @@ namespace AEDomainControllerAgent
                                                                                        | NotifyFilters.DirectoryName;
 
                 _domainControllerActionWatcher.Filter = "domainControllerAction.txt";
-                _domainControllerActionWatcher.Changed += new FileSystemEventHandler(OnDomainControllerActionFileCreated);
+                _domainControllerActionWatcher.Changed += new FileSystemEventHandler(OnDomainControllerActionFileChanged);
                 _domainControllerActionWatcher.EnableRaisingEvents = true;
             }
 
             StartGroupRemovalSweepTimer();
         }
 
-        private async void OnDomainControllerActionFileCreated(object sender, FileSystemEventArgs e)
+        private async void OnDomainControllerActionFileChanged(object sender, FileSystemEventArgs e)
         {            
             
             if (Interlocked.CompareExchange(ref _actionRunning, 1, 0) != 0)

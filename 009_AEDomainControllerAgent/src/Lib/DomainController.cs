@@ -88,18 +88,18 @@ public static class DomainController
             WriteLineLog($"Payload: {request.Data?.Payload}");
             
             // Check if request does has issuedAt
-            var httpBasicAuthenticationUsernameIssuedAt = request.Data?.IssuedAt ?? -1;
-            if (httpBasicAuthenticationUsernameIssuedAt < 0)
+            var issuedAt = request.Data?.IssuedAt ?? -1;
+            if (issuedAt < 0)
             {
                 await NotifyError(WriteLineLog, $"Request does not have issuedAt info", request.Id);
                 continue;
             }
 
             // Check that request has not expired (set it to 10 minutes)
-            var issuedAtDateTime = DateTimeOffset.FromUnixTimeMilliseconds(httpBasicAuthenticationUsernameIssuedAt);
+            var issuedAtDateTime = DateTimeOffset.FromUnixTimeMilliseconds(issuedAt);
             var timeNow = DateTimeOffset.UtcNow;
-            TimeSpan fiveMinuteTimeSpan = TimeSpan.FromMinutes(10);
-            if (issuedAtDateTime < timeNow - fiveMinuteTimeSpan || issuedAtDateTime > timeNow + fiveMinuteTimeSpan)
+            TimeSpan requestValidityWindow = TimeSpan.FromMinutes(10);
+            if (issuedAtDateTime < timeNow - requestValidityWindow || issuedAtDateTime > timeNow + requestValidityWindow)
             {
                 await NotifyError(WriteLineLog, $"Request expired", request.Id);
                 continue;
@@ -203,8 +203,7 @@ public static class DomainController
             }
             WriteLineLog($"Payload verified");
 
-            string password = string.Empty;
-            password = GeneratePassword(127);
+            string password = GeneratePassword(127);
 
             // Create user
             var userCreationIsSuccessful = CreateUser(

@@ -35,9 +35,7 @@ namespace AEDomainControllerAgent.Adapters.AsymmetricEncryption
 
 			byte[] signature = ecdsaCng.SignData(messageBytes);
 
-			string base64Signature = StringHelper.ByteArrayToBase64(signature);
-
-			return base64Signature;
+			return StringHelper.ByteArrayToBase64(signature);
 		}
 
 		/// <summary>

@@ -59,15 +59,13 @@ namespace AEDomainControllerAgent.Adapters.CertificateAuthorityStore
 
 			string fingerprintFirst16 = certificateAuthorityFingerprint.Substring(0, FINGERPRINT_PREFIX_LENGTH);
 
-			var fingerprints = Directory.EnumerateFiles(_directoryPath, $"*{fingerprintFirst16}.pem", SearchOption.TopDirectoryOnly);
+			var keyFiles = Directory.EnumerateFiles(_directoryPath, $"*{fingerprintFirst16}.pem", SearchOption.TopDirectoryOnly);
 
 			// Several files sharing the prefix count as no match rather than taking either.
-			if (fingerprints.Count() != 1)
+			if (keyFiles.Count() != 1)
 				return null;
 
-			string publicKey = File.ReadAllText(fingerprints.ElementAt(0));
-
-			return publicKey;
+			return File.ReadAllText(keyFiles.ElementAt(0));
 		}
 	}
 }

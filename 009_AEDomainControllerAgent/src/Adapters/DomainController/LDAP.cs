@@ -216,8 +216,7 @@ namespace AEDomainControllerAgent.Adapters.DomainController
                         entry.CommitChanges();
                         // 512 is the normal-account flag with no disable bit, so this step enables the
                         // account.
-                        int val = 512;
-                        entry.Properties["userAccountControl"].Value = val;
+                        entry.Properties["userAccountControl"].Value = 512;
                         entry.CommitChanges();
                     }
                     catch
@@ -439,9 +438,8 @@ namespace AEDomainControllerAgent.Adapters.DomainController
                                 continue;
                             }
 
-                            SecurityIdentifier sidGroupSecurityIdentifier = new SecurityIdentifier(sidGroup.Value);
-                            if (sidGroupSecurityIdentifier.IsWellKnown(WellKnownSidType.WorldSid)
-                                || sidGroupSecurityIdentifier.IsWellKnown(WellKnownSidType.AuthenticatedUserSid))
+                            if (sidGroup.IsWellKnown(WellKnownSidType.WorldSid)
+                                || sidGroup.IsWellKnown(WellKnownSidType.AuthenticatedUserSid))
                             {
                                 WriteLineLog($"Skipping well known group [{group.SamAccountName}]");
                                 continue;
@@ -451,8 +449,8 @@ namespace AEDomainControllerAgent.Adapters.DomainController
                             // example, "S-1-5-21-1-2-3-513" gives 513. Groups with this user's
                             // primary-group RID are skipped, because a primary group cannot be
                             // left by member removal.
-                            int groupPrimitiveId = int.Parse(new SecurityIdentifier(group.Sid.Value).Value.Split('-').Last());
-                            if (groupPrimitiveId == primaryGroupId)
+                            int groupRid = int.Parse(group.Sid.Value.Split('-').Last());
+                            if (groupRid == primaryGroupId)
                             {
                                 WriteLineLog($"Skipping primary group [{group.SamAccountName}] with id [{primaryGroupId}]");
                                 continue;
