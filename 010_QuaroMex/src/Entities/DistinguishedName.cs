@@ -53,15 +53,12 @@ namespace QuaroMex.Entities
         public static IEnumerable<Part> Parse(string dn)
         {
             var index = 0;
-            var m = -1;
+            var partIndex = -1;
             var inNamePart = true;
             var isQuote = false;
 
             var namePart = new StringBuilder();
             var valuePart = new StringBuilder();
-
-            Func<string> f = () => namePart.ToString();
-            Func<string> g = () => valuePart.ToString();
 
             // dn must not be null; enumeration throws on null input.
             while (index < dn.Length)
@@ -104,7 +101,7 @@ namespace QuaroMex.Entities
                         inNamePart = true;
                         // Example: "CN=A, O=B" yields (CN,A,0) then (O,B,1); the space before O is
                         // dropped as leading name whitespace.
-                        yield return new Part(f(), g(), ++m);
+                        yield return new Part(namePart.ToString(), valuePart.ToString(), ++partIndex);
                         isQuote = false;
                         namePart.Clear();
                         valuePart.Clear();
@@ -127,7 +124,7 @@ namespace QuaroMex.Entities
 
             // The last part has no trailing comma, so it is emitted here; an empty string still
             // yields one part with an empty name and value.
-            yield return new Part(f(), g(), ++m);
+            yield return new Part(namePart.ToString(), valuePart.ToString(), ++partIndex);
         }
     }
 }

@@ -1054,9 +1054,9 @@ namespace QuaroMex.Lib
             {
                 bool initiallyOwned = false;
                 bool createdMutex;
-                MutexAccessRule meaRule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), MutexRights.FullControl, AccessControlType.Allow);
+                MutexAccessRule administratorsFullControlRule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), MutexRights.FullControl, AccessControlType.Allow);
                 MutexSecurity mutexSecurity = new MutexSecurity();
-                mutexSecurity.AddAccessRule(meaRule);
+                mutexSecurity.AddAccessRule(administratorsFullControlRule);
                 // The "Global\" prefix puts the mutex in the machine-wide namespace, so processes
                 // in different logon sessions and services contend for the same lock. Access is
                 // granted to the built-in Administrators group, and the mutex is created unowned

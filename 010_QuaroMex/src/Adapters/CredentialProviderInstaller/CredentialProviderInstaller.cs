@@ -131,20 +131,20 @@ namespace QuaroMex.Adapters.CredentialProviderInstaller {
 
             // ProgId key whose default value is the managed class name.
             CreateRegistryKeyValue(Registry.ClassesRoot, CREDENTIAL_PROVIDER_PROJECT_NAME, CREDENTIAL_PROVIDER_CLASSNAME);
-            CreateRegistryKeyValue(Registry.ClassesRoot, "BradeLio\\CLSID", CREDENTIAL_PROVIDER_GUID);
+            CreateRegistryKeyValue(Registry.ClassesRoot, CREDENTIAL_PROVIDER_PROJECT_NAME + "\\CLSID", CREDENTIAL_PROVIDER_GUID);
 
             // Registers the class as a managed in-process COM server hosted by mscoree.dll;
             // Assembly and RuntimeVersion must match the built provider assembly.
-            CreateRegistryKeyValue(Registry.ClassesRoot, "CLSID\\{00006D50-0000-0000-B090-00006B0B0000}\\InprocServer32", new string[] { "", "ThreadingModel", "Class", "Assembly", "RuntimeVersion" }, new string[] { "mscoree.dll", "Both", CREDENTIAL_PROVIDER_CLASSNAME, "BradeLio, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null", "v4.0.30319" });
-            CreateRegistryKeyValue(Registry.ClassesRoot, "CLSID\\{00006D50-0000-0000-B090-00006B0B0000}\\InprocServer32\\1.0.0.0", new string[] { "Class", "Assembly", "RuntimeVersion" }, new string[] { CREDENTIAL_PROVIDER_CLASSNAME, "BradeLio, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null", "v4.0.30319" });
-            CreateRegistryKeyValue(Registry.ClassesRoot, "CLSID\\{00006D50-0000-0000-B090-00006B0B0000}\\ProgId", CREDENTIAL_PROVIDER_PROJECT_NAME);
+            CreateRegistryKeyValue(Registry.ClassesRoot, "CLSID\\" + CREDENTIAL_PROVIDER_GUID + "\\InprocServer32", new string[] { "", "ThreadingModel", "Class", "Assembly", "RuntimeVersion" }, new string[] { "mscoree.dll", "Both", CREDENTIAL_PROVIDER_CLASSNAME, "BradeLio, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null", "v4.0.30319" });
+            CreateRegistryKeyValue(Registry.ClassesRoot, "CLSID\\" + CREDENTIAL_PROVIDER_GUID + "\\InprocServer32\\1.0.0.0", new string[] { "Class", "Assembly", "RuntimeVersion" }, new string[] { CREDENTIAL_PROVIDER_CLASSNAME, "BradeLio, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null", "v4.0.30319" });
+            CreateRegistryKeyValue(Registry.ClassesRoot, "CLSID\\" + CREDENTIAL_PROVIDER_GUID + "\\ProgId", CREDENTIAL_PROVIDER_PROJECT_NAME);
             // Places the class in the category whose two flags ask for creation on install and
             // deletion on uninstall.
-            CreateRegistryKeyValue(Registry.ClassesRoot, "CLSID\\{00006D50-0000-0000-B090-00006B0B0000}\\Implemented Categories\\{62C8FE65-4EBB-45e7-B440-6E39B2CDBF29}", new string[] { "ForceCreateOnInstall", "ForceDeleteOnUninstall" }, new string[] { "yes", "yes" });
+            CreateRegistryKeyValue(Registry.ClassesRoot, "CLSID\\" + CREDENTIAL_PROVIDER_GUID + "\\Implemented Categories\\{62C8FE65-4EBB-45e7-B440-6E39B2CDBF29}", new string[] { "ForceCreateOnInstall", "ForceDeleteOnUninstall" }, new string[] { "yes", "yes" });
 
             // The Credential Providers entry makes the sign-in screen load this CLSID; its default
             // value is the display name.
-            CreateRegistryKeyValue(Registry.LocalMachine, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Authentication\\Credential Providers\\{00006D50-0000-0000-B090-00006B0B0000}", CREDENTIAL_PROVIDER_NAME);
+            CreateRegistryKeyValue(Registry.LocalMachine, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Authentication\\Credential Providers\\" + CREDENTIAL_PROVIDER_GUID, CREDENTIAL_PROVIDER_NAME);
             WriteLog("Install complete");
         }
 

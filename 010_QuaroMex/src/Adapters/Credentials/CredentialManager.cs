@@ -20,7 +20,7 @@ namespace QuaroMex.Adapters.Credentials
             bool res;
             try
             {
-                res = NativeCode.CredWrite(ref ncred, (uint)0);
+                res = NativeCode.CredWrite(ref ncred, 0);
             }
             finally
             {
@@ -28,7 +28,7 @@ namespace QuaroMex.Adapters.Credentials
                 Marshal.FreeCoTaskMem(ncred.TargetName);
                 Marshal.ZeroFreeCoTaskMemUnicode(ncred.CredentialBlob);
             }
-            if (res) { return true; } else { return false; }
+            return res;
         }
 
         bool IPort.Save(string target, string name, string password) => SaveCredentials(target, name, password);
@@ -76,15 +76,15 @@ namespace QuaroMex.Adapters.Credentials
         {
             if (cred == null) return null;
             String userName = String.Empty, domain = String.Empty;
-            var pwbuilder = cred.CredentialBlob;
+            var password = cred.CredentialBlob;
 
             if (!String.IsNullOrEmpty(cred.UserName))
             {
                 var credUserName = cred.UserName;
-                var name = new StringBuilder(((string)credUserName).Length + 2);
-                var domainB = new StringBuilder(((string)credUserName).Length + 2);
+                var name = new StringBuilder(credUserName.Length + 2);
+                var domainBuilder = new StringBuilder(credUserName.Length + 2);
 
-                var response = NativeCode.CredUIParseUserName((string)credUserName, name, name.Capacity, domainB, domainB.Capacity);
+                var response = NativeCode.CredUIParseUserName(credUserName, name, name.Capacity, domainBuilder, domainBuilder.Capacity);
                 var lastError = Marshal.GetLastWin32Error();
                 // A name CredUIParseUserName cannot split is kept whole as the user name with an
                 // empty domain.
@@ -98,9 +98,9 @@ namespace QuaroMex.Adapters.Credentials
                 }
 
                 userName = name.ToString();
-                domain = domainB.ToString();
+                domain = domainBuilder.ToString();
             }
-            return new System.Net.NetworkCredential(userName, pwbuilder, domain);
+            return new System.Net.NetworkCredential(userName, password, domain);
         }
     }
     internal class Credential
@@ -201,8 +201,7 @@ namespace QuaroMex.Adapters.Credentials
             if (!IsInvalid)
             {
                 NativeCode.NativeCredential ncred = (NativeCode.NativeCredential)Marshal.PtrToStructure(handle, typeof(NativeCode.NativeCredential));
-                Credential cred = new Credential(ncred);
-                return cred;
+                return new Credential(ncred);
             }
             else
                 throw new InvalidOperationException("Invalid CriticalHandle!");
@@ -219,8 +218,7 @@ namespace QuaroMex.Adapters.Credentials
                     // read at offset n times the pointer size.
                     IntPtr structPtr = Marshal.ReadIntPtr(handle, n * Marshal.SizeOf(typeof(IntPtr)));
                     NativeCode.NativeCredential ncred = (NativeCode.NativeCredential)Marshal.PtrToStructure(structPtr, typeof(NativeCode.NativeCredential));
-                    Credential cred = new Credential(ncred);
-                    credentials[n] = cred;
+                    credentials[n] = new Credential(ncred);
                 }
                 return credentials;
             }

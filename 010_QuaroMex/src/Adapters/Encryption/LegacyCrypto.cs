@@ -25,18 +25,18 @@ namespace QuaroMex.Adapters.Encryption
             // The salt is fixed, so the same passphrase always derives the same key; values
             // written under the older scheme only decrypt if this salt and the default iteration
             // count stay unchanged.
-            Rfc2898DeriveBytes pass = new Rfc2898DeriveBytes(key, Encoding.ASCII.GetBytes("SALT_PLACEHOLDER"));
+            Rfc2898DeriveBytes keyDerivation = new Rfc2898DeriveBytes(key, Encoding.ASCII.GetBytes("SALT_PLACEHOLDER"));
             using (var aesCryptoServiceProvider = new AesCryptoServiceProvider())
             {
-                aesCryptoServiceProvider.Key = pass.GetBytes(32);
+                aesCryptoServiceProvider.Key = keyDerivation.GetBytes(32);
                 using (MemoryStream memoryStream = new MemoryStream(Convert.FromBase64String(encryptedString)))
                 {
                     // The first 16 bytes of the decoded input are the IV and the rest is
                     // ciphertext, so the IV must be read before the decrypting stream wraps the
                     // same MemoryStream.
-                    byte[] array = new byte[16];
-                    memoryStream.Read(array, 0, 16);
-                    aesCryptoServiceProvider.IV = array;
+                    byte[] iv = new byte[16];
+                    memoryStream.Read(iv, 0, 16);
+                    aesCryptoServiceProvider.IV = iv;
                     using (ICryptoTransform transform = aesCryptoServiceProvider.CreateDecryptor())
                     {
                         using (CryptoStream cryptoStream = new CryptoStream(memoryStream, transform, CryptoStreamMode.Read))

@@ -801,8 +801,8 @@ namespace QuaroMex.Adapters.Logging
                     // skipped, and a null element throws NullReferenceException on GetType.
                     if (parameters[i].GetType() == typeof(MessageFormatter.Header))
                     {
-                        Header c = (Header)parameters[i];
-                        message += $"{c.title}\n";
+                        Header header = (Header)parameters[i];
+                        message += $"{header.title}\n";
                     }
                     else if (parameters[i].GetType() == typeof(Spacer))
                     {
@@ -821,8 +821,8 @@ namespace QuaroMex.Adapters.Logging
                     }
                     else if (parameters[i].GetType() == typeof(PlainText))
                     {
-                        PlainText r = (PlainText)parameters[i];
-                        message += $"{r.text}\n";
+                        PlainText plainText = (PlainText)parameters[i];
+                        message += $"{plainText.text}\n";
                     }
                 }
 
@@ -845,9 +845,9 @@ namespace QuaroMex.Adapters.Logging
             {
                 public int verticalHeight;
 
-                public Spacer(int y)
+                public Spacer(int height)
                 {
-                    verticalHeight = y;
+                    verticalHeight = height;
                 }
 
 

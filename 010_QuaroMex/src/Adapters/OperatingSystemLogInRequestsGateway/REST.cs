@@ -142,7 +142,7 @@ namespace QuaroMex.Adapters.OperatingSystemLogInRequestsGateway
         /// <param name="endpointUrl"></param>
         public void BypassTechnicianModeSession(string endpointUrl)
         {
-            var response = POST(GetAuthorizationToken(), endpointUrl);
+            POST(GetAuthorizationToken(), endpointUrl);
         }
 
         /// <summary>
@@ -334,7 +334,7 @@ namespace QuaroMex.Adapters.OperatingSystemLogInRequestsGateway
         public void Withdraw(string endpointUrl)
         {
             // Same empty body as an approval request; the reply is not read.
-            var response = POSTWithData(GetAuthorizationToken(), endpointUrl, "{}");
+            POSTWithData(GetAuthorizationToken(), endpointUrl, "{}");
         }
 
         /// <summary>

@@ -23,9 +23,9 @@ namespace QuaroMex.Adapters.Sessions
             global::Cassia.ITerminalServer server = manager.GetLocalServer();
             // If anything throws before Close, the server handle stays open.
             server.Open();
-            var sessionss = server.GetSessions();
+            var serverSessions = server.GetSessions();
 
-            foreach (var item in sessionss)
+            foreach (var item in serverSessions)
             {
                 QuaroMex.Entities.Session session = new QuaroMex.Entities.Session()
                 {
@@ -49,15 +49,15 @@ namespace QuaroMex.Adapters.Sessions
         {
             global::Cassia.ITerminalServer server = manager.GetLocalServer();
             server.Open();
-            var sessionss = server.GetSession(Id);
+            var serverSession = server.GetSession(Id);
 
             QuaroMex.Entities.Session session = new QuaroMex.Entities.Session();
             // The fields are copied before Close, while the server handle is still open.
-            session.Id = sessionss.SessionId;
-            session.UserName = sessionss.UserName;
-            session.DomainName = sessionss.DomainName;
-            session.Status = sessionss.ConnectionState.ToString();
-            session.WindowStationName = sessionss.WindowStationName;
+            session.Id = serverSession.SessionId;
+            session.UserName = serverSession.UserName;
+            session.DomainName = serverSession.DomainName;
+            session.Status = serverSession.ConnectionState.ToString();
+            session.WindowStationName = serverSession.WindowStationName;
 
             server.Close();
             return session;

@@ -90,7 +90,7 @@ namespace QuaroMex.Adapters.UacElevation
                     Credential = credential
                 };
                 UacElevationResult result = await new AgentPipeClient()
-                    .RequestAsync<UacCredentialDelivery, UacElevationResult>("uac.deliver-credential.v1", request, TimeSpan.FromSeconds(10))
+                    .RequestAsync<UacCredentialDelivery, UacElevationResult>(UacElevationOperations.DeliverCredential, request, TimeSpan.FromSeconds(10))
                     .ConfigureAwait(false);
                 // Any reply outside the three known results becomes Indeterminate, so callers only
                 // have to handle a fixed set.
