@@ -541,10 +541,10 @@ namespace RalraRio
                 // maybe this is what takes time
                 // might be faster with multithreading parameters
                 // maybe use vector operations?
-                var md5Hash = getNewFileToHash(filePath);
-                md5Hash.hash = Core.GetCore().AppSecurityInfo.CheckMD5(filePath);
+                var md5Entry = getNewFileToHash(filePath);
+                md5Entry.hash = Core.GetCore().AppSecurityInfo.CheckMD5(filePath);
 
-                _md5Hashes.Add(filePath, md5Hash);
+                _md5Hashes.Add(filePath, md5Entry);
             }
 
             _md5Hashes.TryGetValue(filePath, out var value);
@@ -562,15 +562,15 @@ namespace RalraRio
                 // maybe this is what takes time
                 // might be faster with multithreading parameters
                 // maybe use vector operations?
-                var sha256Hash = getNewFileToHash(filePath);
+                var sha256Entry = getNewFileToHash(filePath);
 
                 using (var sha256 = System.Security.Cryptography.SHA256.Create())
                 {
                     using (FileStream fileStream = System.IO.File.OpenRead(filePath))
                     {
 
-                        sha256Hash.hash = BitConverter.ToString(sha256.ComputeHash(fileStream)).Replace("-", String.Empty).ToLower();
-                        _sha256Hashes.Add(filePath, sha256Hash);
+                        sha256Entry.hash = BitConverter.ToString(sha256.ComputeHash(fileStream)).Replace("-", String.Empty).ToLower();
+                        _sha256Hashes.Add(filePath, sha256Entry);
 
                     }
                 }
@@ -607,10 +607,10 @@ namespace RalraRio
 
         private static void RemoveIfChanged(string filePath, Dictionary<string, fileToHash> dictionary)
         {
-            if (dictionary.TryGetValue(filePath, out fileToHash item1))
+            if (dictionary.TryGetValue(filePath, out fileToHash cachedEntry))
             {
                 var fileInfo = new FileInfo(filePath);
-                if (item1.fileDate != fileInfo.CreationTime || item1.fileSize != fileInfo.Length)
+                if (cachedEntry.fileDate != fileInfo.CreationTime || cachedEntry.fileSize != fileInfo.Length)
                 {
                     dictionary.Remove(filePath);
                 }
@@ -658,7 +658,7 @@ namespace RalraRio
                 OpenProcessToken(process.Handle, 8, out token);
 
                 var wi = new WindowsIdentity(token);
-                var userSid = wi.Owner;
+                var ownerSid = wi.Owner;
 
                 autoBlockerEventProcessInfo.ImpersonationLevel = wi.ImpersonationLevel;
 
@@ -672,10 +672,10 @@ namespace RalraRio
                     autoBlockerEventProcessInfo.ActorName = wi.Actor.Name;
                 }
 
-                autoBlockerEventProcessInfo.OwnerName = userSid.Value;
+                autoBlockerEventProcessInfo.OwnerName = ownerSid.Value;
 
                 autoBlockerEventProcessInfo.OwnerIsBuiltinAdministratorsSid =
-                    userSid.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid);
+                    ownerSid.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid);
 
                 autoBlockerEventProcessInfo.OwnerIsAccountDomainAdminsSid =
                     wi.User.IsWellKnown(WellKnownSidType.AccountDomainAdminsSid);
@@ -705,11 +705,11 @@ namespace RalraRio
             try
             {
                 writeToLog("About to get MD5 hash (" + fileName + ")");
-                var MD5 = GetMD5Hash(autoBlockerEventProcessInfo.File.FilePath);
+                var md5 = GetMD5Hash(autoBlockerEventProcessInfo.File.FilePath);
                 writeToLog("Finished getting MD5 hash (" + fileName + ")");
 
                 writeToLog("About to get SHA256 hash (" + fileName + ")");
-                var hashes = new AppFileHashes(MD5, GetSHA256Hash(autoBlockerEventProcessInfo.File.FilePath));
+                var hashes = new AppFileHashes(md5, GetSHA256Hash(autoBlockerEventProcessInfo.File.FilePath));
                 writeToLog("Finished getting SHA256 hash (" + fileName + ")");
 
                 autoBlockerEventProcessInfo.File.FileHash.MD5 = hashes.MD5;
@@ -814,7 +814,7 @@ namespace RalraRio
             };
 
             var json = JsonConvert.SerializeObject(dataForAPI);
-            bool keyExistsInDictionary = Lib.ProcessBlocker.ShouldEventBeSentToApi(e, results, _compositKeysOfEventsThatHaveBeenSent);
+            bool shouldSendToApi = Lib.ProcessBlocker.ShouldEventBeSentToApi(e, results, _compositKeysOfEventsThatHaveBeenSent);
 
             try
             {
@@ -831,7 +831,7 @@ namespace RalraRio
 
             if (results.RuleThatApplied != null)
             {
-                if (keyExistsInDictionary)
+                if (shouldSendToApi)
                 {
                     OnShowOnForm?.Invoke(this, GetActionTakenMessage(e, outcome, results.RuleThatApplied, json));
                 }
@@ -852,7 +852,7 @@ namespace RalraRio
                 OnShowOnForm?.Invoke(this, "*** Matched rule! Windows Log generated ***" + System.Environment.NewLine);
             }
 
-            if (keyExistsInDictionary)
+            if (shouldSendToApi)
             {
                 Core.GetCore().AutoBlockerGateway.SendEvent(json);
             }

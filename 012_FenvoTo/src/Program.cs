@@ -24,10 +24,9 @@ namespace FenvoTo
 			}
 
 			QuaroMex.Adapters.Encryption.IPort encryption = new QuaroMex.Adapters.Encryption.DpapiCryptoWithLegacyFallback(QuaroMex.Lib.State.EncryptionKey);
-			Func<string> decryptAuthToken = () => encryption.DecryptString(Properties.Settings.Default.AgentAuthToken);
 
 			string apiBaseUrl = new QuaroMex.Entities.ApiEndpoint().Deployment;
-			string authToken = decryptAuthToken();
+			string authToken = encryption.DecryptString(Properties.Settings.Default.AgentAuthToken);
 			Raygun errorReporter = new Raygun(_raygunClient);
 
 			Core core = new Core(new Rest(apiBaseUrl, authToken), errorReporter);

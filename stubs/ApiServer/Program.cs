@@ -517,7 +517,7 @@ namespace ApiServer
             var group = c.Query("ticketGroupId");
             var matching = ticketing["tickets"].Where(t => string.IsNullOrEmpty(group) || (string)t["ticketGroupId"] == group).ToList();
             int.TryParse(c.Query("skip"), out var skip);
-            var take = int.TryParse(c.Query("take"), out var t2) ? t2 : 25;
+            var take = int.TryParse(c.Query("take"), out var requestedTake) ? requestedTake : 25;
             return new JObject { ["tickets"] = new JArray(matching.Skip(skip).Take(take)), ["totalCount"] = matching.Count };
         }
 

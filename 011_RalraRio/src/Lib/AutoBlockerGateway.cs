@@ -11,15 +11,13 @@ namespace RalraRio.Lib
         /// </summary>
         public static string SendEvent(Func<string, string, string> apiSendEvent, string endpoint, string data)
         {
-            var response = "";
             try
             {
-                response = apiSendEvent(endpoint, data);
-                return response;
+                return apiSendEvent(endpoint, data);
             }
             catch (Exception)
             {
-                return response;
+                return "";
             }
         }
     }

@@ -17,7 +17,7 @@ namespace PelraRel
 				throw new ArgumentException("encryptionKey");
 
 			Rfc2898DeriveBytes derivedKeyGenerator = new Rfc2898DeriveBytes(encryptionKey, Encoding.UTF8.GetBytes("ENCRYPTION_SALT_PLACEHOLDER"));
-			byte[] array = Encoding.UTF8.GetBytes(toEncrypt);
+			byte[] plaintextBytes = Encoding.UTF8.GetBytes(toEncrypt);
 
 			using (AesCryptoServiceProvider cryptoProvider = new AesCryptoServiceProvider())
 			{
@@ -35,7 +35,7 @@ namespace PelraRel
 							encryptor,
 							CryptoStreamMode.Write))
 						{
-							cs.Write(array, 0, array.Length); // write out the actual data stream
+							cs.Write(plaintextBytes, 0, plaintextBytes.Length); // write out the actual data stream
 							cs.FlushFinalBlock();
 						}
 
@@ -57,9 +57,9 @@ namespace PelraRel
 
 				using (MemoryStream ms = new MemoryStream(Convert.FromBase64String(encryptedString)))
 				{
-					byte[] readKey = new byte[16];
-					ms.Read(readKey, 0, 16); // read the IV from the stream first
-					cryptoProvider.IV = readKey; //set CSP IV to the value we read from the stream
+					byte[] iv = new byte[16];
+					ms.Read(iv, 0, 16); // read the IV from the stream first
+					cryptoProvider.IV = iv; //set CSP IV to the value we read from the stream
 
 					using (ICryptoTransform decryptor = cryptoProvider.CreateDecryptor())
 					{
