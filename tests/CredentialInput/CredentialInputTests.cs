@@ -17,7 +17,7 @@ using Xunit;
 namespace Security.Tests.CredentialInput
 {
   /// <summary>
-  /// 005_AECredentialInput. Core is a process-wide singleton, so these tests run one after another
+  /// AECredentialInput. Core is a process-wide singleton, so these tests run one after another
   /// (one class). The form tests need a display (xvfb-run). Under mono, root counts as SYSTEM.
   /// </summary>
   public class CredentialInputTests : IDisposable

@@ -13,7 +13,7 @@ using Xunit;
 namespace Security.Tests.Updater
 {
   /// <summary>
-  /// 012_FenvoTo, run from its start as mono runs it (FenvoTo.exe with its own .exe.config holding
+  /// FenvoTo, run from its start as mono runs it (FenvoTo.exe with its own .exe.config holding
   /// the encrypted token) against the stand-in API server. msiexec is a script on PATH that
   /// records its arguments.
   /// </summary>
