@@ -47,7 +47,7 @@ namespace Security.Tests.Blocker
             var allowedByRule = FilterDriverTests.CopyOfSleep(name);
             var blockedByRule = FilterDriverTests.CopyOfSleep(name);
             using (var api = Api())
-            using (var run = new BlockerRun(api.BaseUrl, BlockerRun.Configuration(name, new List<AutoBlockerRule>())).Start("mono", $"\"{BlockerRun.Exe}\" {LaunchedByAgent}"))
+            using (var run = new BlockerRun(api.BaseUrl, BlockerRun.Configuration(name, new List<AutoBlockerRule>())).StartInMono(LaunchedByAgent))
             {
                 Assert.True(run.WaitForLog("Blocker has been started"));
                 Assert.True(BlockerRun.RunsToItsEnd(blockedByRule));
@@ -80,7 +80,7 @@ namespace Security.Tests.Blocker
             var allowed = FilterDriverTests.CopyOfSleep(name);
             var configuration = BlockerRun.Configuration(name, new List<AutoBlockerRule>() { Rule("block-by-path", "block", "computer", filePath: blocked) });
             using (var api = Api())
-            using (var run = new BlockerRun(api.BaseUrl, configuration).Start("mono", $"\"{BlockerRun.Exe}\" {LaunchedByAgent}"))
+            using (var run = new BlockerRun(api.BaseUrl, configuration).StartInMono(LaunchedByAgent))
             {
                 Assert.True(run.WaitForLog("Blocker has been started"));
 
@@ -107,7 +107,7 @@ namespace Security.Tests.Blocker
             var configuration = BlockerRun.Configuration(name, new List<AutoBlockerRule>() { Rule("block-by-name", "block", "computer", fileName: name) });
             configuration.Mode = "audit";
             using (var api = Api())
-            using (var run = new BlockerRun(api.BaseUrl, configuration).Start("mono", $"\"{BlockerRun.Exe}\" {LaunchedByAgent}"))
+            using (var run = new BlockerRun(api.BaseUrl, configuration).StartInMono(LaunchedByAgent))
             {
                 Assert.True(run.WaitForLog("Blocker has been started"));
 
@@ -123,7 +123,7 @@ namespace Security.Tests.Blocker
         [Fact]
         public void The_window_start_opens_the_blocker_window()
         {
-            using (var run = new BlockerRun(null, BlockerRun.Configuration(Name("window"), new List<AutoBlockerRule>())).Start("mono", $"\"{BlockerRun.Exe}\""))
+            using (var run = new BlockerRun(null, BlockerRun.Configuration(Name("window"), new List<AutoBlockerRule>())).StartInMono())
             {
                 Func<string> windows = () =>
                 {

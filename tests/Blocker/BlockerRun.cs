@@ -49,6 +49,20 @@ namespace Security.Tests.Blocker
             }
         }
 
+        /// <summary>
+        /// Runs RalraRio.exe as `mono RalraRio.exe args` does, from Mono's C# shell, which first makes
+        /// Mono's registry tell open keys apart, as the tests do for themselves (TestAssembly.cs): the
+        /// blocker reads HKLM\SOFTWARE\ValnoRio from several threads at once.
+        /// </summary>
+        internal BlockerRun StartInMono(string arguments = "")
+        {
+            var keepOpenKeysApart = "typeof(Microsoft.Win32.RegistryKey).Assembly.GetType(\"Microsoft.Win32.KeyHandler\")"
+                + ".GetField(\"key_to_handler\", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)"
+                + ".SetValue(null, new System.Collections.Hashtable());";
+            var run = $"var exitCode = System.AppDomain.CurrentDomain.ExecuteAssembly(@\"{Exe}\", \"{arguments}\".Split((char[])null, System.StringSplitOptions.RemoveEmptyEntries));";
+            return Start("csharp", "-e '" + keepOpenKeysApart + " " + run + "'");
+        }
+
         internal BlockerRun Start(string fileName, string arguments)
         {
             var startInfo = new ProcessStartInfo(fileName, arguments) { UseShellExecute = false, WorkingDirectory = Directory };
