@@ -253,6 +253,9 @@ namespace RalraRio
         out IntPtr TokenHandle // handle to open access token
         );
 
+        [DllImport("kernel32.dll", SetLastError = true)]
+        static extern bool CloseHandle(IntPtr hObject);
+
         private static bool IsServiceRunning(string serviceName)
         {
             try
@@ -589,7 +592,7 @@ namespace RalraRio
             return new fileToHash()
             {
                 filePath = filePath,
-                fileDate = fileInfo.CreationTime,
+                fileDate = fileInfo.LastWriteTime,
                 hashExpireDate = System.DateTime.Now.AddHours(timeUntilCacheForThisEtrryExpires),
                 fileSize = fileInfo.Length
             };
@@ -610,7 +613,7 @@ namespace RalraRio
             if (dictionary.TryGetValue(filePath, out fileToHash cachedEntry))
             {
                 var fileInfo = new FileInfo(filePath);
-                if (cachedEntry.fileDate != fileInfo.CreationTime || cachedEntry.fileSize != fileInfo.Length)
+                if (cachedEntry.fileDate != fileInfo.LastWriteTime || cachedEntry.fileSize != fileInfo.Length)
                 {
                     dictionary.Remove(filePath);
                 }
@@ -626,7 +629,7 @@ namespace RalraRio
             // the info for the process?
 
 
-            if (_CachedAutoBlockerEventProcessInfos.TryGetValue(filePath.ToLower(), out var cachedAutoBlockerEventProcessInfo))
+            if (_CachedAutoBlockerEventProcessInfos.TryGetValue(process.Id + "|" + filePath.ToLower(), out var cachedAutoBlockerEventProcessInfo))
             {
                 var keysToRemove = _CachedAutoBlockerEventProcessInfos.Where(kv => kv.Value.ExpiresAt < DateTime.UtcNow).Select(kv => kv.Key).ToList();
 
@@ -642,6 +645,7 @@ namespace RalraRio
 
 
             var token = IntPtr.Zero;
+            var isComplete = true;
 
             var autoBlockerEventProcessInfo = new AutoBlockerEventProcessInfo();
 
@@ -657,7 +661,7 @@ namespace RalraRio
             {
                 OpenProcessToken(process.Handle, 8, out token);
 
-                var wi = new WindowsIdentity(token);
+                using var wi = new WindowsIdentity(token);
                 var ownerSid = wi.Owner;
 
                 autoBlockerEventProcessInfo.ImpersonationLevel = wi.ImpersonationLevel;
@@ -697,7 +701,15 @@ namespace RalraRio
             }
             catch (Exception e)
             {
+                isComplete = false;
                 writeToLog("Error Getting Info For Process: " + e.Message);
+            }
+            finally
+            {
+                if (token != IntPtr.Zero)
+                {
+                    CloseHandle(token);
+                }
             }
 
             // The file is identified apart from its owner, so a process whose token cannot be
@@ -724,6 +736,7 @@ namespace RalraRio
             }
             catch (Exception e)
             {
+                isComplete = false;
                 writeToLog("Error Getting Info For Process: " + e.Message);
             }
 
@@ -733,7 +746,11 @@ namespace RalraRio
                 AutoBlockerEventProcessInfo = autoBlockerEventProcessInfo,
                 ExpiresAt = DateTime.UtcNow.AddHours(1)
             };
-            _CachedAutoBlockerEventProcessInfos.Add(filePath.ToLower(), cachedAutoBlockerEventProcessInfo);
+            // Half-filled info is not kept, so the next process creation reads it again.
+            if (isComplete)
+            {
+                _CachedAutoBlockerEventProcessInfos.Add(process.Id + "|" + filePath.ToLower(), cachedAutoBlockerEventProcessInfo);
+            }
 
             return autoBlockerEventProcessInfo;
         }

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -117,6 +119,28 @@ namespace Security.Tests.Blocker
                 Assert.True(BlockerRun.Eventually(() => (reported = api.Get("/stub/autoblocker-events").Select(e => e["event"]).FirstOrDefault(e => (string)e["Data"]["FilePath"] == path)) != null));
                 Assert.Equal("wouldHaveBlocked", (string)reported["Outcome"]);
                 Assert.Equal("inAuditMode", (string)reported["Data"]["OutcomeReason"]);
+            }
+        }
+
+        [Fact]
+        public void A_file_changed_in_place_is_judged_by_its_new_content()
+        {
+            var name = Name("changed");
+            var path = FilterDriverTests.CopyOfSleep(name);
+            // The same length, one letter of the usage text changed: still a sleep that runs.
+            var changed = File.ReadAllBytes(path);
+            changed[Encoding.ASCII.GetString(changed).IndexOf("Usage:")] = (byte)'u';
+            var rule = Rule("block-by-hash", "block", "computer");
+            using (var sha256 = SHA256.Create())
+                rule.ProcessInfo.File.FileHash = new RuleICFileHash() { SHA256 = BitConverter.ToString(sha256.ComputeHash(changed)).Replace("-", "") };
+            using (var api = Api())
+            using (var run = new BlockerRun(api.BaseUrl, BlockerRun.Configuration(name, new List<AutoBlockerRule>() { rule })).StartInMono(LaunchedByAgent))
+            {
+                Assert.True(run.WaitForLog("Blocker has been started"));
+                Assert.True(BlockerRun.RunsToItsEnd(path));
+
+                File.WriteAllBytes(path, changed);
+                Assert.False(BlockerRun.RunsToItsEnd(path));
             }
         }
 

@@ -6,11 +6,11 @@ namespace TalroNia.Adapters.ComputerInfo
     class EnvironmentComputerInfo : IPort
     {
         /// <summary>
-        /// Despite the name, this returns the machine name.
+        /// The DNS domain the computer is joined to; empty when it is joined to none.
         /// </summary>
         public string GetDomain()
         {
-            return Environment.MachineName;
+            return System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().DomainName;
         }
     }
 }
