@@ -629,7 +629,8 @@ namespace RalraRio
             // the info for the process?
 
 
-            if (_CachedAutoBlockerEventProcessInfos.TryGetValue(process.Id + "|" + filePath.ToLower(), out var cachedAutoBlockerEventProcessInfo))
+            var cacheKey = process.Id + "|" + filePath.ToLower();
+            if (_CachedAutoBlockerEventProcessInfos.TryGetValue(cacheKey, out var cachedAutoBlockerEventProcessInfo))
             {
                 var keysToRemove = _CachedAutoBlockerEventProcessInfos.Where(kv => kv.Value.ExpiresAt < DateTime.UtcNow).Select(kv => kv.Key).ToList();
 
@@ -749,7 +750,7 @@ namespace RalraRio
             // Half-filled info is not kept, so the next process creation reads it again.
             if (isComplete)
             {
-                _CachedAutoBlockerEventProcessInfos.Add(process.Id + "|" + filePath.ToLower(), cachedAutoBlockerEventProcessInfo);
+                _CachedAutoBlockerEventProcessInfos.Add(cacheKey, cachedAutoBlockerEventProcessInfo);
             }
 
             return autoBlockerEventProcessInfo;
